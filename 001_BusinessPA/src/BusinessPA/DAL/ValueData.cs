@@ -1,0 +1,7 @@
+namespace BusinessPA.DAL
+{
+  public class ValueData
+  {
+    public float? Value { get; set; }
+  }
+}

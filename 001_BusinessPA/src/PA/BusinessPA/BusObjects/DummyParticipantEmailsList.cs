@@ -1,0 +1,15 @@
+using Csla;
+using Csla.Core;
+using Csla.Data;
+using Csla.Validation;
+
+namespace BusinessPA.BusObjects
+{
+  [NeedsAuthorization("Lista de e-mails de avaliadores em avaliação", EntityTypes.Report, PermissionTypes.Create)]
+  public class DummyParticipantEmailsList : Csla.Core.IBusinessObject
+  {
+    public DummyParticipantEmailsList()
+    {
+    }
+  }
+}

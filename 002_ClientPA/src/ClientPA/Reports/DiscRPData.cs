@@ -1,0 +1,13 @@
+using System.Windows;
+
+
+namespace ClientPA.Reports
+{
+    public class DiscRPData
+    {
+        public DiscRPData()
+        {
+
+        }
+    }
+}
