@@ -1,4 +1,4 @@
-using MineRex.Util;
+using MineRex;
 using System;
 using System.ComponentModel;
 using System.Windows;
@@ -51,20 +51,20 @@ namespace MineRex.Views
         if (this.ProgBar.Value < this.ProgBar.Maximum)
         {
             this.ProgBar.Value += 200.0;
-            if (Util.Util.App.FrmAbout != null)
+            if (Util.App.FrmAbout != null)
                 return;
             this.dt.Stop();
             this.Loading = false;
             this.Visibility = Visibility.Collapsed;
-            Util.Util.App.MainWindow.Show();
+            Util.App.MainWindow.Show();
             this.Close();
         }
         else
         {
             this.dt.Stop();
             this.Loading = false;
-            Util.Util.App.FrmAbout = null;
-            Util.Util.App.MainWindow.Show();
+            Util.App.FrmAbout = null;
+            Util.App.MainWindow.Show();
             Close();
         }
     }
