@@ -3,7 +3,7 @@ using BusinessPA.DAL;
 using ClientPA.Behaviours;
 using MineRex.ViewModels;
 using MineRex.Commands;
-using MineRex.Util;
+using static MineRex.Util;
 using System.Windows;
 using MineRex;
 

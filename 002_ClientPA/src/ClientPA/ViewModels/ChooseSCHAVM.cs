@@ -5,7 +5,7 @@ using MineRex.Commands;
 using System.Windows;
 using System.Collections.ObjectModel;
 using System.Windows.Data;
-using MineRex.Util;
+using MineRex;
 using Microsoft.Win32;
 using MineRex.Interactions;
 

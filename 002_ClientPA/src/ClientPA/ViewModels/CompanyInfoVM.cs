@@ -5,7 +5,7 @@ using System;
 using System.ComponentModel;
 using System.Linq;
 using System.Windows;
-using MineRex.Util;
+using static MineRex.Util;
 using BusinessPA.DAL;
 using MineRex;
 

@@ -1150,7 +1150,7 @@ namespace ClientPA.ViewModels
             userVM,
             ModalityType.Modal,
             Util.App.Title + " - Usuário",
-            Interactions.InteractionRequestType.Edit,
+            InteractionRequestType.Edit,
             typeof(ClientPA.Views.EditUserVw),
             this.UnidadesAdministrativas.Parent);
 
@@ -1204,7 +1204,7 @@ namespace ClientPA.ViewModels
                                                       uaVM,
                                                       ModalityType.Modal,
                                                       Util.App.Title + " - Unidade administrativa",
-                                                      Interactions.InteractionRequestType.Edit,
+                                                      InteractionRequestType.Edit,
                                                       typeof(ClientPA.Views.UnidadeAdministrativaVw),
                                                       this.UnidadesAdministrativas.Parent);
 
@@ -1277,7 +1277,7 @@ namespace ClientPA.ViewModels
                                                     uaVM,
                                                     ModalityType.Modal,
                                                     Util.App.Title + "- Nova unidade administrativa",
-                                                    Interactions.InteractionRequestType.Edit,
+                                                    InteractionRequestType.Edit,
                                                     typeof(ClientPA.Views.UnidadeAdministrativaVw),
                                                     this.UnidadesAdministrativas.Parent);
 

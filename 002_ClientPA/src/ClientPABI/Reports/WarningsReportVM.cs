@@ -1,7 +1,7 @@
 using BusinessPA.BusObjects;
 using Csla;
 using MineRex.Core;
-using MineRex.Util;
+using static MineRex.Util;
 using MineRex.WFControls;
 using Microsoft.Reporting.WinForms;
 using Microsoft.SqlServer.Server;
