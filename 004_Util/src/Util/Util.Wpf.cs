@@ -1,6 +1,7 @@
 // MineRex.Util, the members that show something (WPF). Written from their callers in 001/002/004.
 // ShowEventHandlerError is called by business objects: without an application object (tests) it only traces,
-// and its own body names no WPF type, so it runs where WPF is absent.
+// and its own body names no WPF type, so it runs where WPF is absent. No generic constraint names a WPF type
+// either: such a constraint makes the whole class fail to load without WPF.
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -137,7 +138,7 @@ namespace MineRex
     }
 
     /// <summary>The element itself or its nearest visual (or logical) ancestor of type T.</summary>
-    public static T FindAncestor<T>(object current) where T : DependencyObject
+    public static T FindAncestor<T>(object current) where T : class
     {
       DependencyObject d = current as DependencyObject;
       while (d != null && !(d is T))
@@ -172,7 +173,7 @@ namespace MineRex
         container.BringIntoView();
     }
 
-    static T FindChild<T>(DependencyObject d) where T : DependencyObject
+    static T FindChild<T>(DependencyObject d) where T : class
     {
       for (int i = 0; i < VisualTreeHelper.GetChildrenCount(d); i++)
       {
