@@ -1,5 +1,6 @@
 using System;
 using Csla;
+using Csla.Core;
 using Csla.Extensions;
 using BusinessPA.DAL;
 using System.Data;
@@ -444,7 +445,7 @@ namespace BusinessPA.BusObjects
 					// Visualizar
 					var groups = (from g in SystemObject.AllPermissions.Where(g => g.EntityName == "Usuário"
 								  && g.EntityType == EntityTypes.Sheet
-								  && ((g.PermissionTypes & PermissionTypes.Visualizar) > PermissionTypes.None))
+								  && ((g.PermissionTypes & PermissionTypes.Read) > PermissionTypes.None))
 								  select g.GroupName).ToList();
 
 					if (groups.Count > 0)
@@ -457,7 +458,7 @@ namespace BusinessPA.BusObjects
 					// Desativar
 					var groups = (from g in SystemObject.AllPermissions.Where(g => g.EntityName == "Usuário"
 								  && g.EntityType == EntityTypes.Sheet
-								  && ((g.PermissionTypes & PermissionTypes.Desativar) > PermissionTypes.None))
+								  && ((g.PermissionTypes & PermissionTypes.Deactivate) > PermissionTypes.None))
 								  select g.GroupName).ToList();
 
 					if (groups.Count > 0)

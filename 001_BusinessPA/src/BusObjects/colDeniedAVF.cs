@@ -67,6 +67,16 @@ namespace BusinessPA.BusObjects
             this.InsertItem(this.Count, item);
         }
 
+        public int PositionOf(DeniedAVF item)
+        {
+            return this.IndexOf(item);
+        }
+
+        public void RemoveWithoutDeletion(DeniedAVF item)
+        {
+            this.Items.Remove(item);
+        }
+
         public void MarkMeAsChild()
         {
             _isChild = true;

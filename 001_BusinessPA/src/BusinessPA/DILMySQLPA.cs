@@ -6,16 +6,14 @@ using MySql.Data.MySqlClient;
 using System.Data;
 using System.Data.Common;
 using BusinessPA.BusObjects;
-using BusinessPA.BusObjectsData;
 using MineRex;
 using Csla.Data;
 using Csla;
-using BusinessPA.Csla;
 using System.Data.SqlClient;
 using System.Xml.XPath;
 using System.Data.OleDb;
 using System.Dynamic;
-using DAO;
+using dao;
 using System.Windows;
 
 namespace BusinessPA.DAL

@@ -8,6 +8,8 @@ namespace BusinessPA.DAL
     [Serializable]
     public class AVFFRNTUseData : IParticipationScore
     {
+        public enum EvaluatorTypes { CommitedEvaluator = 0, ThirdPartyEvaluator = 1, OwnerEvaluated = 2 }
+
         public int ConcurrencyId;
 
         public string Id { get; set; }

@@ -5,7 +5,6 @@ using System.Text;
 using Csla;
 using System.Security.Principal;
 using System.Data;
-using BusinessPA.BLL;
 using Csla.Data;
 using System.Data.OleDb;
 

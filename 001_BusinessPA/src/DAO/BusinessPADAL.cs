@@ -5,7 +5,6 @@ using System.Data.OleDb;
 using BusinessPA.BusObjects;
 using Csla.Data;
 using Csla.Validation;
-using MineRex.Reports;
 using System.Windows;
 using System.Data;
 using System.Windows.Controls;
@@ -284,31 +283,31 @@ namespace BusinessPA.DAL
                 // Atualiza corretamente os campos UR e AE
                 if (obj.IsEvaluator)
                 {
-                    insertCommand.Parameters.AddWithValue("@UR", (int)UR.Evaluator);
+                    insertCommand.Parameters.AddWithValue("@UR", (int)ParticipantRole.Evaluator);
                     insertCommand.Parameters.AddWithValue("@AE", false);
                 }
                 else
                     if (obj.IsAuxiliaryEvaluator)
                     {
-                        insertCommand.Parameters.AddWithValue("@UR", (int)UR.AuxiliaryEvaluator);
+                        insertCommand.Parameters.AddWithValue("@UR", (int)ParticipantRole.AuxiliaryEvaluator);
                         insertCommand.Parameters.AddWithValue("@AE", false);
                     }
                     else
                         if (obj.AllowAutoeval)
                         {
-                            insertCommand.Parameters.AddWithValue("@UR", (int)UR.Evaluated);
+                            insertCommand.Parameters.AddWithValue("@UR", (int)ParticipantRole.Evaluated);
                             insertCommand.Parameters.AddWithValue("@AE", true);
                         }
                         else
                         {
-                            insertCommand.Parameters.AddWithValue("@UR", (int)UR.Denied);
+                            insertCommand.Parameters.AddWithValue("@UR", (int)ParticipantRole.None);
                             insertCommand.Parameters.AddWithValue("@AE", false);
                         }
             }
             else
             {
                 insertCommand.Parameters.AddWithValue("@UserParticipantId", DBNull.Value);
-                insertCommand.Parameters.AddWithValue("@UR", (int)UR.Denied);
+                insertCommand.Parameters.AddWithValue("@UR", (int)ParticipantRole.None);
                 insertCommand.Parameters.AddWithValue("@AE", false);
             }
             // Serializa os dados do ParticipationData
@@ -420,31 +419,31 @@ namespace BusinessPA.DAL
                 // Atualiza corretamente os campos UR e AE
                 if (pd.IsEvaluator)
                 {
-                    insertCommand.Parameters.AddWithValue("@UR", (int)UR.Evaluator);
+                    insertCommand.Parameters.AddWithValue("@UR", (int)ParticipantRole.Evaluator);
                     insertCommand.Parameters.AddWithValue("@AE", false);
                 }
                 else
                     if (pd.IsAuxiliaryEvaluator)
                     {
-                        insertCommand.Parameters.AddWithValue("@UR", (int)UR.AuxiliaryEvaluator);
+                        insertCommand.Parameters.AddWithValue("@UR", (int)ParticipantRole.AuxiliaryEvaluator);
                         insertCommand.Parameters.AddWithValue("@AE", false);
                     }
                     else
                         if (pd.AllowAutoeval)
                         {
-                            insertCommand.Parameters.AddWithValue("@UR", (int)UR.Evaluated);
+                            insertCommand.Parameters.AddWithValue("@UR", (int)ParticipantRole.Evaluated);
                             insertCommand.Parameters.AddWithValue("@AE", true);
                         }
                         else
                         {
-                            insertCommand.Parameters.AddWithValue("@UR", (int)UR.Denied);
+                            insertCommand.Parameters.AddWithValue("@UR", (int)ParticipantRole.None);
                             insertCommand.Parameters.AddWithValue("@AE", false);
                         }
             }
             else
             {
                 insertCommand.Parameters.AddWithValue("@UserParticipantId", DBNull.Value);
-                insertCommand.Parameters.AddWithValue("@UR", (int)UR.Denied);
+                insertCommand.Parameters.AddWithValue("@UR", (int)ParticipantRole.None);
                 insertCommand.Parameters.AddWithValue("@AE", false);
             }
             insertCommand.Parameters.AddWithValue("@Data", Util.SerializeObject(pd));
@@ -582,31 +581,31 @@ namespace BusinessPA.DAL
                 // Atualiza corretamente os campos UR e AE
                 if (obj.IsEvaluator)
                 {
-                    updateCommand.Parameters.AddWithValue("@UR", (int)UR.Evaluator);
+                    updateCommand.Parameters.AddWithValue("@UR", (int)ParticipantRole.Evaluator);
                     updateCommand.Parameters.AddWithValue("@AE", false);
                 }
                 else
                     if (obj.IsAuxiliaryEvaluator)
                     {
-                        updateCommand.Parameters.AddWithValue("@UR", (int)UR.AuxiliaryEvaluator);
+                        updateCommand.Parameters.AddWithValue("@UR", (int)ParticipantRole.AuxiliaryEvaluator);
                         updateCommand.Parameters.AddWithValue("@AE", false);
                     }
                     else
                         if (obj.AllowAutoeval)
                         {
-                            updateCommand.Parameters.AddWithValue("@UR", (int)UR.Evaluated);
+                            updateCommand.Parameters.AddWithValue("@UR", (int)ParticipantRole.Evaluated);
                             updateCommand.Parameters.AddWithValue("@AE", true);
                         }
                         else
                         {
-                            updateCommand.Parameters.AddWithValue("@UR", (int)UR.Denied);
+                            updateCommand.Parameters.AddWithValue("@UR", (int)ParticipantRole.None);
                             updateCommand.Parameters.AddWithValue("@AE", false);
                         }
             }
             else
             {
                 updateCommand.Parameters.AddWithValue("@UserParticipantId", DBNull.Value);
-                updateCommand.Parameters.AddWithValue("@UR", (int)UR.Denied);
+                updateCommand.Parameters.AddWithValue("@UR", (int)ParticipantRole.None);
                 updateCommand.Parameters.AddWithValue("@AE", false);
             }
             updateCommand.Parameters.AddWithValue("@Data", Util.SerializeObject(dt));
@@ -655,31 +654,31 @@ namespace BusinessPA.DAL
                 // Atualiza corretamente os campos UR e AE
                 if (data.IsEvaluator)
                 {
-                    updateCommand.Parameters.AddWithValue("@UR", (int)UR.Evaluator);
+                    updateCommand.Parameters.AddWithValue("@UR", (int)ParticipantRole.Evaluator);
                     updateCommand.Parameters.AddWithValue("@AE", false);
                 }
                 else
                     if (data.IsAuxiliaryEvaluator)
                     {
-                        updateCommand.Parameters.AddWithValue("@UR", (int)UR.AuxiliaryEvaluator);
+                        updateCommand.Parameters.AddWithValue("@UR", (int)ParticipantRole.AuxiliaryEvaluator);
                         updateCommand.Parameters.AddWithValue("@AE", false);
                     }
                     else
                         if (data.AllowAutoeval)
                         {
-                            updateCommand.Parameters.AddWithValue("@UR", (int)UR.Evaluated);
+                            updateCommand.Parameters.AddWithValue("@UR", (int)ParticipantRole.Evaluated);
                             updateCommand.Parameters.AddWithValue("@AE", true);
                         }
                         else
                         {
-                            updateCommand.Parameters.AddWithValue("@UR", (int)UR.Denied);
+                            updateCommand.Parameters.AddWithValue("@UR", (int)ParticipantRole.None);
                             updateCommand.Parameters.AddWithValue("@AE", false);
                         }
             }
             else
             {
                 updateCommand.Parameters.AddWithValue("@UserParticipantId", DBNull.Value);
-                updateCommand.Parameters.AddWithValue("@UR", (int)UR.Denied);
+                updateCommand.Parameters.AddWithValue("@UR", (int)ParticipantRole.None);
                 updateCommand.Parameters.AddWithValue("@AE", false);
             }
             updateCommand.Parameters.AddWithValue("@Data", Util.SerializeObject(data));

@@ -71,7 +71,7 @@ namespace BusinessPA.BusObjects
          switch (this.entityType)
          {
             case EntityTypes.Sheet:
-               permissionTypes = PermissionTypes.Insert | PermissionTypes.Update |
+               permissionTypes = PermissionTypes.Create | PermissionTypes.Update |
                   PermissionTypes.Execute;
                break;
 
@@ -88,7 +88,7 @@ namespace BusinessPA.BusObjects
                permissionTypes = PermissionTypes.Execute;
                break;
 
-            case EntityTypes.Function:
+            case EntityTypes.Method:
                break;
          }
       }

@@ -5,7 +5,7 @@ using System.ComponentModel;
 using System.Linq;
 using System.Runtime.Serialization;
 using System.Xml.Serialization;
-using ElreLia.EvaluationObjectModel;
+using CLInterfaces.EvaluationObjectModel;
 
 namespace BusinessPA.DAL
 {

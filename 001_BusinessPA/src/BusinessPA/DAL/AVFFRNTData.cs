@@ -1,5 +1,5 @@
 using System;
-using ElreLia.EvaluationObjectModel;
+using CLInterfaces.EvaluationObjectModel;
 
 namespace BusinessPA.DAL
 {

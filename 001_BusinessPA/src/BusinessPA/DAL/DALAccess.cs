@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Data.OleDb;
-using BusinessPA.DAL.DTO;
 using Csla.Data;
 using MineRex;
 using Csla.Serialization.Mobile;

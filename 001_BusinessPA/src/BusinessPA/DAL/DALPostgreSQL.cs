@@ -18,8 +18,6 @@ using System.ComponentModel;
 using System.Data.SqlClient;
 
 using System.Net.Mail;
-using BusinessPA.BusRules;
-using BusinessPA.BusLib;
 
 namespace BusinessPA.DAL
 {

@@ -1,5 +1,4 @@
 using System;
-using MineRex.DynamicGridData;
 using Csla;
 using BusinessPA.DAL;
 

@@ -242,7 +242,7 @@ using (this.BypassPropertyChecks)
         }
 
         #endregion
-        internal void MarkMeOld()
+        public void MarkMeOld()
         {
             this.MarkOld();
         }

@@ -8,7 +8,6 @@ using Csla.Data;
 using System.Data;
 using BusinessPA.BusObjects;
 using System.Data.OleDb;
-using MineRex.ACLAssert;
 using System.Text.RegularExpressions;
 using BusinessPA;
 using BusinessPA.DAL;

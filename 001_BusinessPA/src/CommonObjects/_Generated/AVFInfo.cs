@@ -9,11 +9,9 @@ using System.Runtime.Serialization;
 using System.Linq;
 using Csla.Extensions;
 using Csla.WeakEvents;
-using CLInterfaces.LorsavanPA;
 using System.Data.Common;
 using BusinessPA.DAL;
 using MineRex;
-using BusinessPA.savVB;
 using System.Windows.Media.Animation;
 
 

@@ -3,7 +3,6 @@ using System;
 using System.Security;
 using Csla;
 using Csla.Security;
-using BusinessPA.savVB;
 
 namespace BusinessPA.BusObjects
 {

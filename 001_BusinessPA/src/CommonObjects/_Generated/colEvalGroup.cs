@@ -5,9 +5,7 @@ using System.Linq;
 using System.Data.Common;
 using System.Data.SqlClient;
 using Csla.Data;
-using CLInterfaces.LorsavanPA;
 using MineRex;
-using BusinessPA.savVB;
 using System.Windows.Media.Animation;
 using System.Runtime.CompilerServices;
 

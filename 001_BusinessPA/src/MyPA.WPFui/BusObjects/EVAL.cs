@@ -15,7 +15,7 @@ using Colors = System.Windows.Media.Colors;
 
 namespace BusinessPA.BusObjects
 {
-    [Serializable, NeedsAuthorization("Processo de avaliação", EntityTypes.Sheet, PermissionTypes.AllowGet | PermissionTypes.AllowInsert | PermissionTypes.AllowUpdate)]
+    [Serializable, NeedsAuthorization("Processo de avaliação", EntityTypes.Sheet, PermissionTypes.Fetch | PermissionTypes.Create | PermissionTypes.Update)]
     public class EVAL : BusinessBase<EVAL>
     {
         #region Business Methods
@@ -762,7 +762,7 @@ namespace BusinessPA.BusObjects
                 {
                     List<string> list = new List<string>(
                         from g in SystemObject.AllPermissions
-                        where string.IsNullOrEmpty(g.InstanceId) && g.EntityName == entityname && g.EntityType == EntityTypes.Sheet && ((g.PermissionTypes & PermissionTypes.AllowDelete) > PermissionTypes.None)
+                        where string.IsNullOrEmpty(g.InstanceId) && g.EntityName == entityname && g.EntityType == EntityTypes.Sheet && ((g.PermissionTypes & PermissionTypes.Delete) > PermissionTypes.None)
                         select g.GroupName);
                     if (list.Count > 0)
                         AuthorizationRules.AllowExecute("Desativar", list.ToArray());

@@ -46,7 +46,7 @@ namespace BusinessPA.DAL
             EVALData pEvalData = null;
             while (dr.Read())
             {
-                pEvalData = new BusinessPA.BusObjects.EVALData();
+                pEvalData = new BusinessPA.DAL.EVALData();
                 pEvalData.Id = dr.GetString("Id");
                 pEvalData.Title = dr.GetString("Title");
                 Data.Add(pEvalData);
@@ -332,7 +332,7 @@ namespace BusinessPA.DAL
                 Notas = null;
                 return DataReturn.ToArray();
             }
-            OEvalgroup = new BusinessPA.BusObjects.EvalGroupData();
+            OEvalgroup = new BusinessPA.DAL.EvalGroupData();
             OEvalgroup.Id = dr.GetString("Id");
             OEvalgroup.Title = dr.GetString("Title");
             OEvalgroup.Description = dr.GetString("Description");
@@ -381,7 +381,7 @@ namespace BusinessPA.DAL
 
                     OEvalgroup.DeniedAVFs = DataDenied.ToArray();
                     DataReturn.Add(OEvalgroup);
-                    OEvalgroup = new BusinessPA.BusObjects.EvalGroupData();
+                    OEvalgroup = new BusinessPA.DAL.EvalGroupData();
                     OEvalgroup.Id = dr.GetString("Id");
                     OEvalgroup.Title = dr.GetString("Title");
                     OEvalgroup.Description = dr.GetString("Description");
@@ -544,7 +544,7 @@ namespace BusinessPA.DAL
                 Notas = null;
                 return DataReturn.ToArray();
             }
-            OEvalgroup = new BusinessPA.BusObjects.EvalGroupData();
+            OEvalgroup = new BusinessPA.DAL.EvalGroupData();
             OEvalgroup.Id = dr.GetString("Id");
             OEvalgroup.Title = dr.GetString("Title");
             OEvalgroup.Description = dr.GetString("Description");
@@ -593,7 +593,7 @@ namespace BusinessPA.DAL
 
                     OEvalgroup.DeniedAVFs = DataDenied.ToArray();
                     DataReturn.Add(OEvalgroup);
-                    OEvalgroup = new BusinessPA.BusObjects.EvalGroupData();
+                    OEvalgroup = new BusinessPA.DAL.EvalGroupData();
                     OEvalgroup.Id = dr.GetString("Id");
                     OEvalgroup.Title = dr.GetString("Title");
                     OEvalgroup.Description = dr.GetString("Description");

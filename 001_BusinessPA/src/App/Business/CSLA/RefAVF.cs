@@ -66,7 +66,7 @@ namespace BusinessPA.BusObjects
         public static void RaiseObjectUpdated(object sender, EventArgs e)
         {
             if (ObjectUpdatedHandlers != null)
-                (ObjectUpdatedHandlers)(sender, e);
+                ObjectUpdatedHandlers(sender, e);
         }
         #endregion
     

@@ -65,7 +65,7 @@ namespace BusinessPA.BusObjects
         internal static void RaiseObjectUpdated(object sender, EventArgs e)
         {
             if (ObjectUpdatedHandlers != null)
-                (ObjectUpdatedHandlers)(sender, e);
+                ObjectUpdatedHandlers(sender, e);
         }
         #endregion
         
@@ -76,7 +76,7 @@ namespace BusinessPA.BusObjects
         /// Gets or sets the Id value
         /// </summary>
         [System.ComponentModel.DataObjectField(true, true)]
-        internal string Id
+        public string Id
         {
             get { return GetProperty<string>(IdProperty); }
             set { SetProperty<string>(IdProperty, value); }
@@ -87,7 +87,7 @@ namespace BusinessPA.BusObjects
         /// <summary>
         /// Gets or sets the RegistrationName value
         /// </summary>
-        internal string RegistrationName
+        public string RegistrationName
         {
             get { return GetProperty<string>(RegistrationNameProperty); }
             set { SetProperty<string>(RegistrationNameProperty, value); }
@@ -140,7 +140,7 @@ namespace BusinessPA.BusObjects
         }
 
         [NeedsAuthorization("Registrar o sistema", "Registrar o sistema", EntityTypes.Transaction, PermissionTypes.Execute)]
-        internal bool RegisteredApp
+        public bool RegisteredApp
         {
             get { return this.VerifyRegistrationInfo(); }
         }
@@ -270,13 +270,13 @@ namespace BusinessPA.BusObjects
             }
         }
         
-        internal static Registration GetRegistration()
+        public static Registration GetRegistration()
         {
             return Csla.DataPortal.Fetch<Registration>(new Csla.SingleCriteria<Registration, string>(""));
         }
         #endregion
 
-        internal bool VerifyRegistrationInfo()
+        public bool VerifyRegistrationInfo()
         {
             if (this.Type != 2 || this.RegistrationKey == null || this.RegistrationName == null || this.RegistrationName.Trim().Length == 0 || !CheckRegistrationInfo())
                 return false;

@@ -79,6 +79,7 @@ Instance = 128
     /// </summary>
     public enum FeedbackScope
     {
+        Empty = 0,
         [Description("Avaliado")]
         Evaluated = 1,
         [Description("Grupo de avaliação")]

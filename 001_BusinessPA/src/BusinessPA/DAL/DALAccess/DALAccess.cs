@@ -8,10 +8,6 @@ using System.Data;
 using csl = Csla.Data;
 using Csla;
 using MineRex;
-using ACLOLEDB;
-using CLINTERFACESLib;
-using VariableList = System.Collections.Generic.List<CLINTERFACESLib.Variable>;
-using TopologyList = System.Collections.Generic.List<CLINTERFACESLib.Attribute>;
 
 namespace BusinessPA.DAL
 {

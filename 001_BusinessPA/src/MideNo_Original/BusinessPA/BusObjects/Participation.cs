@@ -218,7 +218,7 @@ namespace BusinessPA.BusObjects
 
         #region Image
         [NonSerialized, NotUndoable]
-        private System.Windows.Media.Imaging.BitmapImage m_Image = null;
+        private System.Windows.Media.Imaging.BitmapImage m_Image;
         public System.Windows.Media.Imaging.BitmapImage Image
         {
             get

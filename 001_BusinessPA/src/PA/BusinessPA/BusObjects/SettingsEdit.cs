@@ -33,7 +33,7 @@ namespace BusinessPA.BusObjects
 
 
 
-    internal static Settings GetSettings()
+    public static Settings GetSettings()
     {
       return DataPortal.Fetch<Settings>(null);
     }
@@ -44,7 +44,7 @@ namespace BusinessPA.BusObjects
     }
     #endregion
 
-    internal static Settings NewSettings()
+    public static Settings NewSettings()
     {
       return DataPortal.Create<Settings>();
     }

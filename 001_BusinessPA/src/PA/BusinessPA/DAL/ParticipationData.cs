@@ -7,7 +7,6 @@ namespace BusinessPA.DAL {
   using Csla.Serialization;
   using Csla;
   using System.Data.SqlClient;
-  using CLInterfaces.Properties;
   using MineRex;
   using System.Xml.Serialization;
   using System.Collections.ObjectModel;
@@ -234,7 +233,7 @@ namespace BusinessPA.DAL {
         if( m_AVFMedias == null) {
           m_AVFMedias = new Dictionary<string, AVFMediaData>();
           var evalUsesInGr = EvalGroup.Participations.Where(p => p.Id == this.Id).SelectMany(p => p.AVFFRNTUseDatas);
-          var evalUsesOfEvalzdInGr = evalUsesInGr.Where(n=> n.EvaluatorType == (byte)EvaluationType.Evaluation);
+          var evalUsesOfEvalzdInGr = evalUsesInGr.Where(n=> n.EvaluatorType == (byte)AVFFRNTUseData.EvaluatorTypes.CommitedEvaluator);
           if (evalUsesOfEvalzdInGr.Count() == 0) { return m_AVFMedias; }
           var avfsMedias = evalUsesOfEvalzdInGr.GroupBy(n => n.AVFId).Select(g=>new {AVFId=g.Key, NotasNoFator= g.ToList()}).Join(EvalGroup.AllowedAVFs, o => new { x = o.AVFId, y = (o.NotasNoFator.Count>0) }, av => new { x = av.Id, y = true }, (o, av) => new { AVFId = av.Id, AVFName = av.Description, Media = o.NotasNoFator.Average(u => u.NT) });
           foreach( var avm in avfsMedias) {
@@ -270,7 +269,7 @@ namespace BusinessPA.DAL {
      public double? PontuacaoDeAvaliadoNoGrupo {
        get {
          if( !PontuacaoDeAvaliadoNoGrupo_Initialized) {
-           var evalUsesOfEvaluated = AVFFRNTUseDatas.Where(n => n.EvaluatorType == (byte)EvaluationType.Evaluation);
+           var evalUsesOfEvaluated = AVFFRNTUseDatas.Where(n => n.EvaluatorType == (byte)AVFFRNTUseData.EvaluatorTypes.CommitedEvaluator);
            if (evalUsesOfEvaluated.Count() > 0)
            {
              _PontuacaoDeAvaliadoNoGrupo = evalUsesOfEvaluated.Sum(o => o.NT);
@@ -310,7 +309,7 @@ namespace BusinessPA.DAL {
            m_MediasDeAvaliadoresAuxEmFatorNoAvaliado = new Dictionary<string, AVFMediaData>();
            (from o in
            (from n in AVFFRNTUseDatas
-            where n.EvaluatorType == (byte)EvaluationType.AuxiliaryEvaluation
+            where n.EvaluatorType == (byte)AVFFRNTUseData.EvaluatorTypes.ThirdPartyEvaluator
             select n).GroupBy(n => n.AVFId).Select(g => new { AVFId = g.Key, NotasNoFator = g.ToList() })
                join av in EvalGroup.AllowedAVFs
                  on new { x = o.AVFId, y = (o.NotasNoFator.Count > 0) }
@@ -333,8 +332,8 @@ namespace BusinessPA.DAL {
            m_MediasDeAvaliadoresEmAvaliadoEmFator = new Dictionary<string, float?>();
            var avaliadorAvaliadoAValiado = (
                from n in AVFFRNTUseDatas 
-               where n.EvaluatorType == (byte) EvaluationType.Evaluation || 
-               n.EvaluatorType == (byte) EvaluationType.AuxiliaryEvaluation
+               where n.EvaluatorType == (byte) AVFFRNTUseData.EvaluatorTypes.CommitedEvaluator || 
+               n.EvaluatorType == (byte) AVFFRNTUseData.EvaluatorTypes.ThirdPartyEvaluator
                select n)
                .GroupBy(n => n.AVFId).Select(g => new { AVFId = g.Key, NotasNoFator = g.ToList() });
             if (avaliadorAvaliadoAValiado.Count() > 0) {
@@ -372,8 +371,8 @@ namespace BusinessPA.DAL {
            m_MediasDeAvaliadoEmFator = new Dictionary<string, float?>();
            var avaliadorAvaliadoAValiado = 
              (from n in AVFFRNTUseDatas
-              where n.EvaluatorType == (byte)EvaluationType.Evaluation
-              || n.EvaluatorType == (byte)EvaluationType.AuxiliaryEvaluation
+              where n.EvaluatorType == (byte)AVFFRNTUseData.EvaluatorTypes.CommitedEvaluator
+              || n.EvaluatorType == (byte)AVFFRNTUseData.EvaluatorTypes.ThirdPartyEvaluator
               select n).GroupBy(n => n.AVFId).Select(g => new { AVFId = g.Key, NotasNoFator = g.ToList() });
             if (avaliadorAvaliadoAValiado.Count() > 0) {
              (from o in avaliadorAvaliadoAValiado
@@ -483,7 +482,7 @@ namespace BusinessPA.DAL {
       get {
         if (!MinNotaEmAvaliadoNoGrupo_Initialized) {
           var notasInGr = from u in AVFFRNTUseDatas
-                          where u.EvaluatorType == (byte)EvaluationType.Evaluation
+                          where u.EvaluatorType == (byte)AVFFRNTUseData.EvaluatorTypes.CommitedEvaluator
                           select u.NT;
           if (notasInGr.Count() > 0) {
             _MinNotaEmAvaliadoNoGrupo = notasInGr.Min();
@@ -518,7 +517,7 @@ namespace BusinessPA.DAL {
       get {
         if (!MediaDeAvaliadoresPrincNoAvaliado_Initialized) {
           var notasInGr = from u in AVFFRNTUseDatas
-                          where u.EvaluatorType == (byte)EvaluationType.Evaluation
+                          where u.EvaluatorType == (byte)AVFFRNTUseData.EvaluatorTypes.CommitedEvaluator
                           select u.NT;
           if (notasInGr.Count() > 0) {
             _MediaDeAvaliadoresPrincNoAvaliado = notasInGr.Average(o => o.Value);
@@ -533,7 +532,7 @@ namespace BusinessPA.DAL {
       get {
         if (!MediaDeAvaliadoresAuxNoAvaliado_Initialized) {
           var notasInGr = from u in AVFFRNTUseDatas
-                          where u.EvaluatorType == (byte)EvaluationType.AuxiliaryEvaluation
+                          where u.EvaluatorType == (byte)AVFFRNTUseData.EvaluatorTypes.ThirdPartyEvaluator
                           select u.NT;
           if (notasInGr.Count() > 0) {
             _MediaDeAvaliadoresAuxNoAvaliado = notasInGr.Average<float?>(o => o.Value);
@@ -548,7 +547,7 @@ namespace BusinessPA.DAL {
       get {
         if (!MaxNotaEmAvaliadoNoGrupo_Initialized) {
           var notasInGr = from u in AVFFRNTUseDatas
-                          where u.EvaluatorType == (byte)EvaluationType.Evaluation
+                          where u.EvaluatorType == (byte)AVFFRNTUseData.EvaluatorTypes.CommitedEvaluator
                           select u.NT;
           if (notasInGr.Count() > 0) {
             _MaxNotaEmAvaliadoNoGrupo = notasInGr.Max();

@@ -4,7 +4,6 @@ using Csla;
 using Csla.Serialization;
 using System.Xml.Serialization;
 using Csla.Data;
-using MineRex.Common;
 using BusinessPA.DAL;
 using Csla.Validation;
 using Csla.Extensions;
@@ -14,7 +13,6 @@ using System.Runtime.Serialization;
 using System.Windows.Media.Imaging;
 using System.Windows;
 using System.IO;
-using MineRex.AppConfig;
 using System.Data.Common;
 using System.Transactions;
 using Csla.Core;
@@ -23,7 +21,7 @@ using Csla.Core;
 namespace BusinessPA.BusObjects
 {
     [Serializable]
-    [NeedsAuthorization("Informações da empresa", EntityTypes.Sheet, PermissionTypes.Read | PermissionTypes.Write | PermissionTypes.Create | PermissionTypes.Edit)]
+    [NeedsAuthorization("Informações da empresa", EntityTypes.Sheet, PermissionTypes.Read | PermissionTypes.Write | PermissionTypes.Create | PermissionTypes.Update)]
     public class CompanyInfo : BusinessBase<CompanyInfo>
     {
         protected static new event EventHandler<EventArgs> ObjectUpdated

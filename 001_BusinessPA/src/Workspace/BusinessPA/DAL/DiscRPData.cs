@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using System.Xml.Serialization;
 using BusinessPA.BusObjects;
-using BusinessPA.Integers;
 using CLInterfaces.EvaluationObjectModel;
 
 
@@ -227,7 +226,7 @@ namespace BusinessPA.DAL
                     (from o in
                          (from gg in EvalgroupsData from p in gg.Participations where p.IsEvaluated select p)
                      from n in o.AVFFRNTUseDatas
-                     where n.EvaluatorType == (int)Eparticipationtype.AVDPRINC
+                     where n.EvaluatorType == (int)AVFFRNTUseData.EvaluatorTypes.CommitedEvaluator
                      select n);
                     if (todasAsNotasDePrinc.Count() > 0)
                     {
@@ -269,7 +268,7 @@ namespace BusinessPA.DAL
                         from o in (from gg in EvalgroupsData
                                    from p in gg.Participations
                                    from n in p.AVFFRNTUseDatas
-                                   where n.EvaluatorType == (int)Eparticipationtype.AVDAUX
+                                   where n.EvaluatorType == (int)AVFFRNTUseData.EvaluatorTypes.ThirdPartyEvaluator
                                    group n by n.AVFId into g
                                    select new
                                               {
@@ -370,8 +369,8 @@ namespace BusinessPA.DAL
                          (from gg in EvalgroupsData from p in gg.Participations where p.IsEvaluated select p)
                      from n in o.AVFFRNTUseDatas
                      where
-                         n.EvaluatorType == (int) Eparticipationtype.AVDPRINC ||
-                         n.EvaluatorType == (int) Eparticipationtype.AVDAUX
+                         n.EvaluatorType == (int) AVFFRNTUseData.EvaluatorTypes.CommitedEvaluator ||
+                         n.EvaluatorType == (int) AVFFRNTUseData.EvaluatorTypes.ThirdPartyEvaluator
                      select n);
                     if (todasAsNotasDePrincEAux.Count() > 0)
                         _MediaDeNotasDeAvaliadoresNaOrg = todasAsNotasDePrincEAux.Select(n => n.NT).Average();
@@ -395,7 +394,7 @@ namespace BusinessPA.DAL
                     (from o in
                          (from gg in EvalgroupsData from p in gg.Participations where p.IsEvaluated select p)
                      from n in o.AVFFRNTUseDatas
-                     where n.EvaluatorType == (int) Eparticipationtype.AVDAUX
+                     where n.EvaluatorType == (int) AVFFRNTUseData.EvaluatorTypes.ThirdPartyEvaluator
                      select n);
                     if (todasAsNotasDeAux.Count() == 0)
                         return null;//mágico

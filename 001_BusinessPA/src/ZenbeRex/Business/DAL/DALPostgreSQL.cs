@@ -7,7 +7,6 @@ using System.Collections.Generic;
 using System.Text;
 using BusinessPA.DAL;
 
-using BusinessPA.BP.OSP;
 
 
 namespace BusinessPA.DAL

@@ -3,7 +3,6 @@
 using System;
 
 using BusinessPA.BusObjects;
-using BusinessPA.BusLists;
 
 using System.Xml.XPath;
 using System.Xml.Xsl;

@@ -9,17 +9,11 @@ using Csla.Extensions;
 using Csla.WeakEvents;
 using BusinessPA.DAL;
 using System.Data.Common;
-using MineRex.AppConfig;
 using MineRex;
-using MineRex.Common;
-using MineRex.Generics;
-using MineRex.ReportingGenerator.GenericObjectDataSource;
 using System.ComponentModel;
-using BusinessPA.Common;
 using System.Reflection;
 using System.Windows;
 using System.Runtime.Serialization;
-using MineRex.ReportingGenerator.Parser;
 using System.Windows.Controls;
 
 namespace BusinessPA.BusObjects

@@ -9,7 +9,6 @@ using System.Windows;
 using System.Windows.Controls;
 using Csla.Data;
 using Npgsql;
-using dao;
 using MineRex;
 using BusinessPA.BusObjects;
 
@@ -325,14 +324,14 @@ namespace BusinessPA.DAL
                             {
                                 if (PartcipationObj.AllowAutoeval)
                                 {
-                                    EGData.UserRole = E_Role.ROLE_AVALUADO;
+                                    EGData.UserRole = (int)EvalGroupData.Roles.Evaluated;
                                 }
                             }
                         }
                     }
                     else if (PartcipationObj.IsAuxiliaryEvaluator || PartcipationObj.IsEvaluator)
                     {
-                        EGData.UserRole = E_Role.ROLE_AVALIADOR;
+                        EGData.UserRole = (int)EvalGroupData.Roles.Evaluator;
                     }
                 }
                 List<ParticipationData> ParticipationObjs = new List<ParticipationData>();
@@ -344,7 +343,7 @@ namespace BusinessPA.DAL
                     {
                         if (EGData.UserRole > 0)
                         {
-                            if (EGData.UserRole == E_Role.ROLE_AVALIADOR)
+                            if (EGData.UserRole == (int)EvalGroupData.Roles.Evaluator)
                             {
                                 EGData.Participations = ParticipationObjs.ToArray();
                             }
@@ -412,14 +411,14 @@ namespace BusinessPA.DAL
                                     {
                                         if (PartcipationObj.AllowAutoeval)
                                         {
-                                            EGData.UserRole = E_Role.ROLE_AVALUADO;
+                                            EGData.UserRole = (int)EvalGroupData.Roles.Evaluated;
                                         }
                                     }
                                 }
                             }
                             else if (PartcipationObj.IsAuxiliaryEvaluator || PartcipationObj.IsEvaluator)
                             {
-                                EGData.UserRole = E_Role.ROLE_AVALIADOR;
+                                EGData.UserRole = (int)EvalGroupData.Roles.Evaluator;
                             }
                         }
                         if (PartcipationObj.IsEvaluated)
@@ -431,7 +430,7 @@ namespace BusinessPA.DAL
                 dataReader.Close();
                 if (EGData.UserRole > 0)
                 {
-                    if (EGData.UserRole == E_Role.ROLE_AVALIADOR)
+                    if (EGData.UserRole == (int)EvalGroupData.Roles.Evaluator)
                     {
                         EGData.Participations = ParticipationObjs.ToArray();
                     }

@@ -11,6 +11,7 @@ namespace BusinessPA.DAL
 	[Serializable()] 
 	public class EvalGroupData : CLInterfaces.EvaluationObjectModel.IEvaluationGroup
 	{
+		public enum Roles { Evaluator = 1, Evaluated = 2 }
 
 		public string Id { get; set; }
 		public string EvalId;

@@ -14,7 +14,6 @@ using Csla.Data;
 using MineRex;
 using Npgsql;
 using BusinessPA.BusObjects;
-using BusinessPA.DataModel;
 
 namespace BusinessPA.DAL
 {

@@ -9,7 +9,6 @@ using System.ComponentModel;
 using System.Security.Principal;
 using System.Security.Cryptography;
 using MineRex;
-using MineRex.Extensions;
 using Csla.Security;
 using System.Diagnostics.CodeAnalysis;
 using System.Windows;
@@ -818,10 +817,10 @@ namespace BusinessPA.BusObjects
         #endregion
 
         #region Factory Methods
-        internal static SCHA NewSCHA() {
+        public static SCHA NewSCHA() {
             return DataPortal.Create<SCHA>();
         }
-        internal static SCHA NewSCHA(DAL.SCHAData data, bool AsNew = false) {
+        public static SCHA NewSCHA(DAL.SCHAData data, bool AsNew = false) {
             SCHA newObj = NewSCHA();
             newObj.InitializeFromData(data, AsNew);
             return newObj;
