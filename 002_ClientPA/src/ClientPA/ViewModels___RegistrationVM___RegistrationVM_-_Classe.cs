@@ -4,9 +4,7 @@ using System.Windows;
 using MineRex;
 using MineRex.Commands;
 using MineRex.ViewModels;
-using MineRex.Wrappers;
 using Csla;
-using DateRange = MineRex.ValueTypes.DateRange;
 using BusinessPA.BusObjects;
 
 namespace ClientPA.ViewModels

@@ -3,7 +3,6 @@ using System.ComponentModel;
 
 using BusinessPA.BusObjects;
 using MineRex.ViewModels;
-using MineRex.ObjectSupport;
 using MineRex.Commands;
 using MineRex;
 using Csla.Core;

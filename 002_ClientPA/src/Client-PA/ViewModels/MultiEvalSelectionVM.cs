@@ -10,7 +10,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Data;
 using System.ComponentModel;
-using MineRex.Interactions.InteractionDefs;
 
 
 namespace ClientPA.ViewModels

@@ -4,18 +4,12 @@ using BusinessPA.BusObjects;
 using System.Windows.Data;
 using System.Collections.ObjectModel;
 using MineRex;
-using MineRex.ObjectFactories;
 using System.Windows;
-using MineRex.ReturningMessages;
-using MineRex.Enumerators;
 using MineRex.ViewModels;
-using MineRex.DataAnnotations;
 using Csla;
 using Csla.Rules;
 using Csla.DataPortalClient;
 using Csla.Rules.CommonRules;
-using MineRex.Framework;
-using MineRex.Helpers;
 namespace ClientPA.ViewModels
 {
   using System.Collections.Generic;

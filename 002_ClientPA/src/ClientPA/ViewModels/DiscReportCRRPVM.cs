@@ -6,7 +6,6 @@ namespace ClientPA.ViewModels
     using BusinessPA;
     using BusinessPA.BusObjects;
     using BusinessPA.DAL;
-    using C1.WPF;
     using ClientPA.Views;
     using MineRex;
     using RepLib;

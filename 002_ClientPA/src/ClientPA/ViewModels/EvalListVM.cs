@@ -7,7 +7,6 @@ using Csla.Core;
 using Csla.Wpf;
 using MineRex;
 using MineRex.Interactions;
-using MineRex.ShapeFormatter;
 using MineRex.ViewModels;
 using BusinessPA.BusObjects;
 using System.Collections.Generic;

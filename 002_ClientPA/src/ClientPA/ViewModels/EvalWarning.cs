@@ -1,5 +1,4 @@
 using BusinessPA.BusObjects;
-using BusinessPA.Config;
 using BusinessPA.DAL;
 using System;
 using System.Collections.Generic;

@@ -15,7 +15,6 @@ using MineRex;
 using Csla;
 using Csla.Core;
 using Csla.Wpf.CommandSupport;
-using MineRex.Validation;
 using BusinessPA;
 
 namespace ClientPA.ViewModels

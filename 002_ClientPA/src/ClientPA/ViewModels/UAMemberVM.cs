@@ -10,9 +10,7 @@ using Csla;
 using Csla.Wpf;
 
 using MineRex;
-using MineRex.LorsavanCSLA;
 using MineRex.ViewModels;
-using MineRex.ViewModels.Validation;
 using MineRex.Interactions;
 
 using System.Windows;

@@ -1,10 +1,7 @@
 using BusinessPA.BusObjects;
 using Csla;
-using MineRex.Core;
 using MineRex.Util;
-using MineRex.WFControls;
 using Microsoft.Reporting.WinForms;
-using Microsoft.SqlServer.Server;
 using RepLib;
 using System;
 using System.Collections.Generic;
@@ -15,12 +12,9 @@ using System.Security.Policy;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Markup;
-using BusinessPA.Validation;
 
 using WFRptViewer;
 using BusinessPA.DAL;
-using ClientPA.Windows;
-using BusinessPA.Context;
 using System.Threading.Tasks;
 
 namespace ClientPA.ViewModels

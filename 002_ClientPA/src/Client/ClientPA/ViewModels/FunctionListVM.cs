@@ -5,7 +5,6 @@ using MineRex;
 using MineRex.Interactions;
 using BusinessPA.DAL;
 using BusinessPA.BusObjects;
-using MineRex.PresentationCommon.Util;
 using System.Windows.Controls.Primitives;
 using System.Windows.Controls;
 using MineRex.ViewModels;

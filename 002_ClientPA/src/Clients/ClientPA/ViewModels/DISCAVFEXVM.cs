@@ -19,7 +19,6 @@ using System.Text.RegularExpressions;
 using System.Reflection;
 using CLInterfaces;
 using CLInterfaces.EvaluationObjectModel;
-using CLInterfaces.Translator.EvalutionObjectsXMLTranslator;
 using System.CodeDom.Compiler;
 using System.IO;
 

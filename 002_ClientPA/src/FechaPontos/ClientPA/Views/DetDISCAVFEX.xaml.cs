@@ -6,7 +6,6 @@ using System.Windows.Controls;
 using Csla.Wpf;
 using Csla.Core;
 using BusinessPA.BusObjects;
-using BusinessPA.Resources;
 using ClientPA.ViewModels;
 using MineRex;
 using System.Windows.Data;

@@ -1,14 +1,8 @@
 using System;
-using Lorsavan.Library;
-using Lorsavan.Library.Interface;
 using System.Xml.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
-using C1.WPF;
-using C1.WPF.Grid.DetailVisuals;
-using C1.WPF.Grid;
 using BusinessPA;
 using ClientPA.ViewModels;
-using ClientPA.View.Misc;
 using System.Windows;
 
 namespace ClientPA.ViewModels

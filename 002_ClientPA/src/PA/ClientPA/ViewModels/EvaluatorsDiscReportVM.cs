@@ -2,17 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Csla.Core;
-using MineRex.ValidationRules;
 using System.Data.SqlClient;
 using System.Data;
 using MineRex;
 using WFRptViewer;
 using Microsoft.Reporting.WinForms;
-using BusinessPA.Utilities;
 using BusinessPA.BusObjects;
-using BusinessPA.DAO;
 using BusinessPA.DAL;
-using MineRex.Interfaces;
 using System.ComponentModel;
 
 namespace ClientPA.ViewModels {

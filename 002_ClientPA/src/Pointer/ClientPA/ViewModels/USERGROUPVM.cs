@@ -1,6 +1,7 @@
 using BusinessPA.BusObjects;
 using Csla.Core;
 using MineRex;
+using MineRex.ViewModels;
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;

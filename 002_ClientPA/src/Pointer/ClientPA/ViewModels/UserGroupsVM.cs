@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using MineRex.Behaviours;
 using MineRex.ViewModels;
 using BusinessPA.BusObjects;
 using MineRex;

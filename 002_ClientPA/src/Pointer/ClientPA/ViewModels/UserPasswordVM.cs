@@ -1,4 +1,5 @@
 using MineRex;
+using MineRex.ViewModels;
 using MineRex.Commands;
 using BusinessPA.BusObjects;
 using Csla.Core;
@@ -6,7 +7,6 @@ using Csla.Wpf;
 using System;
 using System.ComponentModel;
 using System.Windows;
-using MineRex.FormatProvider;
 
 namespace ClientPA.ViewModels
 {

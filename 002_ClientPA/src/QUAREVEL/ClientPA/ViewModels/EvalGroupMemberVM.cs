@@ -18,7 +18,6 @@ using ClientPA.Behaviours;
 using Csla;
 using Csla.Core;
 using BusinessPA.DAL;
-using ClientPA.Misc;
 
 namespace ClientPA.ViewModels
 {

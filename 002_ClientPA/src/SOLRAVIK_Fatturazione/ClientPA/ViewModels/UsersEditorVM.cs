@@ -8,7 +8,6 @@ namespace ClientPA.ViewModels
     using System.Windows;
     using System.Windows.Input;
     using BusinessPA.BusObjects;
-    using BusinessPA.BusObjects.Helpers;
     using ClientPA.Behaviours;
     using ClientPA.Views;
     using MineRex;

@@ -10,8 +10,6 @@ using System.Windows.Input;
 using System.Collections.ObjectModel;
 using System.Windows.Controls;
 using ClientPA.Behaviours;
-using MineRex.ValueConverters;
-using MineRex.CslaDataProvider;
 using MineRex.ViewModels;
 
 

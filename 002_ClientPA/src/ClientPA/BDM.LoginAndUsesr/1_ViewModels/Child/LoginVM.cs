@@ -1,15 +1,11 @@
 using System;
 using System.Security.Principal;
 using System.Windows;
-using CLInterfaces.Comun.EF;
 using Csla;
 using Csla.Wpf;
 using MineRex;
-using MineRex.Collections;
 using MineRex.Commands;
-using MineRex.Formatters;
 using MineRex.Interactions;
-using MineRex.Validation;
 using MineRex.ViewModels;
 using BusinessPA;
 using BusinessPA.DAL;

@@ -12,8 +12,6 @@ using System.Collections.ObjectModel;
 using Csla.Wpf;
 using MineRex.ViewModels;
 using MineRex;
-using MineRex.Resources;
-using ClientPA.Resources;
 using System.Windows.Threading;
 using System.Collections;
 using Csla.Rules;

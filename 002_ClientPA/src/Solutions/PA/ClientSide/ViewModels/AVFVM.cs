@@ -9,7 +9,6 @@ using System.Windows.Threading;
 using MineRex;
 using MineRex.Commands;
 using MineRex.ViewModels;
-using MineRex.WPFControlLibrary;
 using BusinessPA.BusObjects;
 using Csla.Wpf;
 

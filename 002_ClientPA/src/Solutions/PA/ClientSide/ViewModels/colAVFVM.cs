@@ -3,7 +3,6 @@ using MineRex.ViewModels;
 using System.Windows.Threading;
 using Csla.Wpf;
 using MineRex;
-using MineRex.WPFControlLibrary;
 using System.Windows;
 using MineRex.Commands;
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.ComponentModel;
 
-using BusinessPA.BLL;
 using BusinessPA.BusObjects;
 using BusinessPA.DAL;
 using MineRex;

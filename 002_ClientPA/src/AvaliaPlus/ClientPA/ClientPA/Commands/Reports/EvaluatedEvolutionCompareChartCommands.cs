@@ -5,7 +5,6 @@ using System.Linq;
 using System.ComponentModel;
 using System.Windows;
 
-using BusinessPA.BusObjects.Attributes;
 using WFRptViewer;
 
 using MineRex;

@@ -15,7 +15,6 @@ using MineRex.Commands;
 using MineRex.Interactions;
 using MineRex.ViewModels;
 using Csla.Wpf;
-using MineRex.Windows;
 
 namespace ClientPA.ViewModels {
     /// <summary>Define o ViewModel de edição de um grupo de avaliação.</summary> 
