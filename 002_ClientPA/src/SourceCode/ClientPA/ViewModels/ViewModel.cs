@@ -112,7 +112,6 @@ namespace ClientPA.ViewModels
     }
     #endregion Usados atualmente
 
-    public delegate bool FeedbackFormulaDelegate(params object[] pars);
 
 
     public enum AVFEditorChangeType
