@@ -34,7 +34,7 @@ namespace ClientPA.ViewModels
         private DragDropListCollectionView m_Children;
         
 
-        public UGMemberVM(UserGroupsVM userGroups, BusinessPA.BusObjects.IUGMember model, UGMemberVM _parent, bool lazyloadChildren)
+        public UGMemberVM(UserGroupsVM userGroups, BusinessPA.BusObjects.IUGMember model, UGMemberVM _parent = null, bool lazyloadChildren = false)
         {
             this.ErrorOccurred += new EventHandler<Csla.Wpf.ErrorEventArgs>(this.ErrorOcurredHandler);
 

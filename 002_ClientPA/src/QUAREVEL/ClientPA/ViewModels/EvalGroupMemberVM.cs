@@ -39,7 +39,7 @@ namespace ClientPA.ViewModels
         public event EventHandler<VerifyIfIsAncestorArgs> VerifyIfIsAncestor;
 
 
-        public EvalGroupMemberVM(EVALGroupsEditorVM evalGroups, IEvalGroupMember model, EvalGroupMemberVM _parent, bool lazyloadChildren)
+        public EvalGroupMemberVM(EVALGroupsEditorVM evalGroups, IEvalGroupMember model, EvalGroupMemberVM _parent = null, bool lazyloadChildren = false)
         {
             ErrorOccurred += ErrorOcurredHandler;
             EvalGroups = evalGroups;
