@@ -22,7 +22,7 @@ namespace ClientPA.ViewModels
         }
     }
     #region Attributes
-    [NeedsAuthorizationAttribute("Registrar o sistema", EntityTypes.Registration, PermissionTypes.Register)]
+    [NeedsAuthorizationAttribute("Registrar o sistema", EntityTypes.Transaction, PermissionTypes.Execute)]
     #endregion Attributes
     /// <summary>
     /// Viewmodel para o objeto de negocio <see cref="BusinessPA.BusObjects.Registration"/>.

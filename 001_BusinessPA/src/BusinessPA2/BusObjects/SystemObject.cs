@@ -190,7 +190,7 @@ namespace BusinessPA.BusObjects
             }
         }
 
-        public static bool CheckPermission(string entityname, string methodname, PermissionTypes permtype)
+        public static bool CheckPermission(string entityname, string methodname = "", PermissionTypes permtype = PermissionTypes.All)
         {
             if ((Csla.ApplicationContext.User.Identity as MyIdentity).User.IsAdmin)
                 return true;

@@ -131,7 +131,7 @@ namespace ClientPA.ViewModels
 
         bool CanExecute_CommandLoadImage(object args)
         {
-            return (SystemObject.CheckPermission("Informações da empresa", "", PermissionTypes.Add));
+            return (SystemObject.CheckPermission("Informações da empresa", "", PermissionTypes.Create));
         }
 
         /// <summary>
@@ -153,7 +153,7 @@ namespace ClientPA.ViewModels
 
         bool CanExecute_CommandRemoveImage(object args)
         {
-            return (SystemObject.CheckPermission("Informações da empresa", "", PermissionTypes.Add));
+            return (SystemObject.CheckPermission("Informações da empresa", "", PermissionTypes.Create));
         }
 
         void CommandCancel_Executed(object args)
@@ -225,7 +225,7 @@ namespace ClientPA.ViewModels
         }
         bool CanExecute_CommandSave(object args)
         {
-            return (SystemObject.CheckPermission("Informações da empresa", "", PermissionTypes.Add));
+            return (SystemObject.CheckPermission("Informações da empresa", "", PermissionTypes.Create));
         }
         public void Save(bool silent = false)
         {

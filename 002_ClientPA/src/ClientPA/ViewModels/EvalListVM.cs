@@ -225,7 +225,7 @@ namespace ClientPA.ViewModels
         private void CanExecute_CommandOpenEVAL(object sender, CanExecuteRoutedEventArgs args)
         {
             // Verificar as permissões a serem validadas no comando Editar processo de avaliação
-            args.CanExecute = (args.Parameter != null) && SystemObject.CheckPermission("Processo de avaliação", "", PermissionTypes.Edit);
+            args.CanExecute = (args.Parameter != null) && SystemObject.CheckPermission("Processo de avaliação", "", PermissionTypes.Update);
         }
         #endregion
         #region comando CommandNewEVAL

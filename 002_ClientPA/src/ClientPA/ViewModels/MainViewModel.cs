@@ -391,7 +391,7 @@ namespace ClientPA.ViewModels
 
         void CanExecute_CommandRegistration(object sender, CanExecuteRoutedEventArgs args)
         {
-            args.CanExecute = SystemObject.CheckPermission("Registrar o sistema", "Registrar o sistema", PermissionTypes.RegisterSettings);
+            args.CanExecute = SystemObject.CheckPermission("Registrar o sistema", "Registrar o sistema", PermissionTypes.Execute);
         }
 
         void CommandRegistration_Executed(object sender, ExecutedRoutedEventArgs args)
@@ -779,12 +779,12 @@ namespace ClientPA.ViewModels
 
         void CanExecute_CommandShowSCHAList(object sender, CanExecuteRoutedEventArgs args)
         {
-            args.CanExecute = SystemObject.CheckPermission("Esquema de avaliação", "", PermissionTypes.View | PermissionTypes.Edit | PermissionTypes.Delete)
-                || SystemObject.CheckPermission("Exportar esquema", "Exportar esquema", PermissionTypes.ExportSchema)
-                || SystemObject.CheckPermission("Importar esquema", "Importar esquema", PermissionTypes.ImportSchema)
-                || SystemObject.CheckPermission("Editar esquemas próprios", "Editar esquemas próprios", PermissionTypes.EditOwnSchema)
-                || SystemObject.CheckPermission("Excluir esquemas próprios", "Excluir esquemas próprios", PermissionTypes.DeleteOwnSchema)
-                || SystemObject.CheckPermission("Registrar esquema", "Registrar esquema", PermissionTypes.RegisterSchema);
+            args.CanExecute = SystemObject.CheckPermission("Esquema de avaliação", "", PermissionTypes.Read | PermissionTypes.Update | PermissionTypes.Delete)
+                || SystemObject.CheckPermission("Exportar esquema", "Exportar esquema", PermissionTypes.Execute)
+                || SystemObject.CheckPermission("Importar esquema", "Importar esquema", PermissionTypes.Execute)
+                || SystemObject.CheckPermission("Editar esquemas próprios", "Editar esquemas próprios", PermissionTypes.Execute)
+                || SystemObject.CheckPermission("Excluir esquemas próprios", "Excluir esquemas próprios", PermissionTypes.Execute)
+                || SystemObject.CheckPermission("Registrar esquema", "Registrar esquema", PermissionTypes.Execute);
         }
 
         void CommandShowEvalList_Executed(object sender, ExecutedRoutedEventArgs args)
@@ -804,7 +804,7 @@ namespace ClientPA.ViewModels
 
         void CanExecute_CommandShowEvalList(object sender, CanExecuteRoutedEventArgs args)
         {
-            args.CanExecute = SystemObject.CheckPermission("Processo de avaliação", "", PermissionTypes.View | PermissionTypes.Edit | PermissionTypes.Delete);
+            args.CanExecute = SystemObject.CheckPermission("Processo de avaliação", "", PermissionTypes.Read | PermissionTypes.Update | PermissionTypes.Delete);
         }
 
 
@@ -1060,7 +1060,7 @@ namespace ClientPA.ViewModels
 
         private bool CanExecute_CommandCompanyInfo(object args)
         {
-            return SystemObject.CheckPermission("Informações da empresa", "", PermissionTypes.View|PermissionTypes.Edit);
+            return SystemObject.CheckPermission("Informações da empresa", "", PermissionTypes.Read|PermissionTypes.Update);
         }
 
 

@@ -133,7 +133,7 @@ namespace ClientPA.ViewModels
                         if (SystemObject.CheckPermission(
                             "Excluir esquemas próprios",
                             "Excluir esquemas próprios",
-                            PermissionTypes.Purpose))
+                            PermissionTypes.Execute))
                         {
                             if (scha.CreatorId != ((MyIdentity)(ApplicationContext.User.Identity)).User.Id)
                             {
@@ -184,7 +184,7 @@ namespace ClientPA.ViewModels
                 || SystemObject.CheckPermission(
                     "Excluir esquemas próprios",
                     "Excluir esquemas próprios",
-                    PermissionTypes.Purpose));
+                    PermissionTypes.Execute));
         }
 
         private void CommandImportSCHA_Executed(object sender, ExecutedRoutedEventArgs args)
@@ -194,7 +194,7 @@ namespace ClientPA.ViewModels
                 if (!SystemObject.CheckPermission(
                     "Importar esquema",
                     "Importar esquema",
-                    PermissionTypes.Purpose))
+                    PermissionTypes.Execute))
                 {
                     MineRex.Util.MessageBox("Você não tem permissão para importar esquemas.",
                         MineRex.Util.App.Title,
@@ -230,7 +230,7 @@ namespace ClientPA.ViewModels
         {
             args.CanExecute = SystemObject.CheckPermission("Importar esquema",
                     "Importar esquema",
-                    PermissionTypes.Purpose);
+                    PermissionTypes.Execute);
         }
 
         public string AskForSCHAPassword()
@@ -262,7 +262,7 @@ namespace ClientPA.ViewModels
                         if (!SystemObject.CheckPermission(
                             "Editar esquemas próprios",
                             "Editar esquemas próprios",
-                            PermissionTypes.Purpose))
+                            PermissionTypes.Execute))
                         {
                             MineRex.Util.MessageBox("Você não tem permissão para editar esquemas.",
                                 MineRex.Util.App.Title,
@@ -402,7 +402,7 @@ namespace ClientPA.ViewModels
                 || SystemObject.CheckPermission(
                     "Editar esquemas próprios",
                     "Editar esquemas próprios",
-                    PermissionTypes.Purpose));
+                    PermissionTypes.Execute));
         }
 
         private void CommandNewSCHA_Executed(object sender, ExecutedRoutedEventArgs args)
@@ -521,7 +521,7 @@ namespace ClientPA.ViewModels
                     if (!SystemObject.CheckPermission(
                         "Exportar esquema",
                         "Exportar esquema",
-                        PermissionTypes.Purpose))
+                        PermissionTypes.Execute))
                     {
                         MineRex.Util.MessageBox("Você não tem permissão para exportar esquemas.",
                             MineRex.Util.App.Title,
@@ -544,7 +544,7 @@ namespace ClientPA.ViewModels
                 SystemObject.CheckPermission(
                     "Exportar esquema",
                     "Exportar esquema",
-                    PermissionTypes.Purpose);
+                    PermissionTypes.Execute);
         }
 
         private void CommandRegisterSCHA_Executed(object sender, ExecutedRoutedEventArgs args)
@@ -554,7 +554,7 @@ namespace ClientPA.ViewModels
                 if (!SystemObject.CheckPermission(
                     "Registrar esquema",
                     "Registrar esquema",
-                    PermissionTypes.Purpose))
+                    PermissionTypes.Execute))
                 {
                     MineRex.Util.MessageBox("Você não tem permissão para registrar esquemas.",
                         MineRex.Util.App.Title,
@@ -606,7 +606,7 @@ namespace ClientPA.ViewModels
             args.CanExecute = args.Parameter != null &&
                 SystemObject.CheckPermission("Registrar esquema",
                     "Registrar esquema",
-                    PermissionTypes.Purpose);
+                    PermissionTypes.Execute);
         }
 
         private void CommandHelp_Executed(object sender, ExecutedRoutedEventArgs args)

@@ -19,7 +19,7 @@ using System.Threading.Tasks;
 
 namespace ClientPA.ViewModels
 {
-    [NeedsAuthorization("Relatório de tarefas pendentes em avaliação", EntityTypes.Application, PermissionTypes.Execute)]
+    [NeedsAuthorization("Relatório de tarefas pendentes em avaliação", EntityTypes.Report, PermissionTypes.Execute)]
     public class WarningsReportVM : IReportDataVM, Csla.Core.IBusinessObject
     {
 

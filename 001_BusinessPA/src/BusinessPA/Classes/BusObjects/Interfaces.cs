@@ -53,7 +53,8 @@ Instance = 128
         DenyRead = 1024,
         Write = 2048,//Define o nível de acesso a uma aplicação. Se a aplicação tem o nível de acesso Write, não é necessário constar também o nível de acesso Read.
         DenyWrite = 4096,
-        Execute = 8192
+        Execute = 8192,
+        All = 16383
     }
 
 

@@ -5,7 +5,7 @@ using Csla.Validation;
 
 namespace BusinessPA.BusObjects
 {
-  [NeedsAuthorization("Lista de e-mails de avaliadores em avaliação", EntityTypes.Report, PermissionTypes.Create)]
+  [NeedsAuthorization("Lista de e-mails de participantes em avaliação", EntityTypes.Report, PermissionTypes.Create)]
   public class DummyParticipantEmailsList : Csla.Core.IBusinessObject
   {
     public DummyParticipantEmailsList()

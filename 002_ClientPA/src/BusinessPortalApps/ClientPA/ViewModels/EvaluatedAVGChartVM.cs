@@ -9,7 +9,7 @@ namespace ClientPA.ViewModels
     using Microsoft.Reporting.WinForms;
     using WFRptViewer;
 
-    [NeedsAuthorization("Gráficos de médias em avaliação", EntityTypes.Operation, PermissionTypes.Access)]
+    [NeedsAuthorization("Gráficos de médias em avaliação", EntityTypes.Report, PermissionTypes.Read)]
     public class EvaluatedAVGChartVM : IReportDataVM, Csla.Core.IBusinessObject
     {
         BusinessPA.DAL.EvaluatedAVGChartData Data;

@@ -12,7 +12,7 @@ using BusinessPA.DAL;
 using System.ComponentModel;
 
 namespace ClientPA.ViewModels {
-  [NeedsAuthorization("Discrepâncias entre avaliadores principais e auxiliares", EntityTypes.Company, PermissionTypes.Read)]
+  [NeedsAuthorization("Discrepâncias entre avaliadores principais e auxiliares", EntityTypes.Report, PermissionTypes.Read)]
   public class EvaluatorsDiscReportVM : IReportDataVM, IBusinessObject
   {
     public EvaluatorsDiscReportVM(EvaluatorsDiscRPData data)

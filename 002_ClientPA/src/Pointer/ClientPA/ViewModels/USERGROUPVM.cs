@@ -88,7 +88,7 @@ namespace ClientPA.ViewModels
             {
                 if (m_SheetPermissions == null)
                 {
-                    List<SystemObject> sp = SystemObject.SystemObjectsForGroup(Model, EntityTypes.SHEET);
+                    List<SystemObject> sp = SystemObject.SystemObjectsForGroup(Model, EntityTypes.Sheet);
                     m_SheetPermissions = sp.Select(o =>
                     {
                         o.Permission.PropertyChanged += OnPermissionChanged;
@@ -120,7 +120,7 @@ namespace ClientPA.ViewModels
             {
                 if (m_QueryPermissions == null)
                 {
-                    List<SystemObject> qp = SystemObject.SystemObjectsForGroup(Model, EntityTypes.CHART);
+                    List<SystemObject> qp = SystemObject.SystemObjectsForGroup(Model, EntityTypes.Query);
                     m_QueryPermissions = qp.Select(o =>
                     {
                         o.Permission.PropertyChanged += OnPermissionChanged;
@@ -152,7 +152,7 @@ namespace ClientPA.ViewModels
             {
                 if (m_ReportPermissions == null)
                 {
-                    List<SystemObject> qp = SystemObject.SystemObjectsForGroup(Model, EntityTypes.REPORT);
+                    List<SystemObject> qp = SystemObject.SystemObjectsForGroup(Model, EntityTypes.Report);
                     m_ReportPermissions = qp.Select(o =>
                     {
                         o.Permission.PropertyChanged += OnPermissionChanged;
@@ -184,7 +184,7 @@ namespace ClientPA.ViewModels
             {
                 if (m_TransactionPermissions == null)
                 {
-                    List<SystemObject> tp = SystemObject.SystemObjectsForGroup(Model, EntityTypes.SERVICE);
+                    List<SystemObject> tp = SystemObject.SystemObjectsForGroup(Model, EntityTypes.Transaction);
                     m_TransactionPermissions = tp.Select(o =>
                     {
                         o.Permission.PropertyChanged += OnPermissionChanged;
@@ -352,22 +352,22 @@ namespace ClientPA.ViewModels
         private void AddNewPermissions() {
 
             foreach (var item in SheetPermissions) {
-                if (item.Permission.IsNew && item.Permission.PermissionTypes != PermissionTypes.ZERO) {
+                if (item.Permission.IsNew && item.Permission.PermissionTypes != PermissionTypes.None) {
                     Model.Permissions.AddItem(item.Permission);
                 }
             }
             foreach (var item in TransactionPermissions) {
-                if (item.Permission.IsNew && item.Permission.PermissionTypes != PermissionTypes.ZERO) {
+                if (item.Permission.IsNew && item.Permission.PermissionTypes != PermissionTypes.None) {
                     Model.Permissions.AddItem(item.Permission);
                 }
             }
             foreach (var item in ReportPermissions) {
-                if (item.Permission.IsNew && item.Permission.PermissionTypes != PermissionTypes.ZERO) {
+                if (item.Permission.IsNew && item.Permission.PermissionTypes != PermissionTypes.None) {
                     Model.Permissions.AddItem(item.Permission);
                 }
             }
             foreach (var item in QueryPermissions) {
-                if (item.Permission.IsNew && item.Permission.PermissionTypes != PermissionTypes.ZERO) {
+                if (item.Permission.IsNew && item.Permission.PermissionTypes != PermissionTypes.None) {
                     Model.Permissions.AddItem(item.Permission);
                 }
             }
@@ -376,22 +376,22 @@ namespace ClientPA.ViewModels
 
             bool returnValue = false;
             foreach (var item in SheetPermissions) {
-                if (item.Permission.IsNew && item.Permission.PermissionTypes != PermissionTypes.ZERO) {
+                if (item.Permission.IsNew && item.Permission.PermissionTypes != PermissionTypes.None) {
                     return true;
                 }
             }
             foreach (var item in TransactionPermissions) {
-                if (item.Permission.IsNew && item.Permission.PermissionTypes != PermissionTypes.ZERO) {
+                if (item.Permission.IsNew && item.Permission.PermissionTypes != PermissionTypes.None) {
                     return true;
                 }
             }
             foreach (var item in ReportPermissions) {
-                if (item.Permission.IsNew && item.Permission.PermissionTypes != PermissionTypes.ZERO) {
+                if (item.Permission.IsNew && item.Permission.PermissionTypes != PermissionTypes.None) {
                     return true;
                 }
             }
             foreach (var item in QueryPermissions) {
-                if (item.Permission.IsNew && item.Permission.PermissionTypes != PermissionTypes.ZERO) {
+                if (item.Permission.IsNew && item.Permission.PermissionTypes != PermissionTypes.None) {
                     return true;
                 }
             }

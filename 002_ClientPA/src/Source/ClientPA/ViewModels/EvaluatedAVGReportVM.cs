@@ -11,7 +11,7 @@ using WFRptViewer;
 
 namespace ClientPA.ViewModels
 {
-    [NeedsAuthorizationAttribute("Relatório de médias em avaliação", EntityTypes.EvaluationSchemaAplicationReport, PermissionTypes.View)]
+    [NeedsAuthorizationAttribute("Relatório de médias em avaliação", EntityTypes.Report, PermissionTypes.Read)]
     public class EvaluatedAVGReportVM : IReportDataVM, IBusinessObject
     {
         private EvaluatedAVGRPData Data;

@@ -22,7 +22,7 @@ using Microsoft.Reporting.WinForms;
 
 namespace ClientPA.ViewModels
 {
-    [NeedsAuthorization("Gráficos de evolução de notas de avaliados", EntityTypes.Reports, PermissionTypes.Read)]
+    [NeedsAuthorization("Gráficos de evolução de notas de avaliados", EntityTypes.Report, PermissionTypes.Read)]
     public class EvalComparisonChartVM : IReportDataVM, IBusinessObject
     {
         private string ReportTitle { get; set; }
