@@ -239,7 +239,7 @@ namespace ClientPA.ViewModels
                                             apc = Math.Abs(apc.Value);
                                             if (d.MinPerc <= apc && d.MaxPerc >= apc)
                                             {
-                                                if (d.DiscDir == SentidoDeDiscordancia.AValiador && discPerc >= 0)
+                                                if (d.DiscDir == SentidoDeDiscordancia.AutoevalGreaterThanEval && discPerc >= 0)
                                                 {
                                                     DiscRPFBLine df = new DiscRPFBLine
                                                     {
@@ -252,7 +252,7 @@ namespace ClientPA.ViewModels
                                                     discFeedbacks.Add(df);
                                                 }
 
-                                                if (d.DiscDir == SentidoDeDiscordancia.AVAliado && discPerc < 0)
+                                                if (d.DiscDir == SentidoDeDiscordancia.EvalGreaterThanAutoeval && discPerc < 0)
                                                 {
                                                     DiscRPFBLine df = new DiscRPFBLine
                                                     {

@@ -92,24 +92,24 @@ namespace ClientPA.ViewModels
                                        "se o avaliado tem a maior média de notas dadas pelos avaliadores principais no fator dentro do grupo, do " +
                                        "contrário, retorna falso. Mais de um avaliado pode ter esta média." + Environment.NewLine +
                                        "Só pode ser usada em fórmulas com escopo de avaliado.",
-                                       FeedbackScope.EvaluationSubject) {Parent = this, ParameterType = typeof(AVFListVM)});
+                                       FeedbackScope.Evaluated) {Parent = this, ParameterType = typeof(AVFListVM)});
             Functions.Add(new Function("AvaliadoEMaiorNoFatorNaOrg",
                                        "Esta função recebe como argumento um nome de fator de avaliação e retorna o valor booleano verdadeiro " +
                                        "se o avaliado tem a maior média de notas dadas pelos avaliadores principais no fator dentro da organização, do " +
                                        "contrário, retorna falso. Mais de um avaliado pode ter esta média e o avaliado pode estar em mais de um grupo de " + 
                                        "avaliação onde a média mais alta pode ter sido obtida em apenas um dos grupos." + Environment.NewLine +
                                        "Só pode ser usada em fórmulas com escopo de avaliado.",
-                                       FeedbackScope.EvaluationSubject) { Parent = this, ParameterType = typeof(AVFListVM) });
+                                       FeedbackScope.Evaluated) { Parent = this, ParameterType = typeof(AVFListVM) });
             Functions.Add(new Function("MaxNotaEmAvaliadoNoGrupo",
                                        "Esta função retorna o valor numérico da maior nota dada ao avaliado por " +
                                        "avaliadores principais no grupo. Retorna nulo se não houver nenhuma." + Environment.NewLine +
                                        "Só pode ser usada em fórmulas com escopo de avaliado.",
-                                       FeedbackScope.EvaluationSubject) { Parent = this });
+                                       FeedbackScope.Evaluated) { Parent = this });
             Functions.Add(new Function("MinNotaEmAvaliadoNoGrupo",
                                        "Esta função retorna o valor numérico da menor nota dada ao avaliado por " +
                                        "avaliadores principais no grupo. Retorna nulo se não houver nenhuma." + Environment.NewLine +
                                        "Só pode ser usada em fórmulas com escopo de avaliado.",
-                                       FeedbackScope.EvaluationSubject) { Parent = this });
+                                       FeedbackScope.Evaluated) { Parent = this });
             Functions.Add(new Function("EFatorDaMaxMediaDeAvaliadoresPrincNoGrupo",
                                        "Esta função recebe como argumento um nome de fator de avaliação e retorna o valor booleano verdadeiro se o fator é um daqueles " +
                                        "com a maior média no grupo. Se não for, retorna o valor booleano falso. Mais de um fator pode " +
@@ -133,31 +133,31 @@ namespace ClientPA.ViewModels
                                        "menor média de notas dadas pelos avaliadores principais no fator dentro do grupo. Do contrário, retorna falso. " + 
                                        "Mais de um avaliado pode ter esta média." + Environment.NewLine +
                                        "Só pode ser usada em fórmulas com escopo de avaliado.",
-                                       FeedbackScope.EvaluationSubject) { Parent = this, ParameterType = typeof(AVFListVM) });
+                                       FeedbackScope.Evaluated) { Parent = this, ParameterType = typeof(AVFListVM) });
             Functions.Add(new Function("AvaliadoEMenorNoFatorNaOrg",
                                        "Esta função recebe como argumento um nome de fator de avaliação e retorna o valor booleano verdadeiro se o avaliado tem a "+
                                        "menor média de notas dadas pelos avaliadores principais no fator dentro da organização. Do contrário, retorna falso. " + 
                                        "Mais de um avaliado pode ter esta média e o avaliado pode estar em mais de um grupo de " +
                                        "avaliação onde a média mais baixa pode ter sido obtida em apenas um dos grupos." + Environment.NewLine +
                                        "Só pode ser usada em fórmulas com escopo de avaliado.",
-                                       FeedbackScope.EvaluationSubject) { Parent = this, ParameterType = typeof(AVFListVM) });
+                                       FeedbackScope.Evaluated) { Parent = this, ParameterType = typeof(AVFListVM) });
             Functions.Add(new Function("AvaliadoTemMenorPontuacaoNoGrupo",
                                        "Esta função retorna o valor booleano verdadeiro se o avaliado tiver a menor soma de notas dadas pelos " +
                                        "avaliadores principais a um avaliado no grupo. Do contrário, retorna falso. " +
                                        "Mais de um avaliado pode ter esta mesma soma." + Environment.NewLine +
                                        "Só pode ser usada em fórmulas com escopo de avaliado.",
-                                       FeedbackScope.EvaluationSubject) { Parent = this});
+                                       FeedbackScope.Evaluated) { Parent = this});
             Functions.Add(new Function("AvaliadoTemMaiorPontuacaoNoGrupo",
                                        "Esta função retorna o valor booleano verdadeiro se o avaliado tiver a maior soma de notas dadas pelos " +
                                        "avaliadores principais a um avaliado no grupo. Do contrário, retorna falso. " +
                                        "Mais de um avaliado pode ter esta mesma soma." + Environment.NewLine +
                                        "Só pode ser usada em fórmulas com escopo de avaliado.",
-                                       FeedbackScope.EvaluationSubject) { Parent = this});
+                                       FeedbackScope.Evaluated) { Parent = this});
             Functions.Add(new Function("PontuacaoDeAvaliadoNoGrupo",
                                        "Esta função retorna o valor numérico da soma de notas recebidas pelo avaliado dos avaliadores principais no grupo. Caso nenhuma nota tenha sido dada, o " +
                                        "valor retornado será zero" + Environment.NewLine +
                                        "Só pode ser usada em fórmulas com escopo de avaliado.",
-                                       FeedbackScope.EvaluationSubject) { Parent = this });
+                                       FeedbackScope.Evaluated) { Parent = this });
             Functions.Add(new Function("MaiorPontuacaoDeAvaliadosNoGrupo",
                                        "Esta função retorna o valor numérico da maior soma de notas recebidas por um avaliado dos avaliadores principais no grupo." + Environment.NewLine +
                                        "Pode ser usada em fórmulas com escopo de avaliado e de grupo.",
@@ -203,7 +203,7 @@ namespace ClientPA.ViewModels
                                        "Esta função recebe como argumento o nome de um fator de avaliação e retorna a nota dada neste fator pelo avaliado na " +
                                        "sua auto-avaliação. Caso nenhuma nota tenha sido dada, o valor retornado será nulo." + Environment.NewLine +
                                        "Só pode ser usada em fórmulas com escopo de avaliado.",
-                                       FeedbackScope.EvaluationSubject) { Parent = this, ParameterType = typeof(AVFListVM) });
+                                       FeedbackScope.Evaluated) { Parent = this, ParameterType = typeof(AVFListVM) });
             Functions.Add(new Function("MinNotaDeAvaliadoresPrincEmFatorNoGrupo",
                                        "Esta função recebe como argumento o nome de um fator de avaliação e retorna a menor das notas dadas neste fator pelos avaliadores principais " +
                                        "levando em conta todos os avaliados do grupo. Caso nenhuma nota tenha sido dada, o valor retornado será nulo." + Environment.NewLine +
@@ -219,57 +219,57 @@ namespace ClientPA.ViewModels
                                        "notas no fator dadas pelos avaliadores principais ao avaliado dentro do grupo de avaliação. Caso nenhuma nota tenha sido dada, o "+
                                        "valor retornado será nulo." + Environment.NewLine +
                                        "Só pode ser usada em fórmulas com escopo de avaliado.",
-                                       FeedbackScope.EvaluationSubject) { Parent = this, ParameterType = typeof(AVFListVM) });
+                                       FeedbackScope.Evaluated) { Parent = this, ParameterType = typeof(AVFListVM) });
             Functions.Add(new Function("MediaDeAvaliadoresAuxEmFatorNoAvaliado",
                                        "Esta função recebe como argumento o nome de um fator de avaliação e retorna a média do avaliado calculada com as " +
                                        "notas no fator dadas pelos avaliadores auxiliares ao avaliado dentro do grupo de avaliação. Caso nenhuma nota tenha sido dada, o " +
                                        "valor retornado será nulo." + Environment.NewLine +
                                        "Só pode ser usada em fórmulas com escopo de avaliado.",
-                                       FeedbackScope.EvaluationSubject) { Parent = this, ParameterType = typeof(AVFListVM) });            
+                                       FeedbackScope.Evaluated) { Parent = this, ParameterType = typeof(AVFListVM) });            
             Functions.Add(new Function("MediaDoAvaliadoEmFatorNoGrupo",
                                        "Esta função recebe como argumento o nome de um fator de avaliação e retorna a média do avaliado calculada com as " +
                                        "notas no fator dadas pelos avaliadores principais ao avaliado dentro do grupo de avaliação. Caso nenhuma nota tenha sido dada, o " +
                                        "valor retornado será nulo." + Environment.NewLine +
                                        "Só pode ser usada em fórmulas com escopo de avaliado.",
-                                       FeedbackScope.EvaluationSubject) { Parent = this, ParameterType = typeof(AVFListVM) });
+                                       FeedbackScope.Evaluated) { Parent = this, ParameterType = typeof(AVFListVM) });
             Functions.Add(new Function("MediaDeAvaliadoEmFator",
                                        "Esta função recebe como argumento o nome de um fator de avaliação e retorna a média do avaliado calculada com as " +
                                        "notas no fator dadas pelos avaliadores principais e auxiliares ao avaliado dentro do grupo de avaliação. Caso nenhuma nota tenha sido dada, o " +
                                        "valor retornado será nulo." + Environment.NewLine +
                                        "Só pode ser usada em fórmulas com escopo de avaliado.",
-                                       FeedbackScope.EvaluationSubject) { Parent = this, ParameterType = typeof(AVFListVM) });            
+                                       FeedbackScope.Evaluated) { Parent = this, ParameterType = typeof(AVFListVM) });            
             Functions.Add(new Function("MediaDeAutoavaliacoesDeAvaliado",
                                        "Esta função retorna a média do avaliado calculada com as suas notas de autoavaliação em todos os fatores. Caso nenhuma nota tenha sido dada, o valor retornado será nulo." + Environment.NewLine +
                                        "Só pode ser usada em fórmulas com escopo de avaliado.",
-                                       FeedbackScope.EvaluationSubject) { Parent = this });
+                                       FeedbackScope.Evaluated) { Parent = this });
             Functions.Add(new Function("MinMediaDoAvaliadoNoGrupo",
                                        "Esta função retorna a menor média de fator de avaliação das notas dadas pelos avaliadores principais ao avaliado dentro de um grupo de avaliação. Caso nenhuma nota tenha sido dada, o valor retornado será nulo." + Environment.NewLine +
                                        "Só pode ser usada em fórmulas com escopo de avaliado.",
-                                       FeedbackScope.EvaluationSubject) { Parent = this });
+                                       FeedbackScope.Evaluated) { Parent = this });
             Functions.Add(new Function("MediaDeAvaliadoresPrincNoAvaliado",
                                        "Esta função retorna a média das notas dadas pelos avaliadores principais ao avaliado dentro de um grupo de avaliação. Caso nenhuma nota tenha sido dada, o valor retornado será nulo." + Environment.NewLine +
                                        "Só pode ser usada em fórmulas com escopo de avaliado.",
-                                       FeedbackScope.EvaluationSubject) { Parent = this });
+                                       FeedbackScope.Evaluated) { Parent = this });
             Functions.Add(new Function("MediaDeAvaliadoresAuxNoAvaliado",
                                        "Esta função retorna a média das notas dadas pelos avaliadores auxiliares ao avaliado dentro de um grupo de avaliação. Caso nenhuma nota tenha sido dada, o valor retornado será nulo." + Environment.NewLine +
                                        "Só pode ser usada em fórmulas com escopo de avaliado.",
-                                       FeedbackScope.EvaluationSubject) { Parent = this });            
+                                       FeedbackScope.Evaluated) { Parent = this });            
             Functions.Add(new Function("EFatorDaMinMediaDoAvaliadoNoGrupo",
                                        "Esta função recebe como argumento um nome de fator de avaliação e retorna o valor booleano verdadeiro se o fator é um daqueles" +
                                        " com menor média das notas dadas pelos avaliadores principais ao avaliado dentro do grupo. Se não for, retorna o valor booleano falso. Mais de um fator pode " +
                                        "estar associado à média mais baixa quando ela se iguala para diferentes fatores." + Environment.NewLine +
                                        "Só pode ser usada em fórmulas com escopo de avaliado.",
-                                       FeedbackScope.EvaluationSubject) { Parent = this, ParameterType = typeof(AVFListVM) });            
+                                       FeedbackScope.Evaluated) { Parent = this, ParameterType = typeof(AVFListVM) });            
             Functions.Add(new Function("MaxMediaDoAvaliadoNoGrupo",
                                        "Esta função retorna a maior média de fator de avaliação das notas dadas pelos avaliadores principais ao avaliado dentro de um grupo de avaliação. Caso nenhuma nota tenha sido dada, o valor retornado será nulo." + Environment.NewLine +
                                        "Só pode ser usada em fórmulas com escopo de avaliado.",
-                                       FeedbackScope.EvaluationSubject) { Parent = this });
+                                       FeedbackScope.Evaluated) { Parent = this });
             Functions.Add(new Function("EFatorDaMaxMediaDoAvaliadoNoGrupo",
                                        "Esta função recebe como argumento um nome de fator de avaliação e retorna o valor booleano verdadeiro se o fator é um daqueles" +
                                        " com maior média de notas dadas pelos avaliadores principais ao avaliado dentro do grupo. Se não for, retorna o valor booleano falso. Mais de um fator pode " +
                                        "estar associado à média mais alta quando ela se iguala para diferentes fatores." + Environment.NewLine +
                                        "Só pode ser usada em fórmulas com escopo de avaliado.",
-                                       FeedbackScope.EvaluationSubject) { Parent = this, ParameterType = typeof(AVFListVM) });            
+                                       FeedbackScope.Evaluated) { Parent = this, ParameterType = typeof(AVFListVM) });            
             Functions.Add(new Function("MediaDeAvaliadoresPrincEmFatorNoGrupo",
                                        "Esta função recebe como argumento o nome de um fator de avaliação e retorna a média das notas dadas neste fator pelos avaliadores principais " +
                                        "a todos os avaliados do grupo. Caso nenhuma nota tenha sido dada, o valor retornado será nulo." + Environment.NewLine +
@@ -313,23 +313,23 @@ namespace ClientPA.ViewModels
             Functions.Add(new Function("MinNotaDeAutoAval",
                                        "Esta função retorna o valor numérico da menor nota de auto-avaliação do avaliado no grupo. Caso nenhuma nota tenha sido dada, o valor retornado será nulo." + Environment.NewLine +
                                        "Só pode ser usada em fórmulas com escopo de avaliado.",
-                                       FeedbackScope.EvaluationSubject) { Parent = this});
+                                       FeedbackScope.Evaluated) { Parent = this});
             Functions.Add(new Function("EFatorDaMinNotaDeAutoAval",
                                        "Esta função recebe como argumento um nome de fator de avaliação e retorna o valor booleano verdadeiro se o fator é um daqueles " +
                                        "em que foi dada a menor nota de auto-avaliação do avaliado no grupo. Se não for, retorna o valor booleano falso. Mais de um fator pode " +
                                        "estar associado à nota mais baixa quando ela foi dada em vários fatores." + Environment.NewLine +
                                        "Só pode ser usada em fórmulas com escopo de avaliado.",
-                                       FeedbackScope.EvaluationSubject) { Parent = this, ParameterType = typeof(AVFListVM) });            
+                                       FeedbackScope.Evaluated) { Parent = this, ParameterType = typeof(AVFListVM) });            
             Functions.Add(new Function("MaxNotaDeAutoAval",
                                        "Esta função retorna o valor numérico da maior nota de auto-avaliação do avaliado no grupo. Caso nenhuma nota tenha sido dada, o valor retornado será nulo." + Environment.NewLine +
                                        "Só pode ser usada em fórmulas com escopo de avaliado.",
-                                       FeedbackScope.EvaluationSubject) { Parent = this });
+                                       FeedbackScope.Evaluated) { Parent = this });
             Functions.Add(new Function("EFatorDaMaxNotaDeAutoAval",
                                        "Esta função recebe como argumento um nome de fator de avaliação e retorna o valor booleano verdadeiro se o fator é um daqueles " +
                                        "em que foi dada a maior nota de auto-avaliação do avaliado no grupo. Se não for, retorna o valor booleano falso. Mais de um fator pode " +
                                        "estar associado à nota mais alta quando ela foi dada em vários fatores." + Environment.NewLine +
                                        "Só pode ser usada em fórmulas com escopo de avaliado.",
-                                       FeedbackScope.EvaluationSubject) { Parent = this, ParameterType = typeof(AVFListVM) });            
+                                       FeedbackScope.Evaluated) { Parent = this, ParameterType = typeof(AVFListVM) });            
             Functions.Add(new Function("NumeroDeAvaliadosNoGrupo",
                                        "Esta função retorna o número de avaliados no grupo." + Environment.NewLine +
                                        "Só pode ser usada em fórmulas com escopo de grupo ou de avaliado.",
@@ -450,7 +450,7 @@ namespace ClientPA.ViewModels
             StringBuilder b2 = new StringBuilder();
             foreach (Function f in Functions)
             {
-                if (f.Scope == FeedbackScope.EvaluationSubject)
+                if (f.Scope == FeedbackScope.Evaluated)
                 {
                     b1.Append(f.Name + @"(?=[\s*\(])|");
                     b2.Append(f.Name + @"(?=[\s*\(])|");

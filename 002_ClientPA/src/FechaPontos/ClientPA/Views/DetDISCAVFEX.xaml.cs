@@ -158,9 +158,9 @@ namespace ClientPA.Views
 
             switch (((this.DataContext as DISCAVFEXVM).Model as DISCAVFEX).Scope)
             {
-                case FeedbackScope.Avaliation:
+                case FeedbackScope.EvaluationGroup:
 
-                    if (function.Scope == FeedbackScope.Assessed)
+                    if (function.Scope == FeedbackScope.Evaluated)
                     {
                         Util.MessageBox("Esta função só pode ser usada em fórmulas com escopo de avaliado.");
                         return;
@@ -168,15 +168,15 @@ namespace ClientPA.Views
 
                     break;
 
-                case FeedbackScope.All:
+                case FeedbackScope.Organization:
 
-                    if (function.Scope == FeedbackScope.Assessed)
+                    if (function.Scope == FeedbackScope.Evaluated)
                     {
                         Util.MessageBox("Esta função só pode ser usada em fórmulas com escopo de avaliado.");
                         return;
                     }
 
-                    if (function.Scope == FeedbackScope.Avaliation)
+                    if (function.Scope == FeedbackScope.EvaluationGroup)
                     {
                         Util.MessageBox("Esta função só pode ser usada em fórmulas com escopo de grupo de avaliação ou de avaliado.");
                         return;

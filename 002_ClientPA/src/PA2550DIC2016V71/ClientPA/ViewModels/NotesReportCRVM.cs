@@ -292,7 +292,7 @@ namespace ClientPA.ViewModels
 
                     if (dis.MinPerc <= percabs && dis.MaxPerc >= percabs)
                     {
-                      if (dis.DiscDir == SentidoDeDiscordancia.Positiva && perc >= 0)
+                      if (dis.DiscDir == SentidoDeDiscordancia.AutoevalGreaterThanEval && perc >= 0)
                       {
                         var fb = new DiscRPFBLine
                         {
@@ -306,7 +306,7 @@ namespace ClientPA.ViewModels
                         tmpdiscfbs.Add(fb);
                       }
                       else
-                        if (dis.DiscDir == SentidoDeDiscordancia.Negativa && perc < 0)
+                        if (dis.DiscDir == SentidoDeDiscordancia.EvalGreaterThanAutoeval && perc < 0)
                         {
                           var fb = new DiscRPFBLine
                           {

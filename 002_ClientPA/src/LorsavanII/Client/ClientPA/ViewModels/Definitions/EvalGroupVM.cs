@@ -40,7 +40,7 @@ namespace ClientPA.ViewModels {
         /// <summary>Key bindings of this instance.</summary> 
         private InputBindingCollection m_InputBindings = null;
         /// <summary>The object which is focused now in the interface.</summary> 
-        private Object m_FocusedObject = UAFocusedObjectType.IsNull;
+        private Object m_FocusedObject = UAFocusedObjectType.None;
         /// <summary>It indicates whether the user closes the window.</summary> 
         private Boolean m_Closing = false;
 
