@@ -5,7 +5,6 @@ using System.Linq;
 using System.ComponentModel;
 using System.Windows;
 
-using BusinessPA.BusObjects.Attributes;
 using WFRptViewer;
 
 using MineRex;
@@ -23,7 +22,7 @@ using Microsoft.Reporting.WinForms;
 
 namespace ClientPA.ViewModels
 {
-    [NeedsAuthorization("Gráficos de evolução de notas de avaliados", EntityTypes.Reports, PermissionTypes.Read)]
+    [NeedsAuthorization("Gráficos de evolução de notas de avaliados", EntityTypes.Report, PermissionTypes.Read)]
     public class EvalComparisonChartVM : IReportDataVM, IBusinessObject
     {
         private string ReportTitle { get; set; }
