@@ -193,8 +193,7 @@ namespace MineRex
         cn.Open();
         string sql = "ALTER TABLE [" + table + "] ADD COLUMN [" + field + "] " + sqlType + (required ? " NOT NULL" : "") +
           (defaultValue == null ? "" : " DEFAULT " + defaultValue);
-        using (OleDbCommand cmd = new OleDbCommand(sql, cn))
-          cmd.ExecuteNonQuery();
+        new OleDbCommand(sql, cn).ExecuteNonQuery();
       }
     }
 

@@ -15,7 +15,6 @@ using MineRex.Commands;
 using MineRex.Interactions;
 using MineRex.ViewModels;
 using Csla.Wpf;
-using MineRex.Windows;
 
 namespace ClientPA.ViewModels {
     /// <summary>Define o ViewModel de edição de um grupo de avaliação.</summary> 
@@ -41,7 +40,7 @@ namespace ClientPA.ViewModels {
         /// <summary>Key bindings of this instance.</summary> 
         private InputBindingCollection m_InputBindings = null;
         /// <summary>The object which is focused now in the interface.</summary> 
-        private Object m_FocusedObject = UAFocusedObjectType.IsNull;
+        private Object m_FocusedObject = UAFocusedObjectType.None;
         /// <summary>It indicates whether the user closes the window.</summary> 
         private Boolean m_Closing = false;
 
