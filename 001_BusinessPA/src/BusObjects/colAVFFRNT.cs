@@ -23,5 +23,15 @@ namespace BusinessPA.BusObjects
             result.RaiseListChangedEvents = true;
             return result;
         }
+
+        public void MarkMeAsChild()
+        {
+            _isChild = true;
+        }
+
+        public void UnmarkAsChild()
+        {
+            _isChild = false;
+        }
     }
 }

@@ -8,7 +8,7 @@ namespace ClientPA.Views
   using System.Windows;
   using MineRex.Views;
   
-  public class SystemObjectVw : MineRex.Views.ViewControlBase
+  public class SystemObjectVw : Csla.ViewControlBase
   {
     public SystemObjectVw()
         : base()
