@@ -4,9 +4,7 @@ using System.Windows;
 using MineRex;
 using MineRex.Commands;
 using MineRex.ViewModels;
-using MineRex.Wrappers;
 using Csla;
-using DateRange = MineRex.ValueTypes.DateRange;
 using BusinessPA.BusObjects;
 
 namespace ClientPA.ViewModels
@@ -24,7 +22,7 @@ namespace ClientPA.ViewModels
         }
     }
     #region Attributes
-    [NeedsAuthorizationAttribute("Registrar o sistema", EntityTypes.Registration, PermissionTypes.Register)]
+    [NeedsAuthorizationAttribute("Registrar o sistema", EntityTypes.Transaction, PermissionTypes.Execute)]
     #endregion Attributes
     /// <summary>
     /// Viewmodel para o objeto de negocio <see cref="BusinessPA.BusObjects.Registration"/>.

@@ -6,7 +6,6 @@ namespace ClientPA.ViewModels
     using BusinessPA;
     using BusinessPA.BusObjects;
     using BusinessPA.DAL;
-    using C1.WPF;
     using ClientPA.Views;
     using MineRex;
     using RepLib;
@@ -240,7 +239,7 @@ namespace ClientPA.ViewModels
                                             apc = Math.Abs(apc.Value);
                                             if (d.MinPerc <= apc && d.MaxPerc >= apc)
                                             {
-                                                if (d.DiscDir == SentidoDeDiscordancia.AValiador && discPerc >= 0)
+                                                if (d.DiscDir == SentidoDeDiscordancia.AutoevalGreaterThanEval && discPerc >= 0)
                                                 {
                                                     DiscRPFBLine df = new DiscRPFBLine
                                                     {
@@ -253,7 +252,7 @@ namespace ClientPA.ViewModels
                                                     discFeedbacks.Add(df);
                                                 }
 
-                                                if (d.DiscDir == SentidoDeDiscordancia.AVAliado && discPerc < 0)
+                                                if (d.DiscDir == SentidoDeDiscordancia.EvalGreaterThanAutoeval && discPerc < 0)
                                                 {
                                                     DiscRPFBLine df = new DiscRPFBLine
                                                     {

@@ -10,9 +10,7 @@ using Csla;
 using Csla.Wpf;
 
 using MineRex;
-using MineRex.LorsavanCSLA;
 using MineRex.ViewModels;
-using MineRex.ViewModels.Validation;
 using MineRex.Interactions;
 
 using System.Windows;
@@ -1150,7 +1148,7 @@ namespace ClientPA.ViewModels
             userVM,
             ModalityType.Modal,
             Util.App.Title + " - Usuário",
-            Interactions.InteractionRequestType.Edit,
+            InteractionRequestType.Edit,
             typeof(ClientPA.Views.EditUserVw),
             this.UnidadesAdministrativas.Parent);
 
@@ -1204,7 +1202,7 @@ namespace ClientPA.ViewModels
                                                       uaVM,
                                                       ModalityType.Modal,
                                                       Util.App.Title + " - Unidade administrativa",
-                                                      Interactions.InteractionRequestType.Edit,
+                                                      InteractionRequestType.Edit,
                                                       typeof(ClientPA.Views.UnidadeAdministrativaVw),
                                                       this.UnidadesAdministrativas.Parent);
 
@@ -1277,7 +1275,7 @@ namespace ClientPA.ViewModels
                                                     uaVM,
                                                     ModalityType.Modal,
                                                     Util.App.Title + "- Nova unidade administrativa",
-                                                    Interactions.InteractionRequestType.Edit,
+                                                    InteractionRequestType.Edit,
                                                     typeof(ClientPA.Views.UnidadeAdministrativaVw),
                                                     this.UnidadesAdministrativas.Parent);
 
