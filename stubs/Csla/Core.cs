@@ -87,7 +87,6 @@ namespace Csla.Core
   {
     void BeginEdit();
     void CancelEdit();
-    void ApplyEdit();
   }
 
   /// <summary>What a parent needs of a child object or list: undo, status, saving, parent link.</summary>
