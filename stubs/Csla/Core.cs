@@ -94,7 +94,6 @@ namespace Csla.Core
   {
     object Parent { get; set; }
     void MarkAsChild();
-    int EditLevel { get; }
     bool IsDirty { get; }
     bool IsValid { get; }
     void CopyState(int level);

@@ -91,8 +91,6 @@ namespace Csla
 
     int IUndoableObject.EditLevel { get { return EditLevel; } }
 
-    int IChild.EditLevel { get { return EditLevel; } }
-
     public void CancelEdit()
     {
       if (_isChild) throw new NotSupportedException("CancelEdit não é permitido em uma lista filha; use o do objeto pai.");
