@@ -1148,7 +1148,7 @@ namespace ClientPA.ViewModels
             userVM,
             ModalityType.Modal,
             Util.App.Title + " - Usuário",
-            Interactions.InteractionRequestType.Edit,
+            InteractionRequestType.Edit,
             typeof(ClientPA.Views.EditUserVw),
             this.UnidadesAdministrativas.Parent);
 
@@ -1202,7 +1202,7 @@ namespace ClientPA.ViewModels
                                                       uaVM,
                                                       ModalityType.Modal,
                                                       Util.App.Title + " - Unidade administrativa",
-                                                      Interactions.InteractionRequestType.Edit,
+                                                      InteractionRequestType.Edit,
                                                       typeof(ClientPA.Views.UnidadeAdministrativaVw),
                                                       this.UnidadesAdministrativas.Parent);
 
@@ -1275,7 +1275,7 @@ namespace ClientPA.ViewModels
                                                     uaVM,
                                                     ModalityType.Modal,
                                                     Util.App.Title + "- Nova unidade administrativa",
-                                                    Interactions.InteractionRequestType.Edit,
+                                                    InteractionRequestType.Edit,
                                                     typeof(ClientPA.Views.UnidadeAdministrativaVw),
                                                     this.UnidadesAdministrativas.Parent);
 

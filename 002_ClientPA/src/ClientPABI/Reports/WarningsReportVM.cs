@@ -1,6 +1,6 @@
 using BusinessPA.BusObjects;
 using Csla;
-using MineRex.Util;
+using static MineRex.Util;
 using Microsoft.Reporting.WinForms;
 using RepLib;
 using System;
