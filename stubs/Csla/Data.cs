@@ -6,7 +6,7 @@ using System.Data;
 namespace Csla.Data
 {
   /// <summary>Wraps a provider reader; getters give the type's default for DBNull.</summary>
-  public class SafeDataReader : IDisposable
+  public class SafeDataReader : IDataReader
   {
     private readonly IDataReader _dataReader;
 
@@ -43,6 +43,38 @@ namespace Csla.Data
       object v = Value(GetOrdinal(name));
       return v == null ? DateTime.MinValue : Convert.ToDateTime(v);
     }
+
+    #region IDataReader (callers pass the wrapper itself where a reader is expected)
+    object IDataRecord.this[int i] { get { return _dataReader[i]; } }
+    object IDataRecord.this[string name] { get { return _dataReader[name]; } }
+    int IDataRecord.FieldCount { get { return _dataReader.FieldCount; } }
+    int IDataReader.Depth { get { return _dataReader.Depth; } }
+    int IDataReader.RecordsAffected { get { return _dataReader.RecordsAffected; } }
+    bool IDataReader.NextResult() { return _dataReader.NextResult(); }
+    DataTable IDataReader.GetSchemaTable() { return _dataReader.GetSchemaTable(); }
+    string IDataRecord.GetName(int i) { return _dataReader.GetName(i); }
+    string IDataRecord.GetDataTypeName(int i) { return _dataReader.GetDataTypeName(i); }
+    Type IDataRecord.GetFieldType(int i) { return _dataReader.GetFieldType(i); }
+    object IDataRecord.GetValue(int i) { return _dataReader.GetValue(i); }
+    int IDataRecord.GetValues(object[] values) { return _dataReader.GetValues(values); }
+    IDataReader IDataRecord.GetData(int i) { return _dataReader.GetData(i); }
+    byte IDataRecord.GetByte(int i) { return Convert.ToByte(Value(i)); }
+    short IDataRecord.GetInt16(int i) { return Convert.ToInt16(Value(i)); }
+    float IDataRecord.GetFloat(int i) { return Convert.ToSingle(Value(i)); }
+    double IDataRecord.GetDouble(int i) { return Convert.ToDouble(Value(i)); }
+    decimal IDataRecord.GetDecimal(int i) { return Convert.ToDecimal(Value(i)); }
+    char IDataRecord.GetChar(int i) { return Convert.ToChar(Value(i) ?? char.MinValue); }
+    Guid IDataRecord.GetGuid(int i) { return IsDBNull(i) ? Guid.Empty : _dataReader.GetGuid(i); }
+    DateTime IDataRecord.GetDateTime(int i) { return IsDBNull(i) ? DateTime.MinValue : Convert.ToDateTime(Value(i)); }
+    long IDataRecord.GetBytes(int i, long fieldOffset, byte[] buffer, int bufferoffset, int length)
+    {
+      return IsDBNull(i) ? 0 : _dataReader.GetBytes(i, fieldOffset, buffer, bufferoffset, length);
+    }
+    long IDataRecord.GetChars(int i, long fieldoffset, char[] buffer, int bufferoffset, int length)
+    {
+      return IsDBNull(i) ? 0 : _dataReader.GetChars(i, fieldoffset, buffer, bufferoffset, length);
+    }
+    #endregion
   }
 
   /// <summary>
