@@ -70,7 +70,7 @@ namespace Csla.Wpf
       if (undo != null) undo.BeginEdit();
     }
 
-    /// <summary>Called after a save (good or failed).</summary>
+    /// <summary>Called after a good save, with the saved object as Model.</summary>
     protected virtual void OnSaved() { }
 
     /// <summary>Saves a copy of the Model with its edits applied; the saved object becomes the Model. A failure goes to Error.</summary>
@@ -84,12 +84,12 @@ namespace Csla.Wpf
         copy.ApplyEdit();
         result = (T)copy.SaveObject();
         Model = result;
+        OnSaved();
       }
       catch (Exception ex)
       {
         Error = ex;
       }
-      OnSaved();
       return result;
     }
 
