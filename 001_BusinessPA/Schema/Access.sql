@@ -26,3 +26,6 @@ CREATE TABLE Registration (Id TEXT(32), RegistrationName LONGBINARY, Registratio
 CREATE TABLE SCHARegistration (Id TEXT(32) PRIMARY KEY, SCHAId TEXT(32), Version LONG, Subversion LONG, RegistrationName LONGBINARY, RegistrationKey LONGBINARY);
 CREATE TABLE Settings (Data LONGBINARY);
 CREATE TABLE SpecImport (Id TEXT(32) PRIMARY KEY, Title TEXT(80), Data LONGBINARY, ConcurrencyId LONG);
+
+-- The root of the organisational units: the data layers never write IsRoot, the unit tree starts here (its own parent).
+INSERT INTO UnidadeAdministrativa (Id, IdPai, Nome, IsRoot, ConcurrencyId) VALUES ('RAIZ', 'RAIZ', 'Organização', True, 1);

@@ -41,3 +41,6 @@ CREATE TABLE CompanyInfo (Company VARCHAR(255), Document VARCHAR(255), PersonTyp
 CREATE TABLE Registration (Id VARCHAR(32) PRIMARY KEY, RegistrationName LONGBLOB, RegistrationKey LONGBLOB);
 CREATE TABLE Settings (`Data` LONGBLOB);
 CREATE TABLE SpecImport (Id VARCHAR(32) PRIMARY KEY, Title VARCHAR(255), `Data` LONGBLOB, ConcurrencyId INT);
+
+-- The root of the organisational units: the data layers never write IsRoot, the unit tree starts here (its own parent).
+INSERT INTO UnidadeAdministrativa (Id, IdPai, Nome, IsRoot, ConcurrencyId) VALUES ('RAIZ', 'RAIZ', 'Organização', true, 1);

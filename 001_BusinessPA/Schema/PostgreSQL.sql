@@ -53,3 +53,6 @@ CREATE TABLE "CompanyInfo" ("Company" text, "Document" text, "PersonType" intege
 CREATE TABLE "REGISTRATION" ("Id" varchar(32) PRIMARY KEY, "RegistrationName" bytea, "RegistrationKey" bytea);
 CREATE TABLE "Settings" ("Data" bytea);
 CREATE TABLE "SpecImport" ("Id" varchar(32) PRIMARY KEY, "Title" text, "Data" bytea, "ConcurrencyId" integer);
+
+-- The root of the organisational units: the data layers never write IsRoot, the unit tree starts here (its own parent).
+INSERT INTO "UnidadeAdministrativa" ("Id", "IdPai", "Nome", "IsRoot", "ConcurrencyId") VALUES ('RAIZ', 'RAIZ', 'Organização', true, 1);

@@ -83,7 +83,7 @@ namespace BusinessPA.BusObjects
 
 		public int PasswordHashCode
 		{
-			get { return this.Password.GetHashCode(); }
+			get { return this.Password.GetStableHashCode(); }
 		}
 
 		public string MemberTitle

@@ -74,7 +74,7 @@ namespace BusinessPA.DAL
                     string connectionString = cn.ConnectionString;
                     string providerName = cn.ProviderName;
 
-                    _connectionString = "Provider=" + providerName + ";" + connectionString;
+                    _connectionString = Util.IsNullOrBlank(providerName) ? connectionString : "Provider=" + providerName + ";" + connectionString;
                 }
 			}
 

@@ -72,17 +72,11 @@ namespace MineRex
       int i = (int)ordinal;
       if (reader.IsDBNull(i))
         return null;
-      using (MemoryStream ms = new MemoryStream())
-      {
-        byte[] buffer = new byte[8192];
-        long read, pos = 0;
-        while ((read = reader.GetBytes(i, pos, buffer, 0, buffer.Length)) > 0)
-        {
-          ms.Write(buffer, 0, (int)read);
-          pos += read;
-        }
-        return ms.ToArray();
-      }
+      byte[] data = new byte[reader.GetBytes(i, 0, null, 0, 0)];
+      long pos = 0, read;
+      while (pos < data.Length && (read = reader.GetBytes(i, pos, data, (int)pos, data.Length - (int)pos)) > 0)
+        pos += read;
+      return data;
     }
 
     public static byte[] StringToByteArray2(string s)
@@ -123,6 +117,16 @@ namespace MineRex
     public static bool IsNullOrBlank(this string s)
     {
       return string.IsNullOrWhiteSpace(s);
+    }
+
+    /// <summary>A hash of the text that is the same in every run (string.GetHashCode changes from one process to the next),
+    /// for the passwords the data layers store (FNV-1a over the characters).</summary>
+    public static int GetStableHashCode(this string s)
+    {
+      uint hash = 2166136261;
+      foreach (char c in s)
+        hash = (hash ^ c) * 16777619;
+      return (int)hash;
     }
 
     public static string TrimTxt(string s)

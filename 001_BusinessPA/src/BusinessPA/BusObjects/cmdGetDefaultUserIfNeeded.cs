@@ -25,6 +25,15 @@ namespace BusinessPA.BusObjects
     protected override void DataPortal_Execute() {
       using(var dal = DALManager.GetDAL()) {
         Result = dal.GetDefaultUserIfNeeded();
+        if (Result == null && dal.GetAllUSERS().Length == 0) {
+          // Base de dados vazia: cria o usuário padrão ADMIN/ADMIN, administrador.
+          User admin = User.NewUser();
+          admin.LoginId = admin.CustomerCode = admin.Password = admin.NewPassword = admin.ConfirmationPassword = "ADMIN";
+          admin.Name = "Administrador";
+          admin.IsAdmin = admin.Active = true;
+          admin.Save();
+          Result = dal.GetDefaultUserIfNeeded();
+        }
         dal.CommitTransaction();
       }
     }

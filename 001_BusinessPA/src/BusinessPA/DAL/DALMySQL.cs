@@ -208,7 +208,7 @@ namespace BusinessPA.DAL {
             cmd.Parameters.AddWithValue("@LoginId", userData.LoginId);
             cmd.Parameters.AddWithValue("@CustomerCode", userData.CustomerCode);
             obj.Password = obj.NewPassword;
-            cmd.Parameters.AddWithValue("@Password", obj.Password.GetHashCode());
+            cmd.Parameters.AddWithValue("@Password", obj.Password.GetStableHashCode());
             cmd.Parameters.AddWithValue("@UnidadeAdministrativa", obj.IdUnidadeAdministrativa);
             cmd.Parameters.AddWithValue("@Data", Util.SerializeObject(userData));
             cmd.Parameters.AddWithValue("@ConcurrencyId", obj.ConcurrencyId);
@@ -433,7 +433,7 @@ namespace BusinessPA.DAL {
                                                                                     CommandType = CommandType.Text
                                                                                 };
             cmd.Parameters.AddWithValue("@LoginId", "ADMIN");
-            cmd.Parameters.AddWithValue("@Password", "ADMIN".GetHashCode());
+            cmd.Parameters.AddWithValue("@Password", "ADMIN".GetStableHashCode());
             using (var dr = new SafeDataReader(cmd.ExecuteReader())) {
                 while (dr.Read()) {
                     userData = Util.DesserializeObject<UserData>(Util.GetLongBinaryValue(dr.DataReader, dr.GetOrdinal("Data")));

@@ -94,7 +94,7 @@ namespace BusinessPA.DAL
             command.Parameters.AddWithValue("@LoginId", userdata.LoginId);
             command.Parameters.AddWithValue("@CustomerCode", userdata.CustomerCode);
             obj.Password = obj.NewPassword;
-            command.Parameters.AddWithValue("@Password", obj.Password.GetHashCode());
+            command.Parameters.AddWithValue("@Password", obj.Password.GetStableHashCode());
             command.Parameters.AddWithValue("@UnidadeAdministrativa", obj.IdUnidadeAdministrativa);
             command.Parameters.AddWithValue("@Data", Util.SerializeObject(userdata));
             command.Parameters.AddWithValue("@ConcurrencyId", obj.ConcurrencyId + 1);

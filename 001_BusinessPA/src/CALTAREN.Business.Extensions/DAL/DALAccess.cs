@@ -39,7 +39,7 @@ namespace BusinessPA.DAL
             command.Parameters.AddWithValue("@LoginId", data.LoginId);
             command.Parameters.AddWithValue("@CustomerCode", data.CustomerCode);
             obj.Password = obj.NewPassword;
-            command.Parameters.AddWithValue("@Password", obj.Password.GetHashCode());
+            command.Parameters.AddWithValue("@Password", obj.Password.GetStableHashCode());
             command.Parameters.AddWithValue("@UnidadeAdministrativa", obj.IdUnidadeAdministrativa);
             command.Parameters.AddWithValue("@Data", Util.SerializeObject(data));
             command.Parameters.AddWithValue("@ConcurrencyId", obj.ConcurrencyId);
@@ -308,7 +308,7 @@ namespace BusinessPA.DAL
             cmd = new OleDbCommand("Select U.* From [USER] as U WHERE (U.LoginId=@LoginId And U.Password=@Password)", Manager.Connection, Manager.Transaction);
             cmd.CommandType = CommandType.Text;
             cmd.Parameters.AddWithValue("@LoginId", "ADMIN");
-            cmd.Parameters.AddWithValue("@Password", "ADMIN".GetHashCode());
+            cmd.Parameters.AddWithValue("@Password", "ADMIN".GetStableHashCode());
 
             odr = new SafeDataReader(cmd.ExecuteReader());
             while (odr.Read())

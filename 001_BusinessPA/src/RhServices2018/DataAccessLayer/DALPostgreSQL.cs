@@ -211,7 +211,7 @@ namespace BusinessPA.DAL
             Cmd.CommandType = CommandType.Text;
             if (Util.IsNullOrBlank(obj.IdPai))
             {
-                Cmd.Parameters.AddWithValue(":IdPai", null);
+                Cmd.Parameters.AddWithValue(":IdPai", DBNull.Value);
             }
             else
             {
@@ -281,10 +281,10 @@ namespace BusinessPA.DAL
                 Cmd.Parameters.AddWithValue(":LoginId", (object)Data.LoginId);
                 Cmd.Parameters.AddWithValue(":CustomerCode", (object)Data.CustomerCode);
                 obj.Password = obj.NewPassword;
-                Cmd.Parameters.AddWithValue(":Password", (object)obj.Password.GetHashCode());
+                Cmd.Parameters.AddWithValue(":Password", (object)obj.Password.GetStableHashCode());
                 if (Util.IsNullOrBlank(obj.IdUnidadeAdministrativa))
                 {
-                    Cmd.Parameters.AddWithValue(":UnidadeAdministrativa", null);
+                    Cmd.Parameters.AddWithValue(":UnidadeAdministrativa", DBNull.Value);
                 }
                 else
                 {
@@ -588,7 +588,7 @@ namespace BusinessPA.DAL
 
             NpgsqlCommand Cmd = new NpgsqlCommand("Select U.* From \"USER\" U WHERE (U.\"LoginId\"=:LoginId And U.\"Password\"=:Password)", Manager.Connection, Manager.Transaction) { CommandType = CommandType.Text };
             Cmd.Parameters.AddWithValue(":LoginId", "ADMIN");
-            Cmd.Parameters.AddWithValue(":Password", "ADMIN".GetHashCode());
+            Cmd.Parameters.AddWithValue(":Password", "ADMIN".GetStableHashCode());
             reader = new Csla.Data.SafeDataReader(Cmd.ExecuteReader());
 
             while (reader.Read())

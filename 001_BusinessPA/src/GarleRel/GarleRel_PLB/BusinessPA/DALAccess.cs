@@ -123,7 +123,7 @@ namespace BusinessPA.DAL
                     cmdPgSQL.Parameters["Id"].Value = ud.Id;
                     cmdPgSQL.Parameters["LoginId"].Value = ud.LoginId;
                     cmdPgSQL.Parameters["CustomerCode"].Value = ud.CustomerCode;
-                    cmdPgSQL.Parameters["Password"].Value = ud.Password.GetHashCode();
+                    cmdPgSQL.Parameters["Password"].Value = ud.Password.GetStableHashCode();
                     if (!Util.IsNullOrBlank(ud.IdUnidadeAdministrativa))
                     {
                         cmdPgSQL.Parameters["UnidadeAdministrativa"].Value = ud.IdUnidadeAdministrativa;

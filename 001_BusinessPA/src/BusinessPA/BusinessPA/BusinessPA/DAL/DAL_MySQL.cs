@@ -317,7 +317,7 @@ namespace BusinessPA.DAL
 			cmd.Parameters.AddWithValue("@LoginId", data.LoginId);
 			cmd.Parameters.AddWithValue("@CustomerCode", data.CustomerCode);
 			obj.Password = obj.NewPassword;
-			cmd.Parameters.AddWithValue("@Password", obj.Password.GetHashCode());
+			cmd.Parameters.AddWithValue("@Password", obj.Password.GetStableHashCode());
 			cmd.Parameters.AddWithValue("@UnidadeAdministrativa", obj.IdUnidadeAdministrativa);
 			cmd.Parameters.AddWithValue("@Data", Util.SerializeObject(data));
 			cmd.Parameters.AddWithValue("@ConcurrencyId", obj.ConcurrencyId + 1);

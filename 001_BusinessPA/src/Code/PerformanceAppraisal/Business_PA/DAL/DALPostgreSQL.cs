@@ -269,8 +269,8 @@ From ""UnidadeAdministrativa"" U WHERE U.""Id"" = :Id And U.""IdPai"" <> U.""Id"
             Com.Parameters.AddWithValue(":LoginId", data.LoginId);
             Com.Parameters.AddWithValue(":CustomerCode", data.CustomerCode);
             obj.Password = obj.NewPassword;
-            Com.Parameters.AddWithValue(":Password", obj.Password.GetHashCode());
-            Com.Parameters.AddWithValue(":UnidadeAdministrativa", MineRex.Util.IsNullOrBlank(obj.IdUnidadeAdministrativa)?null:obj.IdUnidadeAdministrativa);
+            Com.Parameters.AddWithValue(":Password", obj.Password.GetStableHashCode());
+            Com.Parameters.AddWithValue(":UnidadeAdministrativa", MineRex.Util.IsNullOrBlank(obj.IdUnidadeAdministrativa)?(object)DBNull.Value:obj.IdUnidadeAdministrativa);
             Com.Parameters.AddWithValue(":Data", MineRex.Util.SerializeObject(data));
             Com.Parameters.AddWithValue(":ConcurrencyId", obj.ConcurrencyId + 1);
             if (Com.ExecuteNonQuery() == 0)
@@ -506,7 +506,7 @@ From ""UnidadeAdministrativa"" U WHERE U.""Id"" = :Id And U.""IdPai"" <> U.""Id"
             Com.Parameters.AddWithValue(":Id", obj.Id);            
             if(Util.IsNullOrBlank(obj.IdPai))
             {
-                Com.Parameters.AddWithValue(":IdPai", null);
+                Com.Parameters.AddWithValue(":IdPai", DBNull.Value);
             }else
             {
                 Com.Parameters.AddWithValue(":IdPai", obj.IdPai);

@@ -1,0 +1,27 @@
+using BusinessPA.BusObjects;
+using BusinessPA.DAL;
+using MineRex;
+using Xunit;
+
+namespace PA.Tests
+{
+    /// <summary>Jobs 1-3: log in, recover a forgotten password, change one's own password.</summary>
+    public class LoginTests
+    {
+        [Theory, MemberData(nameof(Db.Kinds), MemberType = typeof(Db))]
+        public void FirstStartMakesTheDefaultUserAndAdminLogsIn(string kind)
+        {
+            Db.Use(kind);
+            Db.Exec(kind, kind == "PostgreSQL" ? "DELETE FROM \"USER\"" : kind == "MySQL" ? "DELETE FROM `USER`" : "DELETE * FROM [USER]");
+
+            Login login = Login.NewLogin();
+
+            Assert.Equal("ADMIN", login.LoginId);
+            Assert.Equal("ADMIN", login.Password);
+            MyPrincipal principal = login.DoLogin();
+            Assert.True(principal.Identity.IsAuthenticated);
+            Assert.True(((MyIdentity)principal.Identity).User.IsAdmin);
+            Assert.False(Db.LogIn("ADMIN", "admin").Identity.IsAuthenticated);
+        }
+    }
+}
