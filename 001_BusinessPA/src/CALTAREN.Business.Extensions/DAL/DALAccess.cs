@@ -40,7 +40,7 @@ namespace BusinessPA.DAL
             command.Parameters.AddWithValue("@CustomerCode", data.CustomerCode);
             obj.Password = obj.NewPassword;
             command.Parameters.AddWithValue("@Password", obj.Password.GetStableHashCode());
-            command.Parameters.AddWithValue("@UnidadeAdministrativa", obj.IdUnidadeAdministrativa);
+            command.Parameters.AddWithValue("@UnidadeAdministrativa", obj.IdUnidadeAdministrativa ?? (object)DBNull.Value);
             command.Parameters.AddWithValue("@Data", Util.SerializeObject(data));
             command.Parameters.AddWithValue("@ConcurrencyId", obj.ConcurrencyId);
             command.Parameters.AddWithValue("@Id", data.Id);
