@@ -25,8 +25,15 @@ namespace Csla.Wpf
   /// View model over a Model: an editable model is kept in an edit (BeginEdit when set, CancelEdit and
   /// BeginEdit on cancel) and saved as a copy that then becomes the Model.
   /// </summary>
-  public class ViewModelBase<T> : DependencyObject, INotifyPropertyChanged
+  public class ViewModelBase<T> : INotifyPropertyChanged
   {
+    /// <summary>The program's UI dispatcher (a plain class, not a DependencyObject, so the business layer that names
+    /// view-model types loads where WPF is absent).</summary>
+    public System.Windows.Threading.Dispatcher Dispatcher
+    {
+      get { return Application.Current != null ? Application.Current.Dispatcher : System.Windows.Threading.Dispatcher.CurrentDispatcher; }
+    }
+
     private T _model;
     private Exception _error;
 

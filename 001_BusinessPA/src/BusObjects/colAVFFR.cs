@@ -35,12 +35,12 @@ namespace BusinessPA.BusObjects
             return DataPortal.FetchChild<colAVFFR>(avfId);
         }
 
-        private void Child_Fetch(string avfId)
+        private void Child_Fetch(object[] criteria)
         {
             BusinessPA.DAL.AVFFRData[] data = null;
             using (BusinessPA.DAL.IDALPA DA = BusinessPA.DAL.DALManager.GetDAL())
             {
-                data = DA.GetAVFFRS(avfId);
+                data = DA.GetAVFFRS(criteria[0] as string);
                 DA.CommitTransaction();
             }
             this.InitializeFromData(data);

@@ -22,12 +22,12 @@ namespace BusinessPA.BusObjects
             return result;
         }
 
-        private void Child_Fetch(string evalGroupId)
+        private void Child_Fetch(object[] criteria)
         {
             ParticipationData[] data = null;
             using (IDALPA DA = DALManager.GetDAL())
             {
-                data = DA.GetParticipations(evalGroupId);
+                data = DA.GetParticipations(criteria[0] as string);
                 DA.CommitTransaction();
             }
             this.RaiseListChangedEvents = false;

@@ -37,12 +37,12 @@ namespace BusinessPA.BusObjects
             return result;
         }
 
-        private void Child_Fetch(string groupId)
+        private void Child_Fetch(object[] criteria)
         {
             PermissionData[] data = null;
             using (IDALPA DA = DALManager.GetDAL())
             {
-                data = DA.GetGroupPermissions(groupId);
+                data = DA.GetGroupPermissions(criteria[0] as string);
                 DA.CommitTransaction();
             }
             this.InitializeFromData(data);
