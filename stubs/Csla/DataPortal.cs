@@ -22,6 +22,13 @@ namespace Csla
       (obj as Core.BusinessBase)?.MarkPortal(isNew);
     }
 
+    // old before the fetch (a fetch that finds nothing may mark the object new), clean after it unless it did
+    private static void Fetched(object obj)
+    {
+      var bo = obj as Core.BusinessBase;
+      if (bo != null && !bo.IsNew) bo.MarkPortal(false);
+    }
+
     private static MethodInfo Find(Type type, string name, int parameterCount)
     {
       for (; type != null; type = type.BaseType)
@@ -67,8 +74,9 @@ namespace Csla
     public static T Fetch<T>(object criteria)
     {
       T obj = New<T>(false);
-      Call(obj, "DataPortal_Fetch", new object[] { criteria });
       Mark(obj, false);
+      Call(obj, "DataPortal_Fetch", new object[] { criteria });
+      Fetched(obj);
       return obj;
     }
 
@@ -108,8 +116,9 @@ namespace Csla
     public static T FetchChild<T>(params object[] parameters)
     {
       T obj = New<T>(true);
-      Invoke(obj, "Child_Fetch", parameters);
       Mark(obj, false);
+      Invoke(obj, "Child_Fetch", parameters);
+      Fetched(obj);
       return obj;
     }
 

@@ -102,7 +102,7 @@ namespace BusinessPA.BusObjects
         public static readonly PropertyInfo<PersonType> PersonTypeProperty =
         RegisterProperty<PersonType>(new PropertyInfo<PersonType>("PersonType", "Tipo de pessoa", PersonType.Legal));
         public static readonly PropertyInfo<byte[]> ImageDataProperty =
-        RegisterProperty<byte[]>(new PropertyInfo<byte[]>("ImageDataProperty", "Imagem", null));
+        RegisterProperty<byte[]>(new PropertyInfo<byte[]>("ImageData", "Imagem", null));
         public static readonly PropertyInfo<int> ConcurrencyIdProperty =
         RegisterProperty<int>(new PropertyInfo<int>("ConcurrencyId"));
 
