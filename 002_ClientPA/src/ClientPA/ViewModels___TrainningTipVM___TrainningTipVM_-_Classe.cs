@@ -64,7 +64,7 @@ namespace ClientPA.ViewModels
         {
             try
             {
-                Process.Start(Link);
+                Process.Start(new ProcessStartInfo(Link) { UseShellExecute = true });
             }
             catch (Exception ex)
             {

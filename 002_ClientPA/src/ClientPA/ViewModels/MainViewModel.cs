@@ -744,7 +744,7 @@ namespace ClientPA.ViewModels
             {
                 string FilenamePath = Util.App.CommonAppData.ApplicationFolderPath + @"\Manuais" + @"\" + "LorsavanEvaluator.pdf"; 
                 if(System.IO.File.Exists(FilenamePath))
-                    Process.Start(FilenamePath);
+                    Process.Start(new ProcessStartInfo(FilenamePath) { UseShellExecute = true });
                 else
                     Util.MessageBox("Erro: não foi possível encontrar o arquivo de ajuda. Reinstale o programa para que ele seja recriado.", 
                         Util.App.Title,
@@ -1204,7 +1204,7 @@ namespace ClientPA.ViewModels
         {
             try
             {
-                Process.Start("http://www.vendor.example/evaluator/videos.shtml");
+                Process.Start(new ProcessStartInfo("http://www.vendor.example/evaluator/videos.shtml") { UseShellExecute = true });
             }
             catch (Exception e)
             {
