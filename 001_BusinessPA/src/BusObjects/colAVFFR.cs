@@ -46,6 +46,16 @@ namespace BusinessPA.BusObjects
             this.InitializeFromData(data);
         }
 
+        public void AddItem(AVFFR item)
+        {
+            this.InsertItem(this.Count, item);
+        }
+
+        public void RemoveWithoutDeletion(AVFFR item)
+        {
+            this.Items.Remove(item);
+        }
+
         public void MarkMeAsChild()
         {
             _isChild = true;

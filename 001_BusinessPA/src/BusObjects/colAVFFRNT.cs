@@ -24,6 +24,11 @@ namespace BusinessPA.BusObjects
             return result;
         }
 
+        public void AddItem(AVFFRNT item)
+        {
+            this.InsertItem(this.Count, item);
+        }
+
         public void MarkMeAsChild()
         {
             _isChild = true;
