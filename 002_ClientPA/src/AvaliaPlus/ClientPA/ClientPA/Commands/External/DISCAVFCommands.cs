@@ -18,7 +18,6 @@ using System.Windows;
 using Csla.Wpf;
 using ClientPA.Reports;
 using System.IO;
-using WFRptViewer;
 
 namespace ClientPA.ViewModels
 {
