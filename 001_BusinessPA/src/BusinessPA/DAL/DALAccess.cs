@@ -15,7 +15,7 @@ namespace BusinessPA.DAL
     {
         public EVALData Fetch_EVAL(string ideval)
         {
-            OleDbCommand cmd = new OleDbCommand("Select E.*,S.SCHADocId, S.Data as SData From EVAL As E Left Join SCHA As S On (E.Id=@Id AND E.SCHAId=S.Id)",
+            OleDbCommand cmd = new OleDbCommand("Select E.*,S.SCHADocId, S.Data as SData From EVAL As E Left Join SCHA As S On (E.SCHAId=S.Id) Where E.Id=@Id",
                 Manager.Connection, Manager.Transaction)
                 { CommandType = System.Data.CommandType.Text };
             cmd.Parameters.AddWithValue("@Id", ideval);

@@ -242,10 +242,11 @@ namespace BusinessPA.DAL
             cmd.CommandType = CommandType.Text;
             SafeDataReader reader = new SafeDataReader(cmd.ExecuteReader());
 
-            MySqlCommand cmd2 = new MySqlCommand(QueryStatement2, Manager.Connection, Manager.Transaction);
+            MySqlCommand cmd2 = new MySqlCommand(QueryStatement2, new MySqlConnection(GetConnectionString()));
+            cmd2.Connection.Open();
             cmd2.Parameters.AddWithValue("@EvalId", EvalId);
             cmd2.CommandType = CommandType.Text;
-            SafeDataReader deniedReader = new SafeDataReader(cmd2.ExecuteReader());
+            SafeDataReader deniedReader = new SafeDataReader(cmd2.ExecuteReader(CommandBehavior.CloseConnection));
 
 
             bool more = deniedReader.Read();
@@ -255,6 +256,8 @@ namespace BusinessPA.DAL
 
             if (!reader.Read())
             {
+                reader.Close();
+                deniedReader.Close();
                 AVFFRNTUses = null;
                 return evalGroups.ToArray();
             }
@@ -442,6 +445,7 @@ namespace BusinessPA.DAL
                 }
             }
 
+            reader.Close();
             AVFFRNTUses = evalNotes.ToArray();
             
             return evalGroups.ToArray();
@@ -597,7 +601,7 @@ namespace BusinessPA.DAL
             SafeDataReader reader;
             EVALData eval;
 
-            selectCmd = new MySqlCommand("Select Distinct E.Id, E.Title, E.ConcurrencyId From EVAL as E, EvalGroup as EG, Participation as P WHERE P.UserParticipantId=@UserId And P.UR > 0 And P.EvalGroupId=EG.Id And EG.EvalId=E.Id And E.Suspended=false And ((IF(E.StartDate is null,true, false) OR DateDiff('d',IF(E.StartDate is null, @UTCDate, E.StartDate), @UTCDate) >=0) AND (IF(E.EndDate is null,true, false) OR DateDiff('d',@UTCDate,IF(E.EndDate is null, @UTCDate, E.EndDate)) >=0)) Order By E.Title", Manager.Connection, Manager.Transaction);
+            selectCmd = new MySqlCommand("Select Distinct E.Id, E.Title, E.ConcurrencyId From EVAL as E, EvalGroup as EG, Participation as P WHERE P.UserParticipantId=@UserId And P.UR > 0 And P.EvalGroupId=EG.Id And EG.EvalId=E.Id And E.Suspended=false And ((IF(E.StartDate is null,true, false) OR DateDiff(@UTCDate, IF(E.StartDate is null, @UTCDate, E.StartDate)) >=0) AND (IF(E.EndDate is null,true, false) OR DateDiff(IF(E.EndDate is null, @UTCDate, E.EndDate), @UTCDate) >=0)) Order By E.Title", Manager.Connection, Manager.Transaction);
             selectCmd.CommandType = CommandType.Text;
             selectCmd.Parameters.AddWithValue("@UserId", UserId);
             selectCmd.Parameters.AddWithValue("@UTCDate", DateTime.Now.Date.ToUniversalTime());

@@ -218,6 +218,7 @@ namespace BusinessPA.DAL
                 d.ConcurrencyId = SDR.GetInt32("ConcurrencyId");
                 list.Add(d);
             }
+            SDR.Close();
 
             return list.ToArray();
 

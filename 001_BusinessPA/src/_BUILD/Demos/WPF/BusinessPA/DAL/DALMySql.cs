@@ -201,7 +201,7 @@ namespace BusinessPA.DAL
         public EVALData Fetch_EVAL(string ideval)
         {
             MySqlCommand cm;
-            cm = new MySqlCommand("Select E.*,S.SCHADocId, S.Data SData From EVAL As E Left Join SCHA As S On (E.Id=@Id AND E.SCHAId=S.Id)", Manager.Connection, Manager.Transaction);
+            cm = new MySqlCommand("Select E.*,S.SCHADocId, S.Data SData From EVAL As E Left Join SCHA As S On (E.SCHAId=S.Id) Where E.Id=@Id", Manager.Connection, Manager.Transaction);
 
             cm.CommandType = CommandType.Text;
             cm.Parameters.AddWithValue("@Id", ideval);
