@@ -25,10 +25,12 @@ namespace Csla
   [Serializable]
   public class PropertyInfo<T> : Core.IPropertyInfo
   {
-    public PropertyInfo(string name) : this(name, null, default(T), RelationshipTypes.None) { }
-    public PropertyInfo(string name, string friendlyName) : this(name, friendlyName, default(T), RelationshipTypes.None) { }
+    // As in CSLA, a string property registered without a default value defaults to the empty string.
+    static T NoDefault { get { return typeof(T) == typeof(string) ? (T)(object)string.Empty : default(T); } }
+    public PropertyInfo(string name) : this(name, null, NoDefault, RelationshipTypes.None) { }
+    public PropertyInfo(string name, string friendlyName) : this(name, friendlyName, NoDefault, RelationshipTypes.None) { }
     public PropertyInfo(string name, string friendlyName, T defaultValue) : this(name, friendlyName, defaultValue, RelationshipTypes.None) { }
-    public PropertyInfo(string name, string friendlyName, RelationshipTypes relationship) : this(name, friendlyName, default(T), relationship) { }
+    public PropertyInfo(string name, string friendlyName, RelationshipTypes relationship) : this(name, friendlyName, NoDefault, relationship) { }
     public PropertyInfo(string name, string friendlyName, T defaultValue, RelationshipTypes relationship)
     {
       Name = name;
