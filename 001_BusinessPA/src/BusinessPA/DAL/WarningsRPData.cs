@@ -13,7 +13,7 @@ namespace BusinessPA.DAL
         public EVALData Eval { get; set; }
         public EvalGroupData[] EvalgroupsData;
         public AVFFRNTUseData[] m_Notas;
-        public AVFFRNTUseData[] Notas { get { return m_Notas; } }
+        public AVFFRNTUseData[] Notas { get { return m_Notas; } set { m_Notas = value; } }
         public DeniedAVFData[] DeniedAvfs;
         public AVFData[] AllowedAVFs { get; set; }
 

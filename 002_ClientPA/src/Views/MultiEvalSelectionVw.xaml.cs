@@ -1,0 +1,12 @@
+using System.Windows;
+
+namespace ClientPA.Views
+{
+    public partial class MultiEvalSelectionVw : Window
+    {
+        public MultiEvalSelectionVw()
+        {
+            InitializeComponent();
+        }
+    }
+}
