@@ -34,7 +34,7 @@ namespace CrystalDecisions.Windows.Forms
         {
           body = "<p>Erro ao processar o relatório: " + WebUtility.HtmlEncode(ex.Message) + "</p>";
         }
-        m_Browser.DocumentText = "<html><head><meta http-equiv=\"Content-Type\" content=\"text/html; charset=utf-8\"><style>body{font-family:Segoe UI,Arial;font-size:9pt}" +
+        m_Browser.DocumentText = "<html><head><meta http-equiv=\"X-UA-Compatible\" content=\"IE=edge\"><meta http-equiv=\"Content-Type\" content=\"text/html; charset=utf-8\"><style>body{font-family:Segoe UI,Arial;font-size:9pt}" +
           " table{border-collapse:collapse;margin-bottom:8px} td,th{border:1px solid #bbb;padding:2px 4px;vertical-align:top}</style></head><body>" + body + "</body></html>";
       }
     }

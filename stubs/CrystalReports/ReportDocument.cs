@@ -64,7 +64,7 @@ namespace CrystalDecisions.CrystalReports.Engine
           if (pi == null)
             throw new InvalidOperationException("O campo '" + f.Name + "' do relatório não existe na fonte de dados.");
           object v = pi.GetValue(row);
-          sb.Append("<td>").Append(v is byte[] img ? "<img src=\"data:image;base64," + Convert.ToBase64String(img) + "\">"
+          sb.Append("<td>").Append(v is byte[] img ? "<img src=\"data:image/png;base64," + Convert.ToBase64String(img) + "\">"
             : WebUtility.HtmlEncode(v is float || v is double ? Convert.ToDouble(v).ToString("0.##") : v is DateTime d ? d.ToString("d") : Convert.ToString(v)).Replace("\n", "<br>"))
             .Append("</td>");
         }

@@ -176,7 +176,7 @@ namespace Microsoft.Reporting.WinForms
     internal string RenderHtml()
     {
       XElement def = Load(m_Resource);
-      var sb = new StringBuilder("<html><head><meta http-equiv=\"Content-Type\" content=\"text/html; charset=utf-8\"><style>" +
+      var sb = new StringBuilder("<html><head><meta http-equiv=\"X-UA-Compatible\" content=\"IE=edge\"><meta http-equiv=\"Content-Type\" content=\"text/html; charset=utf-8\"><style>" +
         "body{font-family:Segoe UI,Arial;font-size:9pt} table{border-collapse:collapse} td,th{border:1px solid #bbb;padding:2px 4px;vertical-align:top}" +
         " .bar{background:#4a7ebb;height:10px;display:inline-block}</style></head><body>");
       sb.Append("<h3>").Append(WebUtility.HtmlEncode(DisplayName)).Append("</h3>");
@@ -202,7 +202,7 @@ namespace Microsoft.Reporting.WinForms
           case "Image":
             byte[] img = Eval((string)item.Element(Rd("Value")), sc) as byte[];
             if (img != null && img.Length > 0)
-              sb.Append("<img src=\"data:image;base64,").Append(Convert.ToBase64String(img)).Append("\">");
+              sb.Append("<img src=\"data:image/png;base64,").Append(Convert.ToBase64String(img)).Append("\">");
             break;
           case "Table":
             Table(sb, item, sc);
@@ -217,27 +217,49 @@ namespace Microsoft.Reporting.WinForms
       }
     }
 
+    /// <summary>A table: its header, then for each group (TableGroups, first level) the group's header, detail rows
+    /// and footer, then its footer.</summary>
     void Table(StringBuilder sb, XElement table, Scope sc)
     {
       Scope inner = Region(table, sc);
+      var all = inner.Rows.Cast<object>().ToList();
+      XElement group = table.Elements(Rd("TableGroups")).Elements(Rd("TableGroup")).FirstOrDefault();
+      var keys = group == null ? new List<string>() : group.Descendants(Rd("GroupExpression")).Select(e => (string)e).ToList();
+      var groups = all.GroupBy(r => string.Join("\u0001", keys.Select(k => Text(Eval(k, With(inner, all, r)))))).ToList();
       sb.Append("<table>");
-      foreach (XElement part in new[] { "Header", "Details", "Footer" }.Select(n => table.Element(Rd(n))).Where(p => p != null))
+      TableRows(sb, table.Element(Rd("Header")), "th", With(inner, all, all.FirstOrDefault()));
+      foreach (var g in groups)
       {
-        var rows = part.Name.LocalName == "Details" ? inner.Rows.Cast<object>() : new object[] { inner.Rows.Count > 0 ? inner.Rows[0] : null };
+        var rows = g.ToList();
+        TableRows(sb, group == null ? null : group.Element(Rd("Header")), "th", With(inner, rows, rows[0]));
         foreach (object row in rows)
-          foreach (XElement tr in part.Element(Rd("TableRows")).Elements(Rd("TableRow")))
-          {
-            sb.Append("<tr>");
-            foreach (XElement cell in tr.Element(Rd("TableCells")).Elements(Rd("TableCell")))
-            {
-              sb.Append(part.Name.LocalName == "Header" ? "<th>" : "<td>");
-              Items(sb, cell, new Scope { Definition = inner.Definition, Data = inner.Data, Parameters = inner.Parameters, Rows = inner.Rows, DataSet = inner.DataSet, Row = row });
-              sb.Append(part.Name.LocalName == "Header" ? "</th>" : "</td>");
-            }
-            sb.Append("</tr>");
-          }
+          TableRows(sb, table.Element(Rd("Details")), "td", With(inner, rows, row));
+        TableRows(sb, group == null ? null : group.Element(Rd("Footer")), "td", With(inner, rows, rows[0]));
       }
+      TableRows(sb, table.Element(Rd("Footer")), "td", With(inner, all, all.FirstOrDefault()));
       sb.Append("</table>");
+    }
+
+    void TableRows(StringBuilder sb, XElement part, string tag, Scope sc)
+    {
+      if (part == null)
+        return;
+      foreach (XElement tr in part.Element(Rd("TableRows")).Elements(Rd("TableRow")))
+      {
+        sb.Append("<tr>");
+        foreach (XElement cell in tr.Element(Rd("TableCells")).Elements(Rd("TableCell")))
+        {
+          sb.Append("<" + tag + ">");
+          Items(sb, cell, sc);
+          sb.Append("</" + tag + ">");
+        }
+        sb.Append("</tr>");
+      }
+    }
+
+    static Scope With(Scope sc, IList rows, object row)
+    {
+      return new Scope { Definition = sc.Definition, Data = sc.Data, Parameters = sc.Parameters, DataSet = sc.DataSet, Rows = rows, Row = row };
     }
 
     /// <summary>A chart as a table: one line per category, one bar per series value.</summary>
@@ -247,8 +269,8 @@ namespace Microsoft.Reporting.WinForms
       string category = (string)chart.Descendants(Rd("GroupExpression")).First();
       var labels = chart.Descendants(Rd("StaticMember")).Select(m => (string)m.Element(Rd("Label"))).ToList();
       var values = chart.Element(Rd("ChartData")).Elements(Rd("ChartSeries")).Select(s => (string)s.Descendants(Rd("Value")).First()).ToList();
-      var groups = inner.Rows.Cast<object>().GroupBy(r => Text(Eval(category, new Scope { Definition = inner.Definition, Data = inner.Data, Parameters = inner.Parameters, DataSet = inner.DataSet, Row = r }))).ToList();
-      var points = groups.Select(g => values.Select(v => Convert.ToDouble(Eval(v, new Scope { Definition = inner.Definition, Data = inner.Data, Parameters = inner.Parameters, DataSet = inner.DataSet, Rows = g.ToList(), Row = g.First() }) ?? 0.0)).ToList()).ToList();
+      var groups = inner.Rows.Cast<object>().GroupBy(r => Text(Eval(category, With(inner, inner.Rows, r)))).ToList();
+      var points = groups.Select(g => values.Select(v => Convert.ToDouble(Eval(v, With(inner, g.ToList(), g.First())) ?? 0.0)).ToList()).ToList();
       double max = points.SelectMany(p => p).DefaultIfEmpty(0).Max();
       sb.Append("<table><tr><th>").Append(Text((string)chart.Element(Rd("Title")))).Append("</th><th>");
       sb.Append(string.Join(" / ", labels.Select(Text))).Append("</th></tr>");
