@@ -98,8 +98,6 @@ namespace ClientPA.ViewModels
         #endregion
 
         #region Helpers
-        EvalGroupData g { get { return CurGroup; } }
-        ParticipationData p { get { return CurEvaluated; } }
         IEnumerable<ParticipationData> Evaluateds { get { return Data.EvalgroupsData.SelectMany(x => x.Participations).Where(x => x.IsEvaluated); } }
         static string Person(ParticipationData x) { return x.UserParticipantId.IsNullOrBlank() ? x.NonUserParticipantId : x.UserParticipantId; }
 
@@ -108,7 +106,7 @@ namespace ClientPA.ViewModels
         {
             var medias = Evaluateds.Select(x => new { x, m = x.MediaDeAvaliadoresPrincEmFatorNoAvaliado(fator)?.Media }).Where(o => o.m != null).ToList();
             float? best = pick(medias.Select(o => o.m));
-            return best != null && medias.Any(o => o.m == best && Person(o.x) == Person(p));
+            return best != null && medias.Any(o => o.m == best && Person(o.x) == Person(CurEvaluated));
         }
         #endregion
 
@@ -116,60 +114,60 @@ namespace ClientPA.ViewModels
         public bool Execute(ExecuteDelegate function) { return function(); }
 
         // Evaluated scope
-        public float? MaxNotaEmAvaliadoNoGrupo() { return p.MaxNotaEmAvaliadoNoGrupo; }
-        public float? MinNotaEmAvaliadoNoGrupo() { return p.MinNotaEmAvaliadoNoGrupo; }
-        public bool AvaliadoEMaiorNoFatorNoGrupo(string fator) { return g.MaioresAvaliadosPorFator.Any(kv => kv.Key == fator && kv.Value == p.Id); }
-        public bool AvaliadoEMenorNoFatorNoGrupo(string fator) { return g.MenoresAvaliadosPorFator.Any(kv => kv.Key == fator && kv.Value == p.Id); }
+        public float? MaxNotaEmAvaliadoNoGrupo() { return CurEvaluated.MaxNotaEmAvaliadoNoGrupo; }
+        public float? MinNotaEmAvaliadoNoGrupo() { return CurEvaluated.MinNotaEmAvaliadoNoGrupo; }
+        public bool AvaliadoEMaiorNoFatorNoGrupo(string fator) { return CurGroup.MaioresAvaliadosPorFator.Any(kv => kv.Key == fator && kv.Value == CurEvaluated.Id); }
+        public bool AvaliadoEMenorNoFatorNoGrupo(string fator) { return CurGroup.MenoresAvaliadosPorFator.Any(kv => kv.Key == fator && kv.Value == CurEvaluated.Id); }
         public bool AvaliadoEMaiorNoFatorNaOrg(string fator) { return EvaluatedHasOrgAverage(fator, Enumerable.Max); }
         public bool AvaliadoEMenorNoFatorNaOrg(string fator) { return EvaluatedHasOrgAverage(fator, Enumerable.Min); }
-        public bool AvaliadoTemMaiorPontuacaoNoGrupo() { return p.AvaliadoTemMaiorPontuacaoNoGrupo(); }
-        public bool AvaliadoTemMenorPontuacaoNoGrupo() { return p.AvaliadoTemMenorPontuacaoNoGrupo(); }
-        public double? PontuacaoDeAvaliadoNoGrupo() { return p.PontuacaoDeAvaliadoNoGrupo ?? 0; }
-        public float? NotaDeAutoAvalEmFator(string fator) { return p.NotaDeAutoAvalEmFator(fator); }
-        public float? MediaDeAvaliadoresPrincEmFatorNoAvaliado(string fator) { return p.MediaDeAvaliadoresPrincEmFatorNoAvaliado(fator)?.Media; }
-        public float? MediaDeAvaliadoresAuxEmFatorNoAvaliado(string fator) { return p.MediaDeAvaliadoresAuxEmFatorNoAvaliado(fator)?.Media; }
-        public float? MediaDoAvaliadoEmFatorNoGrupo(string fator) { return p.MediaDoAvaliadoEmFatorNoGrupo(fator)?.Media; }
-        public float? MediaDeAvaliadoEmFator(string fator) { return p.MediasDeAvaliadoEmFator.TryGetValue(fator, out float? v) ? v : null; }
-        public float? MediaDeAutoavaliacoesDeAvaliado() { return p.MediaDeAutoavaliacoesDeAvaliado; }
-        public float? MinMediaDoAvaliadoNoGrupo() { return p.MinMediaDoAvaliadoNoGrupo?.Media; }
-        public float? MaxMediaDoAvaliadoNoGrupo() { return p.MaxMediaDoAvaliadoNoGrupo?.Media; }
-        public float? MediaDeAvaliadoresPrincNoAvaliado() { return p.MediaDeAvaliadoresPrincNoAvaliado; }
-        public float? MediaDeAvaliadoresAuxNoAvaliado() { return p.MediaDeAvaliadoresAuxNoAvaliado; }
-        public bool EFatorDaMinMediaDoAvaliadoNoGrupo(string fator) { return p.EFatorDaMinMediaDoAvaliadoNoGrupo(fator) == true; }
-        public bool EFatorDaMaxMediaDoAvaliadoNoGrupo(string fator) { return p.EFatorDaMaxMediaDoAvaliadoNoGrupo(fator) == true; }
-        public float? MinNotaDeAutoAval() { return p.MinNotaDeAutoAval; }
-        public float? MaxNotaDeAutoAval() { return p.MaxNotaDeAutoAval; }
-        public bool EFatorDaMinNotaDeAutoAval(string fator) { return p.EFatorDaMinNotaDeAutoAval(fator) == true; }
-        public bool EFatorDaMaxNotaDeAutoAval(string fator) { return p.EFatorDaMaxNotaDeAutoAval(fator) == true; }
+        public bool AvaliadoTemMaiorPontuacaoNoGrupo() { return CurEvaluated.AvaliadoTemMaiorPontuacaoNoGrupo(); }
+        public bool AvaliadoTemMenorPontuacaoNoGrupo() { return CurEvaluated.AvaliadoTemMenorPontuacaoNoGrupo(); }
+        public double? PontuacaoDeAvaliadoNoGrupo() { return CurEvaluated.PontuacaoDeAvaliadoNoGrupo ?? 0; }
+        public float? NotaDeAutoAvalEmFator(string fator) { return CurEvaluated.NotaDeAutoAvalEmFator(fator); }
+        public float? MediaDeAvaliadoresPrincEmFatorNoAvaliado(string fator) { return CurEvaluated.MediaDeAvaliadoresPrincEmFatorNoAvaliado(fator)?.Media; }
+        public float? MediaDeAvaliadoresAuxEmFatorNoAvaliado(string fator) { return CurEvaluated.MediaDeAvaliadoresAuxEmFatorNoAvaliado(fator)?.Media; }
+        public float? MediaDoAvaliadoEmFatorNoGrupo(string fator) { return CurEvaluated.MediaDoAvaliadoEmFatorNoGrupo(fator)?.Media; }
+        public float? MediaDeAvaliadoEmFator(string fator) { return CurEvaluated.MediasDeAvaliadoEmFator.TryGetValue(fator, out float? v) ? v : null; }
+        public float? MediaDeAutoavaliacoesDeAvaliado() { return CurEvaluated.MediaDeAutoavaliacoesDeAvaliado; }
+        public float? MinMediaDoAvaliadoNoGrupo() { return CurEvaluated.MinMediaDoAvaliadoNoGrupo?.Media; }
+        public float? MaxMediaDoAvaliadoNoGrupo() { return CurEvaluated.MaxMediaDoAvaliadoNoGrupo?.Media; }
+        public float? MediaDeAvaliadoresPrincNoAvaliado() { return CurEvaluated.MediaDeAvaliadoresPrincNoAvaliado; }
+        public float? MediaDeAvaliadoresAuxNoAvaliado() { return CurEvaluated.MediaDeAvaliadoresAuxNoAvaliado; }
+        public bool EFatorDaMinMediaDoAvaliadoNoGrupo(string fator) { return CurEvaluated.EFatorDaMinMediaDoAvaliadoNoGrupo(fator) == true; }
+        public bool EFatorDaMaxMediaDoAvaliadoNoGrupo(string fator) { return CurEvaluated.EFatorDaMaxMediaDoAvaliadoNoGrupo(fator) == true; }
+        public float? MinNotaDeAutoAval() { return CurEvaluated.MinNotaDeAutoAval; }
+        public float? MaxNotaDeAutoAval() { return CurEvaluated.MaxNotaDeAutoAval; }
+        public bool EFatorDaMinNotaDeAutoAval(string fator) { return CurEvaluated.EFatorDaMinNotaDeAutoAval(fator) == true; }
+        public bool EFatorDaMaxNotaDeAutoAval(string fator) { return CurEvaluated.EFatorDaMaxNotaDeAutoAval(fator) == true; }
 
         // Group scope
-        public float? MinMediaDeAvaliadoresPrincNoGrupo() { return g.MinMediaDeAvaliadoresPrincNoGrupo?.Media; }
-        public float? MaxMediaDeAvaliadoresPrincNoGrupo() { return g.MaxMediaDeAvaliadoresPrincNoGrupo?.Media; }
-        public float? MinMediaDeAvaliadosEmFatorNoGrupo(string fator) { return g.MinMediaDeAvaliadosNoFator(fator)?.Media; }
-        public float? MaxMediaDeAvaliadosEmFatorNoGrupo(string fator) { return g.MaxMediaDeAvaliadosNoFator(fator)?.Media; }
-        public bool EFatorDaMinMediaDeAvaliadoresPrincNoGrupo(string fator) { return g.EFatorDaMinMediaDeAvaliadoresPrincNoGrupo(fator) == true; }
-        public bool EFatorDaMaxMediaDeAvaliadoresPrincNoGrupo(string fator) { return g.EFatorDaMaxMediaDeAvaliadoresPrincNoGrupo(fator) == true; }
-        public double? MaiorPontuacaoDeAvaliadosNoGrupo() { return g.MaiorPontuacaoGrupo; }
-        public double? MenorPontuacaoDeAvaliadosNoGrupo() { return g.MenorPontuacaoGrupo; }
-        public float? MinNotaDeAvaliadoresPrincEmFatorNoGrupo(string fator) { return g.MinNotaDeAvaliadoresPrincEmFatorNoGrupo(fator); }
-        public float? MaxNotaDeAvaliadoresPrincEmFatorNoGrupo(string fator) { return g.MaxNotaDeAvaliadoresPrincEmFatorNoGrupo(fator); }
-        public float? MediaDeAvaliadoresPrincEmFatorNoGrupo(string fator) { return g.MediaDeAvaliadoresPrincEmFatorNoGrupo(fator)?.Media; }
-        public float? MediaDeAvaliadoresAuxEmFatorNoGrupo(string fator) { return g.MediaDeAvaliadoresAuxEmFatorNoGrupo(fator); }
-        public float? MediaDeAvaliadoresEmFatorNoGrupo(string fator) { return g.MediaDeAvaliadoresEmFatorNoGrupo(fator); }
-        public float? MediaDeNotasDeAvaliadoresPrincNoGrupo() { return g.MediaDeNotasDeAvaliadoresPrincNoGrupo; }
-        public float? MediaDeNotasDeAvaliadoresNoGrupo() { return g.MediaDeNotasDeAvaliadoresNoGrupo; }
-        public float? MediaDeNotasDeAvaliadoresAuxNoGrupo() { return g.MediaDeNotasDeAvaliadoresAuxNoGrupo; }
-        public float? MinNotaDeAvaliadoresPrincNoGrupo() { return g.MinNotaDeAvaliadoresPrincNoGrupo; }
-        public float? MaxNotaDeAvaliadoresPrincNoGrupo() { return g.MaxNotaDeAvaliadoresPrincNoGrupo; }
-        public bool EFatorDaMinNotaDeAvaliadoresPrincNoGrupo(string fator) { return g.EFatorDaMinNotaDeAvaliadoresPrincNoGrupo(fator) == true; }
-        public bool EFatorDaMaxNotaDeAvaliadoresPrincNoGrupo(string fator) { return g.EFatorDaMaxNotaDeAvaliadoresPrincNoGrupo(fator) == true; }
-        public int? NumeroDeAvaliadosNoGrupo() { return g.NumeroDeAvaliadosNoGrupo; }
-        public int? NumeroDeAvaliadoresAuxNoGrupo() { return g.NumeroDeAvaliadoresAuxNoGrupo; }
-        public int? NumeroDeAvaliadoresPrincNoGrupo() { return g.NumeroDeAvaliadoresPrincNoGrupo; }
-        public float? MaxMediaDeAvaliadoresAuxNoGrupo() { return g.MaxMediaDeAvaliadoresAuxNoGrupo; }
-        public float? MinMediaDeAvaliadoresAuxNoGrupo() { return g.MinMediaDeAvaliadoresAuxNoGrupo; }
-        public float? MaxMediaDeAvaliadoresNoGrupo() { return g.MaxMediaDeAvaliadoresNoGrupo; }
-        public float? MinMediaDeAvaliadoresNoGrupo() { return g.MinMediaDeAvaliadoresNoGrupo; }
+        public float? MinMediaDeAvaliadoresPrincNoGrupo() { return CurGroup.MinMediaDeAvaliadoresPrincNoGrupo?.Media; }
+        public float? MaxMediaDeAvaliadoresPrincNoGrupo() { return CurGroup.MaxMediaDeAvaliadoresPrincNoGrupo?.Media; }
+        public float? MinMediaDeAvaliadosEmFatorNoGrupo(string fator) { return CurGroup.MinMediaDeAvaliadosNoFator(fator)?.Media; }
+        public float? MaxMediaDeAvaliadosEmFatorNoGrupo(string fator) { return CurGroup.MaxMediaDeAvaliadosNoFator(fator)?.Media; }
+        public bool EFatorDaMinMediaDeAvaliadoresPrincNoGrupo(string fator) { return CurGroup.EFatorDaMinMediaDeAvaliadoresPrincNoGrupo(fator) == true; }
+        public bool EFatorDaMaxMediaDeAvaliadoresPrincNoGrupo(string fator) { return CurGroup.EFatorDaMaxMediaDeAvaliadoresPrincNoGrupo(fator) == true; }
+        public double? MaiorPontuacaoDeAvaliadosNoGrupo() { return CurGroup.MaiorPontuacaoGrupo; }
+        public double? MenorPontuacaoDeAvaliadosNoGrupo() { return CurGroup.MenorPontuacaoGrupo; }
+        public float? MinNotaDeAvaliadoresPrincEmFatorNoGrupo(string fator) { return CurGroup.MinNotaDeAvaliadoresPrincEmFatorNoGrupo(fator); }
+        public float? MaxNotaDeAvaliadoresPrincEmFatorNoGrupo(string fator) { return CurGroup.MaxNotaDeAvaliadoresPrincEmFatorNoGrupo(fator); }
+        public float? MediaDeAvaliadoresPrincEmFatorNoGrupo(string fator) { return CurGroup.MediaDeAvaliadoresPrincEmFatorNoGrupo(fator)?.Media; }
+        public float? MediaDeAvaliadoresAuxEmFatorNoGrupo(string fator) { return CurGroup.MediaDeAvaliadoresAuxEmFatorNoGrupo(fator); }
+        public float? MediaDeAvaliadoresEmFatorNoGrupo(string fator) { return CurGroup.MediaDeAvaliadoresEmFatorNoGrupo(fator); }
+        public float? MediaDeNotasDeAvaliadoresPrincNoGrupo() { return CurGroup.MediaDeNotasDeAvaliadoresPrincNoGrupo; }
+        public float? MediaDeNotasDeAvaliadoresNoGrupo() { return CurGroup.MediaDeNotasDeAvaliadoresNoGrupo; }
+        public float? MediaDeNotasDeAvaliadoresAuxNoGrupo() { return CurGroup.MediaDeNotasDeAvaliadoresAuxNoGrupo; }
+        public float? MinNotaDeAvaliadoresPrincNoGrupo() { return CurGroup.MinNotaDeAvaliadoresPrincNoGrupo; }
+        public float? MaxNotaDeAvaliadoresPrincNoGrupo() { return CurGroup.MaxNotaDeAvaliadoresPrincNoGrupo; }
+        public bool EFatorDaMinNotaDeAvaliadoresPrincNoGrupo(string fator) { return CurGroup.EFatorDaMinNotaDeAvaliadoresPrincNoGrupo(fator) == true; }
+        public bool EFatorDaMaxNotaDeAvaliadoresPrincNoGrupo(string fator) { return CurGroup.EFatorDaMaxNotaDeAvaliadoresPrincNoGrupo(fator) == true; }
+        public int? NumeroDeAvaliadosNoGrupo() { return CurGroup.NumeroDeAvaliadosNoGrupo; }
+        public int? NumeroDeAvaliadoresAuxNoGrupo() { return CurGroup.NumeroDeAvaliadoresAuxNoGrupo; }
+        public int? NumeroDeAvaliadoresPrincNoGrupo() { return CurGroup.NumeroDeAvaliadoresPrincNoGrupo; }
+        public float? MaxMediaDeAvaliadoresAuxNoGrupo() { return CurGroup.MaxMediaDeAvaliadoresAuxNoGrupo; }
+        public float? MinMediaDeAvaliadoresAuxNoGrupo() { return CurGroup.MinMediaDeAvaliadoresAuxNoGrupo; }
+        public float? MaxMediaDeAvaliadoresNoGrupo() { return CurGroup.MaxMediaDeAvaliadoresNoGrupo; }
+        public float? MinMediaDeAvaliadoresNoGrupo() { return CurGroup.MinMediaDeAvaliadoresNoGrupo; }
 
         // Organisation scope
         public float? MinMediaDeAvaliadoresPrincNaOrg() { return Data.MinMediaDeAvaliadoresPrincNaOrg?.Media; }
