@@ -39,6 +39,12 @@ namespace Csla
       set { _parent = value; }
     }
 
+    /// <summary>The object the list is a child of (null for a root list).</summary>
+    protected object Parent
+    {
+      get { return _parent; }
+    }
+
     private IEnumerable<IChild> AllItems { get { return this.Concat(_deleted).Cast<IChild>(); } }
 
     bool IChild.IsDirty { get { return _deleted.Count > 0 || this.Any(i => i.IsDirty); } }

@@ -36,6 +36,21 @@ namespace BusinessPA.BusObjects
             this.RaiseListChangedEvents = true;
         }
 
+        public new EvalGroup Parent
+        {
+            get { return base.Parent as EvalGroup; }
+        }
+
+        public void AddItem(Participation item)
+        {
+            this.InsertItem(this.Count, item);
+        }
+
+        public void RemoveWithoutDeletion(Participation item)
+        {
+            this.Items.Remove(item);
+        }
+
         public void MarkMeAsChild()
         {
             _isChild = true;

@@ -125,6 +125,12 @@ namespace MineRex
       return string.IsNullOrWhiteSpace(s);
     }
 
+    /// <summary>The object cast to T, written as a call in a chain.</summary>
+    public static T As<T>(this object obj)
+    {
+      return (T)obj;
+    }
+
     public static string TrimTxt(string s)
     {
       return s == null ? null : s.Trim();
