@@ -475,7 +475,7 @@ namespace ClientPA.Behaviours
             else
             {
                 if (element.DataContext != null)
-                    CBOnDataContextChanged(element, new DependencyPropertyChangedEventArgs());
+                    CBOnDataContextChanged(element, new DependencyPropertyChangedEventArgs(FrameworkElement.DataContextProperty, null, element.DataContext));
                 element.DataContextChanged += CBOnDataContextChanged;
             }
         }

@@ -1,0 +1,13 @@
+// The users and organisational units editor (UsersEditorVM): the users, the units tree and the members of a unit.
+using System.Windows;
+
+namespace ClientPA.Views
+{
+  public partial class UserLstVw : Window
+  {
+    public UserLstVw()
+    {
+      InitializeComponent();
+    }
+  }
+}
