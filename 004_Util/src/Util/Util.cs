@@ -127,8 +127,11 @@ namespace MineRex
       foreach (char c in s)
         hash = (hash ^ c) * 16777619;
       return (int)hash;
+    }
+
     /// <summary>The object cast to T, written as a call in a chain.</summary>
     public static T As<T>(this object obj)
+    {
       return (T)obj;
     }
 

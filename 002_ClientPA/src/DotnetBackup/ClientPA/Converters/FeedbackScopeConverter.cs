@@ -14,11 +14,11 @@ namespace ClientPA.Converters
 
             switch ((FeedbackScope)value)
             {
-                case FeedbackScope.LOCAL_AVALIADO:
+                case FeedbackScope.Evaluated:
                     return "Avaliado";                    
-                case FeedbackScope.LOCAL_EQUIPE_AVALIACAO:
+                case FeedbackScope.EvaluationGroup:
                     return "Grupo de avaliação";
-                case FeedbackScope.REMOTE_IGNORA_ORG_UNIT:
+                case FeedbackScope.Organization:
                     return "Organização";
                 default:
                     return @"";

@@ -21,13 +21,13 @@ namespace ClientPA.Converters
             if (string.IsNullOrEmpty(participant.UserParticipantId))
                 return Visibility.Collapsed;
 
-            if ((participant.IsEvaluator) && (partRole.Equals(ParticipantRole.EVALUATOR)))
+            if ((participant.IsEvaluator) && (partRole.Equals(ParticipantRole.Evaluator)))
                 return Visibility.Collapsed;
 
-            if ((participant.IsAuxiliaryEvaluator) && (partRole.Equals(ParticipantRole.EVALUATOR_AUX)))
+            if ((participant.IsAuxiliaryEvaluator) && (partRole.Equals(ParticipantRole.AuxiliaryEvaluator)))
                 return Visibility.Collapsed;
 
-            if ((participant.IsEvaluated) && (partRole.Equals(ParticipantRole.EVALUATED)))
+            if ((participant.IsEvaluated) && (partRole.Equals(ParticipantRole.Evaluated)))
                 return Visibility.Collapsed;
 
             return Visibility.Visible;

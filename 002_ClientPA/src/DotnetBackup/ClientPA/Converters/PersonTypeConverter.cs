@@ -10,7 +10,7 @@ namespace ClientPA.Converters
     {
         public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
-            if ((PersonType)value == PersonType.JURIDICA)
+            if ((PersonType)value == PersonType.Legal)
                 return "00.000.000/0000-00";
             else
                 return "000.000.000-00";

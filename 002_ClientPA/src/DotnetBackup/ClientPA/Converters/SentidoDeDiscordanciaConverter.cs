@@ -15,9 +15,9 @@ namespace ClientPA.Converters
             SentidoDeDiscordancia sentido = (SentidoDeDiscordancia)value;
             switch (sentido)
             {
-                case SentidoDeDiscordancia.AVAL_MAIOR_DO_QUE_AUTO_AVAL:
+                case SentidoDeDiscordancia.EvalGreaterThanAutoeval:
                     return @"Avaliação maior que autoavaliação";
-                case SentidoDeDiscordancia.AUTO_AVAL_MAIOR_DO_QUE_AVAL:
+                case SentidoDeDiscordancia.AutoevalGreaterThanEval:
                     return @"Autoavaliação maior que avaliação";
                 default:
                     return @"";
