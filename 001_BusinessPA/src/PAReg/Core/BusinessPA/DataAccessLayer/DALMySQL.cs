@@ -538,6 +538,7 @@ namespace BusinessPA.DAL
             {
                 spec = Util.DesserializeObject<MineRex.DataImporter.Specification>(Util.GetLongBinaryValue(sdr.DataReader as MySqlDataReader, sdr.GetOrdinal("Data")));
             }
+            sdr.Close();
             return spec;
         }
 
@@ -565,6 +566,7 @@ namespace BusinessPA.DAL
                 spec = Util.DesserializeObject<MineRex.DataImporter.Specification>(Util.GetLongBinaryValue(sdr, sdr.GetOrdinal("Data")));
                 all.Add(spec);
             }
+            sdr.Close();
             return all;
         }
 
