@@ -61,7 +61,7 @@ namespace ClientPA
         public override bool VerifyDBConfigs()
         {
             MyConnectionString cs = CustomSettings.GetPropertyValue(Overrides.ConnectionString) as MyConnectionString;
-            switch (ConfigurationManager.AppSettings["DatabaseType"])
+            switch (CustomSettings.GetPropertyValue(Overrides.Origin) as string)
             {
                 case "Access2000":
                 case "Access2007":
@@ -71,18 +71,6 @@ namespace ClientPA
                     return cs != null && !Util.IsNullOrBlank(cs.ConnectionString);
             }
             return false;
-        }
-
-        /// <summary>Saves the settings and keeps the configuration file's DatabaseType (read by the data layer) and
-        /// DatabaseName (the Access file of backup and restore) in step with them.</summary>
-        public override void SaveConfiguration()
-        {
-            base.SaveConfiguration();
-            Configuration cfg = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
-            cfg.AppSettings.Settings["DatabaseType"].Value = (string)CustomSettings.GetPropertyValue(Overrides.Origin);
-            cfg.AppSettings.Settings["DatabaseName"].Value = (string)CustomSettings.GetPropertyValue(Overrides.DBFilename) ?? "";
-            cfg.Save();
-            ConfigurationManager.RefreshSection("appSettings");
         }
     }
 }

@@ -6,7 +6,8 @@ using Xunit;
 
 namespace PA.Tests
 {
-    /// <summary>Job 11: the database settings (what ServerCfgVM saves), the connection tried with cmdTryConnection.</summary>
+    /// <summary>Jobs 11 and 13: the database settings (what ServerCfgVM saves, the connection tried with cmdTryConnection)
+    /// and moving the Access database file (what MainViewModel.CommandMoveDB does behind its folder dialog).</summary>
     public class ConfigTests
     {
         [Theory, InlineData("PostgreSQL"), InlineData("MySQL")]
@@ -27,6 +28,30 @@ namespace PA.Tests
             CustomSettings.FilePath = file;
             Assert.Equal(kind, CustomSettings.GetPropertyValue(Overrides.Origin));
             Assert.Equal(connection, ((MyConnectionString)CustomSettings.GetPropertyValue(Overrides.ConnectionString)).ConnectionString);
+        }
+    
+        [Fact]
+        public void MovedDatabaseFileIsOpenedAtItsNewPlace()
+        {
+            Db.Use("Access2000");
+            User user = UserTests.NewUser("m1");
+            string source = (string)CustomSettings.GetPropertyValue(Overrides.DBFilename);
+            string target = Path.Combine(Path.GetTempPath(), Db.Unique("movido"), Path.GetFileName(source));
+            Directory.CreateDirectory(Path.GetDirectoryName(target));
+            File.Copy(source, target, true);
+            File.Delete(source);
+            CustomSettings.SetPropertyValue(Overrides.DBFilename, target);
+            CustomSettings.Save();
+            try
+            {
+                CustomSettings.FilePath = CustomSettings.FilePath;
+                Assert.Equal(target, CustomSettings.GetPropertyValue(Overrides.DBFilename));
+                Assert.Contains(colUSER.GetcolUSER(), u => u.Id == user.Id);
+            }
+            finally
+            {
+                File.Move(target, source);
+            }
         }
     }
 }

@@ -1,6 +1,5 @@
 // Points the program's own settings at a test database and logs in, as the program's start does.
 using System;
-using System.Configuration;
 using System.Data.Common;
 using System.Data.OleDb;
 using System.IO;
@@ -21,19 +20,12 @@ namespace PA.Tests
         static readonly string Folder = Path.Combine(Path.GetTempPath(), "pa-tests-" + Environment.ProcessId);
         static string AccessFile => Path.Combine(Folder, "pa.mdb");
 
-        /// <summary>Sets DatabaseType and the connection (the settings file of this run), then logs in as ADMIN.</summary>
+        /// <summary>Sets the database kind (Origin) and the connection in the settings file of this run, then logs in as ADMIN.</summary>
         public static void Use(string kind)
         {
             Directory.CreateDirectory(Folder);
             if (kind.StartsWith("Access") && !File.Exists(AccessFile))
                 Exec(kind, File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Schema", "Access.sql")));
-            Configuration config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
-            config.AppSettings.Settings.Remove("DatabaseType");
-            config.AppSettings.Settings.Add("DatabaseType", kind);
-            config.AppSettings.Settings.Remove("DatabaseName");
-            config.AppSettings.Settings.Add("DatabaseName", AccessFile);
-            config.Save(ConfigurationSaveMode.Modified);
-            ConfigurationManager.RefreshSection("appSettings");
             CustomSettings.FilePath = Path.Combine(Folder, "user.config");
             CustomSettings.SetPropertyValue(Overrides.Origin, kind);
             CustomSettings.SetPropertyValue(Overrides.ConnectionString, new MyConnectionString

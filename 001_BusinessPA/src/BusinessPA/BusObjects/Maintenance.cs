@@ -33,13 +33,13 @@ namespace BusinessPA.BusObjects
             if (string.IsNullOrEmpty(destPath))
                 return;
 
-            var databaseType = ConfigurationManager.AppSettings["DatabaseType"];
+            var databaseType = CustomSettings.GetPropertyValue(Overrides.Origin);
             string sourcePath = null;
 
             switch (databaseType)
             {
                 case "Access2000":
-                    sourcePath = ConfigurationManager.AppSettings["DatabaseName"];
+                    sourcePath = (string)CustomSettings.GetPropertyValue(Overrides.DBFilename);
 
                     using (new WpfHourGlass())
                     {
@@ -49,7 +49,7 @@ namespace BusinessPA.BusObjects
                     break;
 
                 case "Access2007":
-                    sourcePath = ConfigurationManager.AppSettings["DatabaseName"];
+                    sourcePath = (string)CustomSettings.GetPropertyValue(Overrides.DBFilename);
 
                     using (new WpfHourGlass())
                     {
@@ -82,13 +82,13 @@ namespace BusinessPA.BusObjects
             if (sourcePath.Length == 0)
                 return;
 
-            var databaseType = ConfigurationManager.AppSettings["DatabaseType"];
+            var databaseType = CustomSettings.GetPropertyValue(Overrides.Origin);
             string destPath = null;
 
             switch (databaseType)
             {
                 case "Access2000":
-                    destPath = ConfigurationManager.AppSettings["DatabaseName"];
+                    destPath = (string)CustomSettings.GetPropertyValue(Overrides.DBFilename);
 
                     if (File.Exists(destPath))
                     {
@@ -113,7 +113,7 @@ namespace BusinessPA.BusObjects
                     break;
 
                 case "Access2007":
-                    destPath = ConfigurationManager.AppSettings["DatabaseName"];
+                    destPath = (string)CustomSettings.GetPropertyValue(Overrides.DBFilename);
 
                     if (File.Exists(destPath))
                     {

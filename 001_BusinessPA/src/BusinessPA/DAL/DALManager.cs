@@ -6,7 +6,7 @@ namespace BusinessPA.DAL
     {
         public static IDALPA GetDAL()
         {
-            string dbType = System.Configuration.ConfigurationManager.AppSettings["DatabaseType"];
+            string dbType = (string)MineRex.CustomSettings.GetPropertyValue(MineRex.Overrides.Origin);
             IDALPA dal = null;
             switch (dbType)
             {
