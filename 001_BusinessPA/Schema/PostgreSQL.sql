@@ -2,23 +2,25 @@
 -- Ids are 32-digit hex GUIDs made by the program; only "SCHADocId" is made by the database. "Data" columns hold serialized objects.
 -- "AVFFRID" and "USERGROUPID" repeat "AVFFRId" and "USERGROUPId": the data layer's SQL spells those two columns both ways.
 
+-- Deleting a schema deletes its row only (Delete_SCHA, also before a replacing import): its factors, phrases, levels
+-- and feedback rules go with it by ON DELETE CASCADE.
 CREATE TABLE "SCHA" ("Id" varchar(32) PRIMARY KEY, "SCHAName" text, "SCHAType" integer, "Version" integer, "Subversion" integer,
   "CreatorEntityName" text, "SCHADocId" serial, "Data" bytea, "ConcurrencyId" integer);
 CREATE TABLE "SCHARegistration" ("Id" varchar(32) PRIMARY KEY, "SCHAId" varchar(32), "Version" integer, "Subversion" integer,
   "RegistrationName" bytea, "RegistrationKey" bytea);
-CREATE TABLE "AVF" ("Id" varchar(32) PRIMARY KEY, "SCHAId" varchar(32), "Data" bytea, "Active" boolean, "Description" text, "Meaning" text,
+CREATE TABLE "AVF" ("Id" varchar(32) PRIMARY KEY, "SCHAId" varchar(32) REFERENCES "SCHA" ON DELETE CASCADE, "Data" bytea, "Active" boolean, "Description" text, "Meaning" text,
   "ConcurrencyId" integer);
-CREATE TABLE "AVFFR" ("Id" varchar(32) PRIMARY KEY, "AVFId" varchar(32), "PredefinedNotes" boolean, "Data" bytea, "Active" boolean,
+CREATE TABLE "AVFFR" ("Id" varchar(32) PRIMARY KEY, "AVFId" varchar(32) REFERENCES "AVF" ON DELETE CASCADE, "PredefinedNotes" boolean, "Data" bytea, "Active" boolean,
   "ConcurrencyId" integer);
-CREATE TABLE "AVFFRNT" ("Id" varchar(32) PRIMARY KEY, "AVFFRId" varchar(32), "AVFFRID" varchar(32) GENERATED ALWAYS AS ("AVFFRId") STORED,
+CREATE TABLE "AVFFRNT" ("Id" varchar(32) PRIMARY KEY, "AVFFRId" varchar(32) REFERENCES "AVFFR" ON DELETE CASCADE, "AVFFRID" varchar(32) GENERATED ALWAYS AS ("AVFFRId") STORED,
   "NT" real, "Order" smallint, "ConcurrencyId" integer);
 CREATE TABLE "AVFMediaContent" ("Id" varchar(32) PRIMARY KEY, "AVFId" varchar(32), "Description" bytea, "ContentType" smallint, "Content" bytea,
   "HAlignment" smallint, "VAlignment" smallint, "Width" real, "Height" real, "Order" integer, "ConcurrencyId" integer);
 CREATE TABLE "AVFFRMediaContent" ("Id" varchar(32) PRIMARY KEY, "AVFFRId" varchar(32), "Description" bytea, "ContentType" smallint, "Content" bytea,
   "HAlignment" smallint, "VAlignment" smallint, "Width" real, "Height" real, "Order" integer, "ConcurrencyId" integer);
-CREATE TABLE "DISCAVF" ("Id" varchar(32) PRIMARY KEY, "SCHAId" varchar(32), "AVFId" varchar(32), "Data" bytea, "ConcurrencyId" integer);
-CREATE TABLE "DISCAVFEX" ("Id" varchar(32) PRIMARY KEY, "SCHAId" varchar(32), "Data" bytea, "ConcurrencyId" integer);
-CREATE TABLE "RefAVF" ("Id" varchar(32) PRIMARY KEY, "DISCAVFEXId" varchar(32), "AVFId" varchar(32));
+CREATE TABLE "DISCAVF" ("Id" varchar(32) PRIMARY KEY, "SCHAId" varchar(32) REFERENCES "SCHA" ON DELETE CASCADE, "AVFId" varchar(32), "Data" bytea, "ConcurrencyId" integer);
+CREATE TABLE "DISCAVFEX" ("Id" varchar(32) PRIMARY KEY, "SCHAId" varchar(32) REFERENCES "SCHA" ON DELETE CASCADE, "Data" bytea, "ConcurrencyId" integer);
+CREATE TABLE "RefAVF" ("Id" varchar(32) PRIMARY KEY, "DISCAVFEXId" varchar(32) REFERENCES "DISCAVFEX" ON DELETE CASCADE, "AVFId" varchar(32));
 CREATE TABLE "MultiFBFormula" ();
 
 CREATE TABLE "EVAL" ("Id" varchar(32) PRIMARY KEY, "SCHAId" varchar(32), "Title" text, "Suspended" boolean, "Evtor_Rpts" boolean,

@@ -483,7 +483,7 @@ namespace BusinessPA.DAL
             comm.CommandType = System.Data.CommandType.Text;
             comm.Parameters.AddWithValue("@SCHAId", SchaId);
             MySqlDataReader dr = comm.ExecuteReader();
-            SafeDataReader sdr = new SafeDataReader(dr);
+            using SafeDataReader sdr = new SafeDataReader(dr);
             while (sdr.Read())
             {
                 DISCAVFData data = Util.DesserializeObject<DISCAVFData>(sdr.DataReader as MySqlDataReader, sdr.GetOrdinal("Data"));
@@ -504,7 +504,7 @@ namespace BusinessPA.DAL
             comm.CommandType = System.Data.CommandType.Text;
             comm.Parameters.AddWithValue("@SCHAId", SchaId);
             MySqlDataReader reader = comm.ExecuteReader();
-            SafeDataReader dr = new SafeDataReader(reader);
+            using SafeDataReader dr = new SafeDataReader(reader);
             while (dr.Read())
             {
                 DISCAVFEXData data = Util.DesserializeObject<DISCAVFEXData>(dr.DataReader as MySqlDataReader, dr.GetOrdinal("Data"));

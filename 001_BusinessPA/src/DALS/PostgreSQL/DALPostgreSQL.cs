@@ -82,6 +82,7 @@ namespace BusinessPA.DAL
                 lista.Add(data);
             }
 
+            reader.Close();
             return lista.ToArray();
 
         }

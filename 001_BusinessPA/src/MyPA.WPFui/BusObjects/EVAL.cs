@@ -50,7 +50,10 @@ namespace BusinessPA.BusObjects
             set
             {
                 if (m_SchemaData != value)
+                {
                     m_SchemaData = value;
+                    ValidationRules.CheckRules(SchemaProperty); // the schema data rule is checked with the schema
+                }
             }
         }
         private DAL.SCHAData m_SchemaData;

@@ -79,7 +79,7 @@ namespace BusinessPA.DAL
             command = new MySqlCommand("Select S.SCHADocId From SCHA As S where Id=@Id", Manager.Connection, Manager.Transaction);
             command.CommandType = System.Data.CommandType.Text;
             command.Parameters.AddWithValue("@Id", obj.Id);
-            SafeDataReader dr = new SafeDataReader(command.ExecuteReader());
+            using SafeDataReader dr = new SafeDataReader(command.ExecuteReader());
             if (dr.Read())
             {
                 obj.SCHADocId = dr.GetInt32("SCHADocId");
