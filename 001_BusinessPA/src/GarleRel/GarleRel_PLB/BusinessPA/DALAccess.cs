@@ -81,7 +81,7 @@ namespace BusinessPA.DAL
                     }
                     else
                     {
-                        cmdPgSQL.Parameters["IdPai"].Value = null;
+                        cmdPgSQL.Parameters["IdPai"].Value = DBNull.Value;
                     }
                     cmdPgSQL.Parameters["IsRoot"].Value = srdrBB.GetBoolean("IsRoot");
                     cmdPgSQL.Parameters["ConcurrencyId"].Value = srdrBB.GetInt32("ConcurrencyId");
@@ -130,7 +130,7 @@ namespace BusinessPA.DAL
                     }
                     else
                     {
-                        cmdPgSQL.Parameters["UnidadeAdministrativa"].Value = null;
+                        cmdPgSQL.Parameters["UnidadeAdministrativa"].Value = DBNull.Value;
                     }
                     cmdPgSQL.Parameters["Data"].Value = Util.SerializeObject(ud);
                     cmdPgSQL.Parameters["ConcurrencyId"].Value = ud.ConcurrencyId;
@@ -343,7 +343,7 @@ namespace BusinessPA.DAL
                     }
                     else
                     {
-                        cmdPgSQL.Parameters["Description"].Value = null;
+                        cmdPgSQL.Parameters["Description"].Value = DBNull.Value;
                     }
                     cmdPgSQL.Parameters["ContentType"].Value = srdrBB.GetByte("ContentType");
                     cmdPgSQL.Parameters["Content"].Value = Util.GetLongBinaryValue(srdrBB.DataReader, srdrBB.GetOrdinal("Content"));
@@ -396,7 +396,7 @@ namespace BusinessPA.DAL
                     }
                     else
                     {
-                        cmdPgSQL.Parameters["Description"].Value = null;
+                        cmdPgSQL.Parameters["Description"].Value = DBNull.Value;
                     }
                     cmdPgSQL.Parameters["ContentType"].Value = srdrBB.GetByte("ContentType");
                     cmdPgSQL.Parameters["Content"].Value = Util.GetLongBinaryValue(srdrBB.DataReader, srdrBB.GetOrdinal("Content"));
@@ -640,7 +640,7 @@ namespace BusinessPA.DAL
                     cmdPgSQL.Parameters["Deactivated"].Value = srdrBB.GetBoolean("Deactivated");
                     if (srdrBB.IsDBNull("ParentGroupId"))
                     {
-                        cmdPgSQL.Parameters["ParentGroupId"].Value = null;
+                        cmdPgSQL.Parameters["ParentGroupId"].Value = DBNull.Value;
                     }
                     else
                     {
@@ -781,7 +781,7 @@ namespace BusinessPA.DAL
                     }
                     else
                     {
-                        cmdPgSQL.Parameters["EvaluatorComment"].Value = null;
+                        cmdPgSQL.Parameters["EvaluatorComment"].Value = DBNull.Value;
                     }
                     cmdPgSQL.Parameters["EvaluatedId"].Value = srdrBB.GetString("EvaluatedId");
                     cmdPgSQL.Parameters["EvaluatedCode"].Value = srdrBB.GetString("EvaluatedCode");
@@ -840,7 +840,7 @@ namespace BusinessPA.DAL
                     }
                     else
                     {
-                        cmdPgSQL.Parameters["ImageData"].Value = null;
+                        cmdPgSQL.Parameters["ImageData"].Value = DBNull.Value;
                     }
                     cmdPgSQL.Parameters["ConcurrencyId"].Value = srdrBB.GetInt32("ConcurrencyId");
                     
