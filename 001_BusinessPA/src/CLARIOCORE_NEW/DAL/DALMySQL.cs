@@ -46,7 +46,7 @@ namespace BusinessPA.DAL
             
             SafeDataReader drPG = new SafeDataReader(cmdM.ExecuteReader());
 
-            MySqlCommand cmdM2 = new MySqlCommand("", Manager.Connection, Manager.Transaction);
+            MySqlCommand cmdM2 = new MySqlCommand("", new MySqlConnection(GetConnectionString()));
             if (Util.IsNullOrBlank(UserId))
             {
                 sql = "Select EG.Id As EGId, D.AVFId " +
@@ -68,7 +68,8 @@ namespace BusinessPA.DAL
 
 
 
-            SafeDataReader drDenied = new SafeDataReader(cmdM2.ExecuteReader());
+            cmdM2.Connection.Open();
+            SafeDataReader drDenied = new SafeDataReader(cmdM2.ExecuteReader(CommandBehavior.CloseConnection));
             bool PodeLerDenied = drDenied.Read();
 
             EvalGroupData oEvGD = null;
@@ -273,6 +274,7 @@ namespace BusinessPA.DAL
             Notas = uniqueItems.ToArray();
             
 
+            drPG.Close();
             return lData.ToArray();
 
         }
@@ -313,7 +315,7 @@ namespace BusinessPA.DAL
 
             SafeDataReader drPG = new SafeDataReader(cmdM.ExecuteReader());
 
-            MySqlCommand cmdM2 = new MySqlCommand("", Manager.Connection, Manager.Transaction);
+            MySqlCommand cmdM2 = new MySqlCommand("", new MySqlConnection(GetConnectionString()));
             if (Util.IsNullOrBlank(UserId))
             {
                 sql = "Select EG.Id As EGId, D.AVFId " +
@@ -335,7 +337,8 @@ namespace BusinessPA.DAL
 
 
 
-            SafeDataReader drDenied = new SafeDataReader(cmdM2.ExecuteReader());
+            cmdM2.Connection.Open();
+            SafeDataReader drDenied = new SafeDataReader(cmdM2.ExecuteReader(CommandBehavior.CloseConnection));
             bool PodeLerDenied = drDenied.Read();
 
             EvalGroupData oEvGD = null;
@@ -542,6 +545,7 @@ namespace BusinessPA.DAL
             Notas = uniqueItems.ToArray();
 
 
+            drPG.Close();
             return lData.ToArray();
         }
 
@@ -777,6 +781,7 @@ namespace BusinessPA.DAL
                 }
             }
 
+            dr.Close();
             return oRet.OrderBy(o => o.Name).ToArray();
         }
     }

@@ -317,10 +317,11 @@ namespace BusinessPA.DAL
             cmd.Parameters.AddWithValue("@EvalId", EvalId);
             cmd.CommandType = CommandType.Text;
             SafeDataReader dr = new SafeDataReader(cmd.ExecuteReader());
-            MySqlCommand cmdDenied = new MySqlCommand(queryDenied, Manager.Connection, Manager.Transaction);
+            MySqlCommand cmdDenied = new MySqlCommand(queryDenied, new MySqlConnection(GetConnectionString()));
             cmdDenied.Parameters.AddWithValue("@EvalId", EvalId);
             cmdDenied.CommandType = CommandType.Text;
-            SafeDataReader drDenied = new SafeDataReader(cmdDenied.ExecuteReader());
+            cmdDenied.Connection.Open();
+            SafeDataReader drDenied = new SafeDataReader(cmdDenied.ExecuteReader(CommandBehavior.CloseConnection));
             bool readDr2 = drDenied.Read();
 
             //carga de datos

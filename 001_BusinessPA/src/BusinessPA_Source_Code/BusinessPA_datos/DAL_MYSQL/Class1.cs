@@ -47,7 +47,7 @@ namespace BusinessPA.DAL
 
             var dr = new Csla.Data.SafeDataReader(cmd.ExecuteReader());
 
-            var cmdAVF = new MySqlCommand(string.Empty, Manager.Connection, Manager.Transaction);
+            var cmdAVF = new MySqlCommand(string.Empty, new MySqlConnection(GetConnectionString()));
             if (Util.IsNullOrBlank(UserId))
             {
                 sQuery = "Select EG.Id As EGId, D.AVFId " +
@@ -64,7 +64,8 @@ namespace BusinessPA.DAL
             cmdAVF.Parameters.AddWithValue("@EvalId", EvalId);
             cmdAVF.CommandText = sQuery;
             cmdAVF.CommandType = CommandType.Text;
-            var drAVF = new Csla.Data.SafeDataReader(cmdAVF.ExecuteReader());
+            cmdAVF.Connection.Open();
+            var drAVF = new Csla.Data.SafeDataReader(cmdAVF.ExecuteReader(CommandBehavior.CloseConnection));
             bool avfCont = drAVF.Read();
 
 
@@ -218,6 +219,7 @@ namespace BusinessPA.DAL
                         select grp.First();
             Notas = query.ToArray();
 
+            dr.Close();
             return lNombres.ToArray();
 
         }
@@ -259,7 +261,7 @@ namespace BusinessPA.DAL
 
             var dr = new Csla.Data.SafeDataReader(cmd.ExecuteReader());
 
-            var cmdAVF = new MySqlCommand(string.Empty, Manager.Connection, Manager.Transaction);
+            var cmdAVF = new MySqlCommand(string.Empty, new MySqlConnection(GetConnectionString()));
             if (Util.IsNullOrBlank(UserId))
             {
                 sQuery = "Select EG.Id As EGId, D.AVFId " +
@@ -276,7 +278,8 @@ namespace BusinessPA.DAL
             cmdAVF.Parameters.AddWithValue("@EvalId", EvalId);
             cmdAVF.CommandText = sQuery;
             cmdAVF.CommandType = CommandType.Text;
-            var drAVF = new Csla.Data.SafeDataReader(cmdAVF.ExecuteReader());
+            cmdAVF.Connection.Open();
+            var drAVF = new Csla.Data.SafeDataReader(cmdAVF.ExecuteReader(CommandBehavior.CloseConnection));
             bool avfCont = drAVF.Read();
 
 
@@ -430,6 +433,7 @@ namespace BusinessPA.DAL
                         select grp.First();
             Notas = query.ToArray();
 
+            dr.Close();
             return lNombres.ToArray();
 
         }

@@ -86,6 +86,7 @@ namespace BusinessPA.DAL
 				data.Title = dr.GetString("Title");
 				data.Id = dr.GetString("Id");
 			}
+			dr.Close();
 			return data;
 		}
 

@@ -146,10 +146,10 @@ namespace BusinessPA.DAL
         public EvalGroupData[] GetAllEvalGroups(string EvalId)
         {
             List<EvalGroupData> res = new List<EvalGroupData>();
-            MySqlCommand cmd = new MySqlCommand("Select EG.*, (Select TOP 1 EG2.Id From EvalGroup As EG2 WHERE EG2.ParentGroupId = EG.Id) As GrupoFilho, (Select TOP 1 P.Id From Participation As P WHERE P.EvalGroupId = EG.Id) As ParticipacaoFilha  From EvalGroup As EG WHERE EG.EvalId = @EvalId Order By EG.Title", this.Manager.Connection, this.Manager.Transaction);
+            MySqlCommand cmd = new MySqlCommand("Select EG.*, (Select EG2.Id From EvalGroup As EG2 WHERE EG2.ParentGroupId = EG.Id LIMIT 1) As GrupoFilho, (Select P.Id From Participation As P WHERE P.EvalGroupId = EG.Id LIMIT 1) As ParticipacaoFilha  From EvalGroup As EG WHERE EG.EvalId = @EvalId Order By EG.Title", this.Manager.Connection, this.Manager.Transaction);
             cmd.CommandType = System.Data.CommandType.Text;
             cmd.Parameters.AddWithValue("@EvalId", EvalId);
-            Csla.Data.SafeDataReader SDR = new Csla.Data.SafeDataReader(cmd.ExecuteReader());
+            using Csla.Data.SafeDataReader SDR = new Csla.Data.SafeDataReader(cmd.ExecuteReader());
             while (SDR.Read())
             {
                 EvalGroupData eg = new EvalGroupData();
@@ -453,6 +453,7 @@ namespace BusinessPA.DAL
                     p.ConcurrencyId = SDR.GetInt32("ConcurrencyId");
                     res.Add(p);
                 }
+                SDR.Close();
                 return res.ToArray();
             }
             catch (Exception ex)
@@ -479,6 +480,7 @@ namespace BusinessPA.DAL
                 p.ConcurrencyId = SDR.GetInt32("ConcurrencyId");
                 res.Add(p);
             }
+            SDR.Close();
             return res.OrderBy(o => o.Name).ToArray();
         }
 

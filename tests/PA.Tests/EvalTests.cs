@@ -1,0 +1,126 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using BusinessPA.BusObjects;
+using BusinessPA.DAL;
+using ClientPA.ViewModels;
+using MineRex.DataImporter;
+using Xunit;
+
+namespace PA.Tests
+{
+    /// <summary>Jobs 30-36: evaluation processes, their groups and participants, the participant import, the e-mail list.</summary>
+    public class EvalTests
+    {
+        /// <summary>A user with an e-mail (password "pw"), as the user editor saves one.</summary>
+        public static User NewUser(string name)
+        {
+            User u = UserTests.NewUser("pw");
+            u.Name = name;
+            u.Email = u.LoginId + "@exemplo.com";
+            return u.Save();
+        }
+
+        public enum Role { Evaluated, Evaluator, Auxiliary }
+
+        /// <summary>A participation as the groups editor pastes one (a user's, or a non-user's, who is evaluated only).</summary>
+        public static Participation Part(string groupId, object who, Role role = Role.Evaluated)
+        {
+            User u = who as User;
+            NonUserParticipant n = who as NonUserParticipant;
+            return Participation.NewParticipation(new ParticipationData
+            {
+                Id = Guid.NewGuid().ToString("N"), EvalGroupId = groupId, UserParticipantId = u?.Id, NonUserParticipantId = n?.Id,
+                CustomerCode = u?.CustomerCode ?? n.CustomerCode, Name = u?.Name ?? n.Name, AllowAutoeval = u != null && role == Role.Evaluated,
+                IsEvaluated = role == Role.Evaluated, IsEvaluator = role == Role.Evaluator, IsAuxiliaryEvaluator = role == Role.Auxiliary
+            }, true);
+        }
+
+        /// <summary>A group saved by the group dialog (EvalGroupVM) with its participations.</summary>
+        public static EvalGroup NewGroup(EVAL eval, string parentId, string title, params (object Who, Role Role)[] members)
+        {
+            EvalGroup g = EvalGroup.NewEvalGroup(eval);
+            g.ParentGroupId = parentId;
+            g.Title = title;
+            foreach (var m in members)
+                g.Participations.AddItem(Part(g.Id, m.Who, m.Role));
+            return g.Save();
+        }
+
+        /// <summary>Imports non-user participants from a delimited text file, as the groups editor's import does.</summary>
+        public static NonUserParticipantsImporter Import(string evalId, string text, out bool imported)
+        {
+            string file = Path.Combine(Path.GetTempPath(), Db.Unique("participantes") + ".txt");
+            File.WriteAllText(file, text);
+            DataImportInfo[] fields =
+            {
+                new DataImportInfo { TargetFieldname = "Name", DisplayTargetFieldname = "Nome", DataType = typeof(string), AllowDuplicatedValues = true, Mandatory = true },
+                new DataImportInfo { TargetFieldname = "CustomerCode", DisplayTargetFieldname = "Código na empresa", DataType = typeof(string), Mandatory = true },
+                new DataImportInfo { TargetFieldname = "", DisplayTargetFieldname = "Nenhum campo", DataType = typeof(string), IsNullColumn = true }
+            };
+            var importer = new NonUserParticipantsImporter(evalId);
+            imported = new DataImporter("Assitente de importação de dados", file, fields, importer).Import();
+            File.Delete(file);
+            return importer;
+        }
+
+        [Theory, MemberData(nameof(Db.Kinds), MemberType = typeof(Db))]
+        public void EvaluationWithGroupsAndParticipants(string kind)
+        {
+            Db.Use(kind);
+            EVAL eval = ScoredEvaluation.NewEvaluation(SchemaTests.NewSchema(4, "Liderança", "Comunicação"));
+            User boss = NewUser("Chefe"), aux = NewUser("Auxiliar"), emp = NewUser("Empregado");
+            string code = Db.Unique("np");
+            NonUserParticipant np = Import(eval.Id, "Nome;Código na empresa\nTerceiro;" + code + "\n", out bool imported).Result.Single();
+            Assert.True(imported);
+
+            EvalGroup team = NewGroup(eval, string.Empty, "Equipe", (boss, Role.Evaluator), (aux, Role.Auxiliary), (emp, Role.Evaluated));
+            EvalGroup sub = NewGroup(eval, team.Id, "Subequipe");
+            cmdUpdateMultipleParticipations.Execute(new List<Participation> { Part(sub.Id, aux, Role.Evaluator), Part(sub.Id, np) });
+            sub.ParentGroupId = string.Empty;
+            cmdUpdateMultipleEvalGroups.Execute(new List<EvalGroup> { sub });
+
+            EVAL read = EVAL.GetEval(eval.Id);
+            Assert.Equal(eval.Title, read.Title);
+            Assert.Equal(new[] { "Comunicação", "Liderança" }, read.SchemaData.AVFs.Select(a => a.Description));
+            Assert.Equal(new float[] { 1, 2, 3, 4 }, read.SchemaData.AVFs[0].AVFFRS.Single().AVFFRNTS.Select(n => n.NT).OrderBy(n => n));
+            Assert.Equal(eval.Title, cmdGetMultiEvalInfo.Execute().Single(e => e.Id == eval.Id).Title);
+            EvalGroup[] groups = colEvalGroup.NewcolEvalGroup(cmdGetAllEvalGroups.Execute(eval.Id)).ToArray(); // as the groups editor loads them
+            Assert.Equal(new[] { "Equipe", "Subequipe" }, groups.Select(g => g.Title));
+            Assert.All(groups, g => Assert.True(string.IsNullOrEmpty(g.ParentGroupId) && g.HasChildren));
+            Assert.Equal(new[] { (boss.Id, true, false, false), (aux.Id, false, true, false), (emp.Id, false, false, true) },
+                groups[0].Participations.Select(p => (p.UserParticipantId, p.IsEvaluator, p.IsAuxiliaryEvaluator, p.IsEvaluated)).OrderBy(p => p.Item1 == emp.Id).ThenBy(p => p.Item1 == aux.Id));
+            Assert.Equal(new[] { (aux.Id, (string)null, true), (null, np.Id, false) },
+                groups[1].Participations.Select(p => (p.UserParticipantId, p.NonUserParticipantId, p.IsEvaluator)).OrderBy(p => p.Item1 == null));
+            Assert.Equal(new[] { aux.Email, boss.Email, emp.Email }, cmdGetParticipantEmailsByEvalId.Execute(eval.Id).Select(u => u.Email)); // by name
+
+            read.RefEndDate = read.RefStartDate.Value.AddDays(-1);
+            Assert.False(read.IsValid);
+            Assert.ThrowsAny<Exception>(() => read.Save());
+
+            EVAL.DeleteEVAL(eval.Id);
+            Assert.DoesNotContain(cmdGetMultiEvalInfo.Execute(), e => e.Id == eval.Id);
+            Assert.ThrowsAny<Exception>(() => EVAL.GetEval(eval.Id));
+        }
+
+        [Theory, MemberData(nameof(Db.Kinds), MemberType = typeof(Db))]
+        public void ImportRefusesAFileWithMistakes(string kind)
+        {
+            Db.Use(kind);
+            EVAL eval = ScoredEvaluation.NewEvaluation(SchemaTests.NewSchema(2, "Liderança"));
+            string code = Db.Unique("c");
+
+            NonUserParticipantsImporter missing = Import(eval.Id, "Nome;Código na empresa\nAna;\n", out bool imported);
+            Assert.False(imported);
+            Assert.Contains(missing.Errors, e => e.Contains("'Código na empresa' não foi informado"));
+            NonUserParticipantsImporter twice = Import(eval.Id, "Nome;Código na empresa\nAna;" + code + "\nBia;" + code + "\n", out imported);
+            Assert.False(imported);
+            Assert.Contains(twice.Errors, e => e.Contains("não permite valores duplicados"));
+            Assert.Single(Import(eval.Id, "Nome;Código na empresa\nAna;" + code + "\n", out imported).Result);
+            NonUserParticipantsImporter again = Import(eval.Id, "Nome;Código na empresa\nBia;" + code + "\n", out imported);
+            Assert.Empty(again.Result);
+            Assert.Contains(again.Errors, e => e.Contains("já há um participante com o código"));
+        }
+    }
+}
