@@ -105,7 +105,7 @@ namespace PA.Tests
         }
 
         [Theory, MemberData(nameof(Db.Kinds), MemberType = typeof(Db))]
-        public void ImportRefusesAFileWithMistakes(string kind)
+        public void NonUserParticipantsImportedAndRemoved(string kind)
         {
             Db.Use(kind);
             EVAL eval = ScoredEvaluation.NewEvaluation(SchemaTests.NewSchema(2, "Liderança"));
@@ -117,10 +117,13 @@ namespace PA.Tests
             NonUserParticipantsImporter twice = Import(eval.Id, "Nome;Código na empresa\nAna;" + code + "\nBia;" + code + "\n", out imported);
             Assert.False(imported);
             Assert.Contains(twice.Errors, e => e.Contains("não permite valores duplicados"));
-            Assert.Single(Import(eval.Id, "Nome;Código na empresa\nAna;" + code + "\n", out imported).Result);
+            NonUserParticipant ana = Import(eval.Id, "Nome;Código na empresa\nAna;" + code + "\n", out imported).Result.Single();
             NonUserParticipantsImporter again = Import(eval.Id, "Nome;Código na empresa\nBia;" + code + "\n", out imported);
             Assert.Empty(again.Result);
             Assert.Contains(again.Errors, e => e.Contains("já há um participante com o código"));
+
+            cmdDeleteMultipleNonUsers.Execute(new List<NonUserParticipant> { ana }, eval.Id); // the groups editor's removal
+            Assert.Single(Import(eval.Id, "Nome;Código na empresa\nBia;" + code + "\n", out imported).Result);
         }
     }
 }

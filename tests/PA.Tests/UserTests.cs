@@ -88,10 +88,22 @@ namespace PA.Tests
             a = a.Save();
             Assert.Equal("Renomeado", User.GetUser(a.Id).Name);
             Assert.Equal(new[] { a.Id, b.Id }.OrderBy(x => x), UnidadeAdministrativa.GetUsers(ua.Id).Select(u => u.Id).OrderBy(x => x));
+
             Assert.Contains(colUSER.GetcolUSER(), u => u.Id == b.Id);
 
+            UnidadeAdministrativa other = UnidadeAdministrativa.NewUnidadeAdministrativa(root.Id);
+            other.Nome = Db.Unique("Setor ");
+            other = other.Save();
+            b.IdUnidadeAdministrativa = other.Id; // a user pasted into another unit, the unit pasted under the first
+            cmdUpdateMultipleUsers.Execute(new List<User> { b });
+            other.IdPai = ua.Id;
+            cmdUpdateMultipleUnidadesAdministrativas.Execute(new List<UnidadeAdministrativa> { other });
+            Assert.Equal(new[] { a.Id }, UnidadeAdministrativa.GetUsers(ua.Id).Select(u => u.Id));
+            Assert.Equal(new[] { other.Id }, colUnidadeAdministrativa.GetcolUnidadeAdministrativa(ua.Id).Select(u => u.Id));
+            Assert.True(cmdCountActiveAdminUsers.Execute() >= 1);
+
             cmdDeleteMultipleUsers.Execute(new List<User> { a, b });
-            cmdDeleteMultipleUnidadesAdministrativas.Execute(new List<UnidadeAdministrativa> { ua });
+            cmdDeleteMultipleUnidadesAdministrativas.Execute(new List<UnidadeAdministrativa> { other, ua });
 
             Assert.Empty(UnidadeAdministrativa.GetUsers(ua.Id));
             Assert.DoesNotContain(colUSER.GetcolUSER(), u => u.Id == a.Id);

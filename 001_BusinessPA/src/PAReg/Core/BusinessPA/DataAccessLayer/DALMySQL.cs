@@ -120,7 +120,7 @@ namespace BusinessPA.DAL
         public UnidadeAdministrativaData[] GetColUnidadeAdministrativa(string parentId)
         {
             List<UnidadeAdministrativaData> res = new List<UnidadeAdministrativaData>();
-            MySqlCommand cmd = new MySqlCommand("Select U.*, (Select TOP 1 U2.Id From UnidadeAdministrativa As U2 WHERE U2.IdPai = U.Id And U2.IdPai <> U2.Id) As UnidadeFilha, (Select Top 1 US.Id From `USER` as US WHERE US.UnidadeAdministrativa = U.Id) As UserFilho From UnidadeAdministrativa As U WHERE U.IdPai = @IdPai And U.IdPai <> U.Id Order By U.Nome", this.Manager.Connection, this.Manager.Transaction);
+            MySqlCommand cmd = new MySqlCommand("Select U.*, (Select U2.Id From UnidadeAdministrativa As U2 WHERE U2.IdPai = U.Id And U2.IdPai <> U2.Id LIMIT 1) As UnidadeFilha, (Select US.Id From `USER` as US WHERE US.UnidadeAdministrativa = U.Id LIMIT 1) As UserFilho From UnidadeAdministrativa As U WHERE U.IdPai = @IdPai And U.IdPai <> U.Id Order By U.Nome", this.Manager.Connection, this.Manager.Transaction);
             cmd.CommandType = System.Data.CommandType.Text;
             if (parentId == null)
                 parentId = "";
@@ -136,6 +136,7 @@ namespace BusinessPA.DAL
                 u.IdPai = SDR.GetString("IdPai");
                 res.Add(u);
             }
+            SDR.Close();
             return res.ToArray();
         }
 
@@ -171,9 +172,9 @@ namespace BusinessPA.DAL
             List<EvalGroupData> res = new List<EvalGroupData>();
             string sql;
             if (!string.IsNullOrEmpty(ParentGroupId))
-                sql = "Select EG.*, (Select TOP 1 EG2.Id From EvalGroup As EG2 WHERE EG2.ParentGroupId = EG.Id) As GrupoFilho, (Select TOP 1 P.Id From Participation As P WHERE P.EvalGroupId = EG.Id) As ParticipacaoFilha  From EvalGroup As EG WHERE EG.EvalId = @EvalId AND EG.ParentGroupId = @ParentGroupId Order By EG.Title";
+                sql = "Select EG.*, (Select EG2.Id From EvalGroup As EG2 WHERE EG2.ParentGroupId = EG.Id LIMIT 1) As GrupoFilho, (Select P.Id From Participation As P WHERE P.EvalGroupId = EG.Id LIMIT 1) As ParticipacaoFilha  From EvalGroup As EG WHERE EG.EvalId = @EvalId AND EG.ParentGroupId = @ParentGroupId Order By EG.Title";
             else
-                sql = "Select EG.*, (Select TOP 1 EG2.Id From EvalGroup As EG2 WHERE EG2.ParentGroupId = EG.Id) As GrupoFilho, (Select TOP 1 P.Id From Participation As P WHERE P.EvalGroupId = EG.Id) As ParticipacaoFilha  From EvalGroup As EG WHERE EG.EvalId = @EvalId AND EG.ParentGroupId Is NULL Order By EG.Title";
+                sql = "Select EG.*, (Select EG2.Id From EvalGroup As EG2 WHERE EG2.ParentGroupId = EG.Id LIMIT 1) As GrupoFilho, (Select P.Id From Participation As P WHERE P.EvalGroupId = EG.Id LIMIT 1) As ParticipacaoFilha  From EvalGroup As EG WHERE EG.EvalId = @EvalId AND EG.ParentGroupId Is NULL Order By EG.Title";
             MySqlCommand cmd = new MySqlCommand(sql, this.Manager.Connection, this.Manager.Transaction);
             cmd.CommandType = System.Data.CommandType.Text;
             cmd.Parameters.AddWithValue("@EvalId", EvalId);
