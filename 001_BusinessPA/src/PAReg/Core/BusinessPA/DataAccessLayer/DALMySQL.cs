@@ -180,7 +180,7 @@ namespace BusinessPA.DAL
             cmd.Parameters.AddWithValue("@EvalId", EvalId);
             if (!string.IsNullOrEmpty(ParentGroupId))
                 cmd.Parameters.AddWithValue("@ParentGroupId", ParentGroupId);
-            Csla.Data.SafeDataReader SDR = new Csla.Data.SafeDataReader(cmd.ExecuteReader());
+            using Csla.Data.SafeDataReader SDR = new Csla.Data.SafeDataReader(cmd.ExecuteReader());
             while (SDR.Read())
             {
                 EvalGroupData eg = new EvalGroupData();
