@@ -22,7 +22,7 @@ namespace PA.Tests
             public Scored()
             {
                 Schema = SchemaTests.NewSchema(4, "Liderança", "Comunicação");
-                Eval = ScoredEvaluation.NewEvaluation(Schema);
+                Eval = EvalTests.NewEvaluation(Schema);
                 Boss = NewUser("Chefe");
                 Aux = NewUser("Auxiliar");
                 Emp = NewUser("Empregado");

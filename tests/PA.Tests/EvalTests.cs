@@ -22,6 +22,20 @@ namespace PA.Tests
             return u.Save();
         }
 
+        /// <summary>The evaluation editor's new evaluation (MainViewModel.NewEvaluation, EVALEditorVM's save).</summary>
+        public static EVAL NewEvaluation(SCHA scha)
+        {
+            SCHAData data = cmdGetFullSCHAForEVAL.Execute(scha.Id);
+            EVAL eval = EVAL.NewEVAL();
+            eval.Schema = SCHA.NewSCHA(data, false);
+            eval.SchemaData = data;
+            eval.SCHAId = scha.Id;
+            eval.Title = Db.Unique("Avaliação ");
+            eval.StartDate = eval.RefStartDate = DateTime.Today.AddDays(-30);
+            eval.EndDate = eval.RefEndDate = DateTime.Today.AddDays(30);
+            return eval.Save();
+        }
+
         public enum Role { Evaluated, Evaluator, Auxiliary }
 
         /// <summary>A participation as the groups editor pastes one (a user's, or a non-user's, who is evaluated only).</summary>
@@ -69,7 +83,7 @@ namespace PA.Tests
         public void EvaluationWithGroupsAndParticipants(string kind)
         {
             Db.Use(kind);
-            EVAL eval = ScoredEvaluation.NewEvaluation(SchemaTests.NewSchema(4, "Liderança", "Comunicação"));
+            EVAL eval = NewEvaluation(SchemaTests.NewSchema(4, "Liderança", "Comunicação"));
             User boss = NewUser("Chefe"), aux = NewUser("Auxiliar"), emp = NewUser("Empregado");
             string code = Db.Unique("np");
             NonUserParticipant np = Import(eval.Id, "Nome;Código na empresa\nTerceiro;" + code + "\n", out bool imported).Result.Single();
@@ -108,7 +122,7 @@ namespace PA.Tests
         public void NonUserParticipantsImportedAndRemoved(string kind)
         {
             Db.Use(kind);
-            EVAL eval = ScoredEvaluation.NewEvaluation(SchemaTests.NewSchema(2, "Liderança"));
+            EVAL eval = NewEvaluation(SchemaTests.NewSchema(2, "Liderança"));
             string code = Db.Unique("c");
 
             NonUserParticipantsImporter missing = Import(eval.Id, "Nome;Código na empresa\nAna;\n", out bool imported);

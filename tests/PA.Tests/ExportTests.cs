@@ -15,18 +15,18 @@ namespace PA.Tests
         public void AccessDatabaseExportedToPostgreSQL()
         {
             Db.Use("Access2000");
-            User user = UserTests.NewUser("e1");
+            User boss = EvalTests.NewUser("Chefe"), user = EvalTests.NewUser("Empregado");
             SCHA scha = SchemaTests.NewSchema(3, "Iniciativa");
-            EVAL eval = ScoredEvaluation.NewEvaluation(scha);
-            ScoredEvaluation.NewGroup(eval, user);
-            ScoredEvaluation.Score(eval, user, factor => 2);
+            EVAL eval = EvalTests.NewEvaluation(scha);
+            EvalTests.NewGroup(eval, string.Empty, "Equipe", (boss, EvalTests.Role.Evaluator), (user, EvalTests.Role.Evaluated));
+            ApplyTests.Score(boss, eval.Id, "Empregado", "", ("Iniciativa", 2));
             string target = Environment.GetEnvironmentVariable("PA_PG_EXPORT_CONNECTION");
 
             cmdExportFromAccessToPostgreSQL.Execute(target);
 
             CustomSettings.SetPropertyValue(Overrides.Origin, "PostgreSQL");
             CustomSettings.SetPropertyValue(Overrides.ConnectionString, new MyConnectionString { ConnectionString = target, ProviderName = "" });
-            Assert.True(Db.LogIn(user.LoginId, "e1").Identity.IsAuthenticated);
+            Assert.True(Db.LogIn(user.LoginId, "pw").Identity.IsAuthenticated);
             Assert.Contains(colSCHA.GetcolSCHA(), s => s.Id == scha.Id);
             Assert.Equal("Iniciativa", colAVF.GetcolAVF(scha).Single().Description);
             Assert.Equal(3, colAVF.GetcolAVF(scha).Single().AVFFRS.Single().AVFFRNTS.Count);

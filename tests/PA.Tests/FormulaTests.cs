@@ -109,11 +109,11 @@ namespace PA.Tests
                 TestFormula(f);
                 f.Save();
             }
-            User ana = UserTests.NewUser("a1"), bia = UserTests.NewUser("b1");
-            EVAL eval = ScoredEvaluation.NewEvaluation(scha);
-            ScoredEvaluation.NewGroup(eval, ana, bia);
-            ScoredEvaluation.Score(eval, ana, factor => factor == "Comunicação" ? 5 : 2);
-            ScoredEvaluation.Score(eval, bia, factor => 3);
+            User boss = EvalTests.NewUser("Chefe"), ana = EvalTests.NewUser("Ana"), bia = EvalTests.NewUser("Bia");
+            EVAL eval = EvalTests.NewEvaluation(scha);
+            EvalTests.NewGroup(eval, string.Empty, "Equipe", (boss, EvalTests.Role.Evaluator), (ana, EvalTests.Role.Evaluated), (bia, EvalTests.Role.Evaluated));
+            ApplyTests.Score(boss, eval.Id, "Ana", "", ("Comunicação", 5), ("Liderança", 2));
+            ApplyTests.Score(boss, eval.Id, "Bia", "", ("Comunicação", 3), ("Liderança", 3));
 
             // The report's data and its preparation (DiscReportCRRPVM: the factors allowed, each evaluated's notes)
             DiscRPData data = cmdGetDiscRPData.Execute(eval.Id).Eval;

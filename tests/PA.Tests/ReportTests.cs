@@ -101,7 +101,7 @@ namespace PA.Tests
         {
             Db.Use(kind);
             Scored s = new Scored();
-            EVAL next = ScoredEvaluation.NewEvaluation(s.Schema);
+            EVAL next = EvalTests.NewEvaluation(s.Schema);
             EvalTests.NewGroup(next, string.Empty, "Equipe", (s.Boss, EvalTests.Role.Evaluator), (s.Emp, EvalTests.Role.Evaluated));
             Score(s.Boss, next.Id, "Empregado", "", ("Liderança", 2), ("Comunicação", 4));
             Db.LogIn("ADMIN", "ADMIN");
