@@ -1,5 +1,5 @@
 // The database settings (ServerCfgVw): the kind of database, and the server it runs on or the Access file. A server
-// connection is tried with cmdTryConnection; the settings are kept in CustomSettings (Origin, ConnectionString)
+// connection is tried with cmdTryConnection (a PostgreSQL server's address may come from PostgreSrvAddressVM); the settings are kept in CustomSettings (Origin, ConnectionString)
 // through Util.App.SaveConfiguration. CommandImport takes them from another settings file the user chooses.
 using System;
 using System.Data.Common;
@@ -16,7 +16,7 @@ namespace ClientPA.ViewModels
         #region Fields
 
         string m_DatabaseType, m_DBFilename, m_ServerAddress, m_Port, m_DatabaseName, m_UserId, m_Password;
-        readonly RelayCommand commandTryConnection, commandBrowse, commandSave, commandImport, commandClose;
+        readonly RelayCommand commandTryConnection, commandServerAddress, commandBrowse, commandSave, commandImport, commandClose;
 
         #endregion
 
@@ -25,6 +25,7 @@ namespace ClientPA.ViewModels
         public ServerCfgVM()
         {
             commandTryConnection = new RelayCommand(CommandTryConnection_Executed, args => IsServer);
+            commandServerAddress = new RelayCommand(CommandServerAddress_Executed, args => DatabaseType == "PostgreSQL");
             commandBrowse = new RelayCommand(CommandBrowse_Executed, args => IsAccess);
             commandSave = new RelayCommand(CommandSave_Executed);
             commandImport = new RelayCommand(CommandImport_Executed);
@@ -103,6 +104,12 @@ namespace ClientPA.ViewModels
         public RelayCommand CommandTryConnection
         {
             get { return commandTryConnection; }
+        }
+
+        /// <summary>The PostgreSQL server's address, database and user, from the PostgreSQL address dialog.</summary>
+        public RelayCommand CommandServerAddress
+        {
+            get { return commandServerAddress; }
         }
 
         public RelayCommand CommandBrowse
@@ -190,6 +197,18 @@ namespace ClientPA.ViewModels
             {
                 Util.ShowEventHandlerError(new Exception("Erro: não foi possível fazer a conexão.", ex));
             }
+        }
+
+        void CommandServerAddress_Executed(object args)
+        {
+            PostgreSrvAddressVM vm = PostgreSrvAddressVM.Show();
+            if (vm == null || vm.Canceled)
+                return;
+            ServerAddress = vm.ServerAddress;
+            Port = vm.Port;
+            DatabaseName = vm.ServerDatabaseName;
+            UserId = vm.UserId;
+            Password = vm.Password;
         }
 
         void CommandBrowse_Executed(object args)
