@@ -47,10 +47,9 @@ namespace PA.Tests
             }
         }
 
-        /// <summary>The login job: the default user is made on an empty database, then Login.DoLogin.</summary>
+        /// <summary>The login job: Login.NewLogin (which makes the default user on an empty database), then Login.DoLogin.</summary>
         public static MyPrincipal LogIn(string loginId, string password)
         {
-            cmdGetDefaultUserIfNeeded.Execute(loginId);
             Login login = Login.NewLogin();
             login.LoginId = loginId;
             login.Password = password;

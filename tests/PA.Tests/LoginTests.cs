@@ -1,11 +1,9 @@
 using BusinessPA.BusObjects;
-using BusinessPA.DAL;
-using MineRex;
 using Xunit;
 
 namespace PA.Tests
 {
-    /// <summary>Jobs 1-3: log in, recover a forgotten password, change one's own password.</summary>
+    /// <summary>Job 1: log in, on the first start of an empty database.</summary>
     public class LoginTests
     {
         [Theory, MemberData(nameof(Db.Kinds), MemberType = typeof(Db))]
