@@ -61,6 +61,8 @@ namespace Csla.Core
     /// <summary>Stores the value; outside BypassPropertyChecks a change marks dirty, checks the rules and notifies.</summary>
     protected void SetProperty<P>(PropertyInfo<P> propertyInfo, P newValue)
     {
+      // As in CSLA, a string property set to null holds the empty string.
+      if (typeof(P) == typeof(string) && newValue == null) newValue = (P)(object)string.Empty;
       if (_bypassCount == 0 && Equals(ReadProperty(propertyInfo), newValue)) return;
       LoadProperty(propertyInfo, newValue);
       if (_bypassCount > 0) return;

@@ -56,7 +56,7 @@ namespace PA.Tests
                         {
                             Id = Guid.NewGuid().ToString("N"), EvalGroupId = group.Id, ParticipationId = part.Id, AVFId = avf.Id, AVFFRId = fr.Id,
                             AVFFRNTId = nt.Id, EvaluatorId = evaluator.Id, EvaluatorCode = evaluator.CustomerCode, EvaluatorName = evaluator.Name,
-                            EvaluatorComment = string.Empty, EvaluatedId = part.UserParticipantId ?? part.NonUserParticipantId,
+                            EvaluatorComment = string.Empty, EvaluatedId = string.IsNullOrEmpty(part.UserParticipantId) ? part.NonUserParticipantId : part.UserParticipantId,
                             EvaluatedCode = part.CustomerCode, EvaluatedName = part.Name, EvaluationDate = DateTime.Now, NT = nt.NT, Order = nt.Order
                         }, true);
                         use.IsSelected = levels.Contains((avf.Description, nt.NT));

@@ -105,8 +105,8 @@ namespace PA.Tests
             Assert.All(groups, g => Assert.True(string.IsNullOrEmpty(g.ParentGroupId) && g.HasChildren));
             Assert.Equal(new[] { (boss.Id, true, false, false), (aux.Id, false, true, false), (emp.Id, false, false, true) },
                 groups[0].Participations.Select(p => (p.UserParticipantId, p.IsEvaluator, p.IsAuxiliaryEvaluator, p.IsEvaluated)).OrderBy(p => p.Item1 == emp.Id).ThenBy(p => p.Item1 == aux.Id));
-            Assert.Equal(new[] { (aux.Id, (string)null, true), (null, np.Id, false) },
-                groups[1].Participations.Select(p => (p.UserParticipantId, p.NonUserParticipantId, p.IsEvaluator)).OrderBy(p => p.Item1 == null));
+            Assert.Equal(new[] { (aux.Id, "", true), ("", np.Id, false) },
+                groups[1].Participations.Select(p => (p.UserParticipantId, p.NonUserParticipantId, p.IsEvaluator)).OrderBy(p => p.Item1 == ""));
             Assert.Equal(new[] { aux.Email, boss.Email, emp.Email }, cmdGetParticipantEmailsByEvalId.Execute(eval.Id).Select(u => u.Email)); // by name
 
             read.RefEndDate = read.RefStartDate.Value.AddDays(-1);
