@@ -1,5 +1,3 @@
-// The program (Util.App): at start the database settings are checked (the settings dialog opens when they don't
-// suffice), the licence is read and the user logs in; then the main window is built behind the frmAbout splash.
 using System;
 using System.Configuration;
 using System.IO;
@@ -13,6 +11,8 @@ using MineRex.Views;
 
 namespace ClientPA
 {
+    /// <summary>The program (Util.App): at start the database settings are checked (the settings dialog opens when they don't
+    /// suffice), the licence is read and the user logs in; then the main window is built behind the frmAbout splash.</summary>
     public partial class App : MyApplication
     {
         protected override void OnStartup(StartupEventArgs e)
@@ -57,18 +57,26 @@ namespace ClientPA
             }
         }
 
-        /// <summary>The kind of database is known and its connection (the server's, or an Access file that exists) is set.</summary>
+        /// <summary>The kind of database is known and its connection (the server's, tried as the settings dialog tries it, or an Access file that exists) is set.</summary>
         public override bool VerifyDBConfigs()
         {
             MyConnectionString cs = CustomSettings.GetPropertyValue(Overrides.ConnectionString) as MyConnectionString;
-            switch (CustomSettings.GetPropertyValue(Overrides.Origin) as string)
+            string origin = CustomSettings.GetPropertyValue(Overrides.Origin) as string;
+            switch (origin)
             {
                 case "Access2000":
                 case "Access2007":
                     return File.Exists(CustomSettings.GetPropertyValue(Overrides.DBFilename) as string);
                 case "PostgreSQL":
                 case "MySQL":
-                    return cs != null && !Util.IsNullOrBlank(cs.ConnectionString);
+                    try
+                    {
+                        return cs != null && cmdTryConnection.Execute(origin, cs.ConnectionString);
+                    }
+                    catch (Exception)
+                    {
+                        return false;
+                    }
             }
             return false;
         }

@@ -1,8 +1,8 @@
-// The client's application settings (Properties.Settings.Default), as SCHAListVM reads them.
 using System.Configuration;
 
 namespace ClientPA.Properties
 {
+    /// <summary>The client's application settings (Properties.Settings.Default), as SCHAListVM reads them.</summary>
     internal sealed class Settings : ApplicationSettingsBase
     {
         static readonly Settings defaultInstance = (Settings)Synchronized(new Settings());

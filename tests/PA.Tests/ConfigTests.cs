@@ -1,4 +1,5 @@
 using System;
+using System.Data.Common;
 using System.IO;
 using BusinessPA.BusObjects;
 using MineRex;
@@ -6,8 +7,9 @@ using Xunit;
 
 namespace PA.Tests
 {
-    /// <summary>Jobs 11 and 13: the database settings (what ServerCfgVM saves, the connection tried with cmdTryConnection)
-    /// and moving the Access database file (what MainViewModel.CommandMoveDB does behind its folder dialog).</summary>
+    /// <summary>Jobs 11 and 13: the database settings (what ServerCfgVM saves, the connection tried with cmdTryConnection
+    /// as the settings dialog and the start try it) and moving the Access database file (what MainViewModel.CommandMoveDB
+    /// does behind its folder dialog).</summary>
     public class ConfigTests
     {
         [Theory, InlineData("PostgreSQL"), InlineData("MySQL")]
@@ -20,9 +22,10 @@ namespace PA.Tests
             CustomSettings.SetPropertyValue(Overrides.ConnectionString, new MyConnectionString { ConnectionString = connection, ProviderName = "" });
 
             Assert.True(cmdTryConnection.Execute(kind, connection));
-            string closedPort = connection.Replace(kind == "MySQL" ? "Port=3306" : "Port=5432", "Port=9");
-            Assert.NotEqual(connection, closedPort);
-            Assert.ThrowsAny<Exception>(() => cmdTryConnection.Execute(kind, closedPort));
+            // a mistyped password: the start's check (App.VerifyDBConfigs) then opens the settings dialog again
+            DbConnectionStringBuilder wrong = new DbConnectionStringBuilder { ConnectionString = connection };
+            wrong[kind == "MySQL" ? "Pwd" : "Password"] = "senha errada";
+            Assert.ThrowsAny<Exception>(() => cmdTryConnection.Execute(kind, wrong.ConnectionString));
 
             CustomSettings.Save();
             CustomSettings.FilePath = file;

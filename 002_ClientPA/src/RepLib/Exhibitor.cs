@@ -1,4 +1,3 @@
-// The maker's RepLib: shows a Crystal report whose definition and data a report view model gives.
 using System.Collections;
 using System.Collections.Generic;
 using CrystalDecisions.CrystalReports.Engine;
@@ -20,6 +19,7 @@ namespace RepLib
         void InitializationProc(Exhibitor o);
     }
 
+    /// <summary>Shows a Crystal report whose definition and data a report view model gives.</summary>
     public class Exhibitor
     {
         /// <summary>The main report.</summary>

@@ -1,5 +1,3 @@
-// The evaluation editor: the header of an evaluation process (EVAL), saved and cancelled through EVAL, and, once
-// the evaluation is saved, its groups editor (EVALGroupsEditorVM). Also saves the evaluators' e-mail list.
 using System;
 using System.ComponentModel;
 using System.IO;
@@ -13,6 +11,9 @@ using MineRex.ViewModels;
 
 namespace ClientPA.ViewModels
 {
+    /// <summary>The evaluation editor: the header of an evaluation process (EVAL), saved and cancelled through EVAL,
+    /// and, once the evaluation is saved, its groups editor (EVALGroupsEditorVM). Also saves the evaluators' e-mail
+    /// list.</summary>
     public class EVALEditorVM : MyCSLAViewModel<EVAL>, ILockWindowUpdate
     {
         #region fields

@@ -1,9 +1,9 @@
-// The maker's WFRptViewer: the window that shows a Crystal report (RepLib.Exhibitor fills its Viewer).
 using System.Windows.Forms;
 using CrystalDecisions.Windows.Forms;
 
 namespace WFRptViewer
 {
+    /// <summary>The maker's WFRptViewer: the window that shows a Crystal report (RepLib.Exhibitor fills its Viewer).</summary>
     public class CRViewer : Form
     {
         public CRViewer()

@@ -1,9 +1,9 @@
-// The maker's report window (WFRptViewer): hosts the WinForms ReportViewer as Viewer; the report view model
-// given as DataContext sets it up through IReportDataVM.InitializationProc.
 using System.Windows;
 
 namespace WFRptViewer
 {
+    /// <summary>The maker's report window (WFRptViewer): hosts the WinForms ReportViewer as Viewer; the report view
+    /// model given as DataContext sets it up through IReportDataVM.InitializationProc.</summary>
     public partial class ReportVw : Window
     {
         public ReportVw()

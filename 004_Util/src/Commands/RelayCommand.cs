@@ -1,10 +1,10 @@
-// MineRex.Commands.RelayCommand, written from its callers: an ICommand over an Action<object> and an optional
-// Predicate<object>; WPF asks CanExecute again when CommandManager suggests it.
 using System;
 using System.Windows.Input;
 
 namespace MineRex.Commands
 {
+  /// <summary>An ICommand over an action and an optional predicate on the command's parameter; WPF asks CanExecute
+  /// again when CommandManager suggests it.</summary>
   public class RelayCommand : ICommand
   {
     readonly Action<object> m_Execute;

@@ -1,15 +1,15 @@
-// Shows an element in shades of gray: DesaturationFactor 1 is all gray, 0 the element's own colours.
-// GrayscaleEffect.ps is ps_2_0 bytecode assembled by hand from:
-//   def c1, 0.299, 0.587, 0.114, 0 / dcl t0.xy / dcl_2d s0 / texld r0, t0, s0 / dp3 r1.x, r0, c1
-//   lrp r2.xyz, c0.x, r1.x, r0 / mov r2.w, r0.w / mov oC0, r2       (c0.x = DesaturationFactor)
 using System;
 using System.Windows;
 using System.Windows.Media.Effects;
 
 namespace MineRex.Controls
 {
+  /// <summary>Shows an element in shades of gray: DesaturationFactor 1 is all gray, 0 the element's own colours.</summary>
   public class GrayscaleEffect : ShaderEffect
   {
+    // GrayscaleEffect.ps is ps_2_0 bytecode assembled by hand from:
+    //   def c1, 0.299, 0.587, 0.114, 0 / dcl t0.xy / dcl_2d s0 / texld r0, t0, s0 / dp3 r1.x, r0, c1
+    //   lrp r2.xyz, c0.x, r1.x, r0 / mov r2.w, r0.w / mov oC0, r2       (c0.x = DesaturationFactor)
     private static readonly PixelShader m_Shader = new PixelShader
     {
       UriSource = new Uri("pack://application:,,,/MineRex;component/src/Controls/GrayscaleEffect.ps")

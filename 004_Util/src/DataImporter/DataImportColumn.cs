@@ -1,9 +1,9 @@
-// A column of the file and the field it is mapped to.
 using System;
 using System.ComponentModel;
 
 namespace MineRex.DataImporter
 {
+  /// <summary>A column of the file and the field it is mapped to.</summary>
   [Serializable]
   public class DataImportColumn : INotifyPropertyChanged
   {

@@ -1,9 +1,9 @@
-// A field the import can fill: its name for the importer, its name for the user, its type and its rules.
-// The field with IsNullColumn set is the "no field" choice: a source column given to it is not imported.
 using System;
 
 namespace MineRex.DataImporter
 {
+  /// <summary>A field the import can fill: its name for the importer, its name for the user, its type and its rules.
+  /// The field with IsNullColumn set is the "no field" choice: a source column given to it is not imported.</summary>
   [Serializable]
   public class DataImportInfo
   {

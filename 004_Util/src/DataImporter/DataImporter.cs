@@ -1,7 +1,3 @@
-// The import wizard's view model: reads a delimited text file, lets the user map its columns to the target
-// fields, checks the data (mapping, mandatory values, types; the importer object adds its own checks, such as
-// duplicated values), keeps mapping specifications through the importer object and hands it the table.
-// Reading, checking and importing need no screen; only the commands' questions use message boxes.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -15,6 +11,10 @@ using MineRex.ViewModels;
 
 namespace MineRex.DataImporter
 {
+  /// <summary>The import wizard's view model: reads a delimited text file, lets the user map its columns to the target
+  /// fields, checks the data (mapping, mandatory values, types; the importer object adds its own checks, such as
+  /// duplicated values), keeps mapping specifications through the importer object and hands it the table. Reading,
+  /// checking and importing need no screen; only the commands' questions use message boxes.</summary>
   public class DataImporter : ViewModelBase
   {
     private readonly string m_Text;

@@ -1,8 +1,8 @@
-// What the import wizard asks of the object that knows the data imported (users, participants...).
 using System.Collections.Generic;
 
 namespace MineRex.DataImporter
 {
+  /// <summary>What the import wizard asks of the object that knows the data imported (users, participants...).</summary>
   public interface IImporterObject
   {
     string ResultMessage { get; set; }

@@ -1,8 +1,9 @@
-// The mapping a Specification keeps for the data importer: how the file is read and the field of each column.
 using System.Collections.Generic;
 
 namespace MineRex.DataImporter
 {
+  /// <summary>The mapping a Specification keeps for the data importer: how the file is read and the field of each
+  /// column.</summary>
   public partial class Specification
   {
     public char Delimiter { get; set; }

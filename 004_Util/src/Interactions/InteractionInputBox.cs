@@ -1,5 +1,3 @@
-// The input and message box of Util.ShowInputBox/ShowMsgBox, shown through the interaction requests
-// (view: MineRex.Views.InputBoxVw). Written from the callers, which read Result and Response after Raise.
 using System;
 using System.Windows;
 using System.Windows.Media;
@@ -19,6 +17,8 @@ namespace MineRex.ViewModels
 
 namespace MineRex.Interactions
 {
+  /// <summary>The input and message box of Util.ShowInputBox/ShowMsgBox, shown through the interaction requests
+  /// (view: MineRex.Views.InputBoxVw); the callers read Result and Response after Raise.</summary>
   public class InteractionInputBox : ViewModelBase
   {
     public InteractionInputBox(string prompt, string response, bool isPassword, bool showInput, InteractionMsgboxButton buttons, MessageBoxImage icon)

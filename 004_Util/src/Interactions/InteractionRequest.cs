@@ -1,4 +1,3 @@
-// The types of MineRex.Interactions that view models use (the dialog machinery), written from their callers.
 using System;
 
 namespace MineRex.Interactions

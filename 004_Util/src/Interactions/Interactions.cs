@@ -1,8 +1,3 @@
-// MineRex.Interactions.Interactions: the element views place in their XAML, and the host of the view models'
-// interaction requests (written from the callers, see InteractionRequest). Raise is synchronous and modal: the view
-// is made from its type, gets the view model as DataContext and the caption as title, is owned by the owner view
-// model's window, and closes when its view model raises CloseNotification. A control view gets a host window.
-// The element (collapsed) tells the host which window shows its DataContext, for view models shown inside controls.
 using System;
 using System.Linq;
 using System.Runtime.CompilerServices;
@@ -10,6 +5,11 @@ using System.Windows;
 
 namespace MineRex.Interactions
 {
+  /// <summary>MineRex.Interactions.Interactions: the element views place in their XAML, and the host of the view
+  /// models' interaction requests (see InteractionRequest). Raise is synchronous and modal:
+  /// the view is made from its type, gets the view model as DataContext and the caption as title, is owned by the owner
+  /// view model's window, and closes when its view model raises CloseNotification. A control view gets a host window.
+  /// The element (collapsed) tells the host which window shows its DataContext, for view models shown inside controls.</summary>
   public class Interactions : FrameworkElement
   {
     static readonly ConditionalWeakTable<object, Window> s_Windows = new ConditionalWeakTable<object, Window>();

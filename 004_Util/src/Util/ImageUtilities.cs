@@ -1,5 +1,3 @@
-// MineRex.ImageUtilities, written from its callers: System.Drawing images for the reports
-// (DefaultRPHeaderData's logo, the report bitmaps of NotesReportCRVM).
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
@@ -7,6 +5,8 @@ using System.IO;
 
 namespace MineRex
 {
+  /// <summary>System.Drawing images for the reports
+  /// (DefaultRPHeaderData's logo, the report bitmaps of NotesReportCRVM).</summary>
   public static class ImageUtilities
   {
     /// <summary>An image from its bytes, detached from the stream; null for no bytes.</summary>

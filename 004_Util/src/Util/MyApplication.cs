@@ -1,5 +1,3 @@
-// The application type that MineRex.Util.App returns, written from what 001/002/004 call on Util.App.
-// ClientPA's App derives from it and supplies what only it knows (VerifyDBConfigs; Title through its assembly title).
 using System;
 using System.IO;
 using System.Reflection;
@@ -9,6 +7,9 @@ using MineRex.Views;
 
 namespace MineRex
 {
+  /// <summary>The application type that MineRex.Util.App returns.
+  /// ClientPA's App derives from it and supplies what only it knows (VerifyDBConfigs; Title through its assembly
+  /// title).</summary>
   public abstract class MyApplication : Application
   {
     CommonAppData m_CommonAppData;

@@ -1,5 +1,3 @@
-// Compiles script source at run time through Roslyn (CodeDOM compiling does not exist on .NET 10) and
-// returns CodeDOM's CompilerResults: the errors with their line and text, and the loaded assembly.
 using System;
 using System.CodeDom.Compiler;
 using System.Collections.Generic;
@@ -11,6 +9,8 @@ using Microsoft.CodeAnalysis.CSharp;
 
 namespace MineRex
 {
+  /// <summary>Compiles script source at run time through Roslyn (CodeDOM compiling does not exist on .NET 10) and
+  /// returns CodeDOM's CompilerResults: the errors with their line and text, and the loaded assembly.</summary>
   public static class Scripting
   {
     public enum Languages

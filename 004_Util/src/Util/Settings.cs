@@ -1,6 +1,3 @@
-// The program's own per-user settings (MineRex.CustomSettings, Overrides, MyConnectionString), written from
-// their callers: the DALs read the connection, the client reads Origin and moves the Access file (DBFilename).
-// They are kept in an XML file in the user's local application data, so what one run saves the next one reads.
 using System;
 using System.Collections.Generic;
 using System.Data.Common;
@@ -30,6 +27,9 @@ namespace MineRex
     public string ProviderName { get; set; }
   }
 
+  /// <summary>The program's own per-user settings: the DALs read the connection, the client reads Origin and moves the
+  /// Access file (DBFilename). They are kept in an XML file in the user's local application data, so what one run
+  /// saves the next one reads.</summary>
   public static class CustomSettings
   {
     static string m_FilePath;

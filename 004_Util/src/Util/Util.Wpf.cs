@@ -1,7 +1,3 @@
-// MineRex.Util, the members that show something (WPF). Written from their callers in 001/002/004.
-// ShowEventHandlerError is called by business objects: without an application object (tests) it only traces,
-// and its own body names no WPF type, so it runs where WPF is absent. No generic constraint names a WPF type
-// either: such a constraint makes the whole class fail to load without WPF.
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -19,6 +15,10 @@ using MineRex.Views;
 
 namespace MineRex
 {
+  /// <summary>MineRex.Util, the members that show something (WPF).
+  /// ShowEventHandlerError is called by business objects: without an application object (tests) it only traces, and its
+  /// own body names no WPF type, so it runs where WPF is absent. No generic constraint names a WPF type either: such a
+  /// constraint makes the whole class fail to load without WPF.</summary>
   public static partial class Util
   {
     #region Messages

@@ -1,6 +1,3 @@
-// MineRex.Util: the maker's static helpers, written from their callers in 001/002/004.
-// This part holds the members the business layer uses without a screen; Util.Wpf.cs holds the UI ones.
-// No WPF type appears in a field or in the static initializer, so the business layer loads without WPF.
 using System;
 using System.ComponentModel;
 using System.Data;
@@ -14,6 +11,9 @@ using System.Text;
 
 namespace MineRex
 {
+  /// <summary>MineRex.Util: the maker's static helpers. This part holds the
+  /// members the business layer uses without a screen; Util.Wpf.cs holds the UI ones. No WPF type appears in a field or
+  /// in the static initializer, so the business layer loads without WPF.</summary>
   public static partial class Util
   {
     #region Application

@@ -1,6 +1,3 @@
-// MineRex.WpfHourGlass, written from its callers: `using (new WpfHourGlass())` shows the wait cursor while the
-// block runs. The argument (always null in the code) is an element whose own cursor changes; null means the whole
-// application. Without an application object (tests) it does nothing, and its constructor names no WPF type.
 using System;
 using System.Runtime.CompilerServices;
 using System.Windows;
@@ -8,6 +5,9 @@ using System.Windows.Input;
 
 namespace MineRex
 {
+  /// <summary>`using (new WpfHourGlass())` shows the wait cursor while
+  /// the block runs. The argument (always null in the code) is an element whose own cursor changes; null means the
+  /// whole application. Without an application object (tests) it does nothing, and its constructor names no WPF type.</summary>
   public sealed class WpfHourGlass : IDisposable
   {
     object m_Element, m_Previous;

@@ -1,4 +1,3 @@
-// The picture of the dragged element that follows the mouse over the drag scope while dragging.
 using System.Windows;
 using System.Windows.Documents;
 using System.Windows.Media;
@@ -6,6 +5,7 @@ using System.Windows.Shapes;
 
 namespace MineRex.ViewModels
 {
+  /// <summary>The picture of the dragged element that follows the mouse over the drag scope while dragging.</summary>
   public class DragAdorner : Adorner
   {
     private readonly UIElement m_Child;

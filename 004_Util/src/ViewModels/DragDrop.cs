@@ -1,7 +1,7 @@
-// Drag and drop between the views and their view models: the effect a view model asks for, the handlers
-// it gives to a DragDropListCollectionView and the interface the attached drag-and-drop behaviour calls.
 namespace MineRex.ViewModels
 {
+  /// <summary>Drag and drop between the views and their view models: the effect a view model asks for; below, the handlers
+  /// it gives to a DragDropListCollectionView and the interface the attached drag-and-drop behaviour calls.</summary>
   public enum DragDropEffectsVM
   {
     None,

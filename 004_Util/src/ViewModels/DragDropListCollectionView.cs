@@ -1,10 +1,10 @@
-// A ListCollectionView that is also the drag-and-drop view model of the items control it feeds: the
-// attached behaviour's drops, drag-enters and drag starts go to the handlers given to it.
 using System.Collections;
 using System.Windows.Data;
 
 namespace MineRex.ViewModels
 {
+  /// <summary>A ListCollectionView that is also the drag-and-drop view model of the items control it feeds: the
+  /// attached behaviour's drops, drag-enters and drag starts go to the handlers given to it.</summary>
   public class DragDropListCollectionView : ListCollectionView, IDragDropViewModel
   {
     private readonly HandleDropHandler m_Drop;

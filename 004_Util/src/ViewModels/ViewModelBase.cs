@@ -1,12 +1,12 @@
-// MineRex.ViewModels.ViewModelBase, written from its callers: the base of the client's plain view models and of
-// BusinessPA's SystemObject ([Serializable], so the notifications are not serialized and are made when first used).
-// Its constructor and fields name no WPF type: the business layer loads it without WPF.
 using System;
 using System.ComponentModel;
 using MineRex.Interactions;
 
 namespace MineRex.ViewModels
 {
+  /// <summary>The base of the client's plain view models
+  /// and of BusinessPA's SystemObject ([Serializable], so the notifications are not serialized and are made when first
+  /// used). Its constructor and fields name no WPF type: the business layer loads it without WPF.</summary>
   [Serializable]
   public class ViewModelBase : INotifyPropertyChanged
   {

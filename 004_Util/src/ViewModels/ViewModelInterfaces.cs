@@ -1,4 +1,3 @@
-// Small contracts between MineRex's views and the client's view models.
 namespace MineRex.ViewModels
 {
   /// <summary>A view model whose model is read again when its item is selected.</summary>

@@ -1,9 +1,9 @@
-// What changed in the factor editor (AVFEditorVM.AVFEditorChanged): the feedback editors follow it.
 using System;
 using BusinessPA.BusObjects;
 
 namespace ClientPA.ViewModels
 {
+    /// <summary>What changed in the factor editor (AVFEditorVM.AVFEditorChanged): the feedback editors follow it.</summary>
     public class AVFEditorChangedArgs : EventArgs
     {
         public AVFEditorChangedArgs(AVFEditorChangeType changeType, AVF oldItem, AVF newItem)

@@ -1,6 +1,3 @@
-// ApplyEVALVM: applying an evaluation. The groups of the evaluation in which the logged-in user evaluates, with the
-// evaluated he may score (a tree of ApplyEvalMemberVM), and the score panel (ParticipantEvaluationVM) of the chosen
-// evaluated: one per evaluated, kept by its tree member while the window is open.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -18,6 +15,10 @@ using BusinessPA.BusObjects;
 
 namespace ClientPA.ViewModels
 {
+    /// <summary>Applying an evaluation. The groups of the evaluation in which the logged-in user
+    /// evaluates, with the evaluated he may score (a tree of ApplyEvalMemberVM), and the score panel
+    /// (ParticipantEvaluationVM) of the chosen evaluated: one per evaluated, kept by its tree member while the window
+    /// is open.</summary>
     public class ApplyEVALVM : MyCSLAViewModel<EVAL>
     {
         #region Members

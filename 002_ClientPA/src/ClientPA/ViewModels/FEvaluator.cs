@@ -1,6 +1,3 @@
-// The feedback-formula evaluator: compiles the verified formulas (DISCAVFEX) of an evaluation's schema into a
-// class derived from it, the way DISCAVFEXVM.CommandTest builds its test source, and hands them out by scope as
-// FeedbackFormula items; the formulas call the functions below on the group and evaluated being reported.
 using System;
 using System.Collections.Generic;
 using System.CodeDom.Compiler;
@@ -16,6 +13,9 @@ using MineRex;
 
 namespace ClientPA.ViewModels
 {
+    /// <summary>The feedback-formula evaluator: compiles the verified formulas (DISCAVFEX) of an evaluation's schema
+    /// into a class derived from it, the way DISCAVFEXVM.CommandTest builds its test source, and hands them out by
+    /// scope as FeedbackFormula items; the formulas call the functions below on the group and evaluated being reported.</summary>
     public class FEvaluator
     {
         #region Context

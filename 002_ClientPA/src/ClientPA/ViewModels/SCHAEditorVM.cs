@@ -1,6 +1,3 @@
-// The schema editor: the schema's header (saved and cancelled through SCHA) and the editors of its factors and
-// feedback rules, whose items save themselves; SCHAUpdateNeeded then asks for the schema to be saved again, so that
-// the evaluations that use it get its new contents. Also the import and export of a schema file.
 using System;
 using System.ComponentModel;
 using System.IO;
@@ -14,6 +11,9 @@ using MineRex.ViewModels;
 
 namespace ClientPA.ViewModels
 {
+    /// <summary>The schema editor: the schema's header (saved and cancelled through SCHA) and the editors of its
+    /// factors and feedback rules, whose items save themselves; SCHAUpdateNeeded then asks for the schema to be saved
+    /// again, so that the evaluations that use it get its new contents. Also the import and export of a schema file.</summary>
     public class SCHAEditorVM : MyCSLAViewModel<SCHA>, ILockWindowUpdate
     {
         private const string SCHAFileFilter = "Esquema de avaliação (*.sch)|*.sch";

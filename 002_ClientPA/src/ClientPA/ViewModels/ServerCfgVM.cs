@@ -1,6 +1,3 @@
-// The database settings (ServerCfgVw): the kind of database, and the server it runs on or the Access file. A server
-// connection is tried with cmdTryConnection (a PostgreSQL server's address may come from PostgreSrvAddressVM); the settings are kept in CustomSettings (Origin, ConnectionString)
-// through Util.App.SaveConfiguration. CommandImport takes them from another settings file the user chooses.
 using System;
 using System.Data.Common;
 using System.Windows;
@@ -11,12 +8,25 @@ using MineRex.ViewModels;
 
 namespace ClientPA.ViewModels
 {
+    /// <summary>The database settings (ServerCfgVw): the kind of database, and the server it runs on or the Access file. A server
+    /// connection is tried with cmdTryConnection; the settings are kept in CustomSettings (Origin, ConnectionString)
+    /// through Util.App.SaveConfiguration. CommandImport takes them from another settings file the user chooses.</summary>
     public class ServerCfgVM : ViewModelBase
     {
         #region Fields
 
-        string m_DatabaseType, m_DBFilename, m_ServerAddress, m_Port, m_DatabaseName, m_UserId, m_Password;
-        readonly RelayCommand commandTryConnection, commandServerAddress, commandBrowse, commandSave, commandImport, commandClose;
+        private string m_DatabaseType;
+        private string m_DBFilename;
+        private string m_ServerAddress;
+        private string m_Port;
+        private string m_DatabaseName;
+        private string m_UserId;
+        private string m_Password;
+        private RelayCommand commandTryConnection;
+        private RelayCommand commandBrowse;
+        private RelayCommand commandSave;
+        private RelayCommand commandImport;
+        private RelayCommand commandClose;
 
         #endregion
 
@@ -25,7 +35,6 @@ namespace ClientPA.ViewModels
         public ServerCfgVM()
         {
             commandTryConnection = new RelayCommand(CommandTryConnection_Executed, args => IsServer);
-            commandServerAddress = new RelayCommand(CommandServerAddress_Executed, args => DatabaseType == "PostgreSQL");
             commandBrowse = new RelayCommand(CommandBrowse_Executed, args => IsAccess);
             commandSave = new RelayCommand(CommandSave_Executed);
             commandImport = new RelayCommand(CommandImport_Executed);
@@ -48,9 +57,13 @@ namespace ClientPA.ViewModels
             get { return m_DatabaseType; }
             set
             {
-                Set(ref m_DatabaseType, value, "DatabaseType");
-                OnPropertyChanged("IsAccess");
-                OnPropertyChanged("IsServer");
+                if (m_DatabaseType != value)
+                {
+                    m_DatabaseType = value;
+                    OnPropertyChanged("DatabaseType");
+                    OnPropertyChanged("IsAccess");
+                    OnPropertyChanged("IsServer");
+                }
             }
         }
 
@@ -68,48 +81,84 @@ namespace ClientPA.ViewModels
         public string DBFilename
         {
             get { return m_DBFilename; }
-            set { Set(ref m_DBFilename, value, "DBFilename"); }
+            set
+            {
+                if (m_DBFilename != value)
+                {
+                    m_DBFilename = value;
+                    OnPropertyChanged("DBFilename");
+                }
+            }
         }
 
         public string ServerAddress
         {
             get { return m_ServerAddress; }
-            set { Set(ref m_ServerAddress, value, "ServerAddress"); }
+            set
+            {
+                if (m_ServerAddress != value)
+                {
+                    m_ServerAddress = value;
+                    OnPropertyChanged("ServerAddress");
+                }
+            }
         }
 
         public string Port
         {
             get { return m_Port; }
-            set { Set(ref m_Port, value, "Port"); }
+            set
+            {
+                if (m_Port != value)
+                {
+                    m_Port = value;
+                    OnPropertyChanged("Port");
+                }
+            }
         }
 
         public string DatabaseName
         {
             get { return m_DatabaseName; }
-            set { Set(ref m_DatabaseName, value, "DatabaseName"); }
+            set
+            {
+                if (m_DatabaseName != value)
+                {
+                    m_DatabaseName = value;
+                    OnPropertyChanged("DatabaseName");
+                }
+            }
         }
 
         public string UserId
         {
             get { return m_UserId; }
-            set { Set(ref m_UserId, value, "UserId"); }
+            set
+            {
+                if (m_UserId != value)
+                {
+                    m_UserId = value;
+                    OnPropertyChanged("UserId");
+                }
+            }
         }
 
         public string Password
         {
             get { return m_Password; }
-            set { Set(ref m_Password, value, "Password"); }
+            set
+            {
+                if (m_Password != value)
+                {
+                    m_Password = value;
+                    OnPropertyChanged("Password");
+                }
+            }
         }
 
         public RelayCommand CommandTryConnection
         {
             get { return commandTryConnection; }
-        }
-
-        /// <summary>The PostgreSQL server's address, database and user, from the PostgreSQL address dialog.</summary>
-        public RelayCommand CommandServerAddress
-        {
-            get { return commandServerAddress; }
         }
 
         public RelayCommand CommandBrowse
@@ -135,15 +184,6 @@ namespace ClientPA.ViewModels
         #endregion
 
         #region Methods
-
-        void Set(ref string field, string value, string propertyName)
-        {
-            if (field != value)
-            {
-                field = value;
-                OnPropertyChanged(propertyName);
-            }
-        }
 
         /// <summary>Shows the settings as they are now.</summary>
         void Load()
@@ -197,18 +237,6 @@ namespace ClientPA.ViewModels
             {
                 Util.ShowEventHandlerError(new Exception("Erro: não foi possível fazer a conexão.", ex));
             }
-        }
-
-        void CommandServerAddress_Executed(object args)
-        {
-            PostgreSrvAddressVM vm = PostgreSrvAddressVM.Show();
-            if (vm == null || vm.Canceled)
-                return;
-            ServerAddress = vm.ServerAddress;
-            Port = vm.Port;
-            DatabaseName = vm.ServerDatabaseName;
-            UserId = vm.UserId;
-            Password = vm.Password;
         }
 
         void CommandBrowse_Executed(object args)

@@ -1,5 +1,3 @@
-// The evaluation editor's window (EVALEditorVM): closing asks the view model, and the view model's lock and
-// unlock requests stop and resume the window's redrawing around long changes.
 using System;
 using System.ComponentModel;
 using System.Runtime.InteropServices;
@@ -9,6 +7,8 @@ using ClientPA.ViewModels;
 
 namespace ClientPA.Views
 {
+    /// <summary>The evaluation editor's window (EVALEditorVM): closing asks the view model, and the view model's lock
+    /// and unlock requests stop and resume the window's redrawing around long changes.</summary>
     public partial class EVALEditor : Window
     {
         [DllImport("user32.dll")]

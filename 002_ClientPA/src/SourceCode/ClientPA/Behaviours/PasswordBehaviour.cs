@@ -1,10 +1,10 @@
-// PasswordBehaviour.Password: binds a PasswordBox's password (not a dependency property) both ways, so the password
-// views edit the User's password fields like the other fields.
 using System.Windows;
 using System.Windows.Controls;
 
 namespace ClientPA.Behaviours
 {
+    /// <summary>PasswordBehaviour.Password: binds a PasswordBox's password (not a dependency property) both ways, so
+    /// the password views edit the User's password fields like the other fields.</summary>
     public static class PasswordBehaviour
     {
         public static readonly DependencyProperty PasswordProperty = DependencyProperty.RegisterAttached("Password", typeof(string),
