@@ -111,9 +111,10 @@ namespace BusinessPA.DAL {
             }
             // Alterar Todas as Disciplinas que o tiverem
             if (obj.OldDescription != obj.Description) {
-                var cmdSel = new MySqlCommand("Select D.Id, D.Data From DISCAVFEX As D INNER JOIN RefAVF As R ON (D.Id = R.DISCAVFEXId AND R.AVFId=@AVFId);", Manager.Connection, Manager.Transaction) {CommandType = CommandType.Text};
+                var cmdSel = new MySqlCommand("Select D.Id, D.Data From DISCAVFEX As D INNER JOIN RefAVF As R ON (D.Id = R.DISCAVFEXId AND R.AVFId=@AVFId);", new MySqlConnection(GetConnectionString())) {CommandType = CommandType.Text};
                 cmdSel.Parameters.AddWithValue("@AVFId", obj.Id);
-                var sdr = new SafeDataReader(cmdSel.ExecuteReader());
+                cmdSel.Connection.Open();
+                var sdr = new SafeDataReader(cmdSel.ExecuteReader(CommandBehavior.CloseConnection));
                 var cmdUpd = new MySqlCommand("UPDATE DISCAVFEX SET `Data`= @Data WHERE Id=@Id;", Manager.Connection, Manager.Transaction);
                 cmdUpd.CommandType = CommandType.Text;
                 while (sdr.Read()) {

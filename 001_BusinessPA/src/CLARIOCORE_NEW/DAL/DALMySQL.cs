@@ -675,9 +675,11 @@ namespace BusinessPA.DAL
                 }
                 else
                 {
+                    dr.Close();
                     return oRet;
                 }
             }
+            dr.Close();
 
             if (oRet.User != null)
             {
@@ -690,8 +692,6 @@ namespace BusinessPA.DAL
             {
                 return oRet;
             }
-
-            dr.Close();
 
 
             MySqlCommand cmd2 = new MySqlCommand("Select Distinct G.`Name` From USERGROUP AS G INNER JOIN " +

@@ -215,7 +215,8 @@ namespace BusinessPA.DAL
                     noteId = evalNote.Id;
                 }
             }
-            
+            reader.Close();
+
             DeniedAVFs = deniedAVFs.ToArray();
             EvalGroups = evalGroups.ToArray();
             Notes = evalNotes.ToArray();

@@ -202,11 +202,11 @@ namespace BusinessPA.DAL
                 }
             }
 
-            MySqlCommand cmdPart = new MySqlCommand("Select * From Participation Where NonUserParticipantId=@Id", this.Manager.Connection, this.Manager.Transaction);
+            MySqlCommand cmdPart = new MySqlCommand("Select * From Participation Where NonUserParticipantId=@Id", new MySqlConnection(GetConnectionString()));
             cmdPart.Parameters.AddWithValue("@Id", obj.Id);
             cmdPart.CommandType = CommandType.Text;
-
-            dr = new SafeDataReader(cmdPart.ExecuteReader());
+            cmdPart.Connection.Open();
+            dr = new SafeDataReader(cmdPart.ExecuteReader(CommandBehavior.CloseConnection));
             while (dr.Read())
             {
                 ParticipationData datap = Util.DesserializeObject<ParticipationData>(dr.DataReader.GetLongBinaryValue(dr.GetOrdinal("Data")));
