@@ -565,7 +565,7 @@ namespace BusinessPA.DAL
 
         public void Delete_OldSchaRelatedDataForEval(string EvalId)
         {
-            MySqlCommand command = new MySqlCommand("Delete D.* From DeniedAVF As D WHERE D.Id In (Select Id From (Select D1.Id, A.Id As AVFId From DeniedAVF As D1 Left Join AVF As A on ( A.Id = D1.AVFId And D1.ObjectId=@EvalId)) As S Where S.AVFId is NULL)", Manager.Connection, Manager.Transaction);
+            MySqlCommand command = new MySqlCommand("Delete D.* From DeniedAVF As D WHERE D.Id In (Select Id From (Select D1.Id, A.Id As AVFId From DeniedAVF As D1 Left Join AVF As A on ( A.Id = D1.AVFId) Where D1.ObjectId=@EvalId) As S Where S.AVFId is NULL)", Manager.Connection, Manager.Transaction);
             command.Parameters.AddWithValue("@EvalId", EvalId);
             command.ExecuteNonQuery();
 

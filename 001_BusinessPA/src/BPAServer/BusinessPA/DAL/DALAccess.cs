@@ -550,7 +550,7 @@ namespace BusinessPA.DAL
 
          public void Delete_OldSchaRelatedDataForEval(String EvalId)
          {
-             OleDbCommand cmd = new OleDbCommand("Delete D.* From DeniedAVF As D WHERE D.Id In (Select Id From (Select D1.Id, A.Id As AVFId From DeniedAVF As D1 Left Join AVF As A on ( A.Id = D1.AVFId And D1.ObjectId=@EvalId)) As S Where S.AVFId is NULL)", this.Manager.Connection, this.Manager.Transaction);
+             OleDbCommand cmd = new OleDbCommand("Delete D.* From DeniedAVF As D WHERE D.Id In (Select Id From (Select D1.Id, A.Id As AVFId From DeniedAVF As D1 Left Join AVF As A on ( A.Id = D1.AVFId) Where D1.ObjectId=@EvalId) As S Where S.AVFId is NULL)", this.Manager.Connection, this.Manager.Transaction);
              cmd.Parameters.AddWithValue("@EvalId", EvalId);
              cmd.ExecuteNonQuery();
 
