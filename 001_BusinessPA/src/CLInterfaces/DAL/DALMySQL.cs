@@ -539,7 +539,7 @@ namespace BusinessPA.DAL
                 //Fim da atribuição de dados aos objetos
 
                 statmnt = new MySqlCommand("Select Q.EvaluatedName, Q.EvaluatedCode, Q.EvaluatedId,Q.AVFId,Q.EvalId,Q.EvalTitle, Q.EvalRefStartDate,Q.ParticipationId, AVG(Q.NT) As AVGPrincNT "
-                                                + "From (Select Distinct U.EvaluatedName, U.EvaluatedCode, U.EvaluatedId,U.AVFId,E.EvalId,E.Title As EvalTitle, E.RefStartDate As EvalRefStartDate, U.ParticipationId, U.NT "
+                                                + "From (Select Distinct U.EvaluatedName, U.EvaluatedCode, U.EvaluatedId,U.AVFId,E.EvalId,E.Title As EvalTitle, E.RefStartDate As EvalRefStartDate, U.ParticipationId, U.NT, U.Id "
                                                 + "FROM (Select EG.EvalId, EG.Id As EGId,EV.Title, EV.RefStartDate From EvalGroup As EG, EVAL As EV WHERE EV.Id IN (" + tmp + ") AND EG.EvalId = EV.Id) As E,"//Aqui estão os grupos de avaliação que pertencem a uma das avaliações escolhidas.
                                                 + "(SELECT US.* FROM AVFFRNTUse As US where NOT Exists (Select DN.AVFId, DN.ObjectId FROM DeniedAVFEG As DN WHERE DN.ObjectId=US.EvalGroupId AND DN.AVFId = US.AVFId)) As U,"
                                                 + "Participation As P, Participation As P2 WHERE "

@@ -312,7 +312,7 @@ namespace BusinessPA.DAL
 
       //AVGPrincNT + Rastreabilidade
       var valuesCommand = new Npgsql.NpgsqlCommand("Select Q.\"EvaluatedName\", Q.\"EvaluatedCode\", Q.\"EvaluatedId\",Q.\"AVFId\",Q.\"EvalId\",Q.\"EvalTitle\", Q.\"EvalRefStartDate\",Q.\"ParticipationId\", AVG(Q.\"NT\") AVGPrincNT " +
-        "From (Select Distinct U.\"EvaluatedName\", U.\"EvaluatedCode\", U.\"EvaluatedId\",U.\"AVFId\",E.\"EvalId\",E.\"Title\" as \"EvalTitle\", E.\"RefStartDate\" as \"EvalRefStartDate\", U.\"ParticipationId\", U.\"NT\" " +
+        "From (Select Distinct U.\"EvaluatedName\", U.\"EvaluatedCode\", U.\"EvaluatedId\",U.\"AVFId\",E.\"EvalId\",E.\"Title\" as \"EvalTitle\", E.\"RefStartDate\" as \"EvalRefStartDate\", U.\"ParticipationId\", U.\"NT\", U.\"Id\" " +
         "FROM (Select EG.\"EvalId\", EG.\"Id\" as \"EGId\",EV.\"Title\", EV.\"RefStartDate\" From \"EvalGroup\" EG, \"EVAL\" EV WHERE EV.\"Id\" IN (" + Query + ") AND EG.\"EvalId\" = EV.\"Id\") E," +
         "(SELECT US.* " +
         "FROM \"AVFFRNTUSE\" US where NOT Exists (Select DN.\"AVFId\", DN.\"ObjectId\" FROM \"DeniedAVFEG\" DN WHERE DN.\"ObjectId\"=US.\"EvalGroupId\" " +
