@@ -421,7 +421,7 @@ namespace BusinessPA.DAL
 		{
 			List<UserData> listup = new List<UserData>();
 
-			OleDbCommand Command = new OleDbCommand("Select U.* from ([USER] As U INNER JOIN Participation As P ON U.Id = P.UserParticipantId) INNER JOIN EvalGroup As EG ON P.EvalGroupId=EG.Id WHERE EG.EvalId=@EvalId ORDER BY U.Id", Manager.Connection, Manager.Transaction);
+			OleDbCommand Command = new OleDbCommand("Select U.* from ([USER] As U INNER JOIN Participation As P ON U.Id = P.UserParticipantId) INNER JOIN EvalGroup As EG ON P.EvalGroupId=EG.Id WHERE EG.EvalId=@EvalId AND P.UR > 0 ORDER BY U.Id", Manager.Connection, Manager.Transaction);
 			Command.CommandType = System.Data.CommandType.Text;
 			Command.Parameters.AddWithValue("@EvalId", evalId);
 			var reader = new Csla.Data.SafeDataReader(Command.ExecuteReader());

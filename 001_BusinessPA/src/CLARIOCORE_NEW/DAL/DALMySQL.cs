@@ -761,7 +761,7 @@ namespace BusinessPA.DAL
             List<UserData> oRet = new List<UserData>();
 
             MySqlCommand cmd = new MySqlCommand("Select U.* from (`USER` As U INNER JOIN Participation As P ON U.Id = P.UserParticipantId) " +
-                "INNER JOIN EvalGroup As EG ON P.EvalGroupId=EG.Id WHERE EG.EvalId=@EvalId ORDER BY U.Id", Manager.Connection, Manager.Transaction)
+                "INNER JOIN EvalGroup As EG ON P.EvalGroupId=EG.Id WHERE EG.EvalId=@EvalId AND P.UR > 0 ORDER BY U.Id", Manager.Connection, Manager.Transaction)
             {
                 CommandType = CommandType.Text
             };
