@@ -25,7 +25,7 @@ CREATE TABLE EVAL (Id VARCHAR(32) PRIMARY KEY, SCHAId VARCHAR(32), Title VARCHAR
   AutomaticUpdateSCHAData BOOLEAN, AllowSelfEvaluation BOOLEAN, StartDate DATETIME, EndDate DATETIME,
   RefStartDate DATETIME, RefEndDate DATETIME, `Data` LONGBLOB, ConcurrencyId INT);
 CREATE TABLE EvalGroup (Id VARCHAR(32) PRIMARY KEY, EvalId VARCHAR(32), ParentGroupId VARCHAR(32), Title VARCHAR(255), Description VARCHAR(255),
-  AllowAutoeval BOOLEAN, ConcurrencyId INT);
+  AllowAutoeval BOOLEAN, ConcurrencyId INT, FOREIGN KEY (ParentGroupId) REFERENCES EvalGroup (Id) ON DELETE CASCADE);
 CREATE TABLE NonUserParticipant (Id VARCHAR(32) PRIMARY KEY, EvalId VARCHAR(32), CustomerCode VARCHAR(255), `Data` LONGBLOB, ConcurrencyId INT);
 CREATE TABLE Participation (Id VARCHAR(32) PRIMARY KEY, EvalGroupId VARCHAR(32), NonUserParticipantId VARCHAR(32),
   UserParticipantId VARCHAR(32), UR INT, AE BOOLEAN, `Data` LONGBLOB, ConcurrencyId INT);
