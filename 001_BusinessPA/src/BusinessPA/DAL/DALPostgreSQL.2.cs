@@ -422,10 +422,10 @@ namespace BusinessPA.DAL
             Data.LastEditor = obj.LastEditor;
             Data.LastEditorCode = obj.LastEditorCode;
             Data.Title = obj.Title;
-            Data.RefEndDate = obj.RefEndDate;
-            Data.RefStartDate = obj.RefStartDate;
-            Data.StartDate = obj.StartDate;
-            Data.EndDate = obj.EndDate;
+            Data.RefEndDate = obj.RefEndDate?.ToUniversalTime();
+            Data.RefStartDate = obj.RefStartDate?.ToUniversalTime();
+            Data.StartDate = obj.StartDate?.ToUniversalTime();
+            Data.EndDate = obj.EndDate?.ToUniversalTime();
             Data.LiberateEvaluatorReports = obj.LiberateEvaluatorReports;
             Data.Suspended = obj.Suspended;
 

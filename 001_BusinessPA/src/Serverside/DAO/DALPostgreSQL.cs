@@ -135,10 +135,10 @@ namespace BusinessPA.DAL {
             data.LastEditor = obj.LastEditor;
             data.LastEditorCode = obj.LastEditorCode;
             data.Title = obj.Title;
-            data.RefEndDate = obj.RefEndDate;
-            data.RefStartDate = obj.RefStartDate;
-            data.StartDate = obj.StartDate;
-            data.EndDate = obj.EndDate;
+            data.RefEndDate = obj.RefEndDate?.ToUniversalTime();
+            data.RefStartDate = obj.RefStartDate?.ToUniversalTime();
+            data.StartDate = obj.StartDate?.ToUniversalTime();
+            data.EndDate = obj.EndDate?.ToUniversalTime();
             data.LiberateEvaluatorReports = obj.LiberateEvaluatorReports;
             data.Suspended = obj.Suspended;
 

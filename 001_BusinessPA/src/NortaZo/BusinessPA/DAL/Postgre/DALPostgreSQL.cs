@@ -290,10 +290,10 @@ namespace BusinessPA.DAL
                 retorno.LiberateEvaluatorReports = dr.GetBoolean("Evtor_Rpts");
                 retorno.Suspended = dr.GetBoolean("Suspended");
                 retorno.AllowSelfEvaluation = dr.GetBoolean("AllowSelfEvaluation");
-                retorno.StartDate = dr.GetDateTime("StartDate");
-                retorno.EndDate = dr.GetDateTime("EndDate");
-                retorno.RefStartDate = dr.GetDateTime("RefStartDate");
-                retorno.RefEndDate = dr.GetDateTime("RefEndDate");
+                retorno.StartDate = dr.GetDateTime("StartDate").ToLocalTime();
+                retorno.EndDate = dr.GetDateTime("EndDate").ToLocalTime();
+                retorno.RefStartDate = dr.GetDateTime("RefStartDate").ToLocalTime();
+                retorno.RefEndDate = dr.GetDateTime("RefEndDate").ToLocalTime();
                 retorno.ConcurrencyId = dr.GetInt32("ConcurrencyId");
                 listRetorno.Add(retorno);
             }
