@@ -87,6 +87,9 @@ namespace PA.Tests
 
             Db.LogIn("ADMIN", "ADMIN");
             EVAL eval = EVAL.GetEval(s.Eval.Id);
+            eval.StartDate = eval.EndDate = DateTime.Today; // its first and its last day
+            eval = eval.Save();
+            Assert.Contains(cmdGetEvaluationsForUser.Execute(s.Boss.Id), e => e.Id == s.Eval.Id);
             eval.Suspended = true;
             eval.Save();
             Assert.DoesNotContain(cmdGetEvaluationsForUser.Execute(s.Boss.Id), e => e.Id == s.Eval.Id);

@@ -31,8 +31,9 @@ namespace PA.Tests
             eval.SchemaData = data;
             eval.SCHAId = scha.Id;
             eval.Title = Db.Unique("Avaliação ");
-            eval.StartDate = eval.RefStartDate = DateTime.Today.AddDays(-30);
-            eval.EndDate = eval.RefEndDate = DateTime.Today.AddDays(30);
+            DateTime today = DateTime.SpecifyKind(DateTime.Today, DateTimeKind.Unspecified); // as the date pickers give it
+            eval.StartDate = eval.RefStartDate = today.AddDays(-30);
+            eval.EndDate = eval.RefEndDate = today.AddDays(30);
             return eval.Save();
         }
 
@@ -83,7 +84,10 @@ namespace PA.Tests
         public void EvaluationWithGroupsAndParticipants(string kind)
         {
             Db.Use(kind);
-            EVAL eval = NewEvaluation(SchemaTests.NewSchema(4, "Liderança", "Comunicação"));
+            SCHA scha = SchemaTests.NewSchema(4, "Liderança", "Comunicação");
+            EVAL eval = NewEvaluation(scha), other = NewEvaluation(scha);
+            other.DeniedAVFs.Single(d => d.AVFDescription == "Comunicação").IsSelected = false; // not applied in the other evaluation
+            other.Save();
             User boss = NewUser("Chefe"), aux = NewUser("Auxiliar"), emp = NewUser("Empregado");
             string code = Db.Unique("np");
             NonUserParticipant np = Import(eval.Id, "Nome;Código na empresa\nTerceiro;" + code + "\n", out bool imported).Result.Single();
@@ -94,20 +98,36 @@ namespace PA.Tests
             cmdUpdateMultipleParticipations.Execute(new List<Participation> { Part(sub.Id, aux, Role.Evaluator), Part(sub.Id, np) });
             sub.ParentGroupId = string.Empty;
             cmdUpdateMultipleEvalGroups.Execute(new List<EvalGroup> { sub });
+            np.Name = "Terceira";
+            np.Save();
 
             EVAL read = EVAL.GetEval(eval.Id);
-            Assert.Equal(eval.Title, read.Title);
+            Assert.Equal((eval.Title, eval.StartDate, eval.RefEndDate), (read.Title, read.StartDate, read.RefEndDate));
             Assert.Equal(new[] { "Comunicação", "Liderança" }, read.SchemaData.AVFs.Select(a => a.Description));
             Assert.Equal(new float[] { 1, 2, 3, 4 }, read.SchemaData.AVFs[0].AVFFRS.Single().AVFFRNTS.Select(n => n.NT).OrderBy(n => n));
-            Assert.Equal(eval.Title, cmdGetMultiEvalInfo.Execute().Single(e => e.Id == eval.Id).Title);
+            Assert.Equal((eval.Title, eval.RefStartDate, eval.EndDate), cmdGetMultiEvalInfo.Execute().Where(e => e.Id == eval.Id).Select(e => (e.Title, e.RefStartDate, e.EndDate)).Single());
             EvalGroup[] groups = colEvalGroup.NewcolEvalGroup(cmdGetAllEvalGroups.Execute(eval.Id)).ToArray(); // as the groups editor loads them
             Assert.Equal(new[] { "Equipe", "Subequipe" }, groups.Select(g => g.Title));
             Assert.All(groups, g => Assert.True(string.IsNullOrEmpty(g.ParentGroupId) && g.HasChildren));
             Assert.Equal(new[] { (boss.Id, true, false, false), (aux.Id, false, true, false), (emp.Id, false, false, true) },
                 groups[0].Participations.Select(p => (p.UserParticipantId, p.IsEvaluator, p.IsAuxiliaryEvaluator, p.IsEvaluated)).OrderBy(p => p.Item1 == emp.Id).ThenBy(p => p.Item1 == aux.Id));
-            Assert.Equal(new[] { (aux.Id, "", true), ("", np.Id, false) },
-                groups[1].Participations.Select(p => (p.UserParticipantId, p.NonUserParticipantId, p.IsEvaluator)).OrderBy(p => p.Item1 == ""));
-            Assert.Equal(new[] { aux.Email, boss.Email, emp.Email }, cmdGetParticipantEmailsByEvalId.Execute(eval.Id).Select(u => u.Email)); // by name
+            Assert.Equal(new[] { (aux.Id, "", true, "Auxiliar"), ("", np.Id, false, "Terceira") },
+                groups[1].Participations.Select(p => (p.UserParticipantId, p.NonUserParticipantId, p.IsEvaluator, p.Name)).OrderBy(p => p.Item1 == ""));
+            User outro = NewUser("Outro");
+            Participation noSelf = Part(NewGroup(eval, team.Id, "Subequipe 2", (outro, Role.Evaluator)).Id, NewUser("Avaliado"));
+            noSelf.AllowAutoeval = false; // evaluated, not self-evaluated: not listed
+            cmdUpdateMultipleParticipations.Execute(new List<Participation> { noSelf });
+            Assert.Equal(new[] { aux.Email, boss.Email, emp.Email, outro.Email }, cmdGetParticipantEmailsByEvalId.Execute(eval.Id).Select(u => u.Email)); // by name
+            EvalGroup.DeleteEvalGroup(team); // Subequipe 2 goes with it
+            Assert.Equal(new[] { aux.Email }, cmdGetParticipantEmailsByEvalId.Execute(eval.Id).Select(u => u.Email));
+
+            Assert.Empty(cmdGetEvaluationAppliedData.Execute(read.Id).Notes); // the editor's "Atualizar dados do esquema", then save
+            read.SchemaData = cmdGetFullSCHAForEVAL.Execute(read.SCHAId);
+            read.Schema = SCHA.NewSCHA(read.SchemaData, false);
+            read.SCHAUpdated = true;
+            read.PrepareDeniedAVFs();
+            read = read.Save();
+            Assert.Single(colDeniedAVF.GetcolDeniedAVF(other.Id, false)); // the other evaluation keeps its factor not applied
 
             read.RefEndDate = read.RefStartDate.Value.AddDays(-1);
             Assert.False(read.IsValid);

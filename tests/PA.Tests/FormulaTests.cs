@@ -94,6 +94,11 @@ namespace PA.Tests
             DISCAVFEX read = colDISCAVFEX.GetcolDISCAVFEX(scha).Single();
             Assert.Equal((FeedbackScope.Evaluated, good.Formula, true, "Bom comunicador."), (read.Scope, read.Formula, read.Verified, read.FB));
             Assert.Equal(colAVFInfo.GetcolAVFInfo(scha.Id).Single().Id, read.RefAVFs.Single().AVFId);
+
+            AVF factor = colAVF.GetcolAVF(scha).Single(); // the factor renamed: the formulas that name it follow
+            factor.Description = "Comunicação oral";
+            factor.Save();
+            Assert.Equal("MediaDeAvaliadoresPrincEmFatorNoAvaliado(<-Comunicação oral->) >= 4", colDISCAVFEX.GetcolDISCAVFEX(scha).Single().Formula);
         }
 
         [Theory, MemberData(nameof(Db.Kinds), MemberType = typeof(Db))]

@@ -20,6 +20,10 @@ namespace PA.Tests
             Assert.True(principal.Identity.IsAuthenticated);
             Assert.True(((MyIdentity)principal.Identity).User.IsAdmin);
             Assert.False(Db.LogIn("ADMIN", "admin").Identity.IsAuthenticated);
+            User off = UserTests.NewUser("pw");
+            off.Active = false;
+            off.Save();
+            Assert.All(new[] { off.LoginId, Db.Unique("x") }, id => Assert.False(Db.LogIn(id, "pw").Identity.IsAuthenticated)); // deactivated, unknown
         }
     }
 }

@@ -102,8 +102,11 @@ namespace PA.Tests
             Db.Use(kind);
             Scored s = new Scored();
             EVAL next = EvalTests.NewEvaluation(s.Schema);
-            EvalTests.NewGroup(next, string.Empty, "Equipe", (s.Boss, EvalTests.Role.Evaluator), (s.Emp, EvalTests.Role.Evaluated));
+            User third = EvalTests.NewUser("Terceiro chefe");
+            EvalTests.NewGroup(next, string.Empty, "Equipe", (s.Boss, EvalTests.Role.Evaluator), (s.Aux, EvalTests.Role.Evaluator), (third, EvalTests.Role.Evaluator), (s.Emp, EvalTests.Role.Evaluated));
             Score(s.Boss, next.Id, "Empregado", "", ("Liderança", 2), ("Comunicação", 4));
+            Score(s.Aux, next.Id, "Empregado", "", ("Liderança", 2), ("Comunicação", 4));
+            Score(third, next.Id, "Empregado", "", ("Liderança", 2), ("Comunicação", 1));
             Db.LogIn("ADMIN", "ADMIN");
 
             Assert.Equal(new[] { ("Auxiliar", "Comunicação", (float?)2), ("Auxiliar", "Liderança", 2), ("Chefe", "Comunicação", 2), ("Chefe", "Liderança", 4) },
@@ -111,10 +114,11 @@ namespace PA.Tests
             var all = Notes(s.Eval, cmdGetDiscRPData.Execute(s.Eval.Id).Eval.Notas);
             Assert.Equal(all, Notes(s.Eval, cmdGetEvaluatedAVGRPData.Execute(s.Eval.Id).Notas));
             Assert.Equal(all, Notes(s.Eval, cmdGetEvaluatedAVGChartData.Execute(s.Eval.Id).Notas));
+            Assert.Empty(cmdGetEvaluatedAVGRPData.Execute(EvalTests.NewEvaluation(s.Schema).Id).EvalgroupsData); // an evaluation with no groups
 
             EVALData[] both = cmdGetMultiEvalInfo.Execute().Where(e => e.Id == s.Eval.Id || e.Id == next.Id).ToArray();
             EvalComparisonChartData evolution = cmdGetEvalComparisonChartData.Execute("", "", both);
-            Assert.Equal(new[] { (s.Eval.Id, "Comunicação", (float?)2), (s.Eval.Id, "Liderança", 4), (next.Id, "Comunicação", 4), (next.Id, "Liderança", 2) },
+            Assert.Equal(new[] { (s.Eval.Id, "Comunicação", (float?)2), (s.Eval.Id, "Liderança", 4), (next.Id, "Comunicação", 3), (next.Id, "Liderança", 2) },
                 evolution.Values.Where(v => v.EvaluatedId == s.Emp.Id).Select(v => (v.EvalId, v.AVFDescription, v.AVGPrincNT)).OrderBy(v => v.EvalId == next.Id).ThenBy(v => v.AVFDescription));
         }
     }
