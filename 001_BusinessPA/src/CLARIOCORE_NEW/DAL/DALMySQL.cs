@@ -675,9 +675,11 @@ namespace BusinessPA.DAL
                 }
                 else
                 {
+                    dr.Close();
                     return oRet;
                 }
             }
+            dr.Close();
 
             if (oRet.User != null)
             {
@@ -690,8 +692,6 @@ namespace BusinessPA.DAL
             {
                 return oRet;
             }
-
-            dr.Close();
 
 
             MySqlCommand cmd2 = new MySqlCommand("Select Distinct G.`Name` From USERGROUP AS G INNER JOIN " +
@@ -761,7 +761,7 @@ namespace BusinessPA.DAL
             List<UserData> oRet = new List<UserData>();
 
             MySqlCommand cmd = new MySqlCommand("Select U.* from (`USER` As U INNER JOIN Participation As P ON U.Id = P.UserParticipantId) " +
-                "INNER JOIN EvalGroup As EG ON P.EvalGroupId=EG.Id WHERE EG.EvalId=@EvalId ORDER BY U.Id", Manager.Connection, Manager.Transaction)
+                "INNER JOIN EvalGroup As EG ON P.EvalGroupId=EG.Id WHERE EG.EvalId=@EvalId AND P.UR > 0 ORDER BY U.Id", Manager.Connection, Manager.Transaction)
             {
                 CommandType = CommandType.Text
             };
