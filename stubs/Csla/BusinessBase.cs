@@ -67,8 +67,10 @@ namespace Csla.Core
       LoadProperty(propertyInfo, newValue);
       if (_bypassCount > 0) return;
       MarkDirty(true);
+      string errors = AllErrors;
       ValidationRules.CheckRules(propertyInfo.Name);
       OnPropertyChanged(propertyInfo.Name);
+      if (AllErrors != errors) OnPropertyChanged("AllErrors");
     }
 
     /// <summary>Stores the value without marking dirty; a child object or list is adopted.</summary>
@@ -422,13 +424,13 @@ namespace Csla.Core
     internal abstract object SaveObject();
 
     /// <summary>
-    /// A child asks its root to save: all edit levels of the root are accepted and the root saved; a
-    /// failure is handed back in e.Exception.
+    /// A child asks its root (the first object up its parents not marked as child) to save: all edit
+    /// levels of the root are accepted and the root saved; a failure is handed back in e.Exception.
     /// </summary>
     public void RaiseChildSaveRequired(ChildSaveRequiredEventArgs e)
     {
       IChild root = this;
-      while (root.Parent != null) root = (IChild)root.Parent;
+      while (root.Parent != null && !(root is BusinessBase && !((BusinessBase)root).IsChild)) root = (IChild)root.Parent;
       try
       {
         ((BusinessBase)root).ApplyEdit(true);

@@ -141,8 +141,8 @@ namespace Csla.Data
       finally
       {
         ApplicationContext.LocalContext.Remove(_contextName);
-        _transaction.Dispose();
         _connection.Close();
+        _transaction.Dispose();
         _connection.Dispose();
       }
     }
