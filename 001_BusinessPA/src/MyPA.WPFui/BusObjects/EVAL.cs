@@ -946,6 +946,11 @@ namespace BusinessPA.BusObjects
                 else return true;
             },
             RefEndDateProperty);
+
+            ValidationRules.AddDependentProperty(StartDateProperty, EndDateProperty);
+            ValidationRules.AddDependentProperty(EndDateProperty, StartDateProperty);
+            ValidationRules.AddDependentProperty(RefStartDateProperty, RefEndDateProperty);
+            ValidationRules.AddDependentProperty(RefEndDateProperty, RefStartDateProperty);
         }
 
         /// <summary>
