@@ -813,7 +813,7 @@ namespace ClientPA.ViewModels
                 this.Parent.GenericInteractionNotification.Raise(e);
 
 
-                if (importerObj.Result.Count > 0)
+                if (importerObj.Result != null && importerObj.Result.Count > 0)
                 {
                     using (new MineRex.WpfHourGlass())
                     {

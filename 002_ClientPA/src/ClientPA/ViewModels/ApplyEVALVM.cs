@@ -143,7 +143,7 @@ namespace ClientPA.ViewModels
             {
                 foreach (AVFFRData avffr in avf.AVFFRS)
                 {
-                    avffr.Notes = avffr.AVFFRNTS.Select(nt =>
+                    avffr.Notes = avffr.AVFFRNTS.OrderBy(nt => nt.Order).Select(nt =>
                     {
                         AVFFRNTUseData given = this.m_Notes.FirstOrDefault(o => o.ParticipationId == participation.Id && o.AVFFRNTId == nt.Id);
                         if (given != null)

@@ -970,6 +970,7 @@ namespace ClientPA.ViewModels
                                                 return;
 
                                         pd = new ParticipationData();
+                                        pd.AllowAutoeval = p.AllowAutoeval;
                                         pd.ConcurrencyId = 0;
                                         pd.CustomerCode = p.CustomerCode;
                                         pd.Description = p.Description;
@@ -1075,6 +1076,7 @@ namespace ClientPA.ViewModels
                                         return;
                                 Participation newp = Participation.NewParticipation(new ParticipationData()
                                 {
+                                    Id = Guid.NewGuid().ToString().Replace("-", ""),
                                     CustomerCode = p.CustomerCode,
                                     Description = p.Description,
                                     EvalGroupId = myownegmodel == null ? null : myownegmodel.Id,
@@ -1132,6 +1134,8 @@ namespace ClientPA.ViewModels
                                         _tmp.Parent.RemoveChild(_tmp);
                                         AddChild(_tmp);
                                     }
+                                foreach (var p in plist.Where(o => !originalmembers.Any(m => m.Model == o)))
+                                    AddChild(new EvalGroupMemberVM(EvalGroups, p, this, false));
                             }
                             catch (Exception ex)
                             {
@@ -1742,8 +1746,6 @@ namespace ClientPA.ViewModels
                         return;
                     nuvm.Model.CancelEdit();
 
-                    EvalGroupMemberVM usrp = new EvalGroupMemberVM(EvalGroups, nuvm.Model, null, false);
-                    ((ParticipantSource.NonUsers as CollectionView).SourceCollection as ObservableCollection<EvalGroupMemberVM>).Add(usrp);
                     (ParticipantSource.NonUsers as CollectionView).SortDescriptions.Clear();
                     (ParticipantSource.NonUsers as CollectionView).SortDescriptions.Add(new System.ComponentModel.SortDescription("MemberTitle", System.ComponentModel.ListSortDirection.Ascending));
                     EvalGroups.EvalUpdateNeeded = true;
@@ -2415,6 +2417,8 @@ namespace ClientPA.ViewModels
         }
         public EvalGroupMemberVM FindMember(string Id, EvalGroupMemberType mtype)
         {
+            if (mtype == EvalGroupMemberType.NonUser)
+                return ((ParticipantSource.NonUsers as CollectionView).SourceCollection as IEnumerable<EvalGroupMemberVM>).FirstOrDefault(o => (o.Model as NonUserParticipant).Id == Id);
             if (!IsRoot && MemberType == mtype)
             {
                 if (mtype == EvalGroupMemberType.Participation)
