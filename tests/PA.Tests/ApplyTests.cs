@@ -87,6 +87,8 @@ namespace PA.Tests
 
             Db.LogIn("ADMIN", "ADMIN");
             EVAL eval = EVAL.GetEval(s.Eval.Id);
+            Assert.All(eval.SchemaData.AVFs.SelectMany(a => a.AVFFRS), fr => // each phrase's levels in their own order, as the apply window shows them
+                Assert.Equal(new float[] { 1, 2, 3, 4 }, fr.AVFFRNTS.OrderBy(n => n.Order).Select(n => n.NT)));
             eval.Suspended = true;
             eval.Save();
             Assert.DoesNotContain(cmdGetEvaluationsForUser.Execute(s.Boss.Id), e => e.Id == s.Eval.Id);

@@ -89,7 +89,7 @@ namespace PA.Tests
             NonUserParticipant np = Import(eval.Id, "Nome;Código na empresa\nTerceiro;" + code + "\n", out bool imported).Result.Single();
             Assert.True(imported);
 
-            EvalGroup team = NewGroup(eval, string.Empty, "Equipe", (boss, Role.Evaluator), (aux, Role.Auxiliary), (emp, Role.Evaluated));
+            EvalGroup team = NewGroup(eval, string.Empty, "Equipe", (boss, Role.Evaluator), (aux, Role.Evaluated), (emp, Role.Evaluated));
             EvalGroup sub = NewGroup(eval, team.Id, "Subequipe");
             cmdUpdateMultipleParticipations.Execute(new List<Participation> { Part(sub.Id, aux, Role.Evaluator), Part(sub.Id, np) });
             sub.ParentGroupId = string.Empty;
@@ -98,9 +98,18 @@ namespace PA.Tests
             EVAL read = EVAL.GetEval(eval.Id);
             Assert.Equal(eval.Title, read.Title);
             Assert.Equal(new[] { "Comunicação", "Liderança" }, read.SchemaData.AVFs.Select(a => a.Description));
-            Assert.Equal(new float[] { 1, 2, 3, 4 }, read.SchemaData.AVFs[0].AVFFRS.Single().AVFFRNTS.Select(n => n.NT).OrderBy(n => n));
             Assert.Equal(eval.Title, cmdGetMultiEvalInfo.Execute().Single(e => e.Id == eval.Id).Title);
             EvalGroup[] groups = colEvalGroup.NewcolEvalGroup(cmdGetAllEvalGroups.Execute(eval.Id)).ToArray(); // as the groups editor loads them
+            groups[0].BeginEdit(); // the group tree marks aux, evaluated, as auxiliary evaluator
+            groups[0].Participations.RaiseListChangedEvents = false; // its item-changed event reflects Participation's WPF image, absent here
+            Participation marked = groups[0].Participations.Single(p => p.UserParticipantId == aux.Id);
+            marked.BeginEdit();
+            marked.IsEvaluated = marked.AllowAutoeval = false;
+            marked.IsAuxiliaryEvaluator = true;
+            var saving = new Csla.Core.ChildSaveRequiredEventArgs();
+            marked.RaiseChildSaveRequired(saving);
+            Assert.Null(saving.Exception);
+            groups = colEvalGroup.NewcolEvalGroup(cmdGetAllEvalGroups.Execute(eval.Id)).ToArray();
             Assert.Equal(new[] { "Equipe", "Subequipe" }, groups.Select(g => g.Title));
             Assert.All(groups, g => Assert.True(string.IsNullOrEmpty(g.ParentGroupId) && g.HasChildren));
             Assert.Equal(new[] { (boss.Id, true, false, false), (aux.Id, false, true, false), (emp.Id, false, false, true) },
@@ -108,6 +117,15 @@ namespace PA.Tests
             Assert.Equal(new[] { (aux.Id, "", true), ("", np.Id, false) },
                 groups[1].Participations.Select(p => (p.UserParticipantId, p.NonUserParticipantId, p.IsEvaluator)).OrderBy(p => p.Item1 == ""));
             Assert.Equal(new[] { aux.Email, boss.Email, emp.Email }, cmdGetParticipantEmailsByEvalId.Execute(eval.Id).Select(u => u.Email)); // by name
+
+            var box = new List<string>(); // the editor's error box, told when a rule's result changes
+            read.PropertyChanged += (o, e) => { if (e.PropertyName == "AllErrors") box.Add(read.AllErrors); };
+            read.StartDate = read.RefStartDate = read.EndDate.Value.AddDays(1); // the period moved forward: a start after the old end, then the end
+            Assert.Contains("Data para iniciar a avaliação não pode ser maior que a data para o término.", box.Last());
+            read.EndDate = read.RefEndDate = read.StartDate.Value.AddDays(30);
+            Assert.Equal(("", true), (box.Last(), read.IsValid));
+            read = read.Save();
+            Assert.Equal((read.StartDate, read.RefEndDate), (EVAL.GetEval(eval.Id).StartDate, EVAL.GetEval(eval.Id).RefEndDate));
 
             read.RefEndDate = read.RefStartDate.Value.AddDays(-1);
             Assert.False(read.IsValid);
