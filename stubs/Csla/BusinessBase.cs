@@ -560,7 +560,7 @@ namespace Csla
 
   /// <summary>A command run in process by DataPortal.Execute.</summary>
   [Serializable]
-  public abstract class CommandBase
+  public abstract class CommandBase : Core.IBusinessObject
   {
     protected virtual void DataPortal_Execute() { throw Core.BusinessBase.NotImplemented(this, "DataPortal_Execute"); }
   }

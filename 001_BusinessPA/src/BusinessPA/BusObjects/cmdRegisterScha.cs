@@ -9,6 +9,7 @@ using BusinessPA.DAL;
 namespace BusinessPA.BusObjects
 {
     [Serializable()]
+    [NeedsAuthorization("Registrar esquema", EntityTypes.Transaction)]
     public class cmdRegisterScha : CommandBase
     {
         private cmdRegisterScha(SCHA schema)

@@ -11,6 +11,7 @@ namespace BusinessPA.BusObjects
     /// data access layer via DataPortal.Execute.
     /// </summary>
     [Serializable()]
+    [NeedsAuthorization("Importar esquema", EntityTypes.Transaction)]
     public class SCHAImporter : CommandBase
     {
         public SCHAImporter(SCHA schema, bool update)

@@ -230,7 +230,7 @@ namespace BusinessPA.BusObjects
         {
             List<SystemObject> cs = new List<SystemObject>();
 
-            AssemblyName[] ans = Assembly.GetEntryAssembly().GetReferencedAssemblies();
+            AssemblyName[] ans = Assembly.GetEntryAssembly().GetReferencedAssemblies().Append(Assembly.GetEntryAssembly().GetName()).ToArray();
             foreach (AssemblyName an in ans)
             {
                 Assembly anassembly = Assembly.Load(an);

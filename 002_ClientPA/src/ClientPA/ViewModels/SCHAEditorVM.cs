@@ -14,6 +14,7 @@ using MineRex.ViewModels;
 
 namespace ClientPA.ViewModels
 {
+    [NeedsAuthorization("Editar esquemas próprios", EntityTypes.Transaction)]
     public class SCHAEditorVM : MyCSLAViewModel<SCHA>, ILockWindowUpdate
     {
         private const string SCHAFileFilter = "Esquema de avaliação (*.sch)|*.sch";
@@ -169,6 +170,7 @@ namespace ClientPA.ViewModels
         }
 
         /// <summary>Saves the schema (its header and any child it holds); true when saved.</summary>
+        [NeedsAuthorization("Editar esquemas próprios", "Editar esquemas próprios", EntityTypes.Transaction, PermissionTypes.Execute)]
         public bool Save()
         {
             using (new WpfHourGlass())
@@ -260,6 +262,7 @@ namespace ClientPA.ViewModels
         }
 
         /// <summary>Writes a schema with its full contents (cmdGetFullSCHA) to a file that ImportSCHA reads.</summary>
+        [NeedsAuthorization("Exportar esquema", "Exportar esquema", EntityTypes.Transaction, PermissionTypes.Execute)]
         public static void ExportSCHA(SCHAData scha)
         {
             string file;

@@ -20,6 +20,7 @@ namespace BusinessPA.BusObjects
     /// SCHA (editable root object).
     /// </summary>
     [Serializable]
+    [NeedsAuthorization("Esquema de avaliação", EntityTypes.Sheet, PermissionTypes.Read | PermissionTypes.Create | PermissionTypes.Update | PermissionTypes.Delete)]
     public class SCHA : BusinessBase<SCHA>, ISchema
     {
 		   #region Business Properties
@@ -830,6 +831,7 @@ namespace BusinessPA.BusObjects
         /// Deletes the SCHA with an  Id.
         /// </summary>
         /// <param name="schaId">The Id.</param>
+        [NeedsAuthorization("Excluir esquemas próprios", "Excluir esquemas próprios", EntityTypes.Transaction, PermissionTypes.Execute)]
         public static void DeleteSCHA(string schaId) {
             DataPortal.Delete<SCHA>(new SingleCriteria<SCHA, string>((string)schaId));
         }
