@@ -1,6 +1,10 @@
+using System;
 using System.Linq;
+using System.Reflection;
+using System.Security.Cryptography;
 using BusinessPA.BusObjects;
 using BusinessPA.DAL;
+using MineRex;
 using Xunit;
 
 namespace PA.Tests
@@ -101,6 +105,33 @@ namespace PA.Tests
             read.FB = "Compare sua autoavaliação com a dos avaliadores.";
             read.Save();
             Assert.Equal("Compare sua autoavaliação com a dos avaliadores.", colDISCAVF.GetcolDISCAVF(scha).Single().FB);
+        }
+
+        /// <summary>SCHAListVM's registration of a schema: the .srg file decrypted, its registration put on a copy of the schema,
+        /// cmdRegisterScha. Made-up files (no key; a key that does not verify) are refused and the schema stays unregistered.</summary>
+        [Theory, MemberData(nameof(Db.Kinds), MemberType = typeof(Db))]
+        public void MadeUpRegistrationFilesAreRefused(string kind)
+        {
+            Db.Use(kind);
+            SCHA scha = NewSchema(2, "Ética");
+            foreach (byte[] key in new[] { null, Guid.NewGuid().ToByteArray() })
+            {
+                const BindingFlags internals = BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance;
+                object made = typeof(SCHARegistration).GetMethod("NewSCHARegistration", internals, new[] { typeof(string), typeof(int), typeof(int) })
+                    .Invoke(null, new object[] { scha.Id, 1, 0 });
+                typeof(SCHARegistration).GetProperty("RegistrationName", internals).SetValue(made, "Fulano");
+                typeof(SCHARegistration).GetProperty("RegistrationKey", internals).SetValue(made, key);
+                using Aes aes = Aes.Create();
+                aes.Key = Util.fileKey;
+                byte[] file = aes.EncryptCbc(Util.SerializeObject(made), Util.IV);
+
+                SCHARegistration regist = Util.DesserializeObject<SCHARegistration>(Util.DecryptFileBytes(file, Util.fileKey, Util.IV));
+                regist.MarkMeOld();
+                SCHA copy = scha.Clone();
+                copy.Registration = regist;
+                Assert.Equal("Informação de registro inválida.", Assert.Throws<InfoException>(() => cmdRegisterScha.Execute(copy)).Message);
+            }
+            Assert.Null(colSCHA.GetcolSCHA().Single(s => s.Id == scha.Id).Registration);
         }
 
         [Theory, MemberData(nameof(Db.Kinds), MemberType = typeof(Db))]

@@ -25,6 +25,8 @@ namespace BusinessPA.BusObjects
         {
             if (schema.Registration.SCHAId != schema.Id)
                 throw new InfoException("Este registro não é para o esquema '" + schema.SCHAName + "' ou é para outro de nome idêndico mas não o mesmo.");
+            if (!schema.Registration.VerifyRegistrationInfo())
+                throw new InfoException("Informação de registro inválida.");
 
             cmdRegisterScha result = DataPortal.Execute<cmdRegisterScha>(new cmdRegisterScha(schema));
             result.Schema.ConcurrencyId = result.Schema.ConcurrencyId + 1;
