@@ -65,7 +65,7 @@ namespace PA.Tests
             Assert.Equal("Cor preferida?", info.PasswordRecoveryQuestion);
             Assert.Equal("Azul", info.PasswordRecoveryAnswer);
             Assert.Equal("segredo", info.Password);
-            Assert.Null(cmdGetPSWRecoveryInfo.Execute(Db.Unique("x")).PasswordRecoveryQuestion);
+            Assert.Null(cmdGetPSWRecoveryInfo.Execute(Db.Unique("x")));
         }
 
         [Theory, MemberData(nameof(Db.Kinds), MemberType = typeof(Db))]

@@ -19,7 +19,7 @@ namespace BusinessPA.BusObjects
     public static PSWRecoveryInfoData Execute(string loginId) {
       var cmd = new cmdGetPSWRecoveryInfo(loginId);
       cmd = Csla.DataPortal.Execute(cmd);
-      return cmd.Result;
+      return cmd.Result.Password == null ? null : cmd.Result;
     }
 
     protected override void DataPortal_Execute() {
