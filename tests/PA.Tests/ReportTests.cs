@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using BusinessPA.BusObjects;
 using BusinessPA.DAL;
@@ -42,6 +43,10 @@ namespace PA.Tests
             DiscRPData d = cmdGetDiscRPData.Execute(s.Eval.Id).Eval;
             Assert.Equal(s.Eval.Title, d.Eval.Title);
             Assert.Equal(6, d.Notas.Length);
+            // What the XML export's lines take from each note (DiscReportCRRPVM): its date and its evaluator's comment.
+            Assert.Equal(new[] { ("Auxiliar", "Regular"), ("Chefe", "Bom líder"), ("Empregado", "Eu") },
+                d.Notas.Select(n => (n.EvaluatorName, n.EvaluatorComment)).Distinct().OrderBy(n => n));
+            Assert.All(d.Notas, n => Assert.Equal(DateTime.Today, n.EvaluationDate.Date));
             Distribute(d);
 
             Assert.Equal((4f, true), (d.AVFMedias["Liderança"].Media, d.AVFMedias["Liderança"].IsMaxMedia));

@@ -161,7 +161,10 @@ namespace ClientPA.ViewModels
                                       EvaluatedNTNum = a.EvaluatedNT == null ? 0 : (double)a.EvaluatedNT,
                                       EvaluatedId = a.NTUseEvaluator.EvaluatedId,
                                       EvaluatedCode = a.NTUseEvaluator.EvaluatedCode,
-                                      Evaluated = a.NTUseEvaluator.EvaluatedName
+                                      Evaluated = a.NTUseEvaluator.EvaluatedName,
+                                      EvaluationDate = a.NTUseEvaluator.EvaluationDate,
+                                      EvaluatorComment = a.NTUseEvaluator.EvaluatorComment,
+                                      EvaluatorType = a.NTUseEvaluator.EvaluatorType
                                   };
 
             this.DetailLines = detailLineQuery.ToList();
