@@ -166,6 +166,8 @@ namespace ClientPA.ViewModels
                         if ((item.MaxPerc >= value.MinPerc) || (item.MaxPerc == 0))
                             return "Sobreposição de faixas";
                     }
+                    if ((item.MinPerc <= value.MinPerc) && (item.MaxPerc >= value.MaxPerc))
+                        return "Sobreposição de faixas";
                 }
             }
             return string.Empty;
