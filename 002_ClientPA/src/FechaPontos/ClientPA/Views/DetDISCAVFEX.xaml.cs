@@ -284,7 +284,7 @@ namespace ClientPA.Views
         {
             int intIndex = txtFormula.CaretIndex;
 
-            string strChar = "^^ ";
+            string strChar = "^ ";
 
             Clipboard.SetText(strChar);
             txtFormula.Paste();
