@@ -14,6 +14,7 @@ namespace ClientPA.ViewModels
     /// <summary>The schema editor: the schema's header (saved and cancelled through SCHA) and the editors of its
     /// factors and feedback rules, whose items save themselves; SCHAUpdateNeeded then asks for the schema to be saved
     /// again, so that the evaluations that use it get its new contents. Also the import and export of a schema file.</summary>
+    [NeedsAuthorization("Editar esquemas próprios", EntityTypes.Transaction)]
     public class SCHAEditorVM : MyCSLAViewModel<SCHA>, ILockWindowUpdate
     {
         private const string SCHAFileFilter = "Esquema de avaliação (*.sch)|*.sch";
@@ -169,6 +170,7 @@ namespace ClientPA.ViewModels
         }
 
         /// <summary>Saves the schema (its header and any child it holds); true when saved.</summary>
+        [NeedsAuthorization("Editar esquemas próprios", "Editar esquemas próprios", EntityTypes.Transaction, PermissionTypes.Execute)]
         public bool Save()
         {
             using (new WpfHourGlass())
@@ -260,6 +262,7 @@ namespace ClientPA.ViewModels
         }
 
         /// <summary>Writes a schema with its full contents (cmdGetFullSCHA) to a file that ImportSCHA reads.</summary>
+        [NeedsAuthorization("Exportar esquema", "Exportar esquema", EntityTypes.Transaction, PermissionTypes.Execute)]
         public static void ExportSCHA(SCHAData scha)
         {
             string file;
