@@ -25,15 +25,9 @@ namespace PA.Tests
             uxg.Related = true;
             cmdUpdateMultipleUserXGroups.Execute(new List<UserXGroup> { uxg });
 
-            Permission permission = Permission.NewPermission(group.Id);
-            permission.EntityName = "Processo de avaliação";
-            permission.EntityType = EntityTypes.Sheet;
-            permission.MemberName = "";
-            permission.PermissionTypes = PermissionTypes.Fetch | PermissionTypes.Create;
-            group.Permissions.AddItem(permission);
-            // The schema and report permissions that MainViewModel and SCHAListVM check, each given as the group editor offers it, as
+            // The evaluation, schema and report permissions that MainViewModel, EvalListVM and SCHAListVM check, each given as the group editor offers it, as
             // declared (SystemObject.GetSystemObjectList reads the declarations, also ClientPA's, whose types need WPF to load here).
-            MemberInfo[] declared = { typeof(SCHA), typeof(SCHA).GetMethod("DeleteSCHA"), typeof(SCHAEditorVM).GetMethod("Save"),
+            MemberInfo[] declared = { typeof(EVAL), typeof(SCHA), typeof(SCHA).GetMethod("DeleteSCHA"), typeof(SCHAEditorVM).GetMethod("Save"),
                 typeof(SCHAEditorVM).GetMethod("ExportSCHA"), typeof(SCHAImporter).GetMethod("ImportSCHA"), typeof(cmdRegisterScha).GetMethod("Execute"),
                 typeof(NotesReportCRVM), typeof(DiscReportCRRPVM), typeof(EvaluatedAVGChartVM), typeof(EvalComparisonChartVM),
                 typeof(EvaluatedAVGReportVM), typeof(EvaluatorsDiscReportVM), typeof(WarningsReportVM) };
@@ -57,7 +51,7 @@ namespace PA.Tests
                     .Select(k => ("Esquema de avaliação", "", k)));
             Assert.DoesNotContain(checks, c => !SystemObject.CheckPermission(c.Item1, c.Item2, c.Item3));
             Assert.True(SystemObject.CheckPermission("Processo de avaliação", "", PermissionTypes.Create));
-            Assert.False(SystemObject.CheckPermission("Processo de avaliação", "", PermissionTypes.Delete));
+            Assert.True(SystemObject.CheckPermission("Processo de avaliação", "", PermissionTypes.Delete));
             Assert.False(SystemObject.CheckPermission("Informações da empresa"));
             Db.LogIn(other.LoginId, "o1");
             Assert.False(SystemObject.CheckPermission("Processo de avaliação"));

@@ -116,10 +116,12 @@ namespace PA.Tests
 
             Assert.Equal(new[] { ("Auxiliar", "Comunicação", (float?)2), ("Auxiliar", "Liderança", 2), ("Chefe", "Comunicação", 2), ("Chefe", "Liderança", 4) },
                 Notes(s.Eval, cmdGetEvaluatorsDiscRPData.Execute(s.Eval.Id).Notas));
+            string noGroups = EvalTests.NewEvaluation(s.Schema).Id;
+            Assert.Empty(cmdGetEvaluatedAVGRPData.Execute(noGroups).EvalgroupsData);
+            Assert.Null(cmdGetEvaluatedAVGChartData.Execute(noGroups, "").Notas);
             var all = Notes(s.Eval, cmdGetDiscRPData.Execute(s.Eval.Id).Eval.Notas);
             Assert.Equal(all, Notes(s.Eval, cmdGetEvaluatedAVGRPData.Execute(s.Eval.Id).Notas));
             Assert.Equal(all, Notes(s.Eval, cmdGetEvaluatedAVGChartData.Execute(s.Eval.Id).Notas));
-            Assert.Empty(cmdGetEvaluatedAVGRPData.Execute(EvalTests.NewEvaluation(s.Schema).Id).EvalgroupsData); // an evaluation with no groups
 
             EVALData[] both = cmdGetMultiEvalInfo.Execute().Where(e => e.Id == s.Eval.Id || e.Id == next.Id).ToArray();
             EvalComparisonChartData evolution = cmdGetEvalComparisonChartData.Execute("", "", both);

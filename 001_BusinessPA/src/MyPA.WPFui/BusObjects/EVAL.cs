@@ -15,7 +15,7 @@ using Colors = System.Windows.Media.Colors;
 
 namespace BusinessPA.BusObjects
 {
-    [Serializable, NeedsAuthorization("Processo de avaliação", EntityTypes.Sheet, PermissionTypes.Fetch | PermissionTypes.Create | PermissionTypes.Update)]
+    [Serializable, NeedsAuthorization("Processo de avaliação", EntityTypes.Sheet, PermissionTypes.Fetch | PermissionTypes.Create | PermissionTypes.Update | PermissionTypes.Delete)]
     public class EVAL : BusinessBase<EVAL>
     {
         #region Business Methods

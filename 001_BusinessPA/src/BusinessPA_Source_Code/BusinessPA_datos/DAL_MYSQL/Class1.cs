@@ -72,6 +72,8 @@ namespace BusinessPA.DAL
             EvalGroupData eval = null;
             if (!dr.Read())
             {
+                dr.Close();
+                drAVF.Close();
                 Notas = null;
                 return lNombres.ToArray();
             }
