@@ -281,7 +281,7 @@ namespace BusinessPA.BusObjects
                         this.MemberName = obj.MemberName;
                         this.GroupName = obj.GroupName;
                         this.InstanceId = obj.InstanceId;
-                        this.PermissionTypes = obj.PermissionTypes;
+                        SetProperty<PermissionTypes>(PermissionTypesProperty, obj.PermissionTypes);
                         this.MarkOld();
 
                         for (; i > 0; i--)
