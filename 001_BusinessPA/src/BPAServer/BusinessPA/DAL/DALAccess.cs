@@ -483,6 +483,7 @@ namespace BusinessPA.DAL
                  obj.AVF = new AVFInfoData() { Id = avf.Id, ConcurrencyId = avf.ConcurrencyId, Description = avf.Description, Meaning = avf.Meaning };
                  objects.Add(obj);
              }
+             rdr.Close();
 
              return objects.ToArray();
          }
@@ -501,6 +502,7 @@ namespace BusinessPA.DAL
                  obj.ConcurrencyId = sdr.GetInt32("ConcurrencyId");
                  objects.Add(obj);
              }
+             sdr.Close();
              return objects.OrderBy(x => x.Scope).ThenBy(x => x.Description).ToArray();
          }
 
@@ -624,9 +626,11 @@ namespace BusinessPA.DAL
              if (sdr.Read())
              {
                  obj.SCHADocId = sdr.GetInt32("SCHADocId");
+                 sdr.Close();
              }
              else
              {
+                 sdr.Close();
                  throw new Exception("Erro na obtenção de identificador para uso na documentação do esquema.");
              }
          }
