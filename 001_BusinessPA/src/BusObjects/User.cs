@@ -366,15 +366,17 @@ namespace BusinessPA.BusObjects
 					this.Email = item.Email;
 					this.ImageBytes = item.ImageBytes;
 					this.Active = item.Active;
+					this.IsAdmin = item.IsAdmin;
 					this.MustChangePassword = item.MustChangePassword;
 					this.ConfirmationPassword = item.Password;
 					this.LoginId = item.LoginId;
 					this.CustomerCode = item.CustomerCode;
 					this.NewPassword = item.Password;
-					this.OldPassword = item.Password;
+					this.OldPassword = string.Empty;
 					this.Password = item.Password;
 					this.PasswordRecoveryAnswer = item.PasswordRecoveryAnswer;
 					this.PasswordRecoveryQuestion = item.PasswordRecoveryQuestion;
+					this.IdUnidadeAdministrativa = item.IdUnidadeAdministrativa;
 					this.ConcurrencyId = item.ConcurrencyId;
 				}
 			}
