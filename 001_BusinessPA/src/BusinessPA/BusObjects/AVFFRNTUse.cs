@@ -316,6 +316,9 @@ namespace BusinessPA.BusObjects
 
     private void Child_Insert(object[] args) {
 
+      if(!IsSelected)
+        return;
+
       using(var dal = DALManager.GetDAL()) {
 
         using(BypassPropertyChecks) {
@@ -426,6 +429,7 @@ namespace BusinessPA.BusObjects
             EvaluatorName = obj.EvaluatorName;
             EvaluationDate = obj.EvaluationDate;
             EvaluatorComment = obj.EvaluatorComment;
+            NT = obj.NT;
             Order = obj.Order;
             ParticipationId = obj.ParticipationId;
 
