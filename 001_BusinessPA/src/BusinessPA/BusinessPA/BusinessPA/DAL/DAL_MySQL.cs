@@ -58,6 +58,7 @@ namespace BusinessPA.DAL
 				}
 				data.ConcurrencyId = dr.GetInt32("ConcurrencyId");
 			}
+			dr.Close();
 			return data;
 		}
 
@@ -504,8 +505,8 @@ namespace BusinessPA.DAL
 				nus.Add(data);
 			}
 			dr.Close();
-			var change = from n in nus
-						 select new { Nonuser = n, NewId = Guid.NewGuid().ToString().Replace("-", "") };
+			var change = (from n in nus
+						 select new { Nonuser = n, NewId = Guid.NewGuid().ToString().Replace("-", "") }).ToList();
 			var ppsNew = from p in participations
 						 join ch in change on new { IsNonUser = !string.IsNullOrEmpty(p.NonUserParticipantId), Id = p.NonUserParticipantId } equals new { IsNonUser = true, Id = ch.Nonuser.Id }
 						 select new { Participation = p, NewNonUserId = ch.NewId };
