@@ -341,6 +341,7 @@ namespace BusinessPA.BusObjects
                 {
                     this.Id = data.Id;
                     this.Name = data.Name;
+                    this.Active = data.Active;
                     this.ConcurrencyId = data.ConcurrencyId;
                 }
             }
