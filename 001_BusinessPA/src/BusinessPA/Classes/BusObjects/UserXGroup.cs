@@ -286,7 +286,10 @@ namespace BusinessPA.BusObjects
                     }
                     else
                         if (!this.Related)
+                        {
                             dataMapper.Delete_UserXGroup(this.Id);
+                            this.Id = null;
+                        }
                     dataMapper.CommitTransaction();
                 }
             }
