@@ -97,7 +97,7 @@ namespace BusinessPA.DAL
             get 
             {
                 if (m_ScoreOptions == null)
-                    m_ScoreOptions = Array.AsReadOnly<IFraseScoreOption>(AVFFRNTS);
+                    m_ScoreOptions = Array.AsReadOnly<IFraseScoreOption>(AVFFRNTS ?? new AVFFRNTData[0]);
                 return m_ScoreOptions;
             }
         }
