@@ -40,6 +40,7 @@ namespace BusinessPA.DAL
                 reg.ConcurrencyId = dr.GetInt32("ConcurrencyId");
                 lRet.Add(reg);
             }
+            dr.Close();
             return lRet.ToArray();
         }
     
@@ -314,6 +315,7 @@ namespace BusinessPA.DAL
                     part.ConcurrencyId = dr.GetInt32("ConcurrencyId");
                     lRet.Add(part);
                 }
+                dr.Close();
                 return lRet.ToArray();
             }
             catch(Exception e)
@@ -344,6 +346,7 @@ namespace BusinessPA.DAL
                 part.ConcurrencyId = dr.GetInt32("ConcurrencyId");
                 lRet.Add(part);
             }
+            dr.Close();
             return lRet.OrderBy(o=>o.Name).ToArray();
         }
 
@@ -405,6 +408,7 @@ namespace BusinessPA.DAL
                                     Util.GetLongBinaryValue(dr.DataReader as OleDbDataReader,
                                                 dr.GetOrdinal("Data")));
             }
+            dr.Close();
             return lRet;
         }
 
@@ -436,6 +440,7 @@ namespace BusinessPA.DAL
                                                 sdr.GetOrdinal("Data")));
                 lRet.Add(row);
             }
+            sdr.Close();
             return lRet;
         }
         #endregion
