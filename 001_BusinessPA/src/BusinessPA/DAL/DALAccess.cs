@@ -87,7 +87,10 @@ namespace BusinessPA.DAL
                 Manager.Connection, Manager.Transaction) 
                 {CommandType = System.Data.CommandType.Text};
             cmd.Parameters.AddWithValue("@Id", ObjectId);
-            return (new SafeDataReader(cmd.ExecuteReader()).Read());
+            SafeDataReader dataReader = new SafeDataReader(cmd.ExecuteReader());
+            bool exists = dataReader.Read();
+            dataReader.Close();
+            return exists;
         }
 
         public SCHAData Import_SCHA(BusinessPA.BusObjects.SCHA obj, bool update)
@@ -408,7 +411,7 @@ namespace BusinessPA.DAL
                     }
                 }
                 ParticipationData partdata = Util.DesserializeObject<ParticipationData>(Util.GetLongBinaryValue(dataReader.DataReader as OleDbDataReader, dataReader.GetOrdinal("PData")));
-                if (partidcorrent != partdata.Id)
+                if (partidcorrent != partdata.Id && !lstpart.Any(p => p.Id == partdata.Id))
                 {
                     partidcorrent = partdata.Id;
                     lstpart.Add(partdata);
@@ -463,6 +466,7 @@ namespace BusinessPA.DAL
                     avfidnt = data1.Id;
                 }                 
             }
+            dataReader.Close();
 
             DeniedAVFs = lstdenied.ToArray();
             EvalGroups = lstgroup.ToArray();
