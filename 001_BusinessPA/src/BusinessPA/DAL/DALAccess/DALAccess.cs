@@ -207,6 +207,7 @@ namespace BusinessPA.DAL
                 avffrntuse.ParticipationId = rd.GetString("ParticipationId");
                 pdataList.Add(avffrntuse);
             }
+            rd.Close();
             //Eliminar repetidos
             var distinctList = from n in pdataList
                                group n by n.Id into grp select grp.First();
@@ -404,6 +405,8 @@ namespace BusinessPA.DAL
                 avffrntuse.ParticipationId = rd.GetString("ParticipationId");
                 pdataList.Add(avffrntuse);
             }
+
+            rd.Close();
 
             #endregion
 
@@ -637,6 +640,7 @@ namespace BusinessPA.DAL
                 avffrntuse.ParticipationId = rd.GetString("ParticipationId");
                 pdataList.Add(avffrntuse);
             }
+            rd.Close();
 
             #endregion
 
