@@ -294,7 +294,10 @@ namespace BusinessPA.DAL
             cmd.Parameters.AddWithValue(":Id", ObjectId);
 
             var Execresult = cmd.ExecuteReader();
-            return new SafeDataReader(Execresult).Read();
+            SafeDataReader reader = new SafeDataReader(Execresult);
+            bool exists = reader.Read();
+            reader.Close();
+            return exists;
 
         }
 
@@ -444,8 +447,8 @@ namespace BusinessPA.DAL
                 cmd.Parameters.AddWithValue(":EndDate", Data.EndDate);
             else
                 cmd.Parameters.AddWithValue(":EndDate", DBNull.Value);
-            cmd.Parameters.AddWithValue(":RefStartDate", Data.RefStartDate);
-            cmd.Parameters.AddWithValue(":RefEndDate", Data.RefEndDate);
+            cmd.Parameters.AddWithValue(":RefStartDate", (object)Data.RefStartDate ?? DBNull.Value);
+            cmd.Parameters.AddWithValue(":RefEndDate", (object)Data.RefEndDate ?? DBNull.Value);
             cmd.Parameters.AddWithValue(":ConcurrencyId", obj.ConcurrencyId);
             cmd.Parameters.AddWithValue(":Id", Data.Id);
             if (cmd.ExecuteNonQuery() == 0)
