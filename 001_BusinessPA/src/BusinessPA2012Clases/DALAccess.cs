@@ -39,6 +39,8 @@ namespace BusinessPA.DAL
 
             if (!dataReader.Read())
             {
+                dataReader.Close();
+                dataReader2.Close();
                 AVFFRNTUses = null;
                 return EvalGroupDatas.ToArray();
             }
@@ -271,6 +273,7 @@ namespace BusinessPA.DAL
                     stLastId = newAVFFRNTUse.Id;
                 }
             }
+            dataReader.Close();
             AVFFRNTUses = AVFFRNTUsesList.ToArray();
 
             return EvalGroupDatas.ToArray();
