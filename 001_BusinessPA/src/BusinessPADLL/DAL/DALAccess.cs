@@ -151,7 +151,7 @@ namespace BusinessPA.DAL
             var EvalGroups = new List<EvalGroupData>();
             //EvalGroups
             OleDbCommand cmd = new OleDbCommand("Select E.*, P.Data From EvalGroup As E " +
-                "LEFT JOIN Participation As P ON (E.EvalId=@EvalId AND E.Id=P.EvalGroupId) ORDER BY E.Id", Manager.Connection, Manager.Transaction);
+                "LEFT JOIN Participation As P ON (E.Id=P.EvalGroupId) WHERE E.EvalId=@EvalId ORDER BY E.Id", Manager.Connection, Manager.Transaction);
             cmd.CommandType = CommandType.Text;
             cmd.Parameters.AddWithValue("@EvalId", IdImportedFrom);
             sr = new SafeDataReader(cmd.ExecuteReader());
@@ -195,7 +195,7 @@ namespace BusinessPA.DAL
             sr.Close();
             //DeniedAVF
             cmd = new OleDbCommand("Select D.*, E.Id as EGId From EvalGroup As E " +
-                "LEFT JOIN DeniedAVFEG As D ON (E.EvalId=@EvalId AND E.Id=D.ObjectId) ORDER BY E.Id", Manager.Connection, Manager.Transaction);
+                "LEFT JOIN DeniedAVFEG As D ON (E.Id=D.ObjectId) WHERE E.EvalId=@EvalId ORDER BY E.Id", Manager.Connection, Manager.Transaction);
             cmd.CommandType = CommandType.Text;
             cmd.Parameters.AddWithValue("@EvalId", IdImportedFrom);
             sr = new SafeDataReader(cmd.ExecuteReader());
@@ -331,7 +331,7 @@ namespace BusinessPA.DAL
             command.Parameters.AddWithValue("@Id", obj.Id);
             if (Util.IsNullOrBlank(obj.IdPai))
             {
-                command.Parameters.AddWithValue("@IdPai", null);
+                command.Parameters.AddWithValue("@IdPai", DBNull.Value);
             }
             else
             {
@@ -492,7 +492,7 @@ namespace BusinessPA.DAL
                 while (sr.Read())
                 {
                     DISCAVFEXData disData = Util.DesserializeObject<DISCAVFEXData>(Util.GetLongBinaryValue(sr.DataReader, sr.GetOrdinal("Data")));
-                    disData.Formula = Regex.Replace(disData.Formula, @"<-\s*" + Regex.Escape(obj.OldDescription ?? string.Empty) + @"\s*->", "<-" + obj.Description + "->");
+                    disData.Formula = Regex.Replace(disData.Formula, @"<-\s*" + Regex.Escape(obj.OldDescription ?? string.Empty) + @"\s*->", "<-" + obj.Description.Replace("$", "$$") + "->");
                     dcmd.Parameters.Clear();
                     dcmd.Parameters.AddWithValue("@Data", Util.SerializeObject(disData));
                     dcmd.Parameters.AddWithValue("@Id", disData.Id);
@@ -524,7 +524,7 @@ namespace BusinessPA.DAL
             command.CommandType = CommandType.Text;
             if (Util.IsNullOrBlank(obj.IdPai))
             {
-                command.Parameters.AddWithValue("@IdPai", null);
+                command.Parameters.AddWithValue("@IdPai", DBNull.Value);
             }
             else
             {
