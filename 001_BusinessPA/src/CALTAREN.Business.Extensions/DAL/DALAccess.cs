@@ -148,6 +148,7 @@ namespace BusinessPA.DAL
                     data.HasChildren = true;
                 }
             }
+            odr.Close();
             
 
             if (!String.IsNullOrEmpty(data.Id))
