@@ -78,6 +78,8 @@ namespace BusinessPA.DAL
             {
                 
                 Notas = null;
+                drPG.Close();
+                drDenied.Close();
                 return lData.ToArray() ;
             }
 
@@ -347,6 +349,8 @@ namespace BusinessPA.DAL
             {
 
                 Notas = null;
+                drPG.Close();
+                drDenied.Close();
                 return lData.ToArray();
             }
 
