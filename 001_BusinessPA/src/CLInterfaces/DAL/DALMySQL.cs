@@ -159,7 +159,7 @@ namespace BusinessPA.DAL
                 }
 
                 ParticipationData participation = Util.DesserializeObject<ParticipationData>(Util.GetLongBinaryValue(reader.DataReader, reader.GetOrdinal("PData")));
-                if (participationId != participation.Id)
+                if (participationId != participation.Id && !participations.Exists(p => p.Id == participation.Id))
                 {
                     participationId = participation.Id;
                     participations.Add(participation);
