@@ -50,6 +50,7 @@ namespace BusinessPA.DAL
                 }
                 ret.ConcurrencyId = dr.GetInt32("ConcurrencyId");
             }
+            dr.Close();
             return ret;
         }
         public EvalGroupData Fetch_EvalGroup(string objId)
@@ -73,6 +74,7 @@ namespace BusinessPA.DAL
                 ret.Title = dr.GetString("Title");
                 ret.Id = dr.GetString("Id");
             }
+            dr.Close();
             return ret;
         }
         public UserData Fetch_User(string Id)
