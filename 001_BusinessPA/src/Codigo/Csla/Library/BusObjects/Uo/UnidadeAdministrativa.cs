@@ -342,7 +342,7 @@ namespace BusinessPA.BusObjects
         /// <returns>Nova intancia de UnidadeAdministrativa.</returns>
         public static UnidadeAdministrativa NewUnidadeAdministrativa(UnidadeAdministrativaData data)
         {
-            UnidadeAdministrativa tmp = DataPortal.Create<UnidadeAdministrativa>(data.IdPai);
+            UnidadeAdministrativa tmp = DataPortal.Create<UnidadeAdministrativa>();
             tmp.InitializeFromData(data);
             return tmp;
         }
