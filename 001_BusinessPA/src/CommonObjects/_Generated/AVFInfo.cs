@@ -226,6 +226,7 @@ RaiseObjectUpdated(obj, null);
                 this.Id = data.Id;
                 this.Description = data.Description;
                 this.Meaning = data.Meaning;
+                LoadProperty<bool?>(ActiveProperty, data.Active);
                 this.ConcurrencyId = data.ConcurrencyId;
 
                 dalManager.CommitTransaction();
