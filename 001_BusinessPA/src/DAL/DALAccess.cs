@@ -182,7 +182,7 @@ namespace BusinessPA.DAL
             }
             else
             {
-                query3 = "Select U.* From (((Select Distinct EG.Id From EvalGroup as EG, Participation as PT Where PT.UserParticipantId=@UserId And PT.UR=1 AND PT.EvalGroupId=EG.Id AND EG.EvalId=@EvalId) As E INNER JOIN Participation as P ON P.EvalGroupId=E.Id) INNER JOIN AVFFRNTUse As U ON (P.Id=U.ParticipationId AND (P.UR =0 OR P.UR=3))) INNER JOIN Participation As P2 ON (P2.EvalGroupId=U.EvalGroupId AND ((U.EvaluatorId=P2.UserParticipantId AND (P2.UR=1 OR P2.UR=2)) OR (U.EvaluatedId = P2.NonUserParticipantId OR (U.EvaluatedId=P2.UserParticipantId AND (P2.UR=0 OR P2.UR=3)))))";
+                query3 = "Select U.* From (((Select Distinct EG.Id From EvalGroup as EG, Participation as PT Where PT.UserParticipantId=@UserId And (PT.UR=0 OR PT.UR=3) AND PT.EvalGroupId=EG.Id AND EG.EvalId=@EvalId) As E INNER JOIN Participation as P ON P.EvalGroupId=E.Id) INNER JOIN AVFFRNTUse As U ON (P.Id=U.ParticipationId AND (P.UR =0 OR P.UR=3))) INNER JOIN Participation As P2 ON (P2.EvalGroupId=U.EvalGroupId AND ((U.EvaluatorId=P2.UserParticipantId AND (P2.UR=1 OR P2.UR=2)) OR (U.EvaluatedId = P2.NonUserParticipantId OR (U.EvaluatedId=P2.UserParticipantId AND (P2.UR=0 OR P2.UR=3)))))";
                 command2.Parameters.AddWithValue("@Userd", UserId);
             }
             command2.Parameters.AddWithValue("@EvalId", EvalId);
@@ -211,6 +211,7 @@ namespace BusinessPA.DAL
 
                 listnotas.Add(nota);
             }
+            reader.Close();
 
             var grouped = listnotas.GroupBy(n => n.Id).Select(grp2 => grp2.First());
 
@@ -431,6 +432,7 @@ namespace BusinessPA.DAL
 
                 listnotas.Add(nota);
             }
+            reader.Close();
 
             var grouped = listnotas.GroupBy(n => n.Id).Select(grp2 => grp2.First());
 
