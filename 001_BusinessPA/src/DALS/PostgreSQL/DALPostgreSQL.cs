@@ -50,6 +50,7 @@ namespace BusinessPA.DAL
                 eg.Id = r.GetString("Id");
                 lista.Add(eg);
             }
+            r.Close();
             return lista.ToArray();
         }
 
@@ -371,6 +372,8 @@ namespace BusinessPA.DAL
                 }
             }
 
+            reader.Close();
+
             return lista.OrderBy(o => o.Name).ToArray();
         }
 
@@ -393,6 +396,7 @@ namespace BusinessPA.DAL
                     data.ConcurrencyId = reader.GetInt32("ConcurrencyId");
                     lista.Add(data);
                 }
+                reader.Close();
                 return lista.ToArray();
             }
             catch (Exception ex)
@@ -422,6 +426,8 @@ namespace BusinessPA.DAL
 
                 lista.Add(data);
             }
+
+            reader.Close();
 
             return lista.ToArray();
         }
@@ -486,6 +492,8 @@ namespace BusinessPA.DAL
                     reader.DataReader as NpgsqlDataReader, reader.GetOrdinal("Data")));
             }
 
+            reader.Close();
+
             return result;
         }
 
@@ -528,6 +536,8 @@ namespace BusinessPA.DAL
                     reader, reader.GetOrdinal("Data")));
                 lista.Add(s);
             }
+
+            reader.Close();
 
             return lista;
         }
