@@ -153,7 +153,7 @@ namespace BusinessPA.BusObjects
                     return true;
                 }
             };
-            ValidationRules.AddRule(rh, new Csla.Validation.RuleArgs(GroupProperty));
+            ValidationRules.AddRule(rh, new Csla.Validation.RuleArgs(TypeOfEvaluatedProperty));
 
             rh = delegate(object o, Csla.Validation.RuleArgs r)
             {
