@@ -194,8 +194,8 @@ namespace BusinessPA.DAL
                     cmdPgSQL.Parameters["CreatorEntityName"].Value = srdrBB.GetString("CreatorEntityName");
                     cmdPgSQL.Parameters["SCHAType"].Value = srdrBB.GetInt32("SCHAType");
                     cmdPgSQL.Parameters["SCHADocId"].Value = srdrBB.GetInt32("SCHADocId");
-                    cmdPgSQL.Parameters["Version"].Value = srdrBB.GetInt32("ConcurrencyId");
-                    cmdPgSQL.Parameters["Subversion"].Value = srdrBB.GetInt32("ConcurrencyId");
+                    cmdPgSQL.Parameters["Version"].Value = srdrBB.GetInt32("Version");
+                    cmdPgSQL.Parameters["Subversion"].Value = srdrBB.GetInt32("Subversion");
                     cmdPgSQL.Parameters["Data"].Value = Util.GetLongBinaryValue(srdrBB.DataReader, srdrBB.GetOrdinal("Data"));
                     cmdPgSQL.Parameters["ConcurrencyId"].Value = srdrBB.GetInt32("ConcurrencyId");
 
