@@ -120,7 +120,7 @@ namespace BusinessPA.BusObjects
     {
       get
       {
-        return !FieldManager.FieldExists(ParticipationsProperty) || ReadProperty(ParticipationsProperty) == null;
+        return FieldManager.FieldExists(ParticipationsProperty) && ReadProperty(ParticipationsProperty) != null;
       }
     }
 
