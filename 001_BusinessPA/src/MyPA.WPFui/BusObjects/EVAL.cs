@@ -351,7 +351,8 @@ namespace BusinessPA.BusObjects
                 items.AddingNew += OnDeniedAVFsAddingNew;
                 LoadProperty(DeniedAVFsProperty, items);
             }
-            PrepareDeniedAVFs();
+            if (Schema != null)
+                PrepareDeniedAVFs();
         }
 
         #endregion
@@ -566,6 +567,7 @@ namespace BusinessPA.BusObjects
             {
                 AllowSelfEvaluation = AllowSelfEvaluation,
                 AutomaticUpdateSCHAData = AutomaticUpdateSCHAData,
+                LiberateEvaluatorReports = LiberateEvaluatorReports,
                 ConcurrencyId = ConcurrencyId,
                 CreationDate = CreationDate,
                 CreatorId = CreatorId,
