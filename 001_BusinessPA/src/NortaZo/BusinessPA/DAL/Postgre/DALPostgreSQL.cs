@@ -354,6 +354,7 @@ namespace BusinessPA.DAL
                 }
                 else
                 {
+                    dr.Close();
                     return retorno;
                 }
             }
@@ -361,10 +362,14 @@ namespace BusinessPA.DAL
             if (retorno.User != null)
             {
                 if (string.IsNullOrEmpty(retorno.User.Password))
+                {
+                    dr.Close();
                     return retorno;
+                }
             }
             else
             {
+                dr.Close();
                 return retorno;
             }
 
@@ -540,11 +545,13 @@ namespace BusinessPA.DAL
                 Auxua.IdPai = dr.GetString("IdPai");
                 retorno.Add(Auxua);
             }
+            dr.Close();
             return retorno.ToArray();
         }
 
         public EvalGroupData[] GetAllEvalGroups(string EvalId)
         {
+            SafeDataReader dr = null;
             try
             {
                 List<EvalGroupData> listRetorno = new List<EvalGroupData>();
@@ -553,7 +560,7 @@ namespace BusinessPA.DAL
                 cmd.CommandType = System.Data.CommandType.Text;
 
                 cmd.Parameters.AddWithValue(":EvalId", EvalId);
-                SafeDataReader dr = new SafeDataReader(cmd.ExecuteReader());
+                dr = new SafeDataReader(cmd.ExecuteReader());
 
                 while (dr.Read())
                 {
@@ -568,10 +575,13 @@ namespace BusinessPA.DAL
                     retorno.Id = dr.GetString("Id");
                     listRetorno.Add(retorno);
                 }
+                dr.Close();
                 return listRetorno.ToArray();
             }
             catch (Exception ex)
             {
+                if (dr != null && !dr.IsClosed)
+                    dr.Close();
                 throw ex;
             }
         }
