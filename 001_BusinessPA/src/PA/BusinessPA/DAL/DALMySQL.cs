@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using Csla.Data;
@@ -355,29 +356,12 @@ namespace BusinessPA.DAL
 
             obj.EvalsToUpdate = 0;
 
+            List<KeyValuePair<string, EVALData>> evals = new List<KeyValuePair<string, EVALData>>();
             while (dr.Read())
             {
                 if (dr.GetBoolean("AutomaticUpdateSCHAData"))
                 {
-                    if (sd == null)
-                    {
-                        sd = GetFullSCHAForEVAL(obj.Id);
-                    }
-
-                    EVALData data = Util.DesserializeObject<EVALData>(dr.DataReader.GetLongBinaryValue(dr.GetOrdinal("Data")));
-                    data.CreationDate = data.CreationDate.HasValue ? data.CreationDate.Value.ToUniversalTime() : data.CreationDate;
-                    data.LastEditionDate = data.LastEditionDate.HasValue ? data.LastEditionDate.Value.ToUniversalTime() : data.LastEditionDate;
-                    data.RefEndDate = data.RefEndDate.HasValue ? data.RefEndDate.Value.ToUniversalTime() : data.RefEndDate;
-                    data.RefStartDate = data.RefStartDate.HasValue ? data.RefStartDate.Value.ToUniversalTime() : data.RefStartDate;
-                    data.StartDate = data.StartDate.HasValue ? data.StartDate.Value.ToUniversalTime() : data.StartDate;
-                    data.EndDate = data.EndDate.HasValue ? data.EndDate.Value.ToUniversalTime() : data.EndDate;
-                    data.SchemaData = sd;
-
-                    MySqlCommand cmdut = new MySqlCommand("Update EVAL Set `Data`= @Data Where Id=@Id", this.Manager.Connection, this.Manager.Transaction);
-                    cmdut.Parameters.AddWithValue("@Data", Util.SerializeObject(data));
-                    cmdut.Parameters.AddWithValue("@Id", dr.GetString("Id"));
-
-                    cmdut.ExecuteNonQuery();
+                    evals.Add(new KeyValuePair<string, EVALData>(dr.GetString("Id"), Util.DesserializeObject<EVALData>(dr.DataReader.GetLongBinaryValue(dr.GetOrdinal("Data")))));
                 }
                 else
                 {
@@ -385,6 +369,29 @@ namespace BusinessPA.DAL
                 }
             }
             dr.Close();
+
+            foreach (KeyValuePair<string, EVALData> eval in evals)
+            {
+                if (sd == null)
+                {
+                    sd = GetFullSCHAForEVAL(obj.Id);
+                }
+
+                EVALData data = eval.Value;
+                data.CreationDate = data.CreationDate.HasValue ? data.CreationDate.Value.ToUniversalTime() : data.CreationDate;
+                data.LastEditionDate = data.LastEditionDate.HasValue ? data.LastEditionDate.Value.ToUniversalTime() : data.LastEditionDate;
+                data.RefEndDate = data.RefEndDate.HasValue ? data.RefEndDate.Value.ToUniversalTime() : data.RefEndDate;
+                data.RefStartDate = data.RefStartDate.HasValue ? data.RefStartDate.Value.ToUniversalTime() : data.RefStartDate;
+                data.StartDate = data.StartDate.HasValue ? data.StartDate.Value.ToUniversalTime() : data.StartDate;
+                data.EndDate = data.EndDate.HasValue ? data.EndDate.Value.ToUniversalTime() : data.EndDate;
+                data.SchemaData = sd;
+
+                MySqlCommand cmdut = new MySqlCommand("Update EVAL Set `Data`= @Data Where Id=@Id", this.Manager.Connection, this.Manager.Transaction);
+                cmdut.Parameters.AddWithValue("@Data", Util.SerializeObject(data));
+                cmdut.Parameters.AddWithValue("@Id", eval.Key);
+
+                cmdut.ExecuteNonQuery();
+            }
         }
 
         public void Update_SCHA(SCHAData data)
@@ -443,10 +450,16 @@ namespace BusinessPA.DAL
                 dr.Close();
                 return;
             }
-            SCHAData sd = GetFullSCHAForEVAL(data.Id);
+            List<KeyValuePair<string, EVALData>> evals = new List<KeyValuePair<string, EVALData>>();
             while (dr.Read())
             {
-                EVALData ddata = Util.DesserializeObject<EVALData>(dr.DataReader.GetLongBinaryValue(dr.GetOrdinal("Data")));
+                evals.Add(new KeyValuePair<string, EVALData>(dr.GetString("Id"), Util.DesserializeObject<EVALData>(dr.DataReader.GetLongBinaryValue(dr.GetOrdinal("Data")))));
+            }
+            dr.Close();
+            SCHAData sd = GetFullSCHAForEVAL(data.Id);
+            foreach (KeyValuePair<string, EVALData> eval in evals)
+            {
+                EVALData ddata = eval.Value;
                 ddata.CreationDate = ddata.CreationDate.HasValue ? ddata.CreationDate.Value.ToUniversalTime() : ddata.CreationDate;
                 ddata.LastEditionDate = ddata.LastEditionDate.HasValue ? ddata.LastEditionDate.Value.ToUniversalTime() : ddata.LastEditionDate;
                 ddata.RefEndDate = ddata.RefEndDate.HasValue ? ddata.RefEndDate.Value.ToUniversalTime() : ddata.RefEndDate;
@@ -457,11 +470,10 @@ namespace BusinessPA.DAL
 
                 MySqlCommand cmdut = new MySqlCommand("Update EVAL Set `Data`= @Data Where Id=@Id", this.Manager.Connection, this.Manager.Transaction);
                 cmdut.Parameters.AddWithValue("@Data", Util.SerializeObject(ddata));
-                cmdut.Parameters.AddWithValue("@Id", dr.GetString("Id"));
+                cmdut.Parameters.AddWithValue("@Id", eval.Key);
 
                 cmdut.ExecuteNonQuery();
             }
-            dr.Close();
         }
 
         public void Update_USERGROUP(BusinessPA.BusObjects.USERGROUP obj)
