@@ -520,7 +520,7 @@ namespace BusinessPA.DAL {
                           where u.EvaluatorType == (byte)AVFFRNTUseData.EvaluatorTypes.CommitedEvaluator
                           select u.NT;
           if (notasInGr.Count() > 0) {
-            _MediaDeAvaliadoresPrincNoAvaliado = notasInGr.Average(o => o.Value);
+            _MediaDeAvaliadoresPrincNoAvaliado = notasInGr.Average();
           }
           MediaDeAvaliadoresPrincNoAvaliado_Initialized = true;
         }
@@ -535,7 +535,7 @@ namespace BusinessPA.DAL {
                           where u.EvaluatorType == (byte)AVFFRNTUseData.EvaluatorTypes.ThirdPartyEvaluator
                           select u.NT;
           if (notasInGr.Count() > 0) {
-            _MediaDeAvaliadoresAuxNoAvaliado = notasInGr.Average<float?>(o => o.Value);
+            _MediaDeAvaliadoresAuxNoAvaliado = notasInGr.Average();
           }
           MediaDeAvaliadoresAuxNoAvaliado_Initialized = true;
         }
@@ -595,7 +595,7 @@ namespace BusinessPA.DAL {
     /// <returns></returns>
     public bool? EFatorDaMinNotaDeAutoAval(string fator) {
       if (string.IsNullOrEmpty(_FatorDaMinNotaDeAutoAval)) {
-        var fators = from u in AVFFRNTUses
+        var fators = from u in AVFFRNTUseDatas
                      join f in EvalGroup.AllowedAVFs
                      on new { AVFId = u.AVFId, Fator = fator, NT = u.NT }
                      equals new { AVFId = f.Id, Fator = Regex.Replace(f.Description.Trim().Normalize(), BusObjects.AVF.DescriptionAntiPattern, "_"), NT = MinNotaDeAutoAval }
