@@ -715,6 +715,9 @@ namespace BusinessPA.BusObjects
             data.Version = Version;
             data.Subversion = Subversion;
             data.MainEvaluatorsLimit = MainEvaluatorsLimit;
+            data.HideFraseNotesValues = HideFraseNotesValues;
+            data.ImageLink = ImageLink;
+            data.ImageLinkTo = ImageLinkTo;
             return data;
         }
 
