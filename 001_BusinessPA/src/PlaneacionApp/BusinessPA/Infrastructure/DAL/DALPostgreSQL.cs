@@ -205,7 +205,7 @@ namespace BusinessPA.DAL
                     }
                 }
                 ParticipationData PartcipationObj = Util.DesserializeObject<ParticipationData>(Util.GetLongBinaryValue(dataReader.DataReader, dataReader.GetOrdinal("PData")));
-                if (LastPartcipationId != PartcipationObj.Id)
+                if (!ParticipationObjs.Any(p => p.Id == PartcipationObj.Id))
                 {
                     LastPartcipationId = PartcipationObj.Id;
                     ParticipationObjs.Add(PartcipationObj);
@@ -263,6 +263,7 @@ namespace BusinessPA.DAL
                     LastNoteId = NoteObj.Id;
                 }
             }
+            dataReader.Close();
             #endregion
 
             DeniedAVFs = EvalDeniedAVFs.ToArray();
