@@ -143,7 +143,7 @@ namespace BusinessPA.DAL
                         while (reader.Read())
                         {
                             DISCAVFEXData disc = Util.DesserializeObject<DISCAVFEXData>(Util.GetLongBinaryValue(reader.DataReader, reader.GetOrdinal("Data")));
-                            disc.Formula = Regex.Replace(disc.Formula, "<-\\s*" + obj.OldDescription + "\\s*->", "<-" + obj.Description + "->");
+                            disc.Formula = Regex.Replace(disc.Formula, "<-\\s*" + Regex.Escape(obj.OldDescription) + "\\s*->", "<-" + obj.Description.Replace("$", "$$") + "->");
                             updateDisc.Parameters.Clear();
                             updateDisc.Parameters.AddWithValue(":Data", Util.SerializeObject(disc));
                             updateDisc.Parameters.AddWithValue(":Id", disc.Id);
