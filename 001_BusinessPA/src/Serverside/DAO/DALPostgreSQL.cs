@@ -71,12 +71,13 @@ namespace BusinessPA.DAL {
 				NpgsqlCommand cmdGet = new NpgsqlCommand("Select \"SCHADocId\" From \"SCHA\" where \"Id\"=:Id", this.Manager.Connection, this.Manager.Transaction);
                     cmdGet.CommandType = CommandType.Text;
                     cmdGet.Parameters.AddWithValue(":Id", obj.Id);  
-				SafeDataReader sdr = new SafeDataReader(cmdGet.ExecuteReader());
+				using (SafeDataReader sdr = new SafeDataReader(cmdGet.ExecuteReader())) {
 				if (sdr.Read()) {
 					obj.SCHADocId = sdr.GetInt32("SCHADocId");
 				}
 				else {
 					throw new Exception("Erro na obtenção de identificador para uso na documentação do esquema.");
+				}
 				}
             }
             catch (Exception exc)
@@ -166,8 +167,8 @@ namespace BusinessPA.DAL {
             {
                 cmd.Parameters.AddWithValue(":EndDate", System.DBNull.Value);
             }
-            cmd.Parameters.AddWithValue(":RefStartDate",data.RefStartDate);
-            cmd.Parameters.AddWithValue(":RefEndDate", data.RefEndDate);
+            cmd.Parameters.AddWithValue(":RefStartDate", (object)data.RefStartDate ?? System.DBNull.Value);
+            cmd.Parameters.AddWithValue(":RefEndDate", (object)data.RefEndDate ?? System.DBNull.Value);
             cmd.Parameters.AddWithValue(":ConcurrencyId", obj.ConcurrencyId + 1);
             if (cmd.ExecuteNonQuery() == 0)
             {
