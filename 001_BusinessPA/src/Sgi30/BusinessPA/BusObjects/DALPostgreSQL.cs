@@ -100,18 +100,35 @@ namespace BusinessPA.DAL
             var fieldMissed = false;
 
             IDataReader reader = null;
+            var savepointSet = false;
             try
             {
+                if (Manager.Transaction != null)
+                {
+                    new NpgsqlCommand("SAVEPOINT field_check", Manager.Connection, Manager.Transaction).ExecuteNonQuery();
+                    savepointSet = true;
+                }
                 var sc = new NpgsqlCommand("Select \"" + field.Replace("\"", "\"\"") + "\" From \"" + table.Replace("\"", "\"\"") + "\"", Manager.Connection, Manager.Transaction)
                 {
                     CommandType = CommandType.Text
                 };
                 reader = sc.ExecuteReader();
                 reader.Close();
+                if (savepointSet)
+                {
+                    savepointSet = false;
+                    new NpgsqlCommand("RELEASE SAVEPOINT field_check", Manager.Connection, Manager.Transaction).ExecuteNonQuery();
+                }
             }
             catch (Exception)
             {
                 fieldMissed = true;
+                if (reader != null && !reader.IsClosed) reader.Close();
+                if (savepointSet)
+                {
+                    new NpgsqlCommand("ROLLBACK TO SAVEPOINT field_check", Manager.Connection, Manager.Transaction).ExecuteNonQuery();
+                    new NpgsqlCommand("RELEASE SAVEPOINT field_check", Manager.Connection, Manager.Transaction).ExecuteNonQuery();
+                }
             }
             finally
             {
