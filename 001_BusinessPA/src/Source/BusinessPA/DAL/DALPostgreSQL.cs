@@ -68,7 +68,7 @@ namespace BusinessPA.DAL
                 else
                 {
                     Sql = "Select EG.\"Id\" \"EGId\", D.\"AVFId\" " +
-                          "FROM (Select Distinct E.\"Title\", E.\"Id\" From \"EvalGroup\" E, \"Participation\" P Where (P.\"UserParticipantId\"=:UserId And P.\"UR\"=1 AND P.\"EvalGroupId\"=E.\"Id\" AND E.\"EvalId\"=:EvalId)) EG LEFT JOIN \"DeniedAVFEG\" D ON EG.\"Id\" = D.\"ObjectId\" " +
+                          "FROM (Select Distinct E.\"Title\", E.\"Id\" From \"EvalGroup\" E, \"Participation\" P Where (P.\"UserParticipantId\"=:UserId And (P.\"UR\"=0 OR P.\"UR\"=3) AND P.\"EvalGroupId\"=E.\"Id\" AND E.\"EvalId\"=:EvalId)) EG LEFT JOIN \"DeniedAVFEG\" D ON EG.\"Id\" = D.\"ObjectId\" " +
                           "Order By EG.\"Title\", EG.\"Id\", D.\"AVFId\"";
                     cmdExtra.Parameters.AddWithValue(":UserId", UserId);
                 }
@@ -195,7 +195,7 @@ namespace BusinessPA.DAL
                 }
                 else
                 {
-                    Sql = "Select U.* From (((Select Distinct EG.\"Id\" From \"EvalGroup\" EG, \"Participation\" PT Where PT.\"UserParticipantId\"=:UserId And PT.\"UR\"=1 AND PT.\"EvalGroupId\"=EG.\"Id\" AND EG.\"EvalId\"=:EvalId) E " +
+                    Sql = "Select U.* From (((Select Distinct EG.\"Id\" From \"EvalGroup\" EG, \"Participation\" PT Where PT.\"UserParticipantId\"=:UserId And (PT.\"UR\"=0 OR PT.\"UR\"=3) AND PT.\"EvalGroupId\"=EG.\"Id\" AND EG.\"EvalId\"=:EvalId) E " +
                           "INNER JOIN \"Participation\" P ON P.\"EvalGroupId\"=E.\"Id\") INNER JOIN \"AVFFRNTUSE\" U ON (P.\"Id\"=U.\"ParticipationId\" AND (P.\"UR\" =0 OR P.\"UR\"=3))) " +
                           "INNER JOIN \"Participation\" P2 ON (P2.\"EvalGroupId\"=U.\"EvalGroupId\" AND ((U.\"EvaluatorId\"=P2.\"UserParticipantId\" AND (P2.\"UR\"=1 OR P2.\"UR\"=2 OR P2.\"UR\"=3)) OR (U.\"EvaluatedId\" = P2.\"NonUserParticipantId\" OR (U.\"EvaluatedId\"=P2.\"UserParticipantId\" AND (P2.\"UR\"=0 OR P2.\"UR\"=3)))))";
                     cmd.Parameters.AddWithValue(":UserId", UserId);
@@ -322,7 +322,7 @@ namespace BusinessPA.DAL
                 else
                 {
                     Sql = "Select EG.\"Id\" \"EGId\", D.\"AVFId\" " +
-                          "FROM (Select Distinct E.\"Title\", E.\"Id\" From \"EvalGroup\" E, \"Participation\" P Where (P.\"UserParticipantId\"=:UserId And P.\"UR\"=1 AND P.\"EvalGroupId\"=E.\"Id\" AND E.\"EvalId\"=:EvalId)) EG LEFT JOIN \"DeniedAVFEG\" D ON EG.\"Id\" = D.\"ObjectId\" " +
+                          "FROM (Select Distinct E.\"Title\", E.\"Id\" From \"EvalGroup\" E, \"Participation\" P Where (P.\"UserParticipantId\"=:UserId And (P.\"UR\"=0 OR P.\"UR\"=3) AND P.\"EvalGroupId\"=E.\"Id\" AND E.\"EvalId\"=:EvalId)) EG LEFT JOIN \"DeniedAVFEG\" D ON EG.\"Id\" = D.\"ObjectId\" " +
                           "Order By EG.\"Title\", EG.\"Id\", D.\"AVFId\"";
                     cmdExtra.Parameters.AddWithValue(":UserId", UserId);
                 }
@@ -449,7 +449,7 @@ namespace BusinessPA.DAL
                 }
                 else
                 {
-                    Sql = "Select U.* From (((Select Distinct EG.\"Id\" From \"EvalGroup\" EG, \"Participation\" PT Where PT.\"UserParticipantId\"=:UserId And PT.\"UR\"=1 AND PT.\"EvalGroupId\"=EG.\"Id\" AND EG.\"EvalId\"=:EvalId) E " +
+                    Sql = "Select U.* From (((Select Distinct EG.\"Id\" From \"EvalGroup\" EG, \"Participation\" PT Where PT.\"UserParticipantId\"=:UserId And (PT.\"UR\"=0 OR PT.\"UR\"=3) AND PT.\"EvalGroupId\"=EG.\"Id\" AND EG.\"EvalId\"=:EvalId) E " +
                           "INNER JOIN \"Participation\" P ON P.\"EvalGroupId\"=E.\"Id\") INNER JOIN \"AVFFRNTUSE\" U ON (P.\"Id\"=U.\"ParticipationId\" AND (P.\"UR\" =0 OR P.\"UR\"=3))) " +
                           "INNER JOIN \"Participation\" P2 ON (P2.\"EvalGroupId\"=U.\"EvalGroupId\" AND ((U.\"EvaluatorId\"=P2.\"UserParticipantId\" AND (P2.\"UR\"=1 OR P2.\"UR\"=2)) OR (U.\"EvaluatedId\" = P2.\"NonUserParticipantId\" OR (U.\"EvaluatedId\"=P2.\"UserParticipantId\" AND (P2.\"UR\"=0 OR P2.\"UR\"=3)))))";
                     cmd.Parameters.AddWithValue(":UserId", UserId);
