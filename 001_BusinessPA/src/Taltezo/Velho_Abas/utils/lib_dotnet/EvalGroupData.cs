@@ -53,7 +53,7 @@ namespace BusinessPA.DAL
 			get {
 				if (m_roParticipations == null)
 				{
-					m_roParticipations = Array.AsReadOnly((CLInterfaces.EvaluationObjectModel.IParticipation[])m_Participations);
+					m_roParticipations = Array.AsReadOnly((CLInterfaces.EvaluationObjectModel.IParticipation[])Participations);
 				}
 				return m_roParticipations;
 			}
