@@ -117,6 +117,7 @@ namespace BusinessPA.DAL
                 }
                 data.ConcurrencyId = SDT.GetInt32("ConcurrencyId");
             }
+            SDT.Close();
             return data;
         }
         
@@ -142,6 +143,7 @@ namespace BusinessPA.DAL
                 data.Title = SDT.GetString("Title");
                 data.Id = SDT.GetString("Id");
             }
+            SDT.Close();
             return data;
         }
 
