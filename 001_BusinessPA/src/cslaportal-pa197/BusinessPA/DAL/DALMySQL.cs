@@ -221,7 +221,7 @@ namespace BusinessPA.DAL
                 command.ExecuteNonQuery();
             }
 
-            MySqlCommand cmd2 = new MySqlCommand("UPDATE `USER` SET UnidadeAdministrativa = null WHERE UnidadeAdministrativa NOT IN (Select UA.Id FROM UnidadeAdministrativa As UA , `USER` WHERE UA.Id =  `USER`.UnidadeAdministrativa)", Manager.Connection, Manager.Transaction);
+            MySqlCommand cmd2 = new MySqlCommand("UPDATE `USER` SET UnidadeAdministrativa = null WHERE UnidadeAdministrativa NOT IN (Select UA.Id FROM UnidadeAdministrativa As UA)", Manager.Connection, Manager.Transaction);
             cmd2.ExecuteNonQuery();
         }
 
@@ -268,7 +268,7 @@ namespace BusinessPA.DAL
             command.Parameters.AddWithValue("@Id", objId);
             command.ExecuteNonQuery();
 
-            MySqlCommand cmd2 = new MySqlCommand("UPDATE `USER` SET UnidadeAdministrativa = null WHERE UnidadeAdministrativa NOT IN (Select UA.Id FROM UnidadeAdministrativa As UA , `USER` WHERE UA.Id =  `USER`.UnidadeAdministrativa)", Manager.Connection, Manager.Transaction);
+            MySqlCommand cmd2 = new MySqlCommand("UPDATE `USER` SET UnidadeAdministrativa = null WHERE UnidadeAdministrativa NOT IN (Select UA.Id FROM UnidadeAdministrativa As UA)", Manager.Connection, Manager.Transaction);
             cmd2.ExecuteNonQuery();
         }
 
