@@ -89,8 +89,24 @@ namespace ClientPA.ViewModels
 
                     if (r == MessageBoxResult.Yes)
                     {
+                        Model.CollectionScopeError = VerifyLimits(Model);
+
+                        if (!Model.IsValid)
+                        {
+                            Util.MessageBox(
+                                     "Há erros neste formulário. Corrija-os antes de salvá-lo.", Util.App.Title,
+                                     MessageBoxButton.OK, MessageBoxImage.Asterisk, MessageBoxResult.Cancel, MessageBoxOptions.None);
+                            return;
+                        }
+
                         Save(false); //passa false para ter o aviso de save done aqui dentro.
+                        if (Error != null)
+                            return;
                         Parent.Parent.SCHAUpdateNeeded = true;
+                    }
+                    else if (r == MessageBoxResult.Cancel)
+                    {
+                        return;
                     }
                 }
                 Model = DISCAVF.NewDISCAVF(Parent.Parent.Model);
@@ -163,7 +179,7 @@ namespace ClientPA.ViewModels
                     }
                     if ((item.MaxPerc <= value.MaxPerc))
                     {
-                        if ((item.MaxPerc >= value.MinPerc) || (item.MaxPerc == 0))
+                        if ((item.MaxPerc == 0) ? (item.MinPerc <= value.MaxPerc) : (item.MaxPerc >= value.MinPerc))
                             return "Sobreposição de faixas";
                     }
                     if ((item.MinPerc <= value.MinPerc) && (item.MaxPerc >= value.MaxPerc))
@@ -209,6 +225,11 @@ namespace ClientPA.ViewModels
                         if (Model.IsValid)
                         {
                             Save(false);
+                            if (Error != null)
+                            {
+                                if (cancelArgs != null) cancelArgs.Cancel = true;
+                                return;
+                            }
                         }
                         else
                         {
