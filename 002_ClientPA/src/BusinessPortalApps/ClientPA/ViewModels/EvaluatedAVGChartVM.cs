@@ -236,7 +236,7 @@ namespace ClientPA.ViewModels
                         line.AvgAux = e.Notas.Average(nt => nt.Nota.NT);
                         break;
                     case (int)AVFFRNTUseData.EvaluatorTypes.OwnerEvaluated:
-                        var nota2 = e.Notas.FirstOrDefault();
+                        var nota2 = e.Notas.FirstOrDefault(nt => nt.Nota.EvaluatorId == nt.Nota.EvaluatedId);
 
                         if (nota2 != null)
                             line.Autoeval = nota2.Nota.NT;
@@ -476,7 +476,7 @@ namespace ClientPA.ViewModels
                         line.AvgAux = e.Notas.Average(nt => nt.Nota.NT);
                         break;
                     case (int)AVFFRNTUseData.EvaluatorTypes.OwnerEvaluated:
-                        var nota2 = e.Notas.FirstOrDefault();
+                        var nota2 = e.Notas.FirstOrDefault(nt => nt.Nota.EvaluatorId == nt.Nota.EvaluatedId);
 
                         if (nota2 != null)
                             line.Autoeval = nota2.Nota.NT;
