@@ -356,6 +356,12 @@ namespace ClientPA.ViewModels
                         else
                         {
                             this.SaveAll();
+
+                            if (this.Error != null)
+                            {
+                                this.Closing = false;
+                                return;
+                            }
                         }
                     }
                 }
