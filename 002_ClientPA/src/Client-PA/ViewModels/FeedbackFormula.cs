@@ -42,7 +42,7 @@ namespace ClientPA.ViewModels
 
         public void Invoke(ref List<string> Feedbacks)
         {
-            Function.DynamicInvoke(new object[] { Feedbacks });
+            Function.DynamicInvoke(new object[] { new object[] { Feedbacks } });
         }
     }
 }
