@@ -47,17 +47,20 @@ namespace ClientPA.ViewModels
     /// </summary>
     private void TrataNovo()
     {
+      System.Windows.MessageBoxResult response = System.Windows.MessageBoxResult.No;
       if (Model.IsDirty
-        && Util.MessageBox("Algumas informações foram alteradas neste formulário." + Environment.NewLine +
+        && (response = Util.MessageBox("Algumas informações foram alteradas neste formulário." + Environment.NewLine +
                       "Deseja salvar estas alterações?",
                       Util.App.Title,
                       System.Windows.MessageBoxButton.YesNoCancel,
                       System.Windows.MessageBoxImage.Question,
-                      System.Windows.MessageBoxResult.Yes) == System.Windows.MessageBoxResult.Yes)
+                      System.Windows.MessageBoxResult.Yes)) == System.Windows.MessageBoxResult.Yes)
       {
         Save();
         if (Closing) return;
       }
+
+      if (response == System.Windows.MessageBoxResult.Cancel) return;
 
       BusinessPA.BusObjects.AVFFR a = BusinessPA.BusObjects.AVFFR.NewAVFFR(Parent.Model.Id);
       while (Model.EditLevel > Parent.Model.EditLevel)
