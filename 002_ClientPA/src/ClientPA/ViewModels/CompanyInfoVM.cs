@@ -173,6 +173,11 @@ namespace ClientPA.ViewModels
                             return;
                         }
                         Save();                        
+                        if (Error != null)
+                        {
+                            if (cancelArgs != null) cancelArgs.Cancel = true;
+                            return;
+                        }
                     }
                     else if (result == MessageBoxResult.Cancel)
                     {
