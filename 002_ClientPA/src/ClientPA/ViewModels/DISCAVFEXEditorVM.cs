@@ -180,10 +180,10 @@ namespace ClientPA.ViewModels
 			{
 				if (e.OldItem.Description != e.NewItem.Description)
 				{
-					string str = string.Concat("<-\\s*", e.OldItem.Description, "\\s*->");
+					string str = string.Concat("<-\\s*", Regex.Escape(e.OldItem.Description), "\\s*->");
 					foreach (DISCAVFEX item in base.Model)
 					{
-						item.Formula = Regex.Replace(item.Formula, str, string.Concat("<-", e.NewItem.Description, "->"));
+						item.Formula = Regex.Replace(item.Formula, str, string.Concat("<-", e.NewItem.Description, "->").Replace("$", "$$"));
 					}
 				}
 				return;
