@@ -152,11 +152,19 @@ namespace ClientPA.ViewModels
 					if (Model.IsValid)
 					{
 						Save(false);
+						if (Error != null)
+						{
+							return;
+						}
 					}
 					else
 					{
 						throw new InfoException("Há erros neste formulário. Corrija-os antes de salvá-lo.");
 					}
+				}
+				else if (messageBoxResult == MessageBoxResult.Cancel)
+				{
+					return;
 				}
 			}
 			//Instancia novo objeto
@@ -237,6 +245,11 @@ namespace ClientPA.ViewModels
 						if (Model.IsValid)
 						{
 							this.Save(false);
+							if (Error != null)
+							{
+								if (e != null) { e.Cancel = true; }
+								return;
+							}
 						}
 						else
 						{
