@@ -102,7 +102,7 @@ namespace ClientPA.ViewModels
 					if (!col.IsNullColumn && !col.AllowDuplicatedValues)
 					{
 						var qry = from row in (data.Rows as List<object[]>)
-							.Select(row => row[col.SourceColumnIndex].ToString()) group row by (row == null ? "(nulo)" : row.ToString()) into grp
+							.Select(row => row[col.SourceColumnIndex]) group row by (row == null ? "(nulo)" : row.ToString()) into grp
 							where grp.Count() > 1 select grp;
 						foreach (var grp in qry)
 						{
