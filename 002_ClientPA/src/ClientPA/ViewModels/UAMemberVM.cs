@@ -665,6 +665,16 @@ namespace ClientPA.ViewModels
 
               if (c == null)
               {
+                for (int i = 0; i < oldUsersUA.Count; i++)
+                {
+                  uList[i].IdUnidadeAdministrativa = oldUsersUA[i];
+                }
+
+                for (int i = 0; i < oldUA.Count; i++)
+                {
+                  uaList[i].IdPai = oldUA[i];
+                }
+
                 throw new Exception("Erro na localização de dados de objeto sendo movido.");
               }
 
@@ -674,6 +684,16 @@ namespace ClientPA.ViewModels
               {
                 if (this.IsRoot)
                 {
+                  for (int i = 0; i < oldUsersUA.Count; i++)
+                  {
+                    uList[i].IdUnidadeAdministrativa = oldUsersUA[i];
+                  }
+
+                  for (int i = 0; i < oldUA.Count; i++)
+                  {
+                    uaList[i].IdPai = oldUA[i];
+                  }
+
                   throw new InfoException("Não é possível colar usuários diretamente no item raiz.");
                 }
 
@@ -1602,6 +1622,11 @@ namespace ClientPA.ViewModels
             {
               (usersItem[i].Model as User).IdUnidadeAdministrativa = User_UA[i];
               continue;
+            }
+
+            for (int i = 0; i < uaItem.Count; i++)
+            {
+              (uaItem[i].Model as UnidadeAdministrativa).IdPai = UA_Pai[i];
             }
 
             throw ex;
