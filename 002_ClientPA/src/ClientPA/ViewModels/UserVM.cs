@@ -200,7 +200,15 @@ namespace ClientPA.ViewModels
             MessageBoxOptions.None);
           if (mbres == MessageBoxResult.Yes)
           {
-            if (Model.IsValid) Save();
+            if (Model.IsValid)
+            {
+              Save();
+              if (Error != null)
+              {
+                if (ce != null) ce.Cancel = true;
+                return;
+              }
+            }
             else
             {
               Util.MessageBox(
