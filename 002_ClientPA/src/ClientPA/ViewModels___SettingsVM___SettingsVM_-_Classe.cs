@@ -81,6 +81,11 @@ namespace ClientPA.ViewModels
                         if (Model.IsValid == true)
                         {
                             Save();
+                            if (Error != null)
+                            {
+                                if (cea != null) cea.Cancel = true;
+                                return;
+                            }
                         }
                         else
                         {
