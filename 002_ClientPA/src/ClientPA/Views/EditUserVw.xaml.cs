@@ -39,6 +39,8 @@ namespace ClientPA.Views
             System.Windows.Controls.ValidationErrorEventArgs objValidGenError = e as ValidationErrorEventArgs;
             ViewModelBase<User> objMyRegisterVM = this.DataContext as ViewModelBase<User>;
             BindingExpression objBindingExp = (BindingExpression)objValidGenError.Error.BindingInError;
+            if (objMyRegisterVM == null || objBindingExp.DataItem == null)
+                return;
             string strPropertyAdrress = objBindingExp.DataItem.ToString();
             string strPropertyPath = objBindingExp.ParentBinding.Path.Path;
             strPropertyPath = objMyRegisterVM.GetPropertyFriendlyName(strPropertyPath);
