@@ -35,6 +35,8 @@ namespace ClientPA.Views
         {
             ValidationErrorEventArgs objValidGenError = e as ValidationErrorEventArgs;
             ViewModelBase<EvalGroup> objMyRegisterVM = this.DataContext as ViewModelBase<EvalGroup>;
+            if (objMyRegisterVM == null)
+                return;
             BindingExpression objBindingExp = (BindingExpression)objValidGenError.Error.BindingInError;
             if (objBindingExp.DataItem == null)
                 return;
