@@ -630,7 +630,13 @@ namespace ClientPA.ViewModels
                     if (mbr == MessageBoxResult.Yes)
                     {
                         Save();
+                        if (Error != null)
+                            return;
                         Parent.Parent.SCHAUpdateNeeded = true;
+                    }
+                    else if (mbr == MessageBoxResult.Cancel)
+                    {
+                        return;
                     }
                 }
                 DISCAVFEX newModel = DISCAVFEX.NewDISCAVFEX(Parent.Parent.Model);
@@ -793,6 +799,7 @@ namespace ClientPA.ViewModels
 
                 if (mcDeniedFunctions != null && mcDeniedFunctions.Count > 0)
                 {
+                    Model.Verified = false;
                     sb.AppendLine("As seguintes funções são incompatíveis com o escopo da fórmula:");
                     foreach (Match m in mcDeniedFunctions)
                     {
@@ -850,7 +857,14 @@ namespace ClientPA.ViewModels
                         if (Model.IsValid)
                         {
                             Save();
-
+                            if (Error != null)
+                            {
+                                if (e != null)
+                                {
+                                    e.Cancel = true;
+                                }
+                                return;
+                            }
                         }
                         else
                         {
