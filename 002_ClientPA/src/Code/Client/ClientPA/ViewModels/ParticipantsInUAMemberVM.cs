@@ -544,12 +544,30 @@ namespace ClientPA.ViewModels
                     foreach (UAMemberData m in lst)
                     {
                         ParticipantsInUAMemberVM f = root.FindMember(m.Id, m.MemberType);
-                        if (f == null) throw new Exception("Erro na localização de dados de objeto sendo movido.");
+                        if (f == null)
+                        {
+                            for (int j = 0; j < ousr.Count; j++)
+                            {
+                                usrs[j].IdUnidadeAdministrativa = ousr[j];
+                            }
+                            for (int j = 0; j < oua.Count; j++)
+                            {
+                                uas[j].IdPai = oua[j];
+                            }
+                            throw new Exception("Erro na localização de dados de objeto sendo movido.");
+                        }
                         lst1.Add(f);
                         User user = f.Model as User;
                         if (user != null)
                         {
-                            if (target.IsRoot) throw new InfoException("Não é possível colar usuários diretamente no item raiz.");
+                            if (target.IsRoot)
+                            {
+                                for (int j = 0; j < oua.Count; j++)
+                                {
+                                    uas[j].IdPai = oua[j];
+                                }
+                                throw new InfoException("Não é possível colar usuários diretamente no item raiz.");
+                            }
                             ousr.Add(user.IdUnidadeAdministrativa);
                             user.IdUnidadeAdministrativa = (target.Model as UnidadeAdministrativa).Id;
                             usrs.Add(user);
@@ -672,14 +690,16 @@ namespace ClientPA.ViewModels
                 if (ParticipantsInUATree.SelectedListItem == this && ParticipantsInUATree.FocusedObject.Equals(UAFocusedObjectType.MembersList))
                 {
                     e.CanExecute =
-                        (Clipboard.ContainsData("CutParticipantsInUA") ||
+                        (Clipboard.ContainsData("CopyUsers") ||
+                        Clipboard.ContainsData("CutParticipantsInUA") ||
                         Clipboard.ContainsData("CopyParticipantsInUA"))
                         && Model is UnidadeAdministrativa;
                 }
                 else if (ParticipantsInUATree.SelectedTreeItem == this && ParticipantsInUATree.FocusedObject.Equals(UAFocusedObjectType.MembersTree))
                 {
                     e.CanExecute =
-                        (Clipboard.ContainsData("CutParticipantsInUA") ||
+                        (Clipboard.ContainsData("CopyUsers") ||
+                        Clipboard.ContainsData("CutParticipantsInUA") ||
                         Clipboard.ContainsData("CopyParticipantsInUA"))
                         && Model is UnidadeAdministrativa;
                 }
@@ -780,7 +800,7 @@ namespace ClientPA.ViewModels
             {
                 if (fromList ? m.IsSelectedOnList : m.IsSelected)
                 {
-                    if (m.Model == null) throw new InfoException("Item raiz não pode ser excluído.");
+                    if (m.Model == null || m.IsRoot) throw new InfoException("Item raiz não pode ser excluído.");
                     if (m.Model is User)
                     {
                         User user = m.Model as User;
@@ -864,8 +884,10 @@ namespace ClientPA.ViewModels
                     if (Util.MessageBox("Tem certeza de que pretende remover o item selecionado na árvore?"
                        , Util.App.Title, MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.No) == MessageBoxResult.No)
                         return;
+                    ParticipantsInUAMemberVM selected = ParticipantsInUATree.SelectedTreeItem;
                     DeleteUAMembers(new DragDropListCollectionView(
-                        new List<ParticipantsInUAMemberVM>() { ParticipantsInUATree.SelectedTreeItem }, null, null, null), false);
+                        new List<ParticipantsInUAMemberVM>() { selected }, null, null, null), false);
+                    if (selected.Parent != null) selected.Parent.RemoveChild(selected);
                 }
 
             }
@@ -1112,7 +1134,7 @@ namespace ClientPA.ViewModels
             }
             else
             {
-                format = typeof(DragDropListCollectionView).ToString();
+                format = "ColParticipantsInUAMemberVM";
                 if (d.GetDataPresent(format))
                 {
                     p = d.GetData(format) as DragDropListCollectionView;
