@@ -983,6 +983,11 @@ namespace ClientPA.ViewModels {
                     if (res == MessageBoxResult.Yes) {
                         if (Model.IsValid) {
                             Save(false);
+                            if (base.Error != null) {
+                                if (cancelArgs != null)
+                                    cancelArgs.Cancel = true;
+                                return;
+                            }
                         } else {
                             Util.MessageBox("Há erros neste formulário. Corrija-os antes de salvá-lo.",
                                            Util.App.Title,
