@@ -460,7 +460,7 @@ namespace ClientPA.ViewModels
                              Evaluator = x.Evaluator,
                              EvaluatorCode = x.EvaluatorCode,
                              EvaluatorId = x.EvaluatorId,
-                             Note = (float)x.EvaluatorNTCR,
+                             Note = x.EvaluatorNTCR == null ? 0 : (float)x.EvaluatorNTCR,
                              EvaluatorType = x.EvaluatorType,
                              DiscFeedbacks = x.DiscFeedbacks,
                              DiscFeedbacksCount = x.DiscFeedbacksCount,
@@ -497,7 +497,7 @@ namespace ClientPA.ViewModels
                                     Evaluator = v.UN.UN.EvaluatorName,
                                     EvaluatorCode = v.UN.UN.EvaluatorCode,
                                     EvaluatorId = v.UN.UN.EvaluatorId,
-                                    Note = (float)v.UN.UN.NT,
+                                    Note = v.UN.UN.NT == null ? 0 : (float)v.UN.UN.NT,
                                     EvaluatorType = v.UN.UN.EvaluatorType,
                                     EvaluatorIcon = v.UN.UN.EvaluatorType == 0 ? evalPRincRet : v.UN.UN.EvaluatorType == 1 ? evalauxRet : whiteRet
                                   }).ToList());
@@ -521,7 +521,7 @@ namespace ClientPA.ViewModels
                              Evaluator = x.Evaluator,
                              EvaluatorCode = x.EvaluatorCode,
                              EvaluatorId = x.EvaluatorId,
-                             Note = (float)x.EvaluatorNTCR,
+                             Note = x.EvaluatorNTCR == null ? 0 : (float)x.EvaluatorNTCR,
                              EvaluatorType = x.EvaluatorType,
                              DiscFeedbacks = x.DiscFeedbacks,
                              DiscFeedbacksCount = x.DiscFeedbacksCount,
@@ -558,7 +558,7 @@ namespace ClientPA.ViewModels
                                     Evaluator = v.UN.UN.EvaluatorName,
                                     EvaluatorCode = v.UN.UN.EvaluatorCode,
                                     EvaluatorId = v.UN.UN.EvaluatorId,
-                                    Note = (float)v.UN.UN.NT,
+                                    Note = v.UN.UN.NT == null ? 0 : (float)v.UN.UN.NT,
                                     EvaluatorType = v.UN.UN.EvaluatorType,
                                     EvaluatorIcon = v.UN.UN.EvaluatorType == 0 ? evalPRincRet : v.UN.UN.EvaluatorType == 1 ? evalauxRet : whiteRet
                                   }).ToList());
