@@ -265,6 +265,11 @@ namespace ClientPA.ViewModels
                     if (result == MessageBoxResult.Yes) {
                         if (Model.IsValid) {
                             Save();
+                            if (Error != null) {
+                                if (e != null)
+                                    e.Cancel = true;
+                                return;
+                            }
                         }
                         else {
                             Util.MessageBox("Há erros neste formulário. Corrija-os antes de salvá-lo.", Util.App.Title,
@@ -352,22 +357,22 @@ namespace ClientPA.ViewModels
         private void AddNewPermissions() {
 
             foreach (var item in SheetPermissions) {
-                if (item.Permission.IsNew && item.Permission.PermissionTypes != PermissionTypes.None) {
+                if (item.Permission.IsNew && item.Permission.PermissionTypes != PermissionTypes.None && !Model.Permissions.Contains(item.Permission)) {
                     Model.Permissions.AddItem(item.Permission);
                 }
             }
             foreach (var item in TransactionPermissions) {
-                if (item.Permission.IsNew && item.Permission.PermissionTypes != PermissionTypes.None) {
+                if (item.Permission.IsNew && item.Permission.PermissionTypes != PermissionTypes.None && !Model.Permissions.Contains(item.Permission)) {
                     Model.Permissions.AddItem(item.Permission);
                 }
             }
             foreach (var item in ReportPermissions) {
-                if (item.Permission.IsNew && item.Permission.PermissionTypes != PermissionTypes.None) {
+                if (item.Permission.IsNew && item.Permission.PermissionTypes != PermissionTypes.None && !Model.Permissions.Contains(item.Permission)) {
                     Model.Permissions.AddItem(item.Permission);
                 }
             }
             foreach (var item in QueryPermissions) {
-                if (item.Permission.IsNew && item.Permission.PermissionTypes != PermissionTypes.None) {
+                if (item.Permission.IsNew && item.Permission.PermissionTypes != PermissionTypes.None && !Model.Permissions.Contains(item.Permission)) {
                     Model.Permissions.AddItem(item.Permission);
                 }
             }
