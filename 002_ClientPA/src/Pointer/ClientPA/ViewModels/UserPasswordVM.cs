@@ -92,6 +92,12 @@ namespace ClientPA.ViewModels
                         if (Model.IsValid)
                         {
                             Save();
+                            if (Error != null)
+                            {
+                                if (e != null)
+                                    e.Cancel = true;
+                                return;
+                            }
                         }
                         else
                         {
