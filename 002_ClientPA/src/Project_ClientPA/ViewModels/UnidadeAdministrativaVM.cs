@@ -124,6 +124,14 @@ namespace ClientPA.ViewModels
                         if (Model.IsValid)
                         {
                             this.Save();
+                            if (this.Error != null)
+                            {
+                                if (e != null)
+                                {
+                                    e.Cancel = true;
+                                }
+                                return;
+                            }
                         }
                         else
                         {
