@@ -1056,7 +1056,10 @@ namespace ClientPA.ViewModels
                                 if (exists > 0)
                                     if (MineRex.Util.MessageBox(string.Format("Já há uma participação com o item '{0}' - '{1}' neste grupo. Ele não será adicionado." + Environment.NewLine + "Deseja continuar?", p.CustomerCode, p.MemberTitle), MineRex.Util.App.Title, MessageBoxButton.YesNo,
                                         MessageBoxImage.Question, MessageBoxResult.Yes, MessageBoxOptions.None) != MessageBoxResult.No)
+                                    {
+                                        originalmembers.Remove(eg);
                                         continue;
+                                    }
                                     else
                                         return;
 
@@ -2329,7 +2332,7 @@ namespace ClientPA.ViewModels
             }
 
             //no grid lateral ou na treeview, verifica se o fonte pode soltar este item nesse target
-            EvalGroupMemberVM egvm = data.GetData(typeof(EVALGroupsEditorVM).ToString()) as EvalGroupMemberVM;
+            EvalGroupMemberVM egvm = data.GetData(typeof(EvalGroupMemberVM).ToString()) as EvalGroupMemberVM;
             if (((object)egvm != null) && (!egvm.IsRoot) && (egvm != this))
             {
                 effect = DragDropEffectsVM.Move;
