@@ -115,10 +115,15 @@ namespace ClientPA.ViewModels
             {
                 if (this.Model.IsDirty)
                 {
-                    if (MineRex.Util.MessageBox("Algumas informações foram alteradas neste formulário.\r\nDeseja salvar estas alterações?", Util.App.Title,
-                        MessageBoxButton.YesNoCancel, MessageBoxImage.Question, MessageBoxResult.Yes) == MessageBoxResult.Yes)
+                    MessageBoxResult result = MineRex.Util.MessageBox("Algumas informações foram alteradas neste formulário.\r\nDeseja salvar estas alterações?", Util.App.Title,
+                        MessageBoxButton.YesNoCancel, MessageBoxImage.Question, MessageBoxResult.Yes);
+                    if (result == MessageBoxResult.Cancel)
+                        return;
+                    if (result == MessageBoxResult.Yes)
                     {
                         this.Save();
+                        if (Error != null)
+                            return;
                         Parent.Parent.SCHAUpdateNeeded = true;
                     }
                 }
@@ -208,6 +213,12 @@ namespace ClientPA.ViewModels
                         {
                             Closing = true;
                             Save();
+                            if (Error != null)
+                            {
+                                if (cExceptionArgs != null)
+                                    cExceptionArgs.Cancel = true;
+                                return;
+                            }
                         }
                         else
                         {
