@@ -582,7 +582,7 @@ namespace ClientPA.Behaviours
             if (element == null)
                 return;
 
-            if (!e.NewValue.Equals(0))
+            if (e.NewValue != null && !e.NewValue.Equals(0))
                 element.GotFocus += FocusedObject_GotFocus;
             else
                 element.GotFocus -= FocusedObject_GotFocus;
