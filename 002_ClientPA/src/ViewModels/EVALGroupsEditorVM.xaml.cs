@@ -1012,13 +1012,19 @@ namespace ClientPA.ViewModels
 		{
 			try
 			{
-                if (this.SelectedTreeItem == null || !(this.SelectedTreeItem.Model is EvalGroup))
+                EvalGroupMemberVM selGroupVM = this.SelectedTreeItem;
+                if (selGroupVM != null && this.ParticipantsInUATree.FocusedObject.Equals(UAFocusedObjectType.EvalGroupChildrenList))
+                {
+                    selGroupVM = selGroupVM.Children.CurrentItem as EvalGroupMemberVM;
+                    if (selGroupVM != null && !selGroupVM.IsSelectedOnList)
+                        selGroupVM = null;
+                }
+                if (selGroupVM == null || !(selGroupVM.Model is EvalGroup))
                 {
                     Util.MessageBox("Selecione um grupo da árvore para editá-lo.", Util.App.Title, MessageBoxButton.OK, MessageBoxImage.Asterisk, MessageBoxResult.Cancel, MessageBoxOptions.None);
                     return;
                 }
 
-                EvalGroupMemberVM selGroupVM = this.SelectedTreeItem;
                 EvalGroup eg = selGroupVM.Model as EvalGroup;
                 int concurrency = eg.ConcurrencyId;
                 do { eg.CancelEdit(); } while (eg.EditLevel > 0);
@@ -1038,7 +1044,7 @@ namespace ClientPA.ViewModels
 
                 //updating the model members
 
-                EvalGroupMemberVM parent = this.SelectedTreeItem.Parent;
+                EvalGroupMemberVM parent = selGroupVM.Parent;
                 parent.RemoveChild(selGroupVM, false);
                 this.RemoveFromAllEvalGroups(selGroupVM);
 
