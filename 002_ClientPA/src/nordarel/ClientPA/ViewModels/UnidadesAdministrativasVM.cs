@@ -300,7 +300,17 @@ namespace ClientPA.ViewModels
             {
               UAMemberVM memberVM = Raiz.FindMember(item.Id, item.MemberType);
               if (memberVM == null)
+              {
+                for (int x = 0; x < oldidUA.Count; x++)
+                {
+                  usersCUT[x].IdUnidadeAdministrativa = oldidUA[x];
+                }
+                for (int x = 0; x < oldidpai.Count; x++)
+                {
+                  uasCUT[x].IdPai = oldidpai[x];
+                }
                 throw new Exception("Erro na localização de dados de objeto sendo movido.");
+              }
 
               objsCUT.Add(memberVM);
 
@@ -308,6 +318,14 @@ namespace ClientPA.ViewModels
               {
                 if (uaPai.IsRoot)
                 {
+                  for (int x = 0; x < oldidUA.Count; x++)
+                  {
+                    usersCUT[x].IdUnidadeAdministrativa = oldidUA[x];
+                  }
+                  for (int x = 0; x < oldidpai.Count; x++)
+                  {
+                    uasCUT[x].IdPai = oldidpai[x];
+                  }
                   throw new InfoException("Não é possível colar usuários diretamente no item raiz.");
                 }
                 User user = memberVM.Model as User;
@@ -635,6 +653,10 @@ namespace ClientPA.ViewModels
             for (int x = 0; x < users.Count; x++)
             {
               (users[x].Model as User).IdUnidadeAdministrativa = oldidUA[x];
+            }
+            for (int x = 0; x < uas.Count; x++)
+            {
+              (uas[x].Model as UnidadeAdministrativa).IdPai = oldidpai[x];
             }
             throw ex;
           }
