@@ -125,7 +125,7 @@ namespace BusinessPA.DAL {
                                                                           );
                     discAVFEx.Formula =
                         Regex.Replace(discAVFEx.Formula, "<-\\s*" + Regex.Escape(obj.OldDescription ?? string.Empty) + "\\s*->",
-                                       "<-" + obj.Description + "->");
+                                       "<-" + obj.Description.Replace("$", "$$") + "->");
                     cmdUpd.Parameters.Clear();
                     cmdUpd.Parameters.AddWithValue("@Data", Util.SerializeObject(discAVFEx));
                     cmdUpd.Parameters.AddWithValue("@Id", discAVFEx.Id);
