@@ -38,6 +38,8 @@ namespace ClientPA.Views
             ViewModelBase<USERGROUP> objModel = this.DataContext as ViewModelBase<USERGROUP>;
 
             BindingExpression objBindingExpression = ((BindingExpression)objValidationErrorEventArgs.Error.BindingInError);
+            if (objBindingExpression.DataItem == null)
+                return;
             string strKey = objBindingExpression.DataItem.ToString();
             string strPropertyName = objBindingExpression.ParentBinding.Path.Path;
 

@@ -38,6 +38,8 @@ namespace ClientPA.Views
             ViewModelBase<NonUserParticipant> objModel = this.DataContext as ViewModelBase<NonUserParticipant>;
 
             BindingExpression objBindingExpression = ((BindingExpression)objValidationErrorEventArgs.Error.BindingInError);
+            if (objBindingExpression.DataItem == null)
+                return;
             string strKey = objBindingExpression.DataItem.ToString();
             string strPropertyName = objBindingExpression.ParentBinding.Path.Path;
 

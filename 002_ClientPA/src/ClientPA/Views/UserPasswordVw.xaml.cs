@@ -37,6 +37,8 @@ namespace ClientPA.Views
       ValidationErrorEventArgs validationErrorEventArgs = ((ValidationErrorEventArgs)(e));
       Csla.Wpf.ViewModelBase<BusinessPA.BusObjects.User> __view = (this.DataContext as Csla.Wpf.ViewModelBase<BusinessPA.BusObjects.User>);
       System.Windows.Data.BindingExpression __expression = ((System.Windows.Data.BindingExpression)(validationErrorEventArgs.Error.BindingInError));
+      if (__expression.DataItem == null)
+        return;
       string __relPropName = __expression.DataItem.ToString();
       string __propName = __expression.ParentBinding.Path.Path;
       __propName = __view.GetPropertyFriendlyName(__propName);
