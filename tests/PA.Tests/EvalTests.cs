@@ -87,6 +87,7 @@ namespace PA.Tests
             SCHA scha = SchemaTests.NewSchema(4, "Liderança", "Comunicação");
             EVAL eval = NewEvaluation(scha), other = NewEvaluation(scha);
             other.DeniedAVFs.Single(d => d.AVFDescription == "Comunicação").IsSelected = false; // not applied in the other evaluation
+            other.AutomaticUpdateSCHAData = true;
             other.Save();
             User boss = NewUser("Chefe"), aux = NewUser("Auxiliar"), emp = NewUser("Empregado");
             string code = Db.Unique("np");
@@ -150,6 +151,11 @@ namespace PA.Tests
             read.RefEndDate = read.RefStartDate.Value.AddDays(-1);
             Assert.False(read.IsValid);
             Assert.ThrowsAny<Exception>(() => read.Save());
+
+            SCHA edited = colSCHA.GetcolSCHA().Single(s => s.Id == scha.Id); // the schema editor's save updates the evaluations that follow it
+            edited.Description = "Revisado";
+            Assert.Equal(1, edited.Save().EvalsToUpdate);
+            Assert.Equal("Revisado", EVAL.GetEval(other.Id).SchemaData.Description);
 
             EVAL.DeleteEVAL(eval.Id);
             Assert.DoesNotContain(cmdGetMultiEvalInfo.Execute(), e => e.Id == eval.Id);
