@@ -7,7 +7,7 @@ using static PA.Tests.EvalTests;
 
 namespace PA.Tests
 {
-    /// <summary>Job 37: applying an evaluation (an evaluator scores an evaluated), as ApplyEVALVM and ParticipantEvaluationVM do.</summary>
+    /// <summary>Applying an evaluation (an evaluator scores an evaluated), as ApplyEVALVM and ParticipantEvaluationVM do.</summary>
     public class ApplyTests
     {
         /// <summary>The scored evaluation the apply and report tests share: factors "Comunicação" and "Liderança"; one group with a

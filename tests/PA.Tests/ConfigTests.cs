@@ -7,7 +7,7 @@ using Xunit;
 
 namespace PA.Tests
 {
-    /// <summary>Jobs 11 and 13: the database settings (what ServerCfgVM saves, the connection tried with cmdTryConnection
+    /// <summary>The database settings (what ServerCfgVM saves, the connection tried with cmdTryConnection
     /// as the settings dialog and the start try it) and moving the Access database file (what MainViewModel.CommandMoveDB
     /// does behind its folder dialog).</summary>
     public class ConfigTests

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace PA.Tests
 {
-    /// <summary>Jobs 30-36: evaluation processes, their groups and participants, the participant import, the e-mail list.</summary>
+    /// <summary>Evaluation processes, their groups and participants, the participant import, the e-mail list.</summary>
     public class EvalTests
     {
         /// <summary>A user with an e-mail (password "pw"), as the user editor saves one.</summary>

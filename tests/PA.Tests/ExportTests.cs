@@ -7,7 +7,7 @@ using Xunit;
 
 namespace PA.Tests
 {
-    /// <summary>Job 12: an Access database exported into an empty PostgreSQL database (cmdExportFromAccessToPostgreSQL, as
+    /// <summary>An Access database exported into an empty PostgreSQL database (cmdExportFromAccessToPostgreSQL, as
     /// MainViewModel.CommandExportFromAccessToPostgreSQL runs it), then read there through the PostgreSQL data layer.</summary>
     public class ExportTests
     {

@@ -13,7 +13,7 @@ using Xunit;
 
 namespace PA.Tests
 {
-    /// <summary>Job 29: formula feedback (issue 17): a formula tested as the formula dialog tests it, and the feedback of
+    /// <summary>Formula feedback: a formula tested as the formula dialog tests it, and the feedback of
     /// the verified formulas of a schema on a scored evaluation, as the reports get it (FEvaluator).</summary>
     public class FormulaTests
     {

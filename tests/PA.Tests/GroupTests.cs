@@ -7,7 +7,7 @@ using Xunit;
 
 namespace PA.Tests
 {
-    /// <summary>Job 19: user groups, membership and permissions, as the groups editor saves them.</summary>
+    /// <summary>User groups, membership and permissions, as the groups editor saves them.</summary>
     public class GroupTests
     {
         [Theory, MemberData(nameof(Db.Kinds), MemberType = typeof(Db))]

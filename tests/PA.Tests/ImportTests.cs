@@ -7,7 +7,7 @@ using Xunit;
 
 namespace PA.Tests
 {
-    /// <summary>Job 18: import users from a text file, through the import wizard and the client's UsersImporter,
+    /// <summary>Import users from a text file, through the import wizard and the client's UsersImporter,
     /// with the mapping kept as a specification.</summary>
     public class ImportTests
     {

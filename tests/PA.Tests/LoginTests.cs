@@ -3,7 +3,7 @@ using Xunit;
 
 namespace PA.Tests
 {
-    /// <summary>Job 1: log in, on the first start of an empty database.</summary>
+    /// <summary>Log in, on the first start of an empty database.</summary>
     public class LoginTests
     {
         [Theory, MemberData(nameof(Db.Kinds), MemberType = typeof(Db))]

@@ -8,7 +8,7 @@ using static PA.Tests.ApplyTests;
 
 namespace PA.Tests
 {
-    /// <summary>Jobs 38-46: the data each report's commands build from the scored evaluation (Chefe gave Liderança 4 and
+    /// <summary>The data each report's commands build from the scored evaluation (Chefe gave Liderança 4 and
     /// Comunicação 2 to Empregado, Auxiliar 2 and 2, Empregado himself 3 and 1). The report view models read Util.App, a WPF
     /// Application, and cannot be built here.</summary>
     public class ReportTests

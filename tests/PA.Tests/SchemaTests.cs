@@ -9,7 +9,7 @@ using Xunit;
 
 namespace PA.Tests
 {
-    /// <summary>Jobs 20-28 (issue 12): evaluation schemas, their factors, phrases, score levels and discordance feedback, as
+    /// <summary>Evaluation schemas, their factors, phrases, score levels and discordance feedback, as
     /// the schema list and the schema editor's dialogs save them; a schema exported to a file and imported again.</summary>
     public class SchemaTests
     {

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace PA.Tests
 {
-    /// <summary>Jobs 9 and 16: registration, e-mail template and program settings. (Company information, job 10, keeps a
+    /// <summary>Registration, e-mail template and program settings. (Company information keeps a
     /// WPF image in its business object and cannot load where WPF is absent.)</summary>
     public class SettingsTests
     {

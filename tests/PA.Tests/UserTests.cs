@@ -7,7 +7,7 @@ using Xunit;
 
 namespace PA.Tests
 {
-    /// <summary>Jobs 2, 3 and 17: recover and change a password; users and organisational units.</summary>
+    /// <summary>Recover and change a password; users and organisational units.</summary>
     public class UserTests
     {
         /// <summary>A user as the user editor saves one (User.NewUser, then the view model's save).</summary>
