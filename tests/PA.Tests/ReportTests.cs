@@ -25,8 +25,8 @@ namespace PA.Tests
                     p.EvalGroup = g;
                     p.AVFFRNTUseDatas = d.Notas.Where(n => n.ParticipationId == p.Id).ToList();
                     foreach (AVFFRNTUseData n in p.AVFFRNTUseDatas)
-                        n.EvaluatorType = g.Participations.Any(o => o.UserParticipantId == n.EvaluatorId && o.IsAuxiliaryEvaluator) ? 1
-                            : g.Participations.Any(o => o.UserParticipantId == n.EvaluatorId && o.IsEvaluated) ? 2 : 0;
+                        n.EvaluatorType = (int)(g.Participations.Any(o => o.UserParticipantId == n.EvaluatorId && o.IsAuxiliaryEvaluator) ? AVFFRNTUseData.EvaluatorTypes.ThirdPartyEvaluator
+                            : g.Participations.Any(o => o.UserParticipantId == n.EvaluatorId && o.IsEvaluated) ? AVFFRNTUseData.EvaluatorTypes.OwnerEvaluated : AVFFRNTUseData.EvaluatorTypes.CommitedEvaluator);
                 }
             }
         }

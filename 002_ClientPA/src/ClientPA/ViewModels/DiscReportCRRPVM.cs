@@ -103,19 +103,19 @@ namespace ClientPA.ViewModels
                                              n => new { UId = n.EvaluatorId, Eval = true },
                                              p => new { UId = p.UserParticipantId, Eval = p.IsAuxiliaryEvaluator },
                                              (n, p) => n)
-                                             .Select(n => { n.EvaluatorType = 1; return n; }).ToList();
+                                             .Select(n => { n.EvaluatorType = (int)AVFFRNTUseData.EvaluatorTypes.ThirdPartyEvaluator; return n; }).ToList();
                         pd.AVFFRNTUseDatas.Join(egd.Participations,
                                              n => new { UId = n.EvaluatorId, Eval = true },
                                              p => new { UId = p.UserParticipantId, Eval = p.IsEvaluated },
                                              (n, p) => n)
-                                             .Select(n => { n.EvaluatorType = 2; return n; }).ToList();
+                                             .Select(n => { n.EvaluatorType = (int)AVFFRNTUseData.EvaluatorTypes.OwnerEvaluated; return n; }).ToList();
 
                     }
                 }
             }
             
             
-            var evalNotes = Data.EvalgroupsData.SelectMany(o => o.Participations).SelectMany(p => p.AVFFRNTUseDatas).Where(n => (n.EvaluatorId != n.EvaluatedId) && n.EvaluatorType == 0);
+            var evalNotes = Data.EvalgroupsData.SelectMany(o => o.Participations).SelectMany(p => p.AVFFRNTUseDatas).Where(n => (n.EvaluatorId != n.EvaluatedId) && n.EvaluatorType == (int)AVFFRNTUseData.EvaluatorTypes.CommitedEvaluator);
             if (evalNotes.Count() == 0) { throw new InfoException("Nenhuma nota foi dada por avaliador principal ainda nesta avaliação." + Environment.NewLine + "Não há dados para gerar o relatório."); }
             var selfNotes = Data.EvalgroupsData.SelectMany(o => o.Participations).SelectMany(p => p.AVFFRNTUseDatas).Where(n => n.EvaluatorId == n.EvaluatedId);
 

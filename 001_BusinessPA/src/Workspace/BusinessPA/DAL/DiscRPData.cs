@@ -110,7 +110,7 @@ namespace BusinessPA.DAL
                         from o in (from o in (from gg in EvalgroupsData
                                               from p in gg.Participations
                                               from n in p.AVFFRNTUseDatas
-                                              where n.EvaluatorType == 0
+                                              where n.EvaluatorType == (int)AVFFRNTUseData.EvaluatorTypes.CommitedEvaluator
                                               group n by n.AVFId into g
                                               select new
                                                          {
@@ -319,7 +319,7 @@ namespace BusinessPA.DAL
                         from o in (from gg in EvalgroupsData
                                    from p in gg.Participations
                                    from n in p.AVFFRNTUseDatas
-                                   where n.EvaluatorType == 0 || n.EvaluatorType == 1
+                                   where n.EvaluatorType == (int)AVFFRNTUseData.EvaluatorTypes.CommitedEvaluator || n.EvaluatorType == (int)AVFFRNTUseData.EvaluatorTypes.ThirdPartyEvaluator
                                    group n by n.AVFId into g
                                    select new
                                               {

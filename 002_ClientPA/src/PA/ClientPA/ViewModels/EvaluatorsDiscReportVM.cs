@@ -107,7 +107,7 @@ namespace ClientPA.ViewModels {
                      equals new { C = p.UserParticipantId, X = (bool)p.IsAuxiliaryEvaluator }
                      select n).Select(n =>
                      {
-                       n.EvaluatorType = 1;
+                       n.EvaluatorType = (int)AVFFRNTUseData.EvaluatorTypes.ThirdPartyEvaluator;
                        return n;
                      }
                                     ).ToList();

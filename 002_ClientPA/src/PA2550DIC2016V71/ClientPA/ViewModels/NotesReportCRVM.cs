@@ -133,7 +133,7 @@ namespace ClientPA.ViewModels
            join ep in egd.Participations on new { Id = cn.EvaluatorId, Flag = true } equals new { Id = ep.UserParticipantId, Flag = ep.IsEvaluated }
            select cn).ToList().ForEach(n =>
            {
-             n.EvaluatorType = 2;
+             n.EvaluatorType = (int)AVFFRNTUseData.EvaluatorTypes.OwnerEvaluated;
              return;
            });
 
@@ -143,7 +143,7 @@ namespace ClientPA.ViewModels
            join ep in egd.Participations on new { Id = cn.EvaluatorId, Flag = true } equals new { Id = ep.UserParticipantId, Flag = ep.IsAuxiliaryEvaluator }
            select cn).ToList().ForEach(n =>
            {
-             n.EvaluatorType = 1;
+             n.EvaluatorType = (int)AVFFRNTUseData.EvaluatorTypes.ThirdPartyEvaluator;
              return;
            });
 
@@ -154,7 +154,7 @@ namespace ClientPA.ViewModels
 
       //agrupa por avaliado e avaliador
       var dupsEvaluatorsevafs = from n in this.Data.EvalgroupsData.SelectMany(o => o.Participations).SelectMany(p => p.AVFFRNTUseDatas)
-                                where n.EvaluatorId != n.EvaluatedId && n.EvaluatorType == 0
+                                where n.EvaluatorId != n.EvaluatedId && n.EvaluatorType == (int)AVFFRNTUseData.EvaluatorTypes.CommitedEvaluator
                                 select n;
 
       var dupsEvaluateds = from n in this.Data.EvalgroupsData.SelectMany(o => o.Participations).SelectMany(p => p.AVFFRNTUseDatas)
@@ -470,13 +470,13 @@ namespace ClientPA.ViewModels
                              FeedbacksGPCount = x.FeedbacksGPCount,
                              FeedbacksOrg = x.FeedbacksOrg,
                              FeedbacksOrgCount = x.FeedbacksOrgCount,
-                             EvaluatorIcon = x.EvaluatorType == 0 ? evalPRincRet : x.EvaluatorType == 1 ? evalauxRet : whiteRet
+                             EvaluatorIcon = x.EvaluatorType == (int)AVFFRNTUseData.EvaluatorTypes.CommitedEvaluator ? evalPRincRet : x.EvaluatorType == (int)AVFFRNTUseData.EvaluatorTypes.ThirdPartyEvaluator ? evalauxRet : whiteRet
 
                            }).ToList();
 
 
         this.Data.Lines.AddRange((from l in (from v in this.Data.EvalgroupsData.SelectMany(o => o.Participations).SelectMany(p => p.AVFFRNTUseDatas)
-                                             where v.EvaluatorType != 0 && v.EvaluatorId == Data.UserId
+                                             where v.EvaluatorType != (int)AVFFRNTUseData.EvaluatorTypes.CommitedEvaluator && v.EvaluatorId == Data.UserId
                                              join g2 in this.Data.EvalgroupsData on v.EvalGroupId equals g2.Id
                                              select new { UN = v, EvalGroup = g2.Title })
                                   join a in this.Data.AllowedAVFs on l.UN.AVFId equals a.Id
@@ -499,7 +499,7 @@ namespace ClientPA.ViewModels
                                     EvaluatorId = v.UN.UN.EvaluatorId,
                                     Note = v.UN.UN.NT == null ? 0 : (float)v.UN.UN.NT,
                                     EvaluatorType = v.UN.UN.EvaluatorType,
-                                    EvaluatorIcon = v.UN.UN.EvaluatorType == 0 ? evalPRincRet : v.UN.UN.EvaluatorType == 1 ? evalauxRet : whiteRet
+                                    EvaluatorIcon = v.UN.UN.EvaluatorType == (int)AVFFRNTUseData.EvaluatorTypes.CommitedEvaluator ? evalPRincRet : v.UN.UN.EvaluatorType == (int)AVFFRNTUseData.EvaluatorTypes.ThirdPartyEvaluator ? evalauxRet : whiteRet
                                   }).ToList());
 
       }
@@ -531,13 +531,13 @@ namespace ClientPA.ViewModels
                              FeedbacksGPCount = x.FeedbacksGPCount,
                              FeedbacksOrg = x.FeedbacksOrg,
                              FeedbacksOrgCount = x.FeedbacksOrgCount,
-                             EvaluatorIcon = x.EvaluatorType == 0 ? evalPRincRet : x.EvaluatorType == 1 ? evalauxRet : whiteRet
+                             EvaluatorIcon = x.EvaluatorType == (int)AVFFRNTUseData.EvaluatorTypes.CommitedEvaluator ? evalPRincRet : x.EvaluatorType == (int)AVFFRNTUseData.EvaluatorTypes.ThirdPartyEvaluator ? evalauxRet : whiteRet
 
                            }).ToList();
 
 
         this.Data.Lines.AddRange((from l in (from v in this.Data.EvalgroupsData.SelectMany(o => o.Participations).SelectMany(p => p.AVFFRNTUseDatas)
-                                             where v.EvaluatorType != 0//só os de fora
+                                             where v.EvaluatorType != (int)AVFFRNTUseData.EvaluatorTypes.CommitedEvaluator//só os de fora
                                              join g2 in this.Data.EvalgroupsData on v.EvalGroupId equals g2.Id
                                              select new { UN = v, EvalGroup = g2.Title })
                                   join a in this.Data.AllowedAVFs on l.UN.AVFId equals a.Id
@@ -560,7 +560,7 @@ namespace ClientPA.ViewModels
                                     EvaluatorId = v.UN.UN.EvaluatorId,
                                     Note = v.UN.UN.NT == null ? 0 : (float)v.UN.UN.NT,
                                     EvaluatorType = v.UN.UN.EvaluatorType,
-                                    EvaluatorIcon = v.UN.UN.EvaluatorType == 0 ? evalPRincRet : v.UN.UN.EvaluatorType == 1 ? evalauxRet : whiteRet
+                                    EvaluatorIcon = v.UN.UN.EvaluatorType == (int)AVFFRNTUseData.EvaluatorTypes.CommitedEvaluator ? evalPRincRet : v.UN.UN.EvaluatorType == (int)AVFFRNTUseData.EvaluatorTypes.ThirdPartyEvaluator ? evalauxRet : whiteRet
                                   }).ToList());
 
       }

@@ -111,7 +111,7 @@ namespace ClientPA.ViewModels
                             select n;
                         tmp.Select(n =>
                             {
-                                n.EvaluatorType = 1;
+                                n.EvaluatorType = (int)AVFFRNTUseData.EvaluatorTypes.ThirdPartyEvaluator;
                                 return n;
                             }).ToList();                        
                     }
@@ -213,7 +213,7 @@ namespace ClientPA.ViewModels
                 {
                     case 1:
                         evalLine.Factor1 = note.AVFName;
-                        if (note.EvaluatorType == 0)
+                        if (note.EvaluatorType == (int)AVFFRNTUseData.EvaluatorTypes.CommitedEvaluator)
                         {
                             evalLine.AvgPrinc1 = note.Notas.Average(nt => nt.Nota.NT);
                             pcountin1++;
@@ -226,7 +226,7 @@ namespace ClientPA.ViewModels
                         break;
                     case 2:
                         evalLine.Factor2 = note.AVFName;
-                        if (note.EvaluatorType == 0)
+                        if (note.EvaluatorType == (int)AVFFRNTUseData.EvaluatorTypes.CommitedEvaluator)
                         {
                             evalLine.AvgPrinc2 = note.Notas.Average(nt => nt.Nota.NT);
                             pcountin1++;
@@ -239,7 +239,7 @@ namespace ClientPA.ViewModels
                         break;
                     case 3:
                         evalLine.Factor3 = note.AVFName;
-                        if (note.EvaluatorType == 0)
+                        if (note.EvaluatorType == (int)AVFFRNTUseData.EvaluatorTypes.CommitedEvaluator)
                         {
                             evalLine.AvgPrinc3 = note.Notas.Average(nt => nt.Nota.NT);
                             pcountin1++;

@@ -288,7 +288,7 @@ namespace BusinessPA.DAL
 				{
 					m_AVFMedias = new Dictionary<string, AVFMediaData>();
 					foreach (var a in from o in
-														(from n in Participations.SelectMany(o => o.AVFFRNTUseDatas) where n.EvaluatorType == 0 group n by n.AVFId into g select new { AVFId = g.Key, NotasNoFator = g.ToList()})
+														(from n in Participations.SelectMany(o => o.AVFFRNTUseDatas) where n.EvaluatorType == (int)AVFFRNTUseData.EvaluatorTypes.CommitedEvaluator group n by n.AVFId into g select new { AVFId = g.Key, NotasNoFator = g.ToList()})
 					join avf in AllowedAVFs on new { Id = o.AVFId, Dummy = (o.NotasNoFator.Count > 0) } equals new { Id = avf.Id, Dummy = true }
 					select new { AVFId = avf.Id, AVFName = avf.Description, Media = o.NotasNoFator.Average(u => u.NT)})
 					{
@@ -328,7 +328,7 @@ namespace BusinessPA.DAL
 					m_MaxNotasDeAvaliadoresPrincEmFatoresNoGrupo = new Dictionary<string, float?>();
 
 					var _FRNTUsesofAVF = Participations.Where(p => p.IsEvaluated && p.AVFFRNTUseDatas.Count > 0)
-					.SelectMany(o => o.AVFFRNTUseDatas).Where(n => n.EvaluatorType == 0).ToList();
+					.SelectMany(o => o.AVFFRNTUseDatas).Where(n => n.EvaluatorType == (int)AVFFRNTUseData.EvaluatorTypes.CommitedEvaluator).ToList();
 					var _matchedInfos = from f in AllowedAVFs join n in _FRNTUsesofAVF on f.Id equals n.AVFId
 															group n by f.Description;
 
@@ -361,7 +361,7 @@ namespace BusinessPA.DAL
 					m_MediasDeAvaliadoresAuxEmFatorNoGrupo = new Dictionary<string, float?>();
 
 					var _FRNTUsesofAVF = Participations.Where(p => p.IsEvaluated && p.AVFFRNTUseDatas.Count > 0)
-						.SelectMany(o => o.AVFFRNTUseDatas).Where(n => n.EvaluatorType == 1);
+						.SelectMany(o => o.AVFFRNTUseDatas).Where(n => n.EvaluatorType == (int)AVFFRNTUseData.EvaluatorTypes.ThirdPartyEvaluator);
 					var q =
 							from o in _FRNTUsesofAVF
 							group o by o.AVFId into g
@@ -396,7 +396,7 @@ namespace BusinessPA.DAL
 					m_MediasDeAvaliadoresEmFatorNoGrupo = new Dictionary<string, float?>();
 
 					var _FRNTUsesofAVF = Participations.Where(p => p.IsEvaluated && p.AVFFRNTUseDatas.Count > 0)
-						.SelectMany(o => o.AVFFRNTUseDatas).Where(n => n.EvaluatorType == 0 || n.EvaluatorType == 1);
+						.SelectMany(o => o.AVFFRNTUseDatas).Where(n => n.EvaluatorType == (int)AVFFRNTUseData.EvaluatorTypes.CommitedEvaluator || n.EvaluatorType == (int)AVFFRNTUseData.EvaluatorTypes.ThirdPartyEvaluator);
 					var q =
 							from o in _FRNTUsesofAVF
 							group o by o.AVFId into g
@@ -430,7 +430,7 @@ namespace BusinessPA.DAL
 					m_MinNotasDeAvaliadoresPrincEmFatoresNoGrupo = new Dictionary<string, float?>();
 					
 					var _FRNTUsesofAVF = Participations.Where(p => p.IsEvaluated && p.AVFFRNTUseDatas.Count > 0)
-						.SelectMany(o => o.AVFFRNTUseDatas).Where(n => n.EvaluatorType == 0).ToList();
+						.SelectMany(o => o.AVFFRNTUseDatas).Where(n => n.EvaluatorType == (int)AVFFRNTUseData.EvaluatorTypes.CommitedEvaluator).ToList();
 
 					var _matchedInfos = from f in AllowedAVFs join n in _FRNTUsesofAVF on f.Id equals n.AVFId
 															group n by f.Description;
@@ -549,7 +549,7 @@ namespace BusinessPA.DAL
 				{
 					IEnumerable<float?> fnlist =
 						(from p in Participations where p.IsEvaluated select p)
-						.SelectMany(x => x.AVFFRNTUseDatas).Where(n => n.EvaluatorType == 0)
+						.SelectMany(x => x.AVFFRNTUseDatas).Where(n => n.EvaluatorType == (int)AVFFRNTUseData.EvaluatorTypes.CommitedEvaluator)
 							.Select(n => n.NT);
 
 					if (fnlist.Count() > 0)
@@ -671,7 +671,7 @@ namespace BusinessPA.DAL
 				{
 					IEnumerable<float?> fnlist =
 						(from p in Participations where p.IsEvaluated select p)
-						.SelectMany(x => x.AVFFRNTUseDatas).Where(n => n.EvaluatorType == 0 || n.EvaluatorType == 1)
+						.SelectMany(x => x.AVFFRNTUseDatas).Where(n => n.EvaluatorType == (int)AVFFRNTUseData.EvaluatorTypes.CommitedEvaluator || n.EvaluatorType == (int)AVFFRNTUseData.EvaluatorTypes.ThirdPartyEvaluator)
 							.Select(n => n.NT);
 
 					if (fnlist.Count() > 0)
@@ -694,7 +694,7 @@ namespace BusinessPA.DAL
 				{
 					IEnumerable<float?> fnlist =
 						(from p in Participations where p.IsEvaluated && p.AVFFRNTUseDatas.Count > 0 select p)
-						.SelectMany(x => x.AVFFRNTUseDatas).Where(n => n.EvaluatorType == 1)
+						.SelectMany(x => x.AVFFRNTUseDatas).Where(n => n.EvaluatorType == (int)AVFFRNTUseData.EvaluatorTypes.ThirdPartyEvaluator)
 							.Select(n => n.NT);
 					if (fnlist.Count() > 0)
 							_MediaDeNotasDeAvaliadoresAuxNoGrupo = fnlist.Average();
@@ -785,7 +785,7 @@ namespace BusinessPA.DAL
 					IEnumerable<KeyValuePair<string, float?>> pontuacoesAvaliados = from k in Participations
 							where k.IsEvaluated && k.AVFFRNTUseDatas.Count > 0
 							select new KeyValuePair<string, float?>(k.Id, k.AVFFRNTUseDatas.Where(x
-									=> x.EvaluatorType == 0).Sum(x => x.Score));
+									=> x.EvaluatorType == (int)AVFFRNTUseData.EvaluatorTypes.CommitedEvaluator).Sum(x => x.Score));
 					if (pontuacoesAvaliados.Count() > 0)
 					{
 				
@@ -812,7 +812,7 @@ namespace BusinessPA.DAL
 					IEnumerable<KeyValuePair<string, float?>> pontuacoesAvaliados = from k in Participations
 							where k.IsEvaluated && k.AVFFRNTUseDatas.Count > 0
 							select new KeyValuePair<string, float?>(k.Id, k.AVFFRNTUseDatas.Where(x
-									=> x.EvaluatorType == 0).Sum(x => x.Score));
+									=> x.EvaluatorType == (int)AVFFRNTUseData.EvaluatorTypes.CommitedEvaluator).Sum(x => x.Score));
 					if (pontuacoesAvaliados.Count() > 0)
 					{
 
