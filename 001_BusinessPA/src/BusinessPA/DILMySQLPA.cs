@@ -68,7 +68,7 @@ namespace BusinessPA.DAL
 		{
 			if (string.IsNullOrEmpty(_connectionString))
 			{
-				MyConnectionString cn = CustomSettings.GetPropertyValue(Overrides.ENOR) as MyConnectionString;
+				MyConnectionString cn = CustomSettings.GetPropertyValue(Overrides.ConnectionString) as MyConnectionString;
                 if (cn != null)
                 {
                     string connectionString = cn.ConnectionString;
@@ -111,7 +111,7 @@ namespace BusinessPA.DAL
 
         public static void UpdateDB()
         {
-            Util.CreateDaoField(CustomSettings.GetPropertyValue(Overrides.Passado) as string, "<dao-database-password>", "AVF", "Active", DataTypeEnum.dbBoolean, 0, false, "true");
+            Util.CreateDaoField(CustomSettings.GetPropertyValue(Overrides.ConnectionSourceFile) as string, "<dao-database-password>", "AVF", "Active", DataTypeEnum.dbBoolean, 0, false, "true");
         }
 
         public SCHARegistrationData Fetch_SCHARegistration(string IdReg)

@@ -8,15 +8,12 @@ using System.Xml.Linq;
 
 namespace MineRex
 {
-  /// <summary>The keys of CustomSettings. ENOR and Passado are the names some data layers give to
-  /// ConnectionString and ConnectionSourceFile; DBFilename is the Access file of the connection too.</summary>
+  /// <summary>The keys of CustomSettings. DBFilename is the Access file of the connection too.</summary>
   public enum Overrides
   {
     ConnectionString,
     ConnectionSourceFile,
     Origin,
-    ENOR = ConnectionString,
-    Passado = ConnectionSourceFile,
     DBFilename = ConnectionSourceFile
   }
 
