@@ -12,7 +12,7 @@ namespace MineRex.Controls
     //   lrp r2.xyz, c0.x, r1.x, r0 / mov r2.w, r0.w / mov oC0, r2       (c0.x = DesaturationFactor)
     private static readonly PixelShader m_Shader = new PixelShader
     {
-      UriSource = new Uri("pack://application:,,,/MineRex;component/src/Controls/GrayscaleEffect.ps")
+      UriSource = new Uri("pack://application:,,,/MineRex;component/Controls/GrayscaleEffect.ps")
     };
 
     public static readonly DependencyProperty InputProperty =
