@@ -409,10 +409,10 @@ namespace BusinessPA.BusObjects
 
             Formula = obj.Formula;
             Description = obj.Description;
-            Verified = obj.Verified;
             SCHAId = obj.SCHAId;
             Schema = obj.Schema;
             Scope = obj.Scope;
+            Verified = obj.Verified;
             FB = obj.FB;
             ConcurrencyId = obj.ConcurrencyId;
             colRefAVF clcol = obj.RefAVFs.Clone();                                                

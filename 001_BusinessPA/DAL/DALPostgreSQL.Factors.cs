@@ -33,7 +33,7 @@ namespace BusinessPA.DAL
             {
                 throw new InfoException("Não foi possível encontrar informações da frase com identificação '" + AVFFRId + "'.");
             }
-            NpgsqlCommand ntCmd = new NpgsqlCommand("Select * From \"AVFFRNT\" Where \"AVFFRID\"=:AVFFRId ORDER BY \"Order\"", Manager.Connection, Manager.Transaction) { CommandType = System.Data.CommandType.Text };
+            NpgsqlCommand ntCmd = new NpgsqlCommand("Select * From \"AVFFRNT\" Where \"AVFFRId\"=:AVFFRId ORDER BY \"Order\"", Manager.Connection, Manager.Transaction) { CommandType = System.Data.CommandType.Text };
             ntCmd.Parameters.AddWithValue(":AVFFRId", (object)AVFFRId);
             reader = ntCmd.ExecuteReader();
             List<AVFFRNTData> NTS = new List<AVFFRNTData>();
@@ -464,7 +464,7 @@ namespace BusinessPA.DAL
         public AVFFRNTData[] GetAVFFRNTS(string AVFFRId)
         {
             List<AVFFRNTData> Lista = new List<AVFFRNTData>();
-            NpgsqlCommand Cmd = new NpgsqlCommand("Select * From \"AVFFRNT\" Where \"AVFFRID\"=:AVFFRId ORDER BY \"Order\"", Manager.Connection, Manager.Transaction);
+            NpgsqlCommand Cmd = new NpgsqlCommand("Select * From \"AVFFRNT\" Where \"AVFFRId\"=:AVFFRId ORDER BY \"Order\"", Manager.Connection, Manager.Transaction);
             Cmd.Parameters.AddWithValue(":AVFFRId", (object)AVFFRId);
             NpgsqlDataReader reader = Cmd.ExecuteReader();
 

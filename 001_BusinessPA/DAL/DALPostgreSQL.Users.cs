@@ -487,7 +487,7 @@ namespace BusinessPA.DAL
         public UserData[] GetGROUPUSERS(string GroupId)
         {
             List<UserData> retorno = new List<UserData>();
-            NpgsqlCommand cmd = new NpgsqlCommand("Select U.\"Data\", U.\"UnidadeAdministrativa\", U.\"ConcurrencyId\" From \"USER\" U INNER JOIN \"USER_X_GROUP\" UXG ON (UXG.\"USERGROUPID\" = :USERGROUPID AND U.\"Id\" = UXG.\"USERId\")", Manager.Connection, Manager.Transaction);
+            NpgsqlCommand cmd = new NpgsqlCommand("Select U.\"Data\", U.\"UnidadeAdministrativa\", U.\"ConcurrencyId\" From \"USER\" U INNER JOIN \"USER_X_GROUP\" UXG ON (UXG.\"USERGROUPId\" = :USERGROUPID AND U.\"Id\" = UXG.\"USERId\")", Manager.Connection, Manager.Transaction);
             cmd.CommandType = System.Data.CommandType.Text;
 
             cmd.Parameters.AddWithValue(":USERGROUPID", GroupId);

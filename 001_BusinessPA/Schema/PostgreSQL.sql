@@ -1,6 +1,5 @@
 -- Lorsavan Evaluator: tables and columns as the PostgreSQL data layer (DALPostgreSQL and the export from Access) uses them.
 -- Ids are 32-digit hex GUIDs made by the program; only "SCHADocId" is made by the database. "Data" columns hold serialized objects.
--- "AVFFRID" and "USERGROUPID" repeat "AVFFRId" and "USERGROUPId": the data layer's SQL spells those two columns both ways.
 
 -- Deleting a schema deletes its row only (Delete_SCHA, also before a replacing import): its factors, phrases, levels
 -- and feedback rules go with it by ON DELETE CASCADE.
@@ -12,7 +11,7 @@ CREATE TABLE "AVF" ("Id" varchar(32) PRIMARY KEY, "SCHAId" varchar(32) REFERENCE
   "ConcurrencyId" integer);
 CREATE TABLE "AVFFR" ("Id" varchar(32) PRIMARY KEY, "AVFId" varchar(32) REFERENCES "AVF" ON DELETE CASCADE, "PredefinedNotes" boolean, "Data" bytea, "Active" boolean,
   "ConcurrencyId" integer);
-CREATE TABLE "AVFFRNT" ("Id" varchar(32) PRIMARY KEY, "AVFFRId" varchar(32) REFERENCES "AVFFR" ON DELETE CASCADE, "AVFFRID" varchar(32) GENERATED ALWAYS AS ("AVFFRId") STORED,
+CREATE TABLE "AVFFRNT" ("Id" varchar(32) PRIMARY KEY, "AVFFRId" varchar(32) REFERENCES "AVFFR" ON DELETE CASCADE,
   "NT" real, "Order" smallint, "ConcurrencyId" integer);
 CREATE TABLE "AVFMediaContent" ("Id" varchar(32) PRIMARY KEY, "AVFId" varchar(32), "Description" bytea, "ContentType" smallint, "Content" bytea,
   "HAlignment" smallint, "VAlignment" smallint, "Width" real, "Height" real, "Order" integer, "ConcurrencyId" integer);
@@ -46,8 +45,7 @@ CREATE TABLE "UnidadeAdministrativa" ("Id" varchar(32) PRIMARY KEY, "IdPai" varc
 CREATE TABLE "USER" ("Id" varchar(32) PRIMARY KEY, "LoginId" text, "CustomerCode" text, "Password" integer, "UnidadeAdministrativa" varchar(32),
   "Data" bytea, "ConcurrencyId" integer);
 CREATE TABLE "USERGROUP" ("Id" varchar(32) PRIMARY KEY, "Name" text, "Active" boolean, "ConcurrencyId" integer);
-CREATE TABLE "USER_X_GROUP" ("Id" varchar(32) PRIMARY KEY, "USERId" varchar(32), "USERGROUPId" varchar(32),
-  "USERGROUPID" varchar(32) GENERATED ALWAYS AS ("USERGROUPId") STORED, "ConcurrencyId" integer);
+CREATE TABLE "USER_X_GROUP" ("Id" varchar(32) PRIMARY KEY, "USERId" varchar(32), "USERGROUPId" varchar(32), "ConcurrencyId" integer);
 CREATE TABLE "PG" ("Id" varchar(32) PRIMARY KEY, "GI" varchar(32), "Data" bytea, "ConcurrencyId" integer);
 
 CREATE TABLE "CompanyInfo" ("Company" text, "Document" text, "PersonType" integer, "AddressLine1" text, "AddressLine2" text, "PostalCode" text,

@@ -103,7 +103,7 @@ namespace ClientPA.ViewModels
             get { return m_SelectedAVF; }
             set
             {
-                if (m_SelectedAVF != null)
+                if (m_SelectedAVF != null && m_SelectedAVF != value)
                     m_SelectedAVF.IsSelected = false;
                 if (m_SelectedAVF != value)
                 {

@@ -91,6 +91,7 @@ namespace PA.Tests
             Assert.Equal(e.ErrorText + " linha: 14" + Environment.NewLine, bad.FormulaErrors);
             Assert.False(bad.IsValid);
             good.Save();
+            Assert.True(good.Verified); // the copy still open takes the saved one's data, verified as it
             DISCAVFEX read = colDISCAVFEX.GetcolDISCAVFEX(scha).Single();
             Assert.Equal((FeedbackScope.Evaluated, good.Formula, true, "Bom comunicador."), (read.Scope, read.Formula, read.Verified, read.FB));
             Assert.Equal(colAVFInfo.GetcolAVFInfo(scha.Id).Single().Id, read.RefAVFs.Single().AVFId);

@@ -41,6 +41,7 @@ namespace PA.Tests
             SystemObject.RefreshAllPermissions();
 
             Assert.Contains(colUserXGroup.GetcolUserXGroup(group.Id), x => x.UserId == member.Id);
+            Assert.Equal(member.Id, colUSER.GetcolUSER(GetColUSERCriteria.ForUserGroups, group.Id).Single().Id);
             Assert.Contains(colUSERGROUP.GetcolUSERGROUP(), g => g.Id == group.Id && g.Permissions.Count == 14);
             Db.LogIn(member.LoginId, "m1");
             var checks = new[] { "Relatório geral de notas em avaliação", "Relatório geral de avaliação com orientações", "Gráficos de médias em avaliação",
