@@ -103,10 +103,10 @@ namespace ClientPA.ViewModels
             get { return m_SelectedAVF; }
             set
             {
-                if (m_SelectedAVF != null && m_SelectedAVF != value)
-                    m_SelectedAVF.IsSelected = false;
                 if (m_SelectedAVF != value)
                 {
+                    if (m_SelectedAVF != null)
+                        m_SelectedAVF.IsSelected = false;
                     m_SelectedAVF = value;
                     if (m_SelectedAVF != null)
                         m_SelectedAVF.IsSelected = true;
